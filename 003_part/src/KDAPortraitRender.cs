@@ -1,0 +1,54 @@
+using UnityEngine;
+
+// Attached to the kerbal's portrait camera: adds a fill light for layer 16 and
+// hides helmet renderers unless shown, restoring every renderer after rendering.
+public sealed class KDAPortraitRender : MonoBehaviour
+{
+    public Kerbal Crew;
+    private Renderer[] meshes;
+    private bool[] enabledBefore;
+    private Light fill;
+
+    private void OnPreCull()
+    {
+        if (Crew == null) return;
+        if (fill == null)
+        {
+            // Created lazily on the first cull of this camera.
+            fill = gameObject.AddComponent<Light>();
+            fill.type = LightType.Point;
+            fill.color = new Color(1f, 0.95f, 0.9f);
+            fill.intensity = 1.2f;
+            fill.range = 2f;
+            // The fill light only affects layer 16.
+            fill.cullingMask = 1 << 16;
+            fill.shadows = LightShadows.None;
+        }
+        fill.enabled = true;
+        if (meshes == null)
+        {
+            // Cached once. Renderers added to the kerbal later are not affected.
+            meshes = Crew.GetComponentsInChildren<Renderer>(true);
+            enabledBefore = new bool[meshes.Length];
+        }
+        // Remember each renderer's state and hide the helmet unless it is shown.
+        for (int i = 0; i < meshes.Length; ++i)
+            if (meshes[i] != null)
+            {
+                // States are captured every frame just before changing them, so OnPostRender
+                // restores exactly what this pass altered.
+                enabledBefore[i] = meshes[i].enabled;
+                meshes[i].enabled = !AlveVoVisual.IsHelmet(meshes[i].transform, Crew.transform) || Crew.showHelmet;
+            }
+    }
+
+    private void OnPostRender()
+    {
+        // Turned off after rendering so the fill light only shows for this camera.
+        if (fill != null) fill.enabled = false;
+        if (meshes == null) return;
+        for (int i = 0; i < meshes.Length; ++i) if (meshes[i] != null) meshes[i].enabled = enabledBefore[i];
+    }
+
+    private void OnDestroy() { if (fill != null) Destroy(fill); }
+}
