@@ -23,7 +23,7 @@ public class DORVOLIAWheelSelection : PartModule
     }
 }
 
-public class DORVOLIAAero : PartModule
+public class KDAAero : PartModule
 {
     [KSPField(isPersistant = true)] public float referenceSpeedKmh = 200f;
     [KSPField(isPersistant = true)] public float referenceDensity = 1.2041f;

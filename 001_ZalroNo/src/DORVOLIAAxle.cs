@@ -1,13 +1,13 @@
 using System; using System.Collections.Generic; using UnityEngine;
 // Same-axle mirroring in the editor. Settings other than invert/direction are copied between wheels on the same
 // end of the body; inverted steering stays inverted. All front wheels form one mirror group, all rear wheels another.
-public class DORVOLIAAxle : PartModule {
+public class KDAAxle : PartModule {
  [KSPField(guiActiveEditor=true,guiName="Linked tire group")] public string axle="Attach to vehicle";
  private readonly Dictionary<string,object> cachedValues=new Dictionary<string,object>();
  /// <summary>
  /// Null unless the direct parent carries the engine module, and Update does nothing in that case.
  /// </summary>
- private Part Body{get{return part.parent!=null&&part.parent.partInfo!=null&&part.parent.FindModuleImplementing<DORVOLIAEngine>()!=null?part.parent:null;}}
+ private Part Body{get{return part.parent!=null&&part.parent.partInfo!=null&&part.parent.FindModuleImplementing<KDAEngine>()!=null?part.parent:null;}}
  /// <summary>
  /// Front means positive y in the body's local frame. Exactly 0 counts as rear.
  /// </summary>
@@ -30,7 +30,7 @@ public class DORVOLIAAxle : PartModule {
     if(!cachedValues.TryGetValue(key,out old)||Equals(old,value))continue;
     foreach(Part sibling in Body.children){
       if(sibling==part||Front(sibling)!=Front(part))continue;
-      DORVOLIAAxle link=sibling.FindModuleImplementing<DORVOLIAAxle>();if(link==null)continue;
+      KDAAxle link=sibling.FindModuleImplementing<KDAAxle>();if(link==null)continue;
       foreach(PartModule siblingModule in sibling.Modules) if(siblingModule.moduleName==module.moduleName){BaseField fellow=siblingModule.Fields[field.name];if(fellow!=null)fellow.SetValue(value,siblingModule);}
       // Re-reading the sibling stops the copied value from registering as its own edit and
       // bouncing back.

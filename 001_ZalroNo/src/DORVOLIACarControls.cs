@@ -2,12 +2,12 @@ using UnityEngine; using System.Reflection;
 
 // Car TCS and ABS toggles.
 // Rear handbrake is held through the custom action group keys bound to HoldHandbrake.
-public class DORVOLIACarControls : PartModule {
+public class KDACarControls : PartModule {
  /// <summary>
  /// Index-aligned with the key array in ReadHandbrake: group i is read from key i.
  /// </summary>
  private static readonly KSPActionGroup[] handbrakeGroups={KSPActionGroup.Custom01,KSPActionGroup.Custom02,KSPActionGroup.Custom03,KSPActionGroup.Custom04,KSPActionGroup.Custom05,KSPActionGroup.Custom06,KSPActionGroup.Custom07,KSPActionGroup.Custom08,KSPActionGroup.Custom09,KSPActionGroup.Custom10};
- private DORVOLIAEngine engine;bool previous;
+ private KDAEngine engine;bool previous;
  public bool HandbrakeActive{get;private set;}
  /// <summary>
  /// Intentionally empty. Only the action groups it is assigned to matter, and their keys are polled
@@ -32,8 +32,8 @@ public class DORVOLIACarControls : PartModule {
  /// <summary>
  /// Also switches off stability on a controller module in this same part, if one exists.
  /// </summary>
- [KSPEvent(guiActive=true,guiActiveEditor=true,guiName="Disable all driver aids")]public void DisableAll(){ tcsEnabled=absEnabled=false;DORVOLIAController control=part.FindModuleImplementing<DORVOLIAController>();if(control!=null)control.stabilityEnabled=false;Apply();}
- [KSPEvent(guiActive=true,guiActiveEditor=true,guiName="Enable all driver aids")]public void EnableAll(){ tcsEnabled=absEnabled=true;DORVOLIAController control=part.FindModuleImplementing<DORVOLIAController>();if(control!=null)control.stabilityEnabled=true;Apply();}
+ [KSPEvent(guiActive=true,guiActiveEditor=true,guiName="Disable all driver aids")]public void DisableAll(){ tcsEnabled=absEnabled=false;KDAController control=part.FindModuleImplementing<KDAController>();if(control!=null)control.stabilityEnabled=false;Apply();}
+ [KSPEvent(guiActive=true,guiActiveEditor=true,guiName="Enable all driver aids")]public void EnableAll(){ tcsEnabled=absEnabled=true;KDAController control=part.FindModuleImplementing<KDAController>();if(control!=null)control.stabilityEnabled=true;Apply();}
  [KSPField(isPersistant=true,guiActive=true,guiActiveEditor=true,guiName="Car TCS")]public bool tcsEnabled=true;
  [KSPField(isPersistant=true,guiActive=true,guiActiveEditor=true,guiName="Car ABS")]public bool absEnabled=true;
  [KSPEvent(guiActive=true,guiActiveEditor=true,guiName="TCS ENABLE",active=true)]public void EnableTcs(){ tcsEnabled=true; Apply(); }
@@ -44,17 +44,17 @@ public class DORVOLIACarControls : PartModule {
  /// <summary>
  /// Drive mode 3 counts as drift-locked. TCS then reports inactive, and Apply forces it off.
  /// </summary>
- public bool DriftLocked{get{DORVOLIAController control=part.FindModuleImplementing<DORVOLIAController>();return control!=null&&control.driveMode==3;}}
+ public bool DriftLocked{get{KDAController control=part.FindModuleImplementing<KDAController>();return control!=null&&control.driveMode==3;}}
  public bool TcsActive{get{return tcsEnabled&&!DriftLocked;}}
- public override void OnStart(PartModule.StartState s){ base.OnStart(s);HandbrakeActive=false;engine=part.FindModuleImplementing<DORVOLIAEngine>(); Apply(); }
+ public override void OnStart(PartModule.StartState s){ base.OnStart(s);HandbrakeActive=false;engine=part.FindModuleImplementing<KDAEngine>(); Apply(); }
  public bool Front(Part p){ return part.transform.InverseTransformPoint(p.transform.position).y>0f; }
  /// <summary>
  /// The drift lock is checked first, so it overrides a user's TCS toggle on every call.
  /// </summary>
- public void Apply(){ if(DriftLocked)tcsEnabled=false;if(engine==null)engine=part.FindModuleImplementing<DORVOLIAEngine>();
+ public void Apply(){ if(DriftLocked)tcsEnabled=false;if(engine==null)engine=part.FindModuleImplementing<KDAEngine>();
   if(HighLogic.LoadedSceneIsEditor){ if(EditorLogic.fetch!=null) foreach(Part p in EditorLogic.fetch.ship.parts)Set(p,false); }
   else if(vessel!=null) foreach(Part p in vessel.parts)Set(p,engine!=null&&(engine.BurnoutActive||engine.BurnoutLaunching)); }
- private void Set(Part p,bool transient){ DORVOLIAWheelMotor m=p.FindModuleImplementing<DORVOLIAWheelMotor>(); if(m==null)return; if(transient){m.autoTorque=false;m.tractionControlScale=0f;m.driveLimiter=100f;}else{m.autoTorque=false;m.tractionControlScale=0f;m.driveLimiter=100f;} }
+ private void Set(Part p,bool transient){ KDAWheelMotor m=p.FindModuleImplementing<KDAWheelMotor>(); if(m==null)return; if(transient){m.autoTorque=false;m.tractionControlScale=0f;m.driveLimiter=100f;}else{m.autoTorque=false;m.tractionControlScale=0f;m.driveLimiter=100f;} }
  // Keep the stable fields for old saves/tweak compatibility, but do not run the old slip/load/thrust controller.
  public override void OnFixedUpdate(){ ReadHandbrake();Apply(); }
  /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-public static class DORVOLIACore {
+public static class KDACore {
     /// <summary>
     /// Steering and Throttle are the outputs; Limit and RecoveryLimit are fractions of the
     /// vehicle's lock (0 to 1). Evaluate starts every field at a pass-through value.

@@ -1,9 +1,9 @@
 using UnityEngine;
 using System.Globalization;
 
-// Cosmetic exhaust. Invisible in flight; the multi-frame flame plume tracks DORVOLIAAfterfire. No thrust or fuel use.
+// Cosmetic exhaust. Invisible in flight; the multi-frame flame plume tracks KDAAfterfire. No thrust or fuel use.
 public class DORVOLIAExhaust:PartModule {
- private DORVOLIAEngine engine;private ParticleSystem flames;private Material material;private Texture2D texture;
+ private KDAEngine engine;private ParticleSystem flames;private Material material;private Texture2D texture;
  private GameObject arrow;private int lastSerial;private float nitrousParticles;float fireParticles;Gradient normalFlame,nitrousFlame,firePlume;
  public int FlameEvents{get;private set;}
  public int ParticleCount{get{return flames==null?0:flames.particleCount;}}
@@ -63,9 +63,9 @@ public class DORVOLIAExhaust:PartModule {
   if(flames==null||vessel==null||part.packed||FlightDriver.Pause||Time.timeScale==0||TimeWarp.CurrentRate>1)return;
   // Searches again whenever the vessel changes, such as after docking or decoupling. The first
   // engine module found on any part is used.
-  if(engine==null||engine.vessel!=vessel){engine=null;foreach(Part p in vessel.parts){engine=p.FindModuleImplementing<DORVOLIAEngine>();if(engine!=null)break;}}
+  if(engine==null||engine.vessel!=vessel){engine=null;foreach(Part p in vessel.parts){engine=p.FindModuleImplementing<KDAEngine>();if(engine!=null)break;}}
   if(engine==null)return;
-  DORVOLIAAfterfire afterfire=engine.Afterfire;if(afterfire==null)return;
+  KDAAfterfire afterfire=engine.Afterfire;if(afterfire==null)return;
   // A pop is any change in the serial since the last frame. However far it moved, only one burst
   // follows.
   bool pop=afterfire.Serial!=lastSerial;lastSerial=afterfire.Serial;

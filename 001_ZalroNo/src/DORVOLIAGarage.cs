@@ -5,8 +5,8 @@ using System.Linq;
 using UnityEngine;
 using KSP.UI.Screens;
 
-public sealed partial class DORVOLIAGarage : MonoBehaviour {
-    public static DORVOLIAGarage Instance { get; private set; }
+public sealed partial class KDAGarage : MonoBehaviour {
+    public static KDAGarage Instance { get; private set; }
     void Awake() { Instance = this; }
     public bool IsOpen { get { return open; } }
     public void ReportWorldStatus(string text) { status = text; }
@@ -15,9 +15,9 @@ public sealed partial class DORVOLIAGarage : MonoBehaviour {
 
     private Part FindBody() {
         if (EditorLogic.fetch == null || EditorLogic.fetch.ship == null) return null;
-        // The first part carrying a DORVOLIAEngine is taken as the car body.
+        // The first part carrying a KDAEngine is taken as the car body.
         foreach (Part p in EditorLogic.fetch.ship.parts)
-            if (p != null && p.FindModuleImplementing<DORVOLIAEngine>() != null) return p;
+            if (p != null && p.FindModuleImplementing<KDAEngine>() != null) return p;
         return null;
     }
 
@@ -52,12 +52,12 @@ public sealed partial class DORVOLIAGarage : MonoBehaviour {
         BindNitrous();
         if (body == null) return;
         foreach (Part p in body.children) {
-            var sus = p.FindModuleImplementing<DORVOLIASuspension>();
+            var sus = p.FindModuleImplementing<KDASuspension>();
             if (sus == null) continue;
             // A part counts as front when it lies on the positive local y side of the body.
             // PreviewStance uses the same test.
             bool front = body.transform.InverseTransformPoint(p.transform.position).y > 0;
-            var link = p.FindModuleImplementing<DORVOLIAAxle>();
+            var link = p.FindModuleImplementing<KDAAxle>();
             if (link != null) links.Add(link);
             for (int i = 0; i < Names.Length; i++) {
                 var f = sus.Fields[Names[i]];
@@ -175,7 +175,7 @@ public sealed partial class DORVOLIAGarage : MonoBehaviour {
             }
             // Every suspension child accepts the setup, not only those with dirty settings.
             foreach (var p in body.children) {
-                var s = p.FindModuleImplementing<DORVOLIASuspension>();
+                var s = p.FindModuleImplementing<KDASuspension>();
                 if (s != null) s.AcceptGarageSetup();
             }
             foreach (var link in links) if (link != null) link.Capture();
@@ -248,7 +248,7 @@ public sealed partial class DORVOLIAGarage : MonoBehaviour {
         float front = 0, rear = 0;
         int af = 0, ar = 0;
         foreach (var p in body.children) {
-            if (p.FindModuleImplementing<DORVOLIASuspension>() == null) continue;
+            if (p.FindModuleImplementing<KDASuspension>() == null) continue;
             float y = body.transform.InverseTransformPoint(p.transform.position).y;
             if (y > 0) { front += y; af++; }
             else { rear += y; ar++; }
@@ -312,7 +312,7 @@ public sealed partial class DORVOLIAGarage : MonoBehaviour {
         Box(new Rect(0, -width * 0.5f, d.magnitude, width), color);
         GUI.matrix = old;
     }
-    private bool Button(Rect r, string text, bool selected) {
+    private bool Button(Rect r, string text, bool selected = false) {
         var old = GUI.backgroundColor;
         GUI.backgroundColor = selected ? Accent : new Color(0.30f, 0.37f, 0.43f);
         bool pushed = GUI.Button(r, text, button);
@@ -345,7 +345,7 @@ public sealed partial class DORVOLIAGarage : MonoBehaviour {
         // While a car loads it is consumed and ignored.
         if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape) {
             if (!loadingCar) {
-                if (ModalOpen) CancelModal(); else if (DORVOLIAWorldGarage.ActiveSession) DORVOLIAWorldGarage.Instance.ExitEditor(); else Close();
+                if (ModalOpen) CancelModal(); else if (KDAWorldGarage.ActiveSession) KDAWorldGarage.Instance.ExitEditor(); else Close();
             }
             Event.current.Use();
         }
@@ -373,8 +373,8 @@ public sealed partial class DORVOLIAGarage : MonoBehaviour {
             saveDialog = true;
             error = "";
         }
-        if (Button(new Rect(1276, 847, 140, 36), DORVOLIAWorldGarage.ActiveSession ? "DRIVE OUT" : "CREW / LAUNCH", false)) {
-            if (DORVOLIAWorldGarage.ActiveSession) DORVOLIAWorldGarage.Instance.Launch();
+        if (Button(new Rect(1276, 847, 140, 36), KDAWorldGarage.ActiveSession ? "DRIVE OUT" : "CREW / LAUNCH", false)) {
+            if (KDAWorldGarage.ActiveSession) KDAWorldGarage.Instance.Launch();
             else { Close(); EditorLogic.fetch.SelectPanelCrew(); }
         }
         GUI.enabled = enabled;

@@ -20,9 +20,9 @@ public class DORVOLIAHud: PartModule
     /// </summary>
     [KSPField (isPersistant = true)] public float hudX = -1f, hudY = -1f;
     bool cameraSettings;
-    DORVOLIAEngine engine; Rect window;
+    KDAEngine engine; Rect window;
     GUIStyle label, small, large, title, gear, button, brand;
-    Texture2D pixel; string LockName = "KDAHUD"; bool locked; DORVOLIATelemetry telemetry;
+    Texture2D pixel; string LockName = "KDAHUD"; bool locked; KDATelemetry telemetry;
     public bool CameraSettingsOpen { get { return cameraSettings; } }
     public Vector3 CameraPositionBody { get { return new Vector3 (cameraSide, cameraForward, -cameraHeight); } }
 
@@ -59,16 +59,16 @@ public class DORVOLIAHud: PartModule
         // The instance ID suffix gives each car its own lock name, so removing one car's lock
         // leaves another car's lock alone.
         LockName = "KDAHUD" + part.GetInstanceID ();
-        engine = part.FindModuleImplementing<DORVOLIAEngine> ();
+        engine = part.FindModuleImplementing<KDAEngine> ();
         // 465 is the 445-pixel width plus a 20-pixel margin.
         window = new Rect (hudX < 0 ? Screen.width - 465 : hudX, hudY < 0 ? Screen.height - 420 : hudY, 445, 385);
         // Telemetry and the driver camera exist only in flight. An existing component is reused,
         // so restarting the part never stacks duplicates.
         if (HighLogic.LoadedSceneIsFlight)
         {
-            telemetry = part.gameObject.GetComponent<DORVOLIATelemetry> ();
+            telemetry = part.gameObject.GetComponent<KDATelemetry> ();
             if (telemetry == null)
-                telemetry = part.gameObject.AddComponent<DORVOLIATelemetry> ();
+                telemetry = part.gameObject.AddComponent<KDATelemetry> ();
             telemetry.Body = part;
             var cam = part.gameObject.GetComponent<DORVOLIADriverCamera> ();
             if (cam == null)
@@ -203,8 +203,8 @@ public class DORVOLIAHud: PartModule
         // DrawWindow also runs for layout and input events, so only Repaint passes are counted.
         if (Event.current.type == EventType.Repaint)
             DrawFrames++;
-        var drift = part.FindModuleImplementing<DORVOLIAController> (); float driftBand = drift != null && drift.driveMode == 3 ? 32 : 0;
-        var lights = part.FindModuleImplementing<DORVOLIALighting> (); float lightingBand = lights != null && lights.Supported ? 32 : 0;
+        var drift = part.FindModuleImplementing<KDAController> (); float driftBand = drift != null && drift.driveMode == 3 ? 32 : 0;
+        var lights = part.FindModuleImplementing<KDALighting> (); float lightingBand = lights != null && lights.Supported ? 32 : 0;
         // nitrousY is taken before the nitrous rows are added, so the nitrous bar fills the 36
         // added pixels. With drift mode and lights both present: 385 + 32 + 32 = 449, so nitrousY
         // is 441.
@@ -240,7 +240,7 @@ public class DORVOLIAHud: PartModule
             else
                 engine.StartEngine ();
         }
-        var control = part.FindModuleImplementing<DORVOLIACarControls> ();
+        var control = part.FindModuleImplementing<KDACarControls> ();
         if (control != null)
         {
             // Button is evaluated first, so it is still drawn while drift locks TCS. Only the
@@ -251,7 +251,7 @@ public class DORVOLIAHud: PartModule
                 control.DisableTcs ();
             GUI.Label (new Rect (155, 61, 136, 17), control.DriftLocked ? "TCS LOCKED / DRIFT" : control.TcsActive ? "TCS ENABLED" : "TCS DISABLED", small);
         }
-        var protection = part.FindModuleImplementing<DORVOLIAProtection> ();
+        var protection = part.FindModuleImplementing<KDAProtection> ();
         if (protection != null)
         {
             bool oldLock = GUI.enabled;

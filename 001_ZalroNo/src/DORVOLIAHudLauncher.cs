@@ -1,7 +1,7 @@
 using UnityEngine; using KSP.UI.Screens;
 // Tiny launcher-bar button for the HUD. Runtime-generated icon texture, no external assets.
 [KSPAddon(KSPAddon.Startup.Flight, false)]
-public sealed class DORVOLIAHudLauncher : MonoBehaviour {
+public sealed class KDAHudLauncher : MonoBehaviour {
  private ApplicationLauncherButton launcherButton; private ApplicationLauncher owner; private Texture2D icon; private bool lastShown;
  private void Start(){ GameEvents.onGUIApplicationLauncherReady.Add(AddButton); AddButton(); }
  private void AddButton(){

@@ -31,8 +31,8 @@ public sealed class DORVOLIAInterior : PartModule
     float buildAfter;
     int mode = -1;
     string gear = "N";
-    DORVOLIAEngine engine;
-    DORVOLIAController controller;
+    KDAEngine engine;
+    KDAController controller;
     Texture2D display;
     CockpitRaster raster;
     bool built;
@@ -55,8 +55,8 @@ public sealed class DORVOLIAInterior : PartModule
     public override void OnStart(StartState s)
     {
         base.OnStart(s);
-        engine = part.FindModuleImplementing<DORVOLIAEngine>();
-        controller = part.FindModuleImplementing<DORVOLIAController>();
+        engine = part.FindModuleImplementing<KDAEngine>();
+        controller = part.FindModuleImplementing<KDAController>();
         // Build runs once from LateUpdate after 0.65 s of unscaled time.
         buildAfter = Time.unscaledTime + 0.65f;
     }
@@ -90,7 +90,7 @@ public sealed class DORVOLIAInterior : PartModule
 
     public static int CorrectCutoutDepth(Part body)
     {
-        return DORVOLIAExteriorDepth.Ensure(body);
+        return KDAExteriorDepth.Ensure(body);
     }
 
     void Build()

@@ -1,8 +1,8 @@
 using UnityEngine;
 using System;
 
-public sealed class DORVOLIANitrousSound : MonoBehaviour {
-  public DORVOLIAEngine Engine;
+public sealed class KDANitrousSound : MonoBehaviour {
+  public KDAEngine Engine;
   AudioSource spray;
   AudioClip clip;
 
@@ -14,7 +14,7 @@ public sealed class DORVOLIANitrousSound : MonoBehaviour {
     for(int i=0;i<samples.Length;i++){ double n=rng.NextDouble()*2-1; state+=0.08*(n-state); samples[i]=(float)((n-state)*0.38); }
     // 22050 samples at 22050 Hz make a one-second mono loop.
     clip = AudioClip.Create("DORVOLIA nitrous spray", 22050, 1, 22050, false); clip.SetData(samples, 0);
-    spray = gameObject.AddComponent<AudioSource>(); spray.clip=clip; spray.loop=true; spray.playOnAwake=false; DORVOLIAAudioMix.Configure(spray,false); spray.dopplerLevel=0.1f;
+    spray = gameObject.AddComponent<AudioSource>(); spray.clip=clip; spray.loop=true; spray.playOnAwake=false; KDAAudioMix.Configure(spray,false); spray.dopplerLevel=0.1f;
   }
 
   void Update() {

@@ -3,7 +3,7 @@ using KSP.Localization;
 using ModuleWheels;
 using VehiclePhysics;
 
-public class DORVOLIASuspension : ModuleWheelSuspension
+public class KDASuspension : ModuleWheelSuspension
 {
     [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "Spring rate (N/mm)", guiFormat = "F0"), UI_FloatRange(minValue = 93.75f, maxValue = 280f, stepIncrement = 2.5f)]
     public float springRateNmm = 65.0f;
@@ -73,7 +73,7 @@ public class DORVOLIASuspension : ModuleWheelSuspension
     public float LateralOffset { get; private set; }
     public float StaticSag { get; private set; }
     public SuspensionTravelMonitor TravelMonitor { get { return travelMonitor; } }
-    private DORVOLIASuspensionBar barRunner;
+    private KDASuspensionBar barRunner;
     private float targetVisualHeight = 0f;
     private float visualHeight = 0f;
     private bool visualReady = false;
@@ -109,7 +109,7 @@ public class DORVOLIASuspension : ModuleWheelSuspension
         }
         foreach (Part p in Body.children)
         {
-            DORVOLIASuspension s = p.FindModuleImplementing<DORVOLIASuspension>(); if (s == null) continue;
+            KDASuspension s = p.FindModuleImplementing<KDASuspension>(); if (s == null) continue;
             float ax = Body.transform.InverseTransformPoint(p.transform.position).y;
             if (ax > 0f) { front = Mathf.Max(front, ax); fc++; } else { rear = Mathf.Min(rear, ax); rc++; }
         }
@@ -133,8 +133,8 @@ public class DORVOLIASuspension : ModuleWheelSuspension
         suspensionKit = Mathf.Clamp(mode, 0, 2);
         if (suspensionKit == 0)
         {
-            DORVOLIAController c = Body == null ? null : Body.FindModuleImplementing<DORVOLIAController>();
-            var p = DORVOLIACore.Preset(c == null ? 1 : c.chassisMode);
+            KDAController c = Body == null ? null : Body.FindModuleImplementing<KDAController>();
+            var p = KDACore.Preset(c == null ? 1 : c.chassisMode);
             springRateNmm = Front ? (float)p.FrontSpring : (float)p.RearSpring;
             rideHeightMm = (float)p.Height; antiRollRate = Front ? (float)p.FrontBar : (float)p.RearBar;
             bumpDamping = (float)p.Bump; reboundDamping = (float)p.Rebound; fastBumpDamping = (float)p.FastBump; fastReboundDamping = (float)p.FastRebound;
@@ -186,9 +186,9 @@ public class DORVOLIASuspension : ModuleWheelSuspension
     public float SupportedMass { get { return supportedMass; } }
 
     /// <summary>
-    /// Body is null unless the parent carries DORVOLIAEngine, and most logic stops there.
+    /// Body is null unless the parent carries KDAEngine, and most logic stops there.
     /// </summary>
-    private Part Body { get { return (part.parent != null && part.parent.FindModuleImplementing<DORVOLIAEngine>() != null) ? part.parent : null; } }
+    private Part Body { get { return (part.parent != null && part.parent.FindModuleImplementing<KDAEngine>() != null) ? part.parent : null; } }
 
     public override void OnStart(StartState state)
     {
@@ -214,7 +214,7 @@ public class DORVOLIASuspension : ModuleWheelSuspension
         {
             if (HighLogic.LoadedSceneIsEditor || HighLogic.LoadedSceneIsFlight)
             {
-                DORVOLIAController dorvoliaParent = Body == null ? null : Body.FindModuleImplementing<DORVOLIAController>();
+                KDAController dorvoliaParent = Body == null ? null : Body.FindModuleImplementing<KDAController>();
                 float factor = (dorvoliaParent != null && dorvoliaParent.chassisMode == 2) ? 1.30f : 1.25f;
                 // Damping scales with the square root of the spring factor, which keeps the
                 // damping ratio (c proportional to sqrt(k)) unchanged. Example: 1.25 gives about
@@ -243,7 +243,7 @@ public class DORVOLIASuspension : ModuleWheelSuspension
         if (HighLogic.LoadedSceneIsFlight)
         {
             // The component exists only in flight and is removed in OnDestroy.
-            barRunner = gameObject.AddComponent<DORVOLIASuspensionBar>();
+            barRunner = gameObject.AddComponent<KDASuspensionBar>();
             barRunner.Owner = this;
         }
     }
@@ -310,7 +310,7 @@ public class DORVOLIASuspension : ModuleWheelSuspension
         if (Body == null) return;
         foreach (Part p in Body.children)
         {
-            if (p.FindModuleImplementing<DORVOLIASuspension>() == null) continue;
+            if (p.FindModuleImplementing<KDASuspension>() == null) continue;
             float ax = Body.transform.InverseTransformPoint(p.transform.position).y;
             if (ax > 0f) { frontMax = Mathf.Max(frontMax, ax); frontAxles++; }
             else { rearMin = Mathf.Min(rearMin, ax); rearAxles++; }
@@ -415,7 +415,7 @@ public class DORVOLIASuspension : ModuleWheelSuspension
         foreach (Part p in Body.children)
         {
             if (p == part || Body.transform.InverseTransformPoint(p.transform.position).x <= 0f) continue;
-            DORVOLIASuspension other = p.FindModuleImplementing<DORVOLIASuspension>();
+            KDASuspension other = p.FindModuleImplementing<KDASuspension>();
             if (other == null || other.Front != Front || !other.calibrated || other.wheelBase == null || other.wheelBase.Wheel == null) continue;
 
             KSPWheelController opp = other.wheelBase.Wheel;

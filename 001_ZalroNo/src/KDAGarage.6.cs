@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;using System.Globalization;using System.Linq;using System.Reflection;using System.Text;using UnityEngine;using UnityEngine.UI;
+using KSP.UI.Screens;
 public sealed partial class KDAGarage:MonoBehaviour{
 public enum GarageView{Cars,Build,Tune}
 public enum TuningCamera{ThreeQuarter,Left,Right,Front,Rear,Top}
@@ -41,6 +42,15 @@ string search="";string partSearch="";string saveName="";string error="";int sel
 readonly List<Setting> settings=new List<Setting>();
 readonly List<KDAAxle> links=new List<KDAAxle>();
 string status="";float graphStroke=.35f;float graphDamperSpeed=.25f;
+bool open,loadingCar,destroying,stockPresentation,editingText,locked,cameraLocked,presetBusy,showGraphs,powerGraph,saveDialog,prebuildDialog,overwrite,gradeAttempted;
+GarageView view=GarageView.Cars;int section,graphAxle,graphPage,partGroup,partCount,tuningCamera;Vector2 scroll,carScroll,partScroll,prebuildScroll;double nextPreview;
+Part body,statsBody;ShipConstruct ship,savedPathShip;Transform model;Vector3 modelPosition;Quaternion modelRotation;CarEntry loadRequest,deleteRequest;Coroutine carLoadRoutine;
+GUIStyle small,label,heading,button,field,sectionStyle,valueStyle,brandHeading,brandCredit;Texture2D pixel,sparky;GameObject inputShield;
+Camera editorCamera;SPHCamera sph;VABCamera vab;Rect originalViewport;Matrix4x4 originalProjection;float originalAspect;CameraClearFlags originalClearFlags;Color originalBackground;
+Vector3 savedPivot,savedOffset;float savedDistance,savedPitch,savedHeading,savedMinDistance,savedMinHeight,savedMinPitch,savedMaxPitch;
+EditorPartListFilter<AvailablePart> garageFilter;Target exhaustTarget;int exhaustDraft,exhaustOriginal;
+GarageRollCore.Input rollInput;float assumedRollAxis;double carMass,cgHeight,frontTrack,rearTrack,wheelbase,frontWeight,peakKw,peakTorque;ZalroNo.EngineCore ratingSource;
+ScriptableObject gradeProfile,gradeSettings;Component gradeVolume;GameObject gradeObject;
 
 void Graphs(){bool front=graphAxle==0;float spring=DraftValue(front,"springRateNmm"),travel=DraftTravel(front);bool kit=DraftValue(front,"suspensionKit")>0;
 // The scale is the full-travel spring force plus the bump-stop peak, so the curve stays inside the

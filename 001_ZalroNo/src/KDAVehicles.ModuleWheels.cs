@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using ControlsCore;
 using ZalroNo;
-using KSPWheelController = KSPWheel.KSPWheelController;
 public class KDAWheelBrakes : ModuleWheels.ModuleWheelBrakes {
     public float AidPressure { get { return aidPressure; } }
     public float AppliedDrag { get; private set; }
@@ -65,14 +63,14 @@ public class KDAWheelBrakes : ModuleWheels.ModuleWheelBrakes {
         KDACarControls driver = engine == null ? null : engine.part.FindModuleImplementing<KDACarControls>();
         KDAController mode = engine == null ? null : engine.part.FindModuleImplementing<KDAController>();
         bool serviceFront = driver != null ? driver.Front(part) : engine != null && engine.DrivingEffects.IsFront(part);
-        basePressure = (float)ZalroNo.DriverAidsCore.ServiceBrake(basePressure, mode == null ? 2 : mode.driveMode, serviceFront);
+        basePressure = (float)DriverAidsCore.ServiceBrake(basePressure, mode == null ? 2 : mode.driveMode, serviceFront);
         basePressure *= capacity / capacitySupply;
         // Driveline drag is expressed as a fraction of max torque; the .01 floor avoids dividing
         // by zero.
         float pressure = Mathf.Clamp01(basePressure + dragTorque / Mathf.Max(.01f, wheel.maxBrakeTorque));
         // driver being non-null implies engine is non-null, so engine is safe to dereference here.
         bool tcsAvailable = brakesOk && driver != null && driver.TcsActive && motor != null && motor.motorEnabled && motor.CanDrive && engine.ProducingPower && engine.AllowsDriveInput;
-        float tcs = tcsAvailable ? (float)ZalroNo.DriverAidsCore.TractionBrake(wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, wheel.IsGrounded, mode == null ? 2 : mode.driveMode) : 0;
+        float tcs = tcsAvailable ? (float)DriverAidsCore.TractionBrake(wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, wheel.IsGrounded, mode == null ? 2 : mode.driveMode) : 0;
         if (tcsAvailable && mode != null && RoadSportCore.Applies(mode.driveMode))
             tcs = (float)RoadSportCore.TractionBrake(wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, wheel.IsGrounded, mode.driveMode);
         if (engine != null && engine.BurnoutLaunching) tcs *= engine.DrivingEffects.LaunchTcsBlend;

@@ -14,7 +14,7 @@ public static class RoadSportCore {
 
     // Shared steering ceiling: Race's recovery lock.
     public static double RecoveryLock(double maxAngle,double assistance) {
-        return DORVOLIACore.RecoveryLock(2, maxAngle, assistance, 50);
+        return KDACore.RecoveryLock(2, maxAngle, assistance, 50);
     }
 
     // Road/Sport cap the configured smoothing; a reversal uses the shared
@@ -22,16 +22,16 @@ public static class RoadSportCore {
     public static double SteeringTau(int mode,double current,double target,double configured) {
         // Smoothing is capped at 0.14 for Road and 0.12 for Sport before the shared 0.05–0.35
         // clamp.
-        return DORVOLIACore.SteeringTau(current,target,Math.Min(configured,mode==0?.14:.12),mode);
+        return KDACore.SteeringTau(current,target,Math.Min(configured,mode==0?.14:.12),mode);
     }
 
-    public static DORVOLIACore.Result Evaluate(int mode,double strength,double allowed,double speed,double steer,double maxAngle,
+    public static KDACore.Result Evaluate(int mode,double strength,double allowed,double speed,double steer,double maxAngle,
         double wheelbase,double gravity,double slip,double yaw,double roll,double unloading,bool grounded,bool intentional,
         double capacity,double slipRate=0,double currentYaw=double.NaN,double yawRate=0,double settling=0)
     {
         // This runs Race's math. The rescaled capacity makes Race's 0.95 peak become 0.48 for Road
         // and 0.7 for Sport.
-        return DORVOLIACore.Evaluate(2,strength,allowed,speed,steer,maxAngle,wheelbase,gravity,slip,yaw,roll,unloading,grounded,
+        return KDACore.Evaluate(2,strength,allowed,speed,steer,maxAngle,wheelbase,gravity,slip,yaw,roll,unloading,grounded,
             intentional,capacity*(mode==0?.48:.7)/.95,50,slipRate,currentYaw,yawRate,settling);
     }
 

@@ -1,4 +1,3 @@
-using ZalroNo.Vehicles;
 using System;
 namespace ZalroNo.ECU {
  public static class AddonProfile {

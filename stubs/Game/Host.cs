@@ -1,0 +1,135 @@
+// The driver of the stand-in (not part of the game): boots the host at a root folder, moves between
+// scenes, runs frames, and gives the player's input (keys, clicks on drawn buttons, typed text,
+// sliders, toolbar buttons, part-menu events and fields, action groups); it reads back what was
+// drawn, the screen messages and the log.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using KSP.UI.Screens;
+
+public static class Host
+{
+    public static string Root { get; private set; }
+    static bool booted;
+
+    // Sets the application root, loads GameData and the mod assemblies found under it
+    // (GameData/**/*.dll), runs the Instantly addons and goes to the main menu.
+    public static void Boot(string root)
+    {
+        Root = Path.GetFullPath(root);
+        KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
+        if (booted) Engine.UnloadScene(); else Engine.Reset();
+        booted = true;
+        Scenes.Reset(); Scenes.Created.Clear();
+        Engine.BeginFrame -= Scenes.FrameStart; Engine.BeginFrame += Scenes.FrameStart;
+        Engine.BeforeFixedUpdate -= Flight.BeforeFixedStep; Engine.BeforeFixedUpdate += Flight.BeforeFixedStep;
+        Engine.AfterFixedUpdate -= Flight.AfterFixedStep; Engine.AfterFixedUpdate += Flight.AfterFixedStep;
+        Debug.Lines.Clear(); ScreenMessages.Posted.Clear(); InputLockManager.locks.Clear();
+        Input.held.Clear(); GUI.typed.Clear(); GUI.slid.Clear();
+        HighLogic.CurrentGame = new Game(); HighLogic.SaveFolder = "default";
+        foreach (string name in new[] { "Jebediah Kerman", "Bill Kerman", "Bob Kerman", "Valentina Kerman" }) HighLogic.CurrentGame.CrewRoster.AddCrew(name);
+        string gameData = Path.Combine(Root, "GameData");
+        GameDatabase.Load(gameData);
+        Scenes.ModAssemblies.Clear();
+        if (Directory.Exists(gameData))
+            foreach (string dll in Directory.GetFiles(gameData, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
+                Scenes.ModAssemblies.Add(LoadAssembly(dll));
+        PartLoader.LoadParts();
+        HighLogic.LoadedScene = GameScenes.LOADING;
+        Scenes.CreateAddons(GameScenes.LOADING);
+        Scenes.Load(GameScenes.MAINMENU);
+    }
+
+    static Assembly LoadAssembly(string path)
+    {
+        AssemblyName name = AssemblyName.GetAssemblyName(path);
+        return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Assembly.LoadFrom(path);
+    }
+
+    public static GameScenes Scene => HighLogic.LoadedScene;
+    public static IEnumerable<string> AddonsCreatedIn(GameScenes scene) => Scenes.Created.Where(c => c.Key == scene).Select(c => c.Value.Name);
+
+    // Asks for a scene and runs the frame that loads it.
+    public static void GoTo(GameScenes scene) { HighLogic.LoadScene(scene); Frames(1); }
+    public static void GoToEditor(EditorFacility facility) { EditorDriver.StartEditor(facility); Frames(1); }
+
+    public static void Frames(int count) { for (int i = 0; i < count; i++) Frame(); }
+    public static void Seconds(float seconds) => Frames(Mathf.CeilToInt(seconds / Time.fixedDeltaTime));
+    static void Frame()
+    {
+        Engine.Frame();
+        Input.pressed.Clear(); Input.mouseUp.Clear();
+    }
+
+    // Keys: held until released; a press is held for one frame and also delivered to OnGUI.
+    public static void Hold(KeyCode key) { if (Input.held.Add(key)) Input.pressed.Add(key); }
+    public static void Release(KeyCode key) => Input.held.Remove(key);
+    public static void Press(KeyCode key) { Hold(key); GUI.keyEvents.Add(key); Frames(1); Release(key); }
+
+    // Clicks the first button drawn with this text in the next frame; false if none was.
+    public static bool Click(string text)
+    {
+        GUI.pendingClick = text;
+        Frames(1);
+        bool clicked = GUI.clicked;
+        GUI.pendingClick = null;
+        return clicked;
+    }
+    // Types into the text field named by GUI.SetNextControlName, which takes the focus.
+    public static void Type(string controlName, string text) { GUI.Focus(controlName); GUI.typed[controlName] = text; Frames(1); }
+    public static void Unfocus() { GUI.Focus(""); Frames(1); }
+    // Moves the slider drawn after the text that contains labelText.
+    public static void Slide(string labelText, float value)
+    {
+        string key = GUI.drawn.LastOrDefault(t => t.Contains(labelText)) ?? labelText;
+        GUI.slid[key] = value; Frames(1);
+    }
+
+    public static IReadOnlyList<string> Drawn => GUI.drawn;
+    public static string DrawnText => string.Join("\n", GUI.drawn);
+    public static IReadOnlyList<string> Messages => ScreenMessages.Posted.Select(m => m.message).ToList();
+    public static IReadOnlyList<string> Log => Debug.Lines;
+
+    public static IEnumerable<ApplicationLauncherButton> ToolbarButtons => ApplicationLauncher.Instance == null ? Enumerable.Empty<ApplicationLauncherButton>() : ApplicationLauncher.Instance.Visible;
+    // Toggles the toolbar button whose icon has this name.
+    public static void Toolbar(string iconName)
+    {
+        ApplicationLauncherButton b = ToolbarButtons.FirstOrDefault(x => x.texture != null && x.texture.name == iconName);
+        if (b == null) throw new InvalidOperationException("No toolbar button " + iconName);
+        if (b.IsOn) b.SetFalse(); else b.SetTrue();
+        Frames(1);
+    }
+
+    // The part action window: an event by its guiName, a field by name.
+    public static void Event(Part part, string guiName)
+    {
+        bool editor = HighLogic.LoadedSceneIsEditor;
+        BaseEvent e = part.Modules.SelectMany(m => m.Events).FirstOrDefault(x => x.guiName == guiName && x.active && (editor ? x.guiActiveEditor : x.guiActive));
+        if (e == null) throw new InvalidOperationException("No event " + guiName + " shown on " + part.name);
+        e.Invoke(); Frames(1);
+    }
+    public static IEnumerable<string> EventsShown(Part part) =>
+        part.Modules.SelectMany(m => m.Events).Where(x => x.active && (HighLogic.LoadedSceneIsEditor ? x.guiActiveEditor : x.guiActive)).Select(x => x.guiName);
+    public static void SetField(PartModule module, string fieldName, object value)
+    {
+        BaseField f = module.Fields[fieldName] ?? throw new InvalidOperationException("No field " + fieldName);
+        object old = f.GetValue(module);
+        f.SetValue(value, module);
+        f.OnValueModified?.Invoke(f, old);
+        Frames(1);
+    }
+    public static void ActionGroup(KSPActionGroup group) { FlightGlobals.ActiveVessel.ActionGroups.ToggleGroup(group); Frames(1); }
+
+    // The editor: loads a craft file the way the craft browser does.
+    public static void LoadCraft(string path) { EditorLogic.fetch.ShipToLoadSelected(path, CraftBrowserDialog.LoadType.Normal); Frames(1); }
+    public static void Launch()
+    {
+        string dir = Path.Combine(Root, "saves", HighLogic.SaveFolder, "Ships", "SPH");
+        string path = ShipConstruction.SaveShipToPath(EditorLogic.fetch.ship.shipName, dir);
+        FlightDriver.StartWithNewLaunch(path, "Squad/Flags/default", "Runway", HighLogic.CurrentGame.CrewRoster.DefaultCrewForVessel(ConfigNode.Load(path), null, true, true));
+        Frames(1);
+    }
+}

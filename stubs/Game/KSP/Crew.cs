@@ -1,0 +1,149 @@
+// Stand-in for the game's crew and IVA pieces: Kerbal, InternalModel and seats, InternalProp and
+// InternalModule, InternalSpace, the cameras (CameraManager, InternalCamera, FlightCamera), FlightEVA, Sun.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class Kerbal : MonoBehaviour
+{
+    public ProtoCrewMember protoCrewMember;
+    public Part InPart;
+    public Camera kerbalCam;
+    public bool showHelmet = true;
+    public bool VisibleInPortrait { get; private set; } = true;
+    public void SetVisibleInPortrait(bool visible) { VisibleInPortrait = visible; }
+    public string crewMemberName => protoCrewMember?.name;
+}
+
+public class InternalSeat
+{
+    public Transform seatTransform;
+    public ProtoCrewMember crew;
+    public InternalModel internalModel;
+    public bool taken => crew != null;
+    public Kerbal kerbalRef => crew?.KerbalRef;
+}
+
+// The part's interior, placed in the internal space: one seat transform per crew slot.
+public class InternalModel : MonoBehaviour
+{
+    public Part part;
+    public List<InternalSeat> seats = new List<InternalSeat>();
+    public List<InternalProp> props = new List<InternalProp>();
+    internal static InternalModel Create(Part part)
+    {
+        var go = new GameObject((part.InternalModelName ?? part.partInfo?.name) + " interior");
+        go.transform.position = InternalSpace.WorldToInternal(part.transform.position);
+        go.transform.rotation = InternalSpace.WorldToInternal(part.transform.rotation);
+        InternalModel model = go.AddComponent<InternalModel>();
+        model.part = part;
+        for (int i = 0; i < part.CrewCapacity; i++)
+        {
+            var seat = new GameObject("Seat" + i).transform; seat.SetParent(go.transform, false);
+            model.seats.Add(new InternalSeat { seatTransform = seat, internalModel = model });
+        }
+        return model;
+    }
+}
+
+public class InternalProp : MonoBehaviour
+{
+    public Part part;
+    public InternalModel internalModel;
+    public Transform FindModelTransform(string name) => transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+}
+
+public class InternalModule : MonoBehaviour
+{
+    public InternalProp internalProp;
+    public Part part => internalProp != null ? internalProp.part : null;
+    public Vessel vessel => part != null ? part.vessel : null;
+}
+
+// The internal space sits apart from the world: a fixed offset and a quarter turn.
+public static class InternalSpace
+{
+    static readonly Vector3 offset = new Vector3(0f, -10000f, 0f);
+    static readonly Quaternion turn = Quaternion.Euler(90f, 0f, 0f);
+    public static Vector3 WorldToInternal(Vector3 world) => turn * world + offset;
+    public static Quaternion WorldToInternal(Quaternion world) => turn * world;
+    public static Vector3 InternalToWorld(Vector3 internalPoint) => Quaternion.Inverse(turn) * (internalPoint - offset);
+    public static Quaternion InternalToWorld(Quaternion internalRotation) => Quaternion.Inverse(turn) * internalRotation;
+}
+
+public class InternalCamera : MonoBehaviour
+{
+    public static InternalCamera Instance { get; internal set; }
+    Kerbal kerbal;
+    void Awake() { Instance = this; }
+    internal void SetTarget(Kerbal k) { kerbal = k; UpdateState(); }
+    // Follows the active kerbal's seat.
+    public void UpdateState()
+    {
+        if (kerbal == null || kerbal.protoCrewMember?.seat?.seatTransform == null) return;
+        Transform seat = kerbal.protoCrewMember.seat.seatTransform;
+        transform.position = seat.position + seat.up * 0.7f; transform.rotation = seat.rotation;
+    }
+}
+
+public class FlightCamera : MonoBehaviour
+{
+    public static FlightCamera fetch { get; internal set; }
+    public Camera mainCamera;
+    void Awake() { fetch = this; mainCamera = gameObject.AddComponent<Camera>(); mainCamera.tag = "MainCamera"; }
+}
+
+public class CameraManager : MonoBehaviour
+{
+    public enum CameraMode { Flight, Map, External, IVA, Internal }
+    public static CameraManager Instance { get; internal set; }
+    public CameraMode currentCameraMode = CameraMode.Flight;
+    public Kerbal IVACameraActiveKerbal { get; private set; }
+    void Awake() { Instance = this; }
+    public bool SetCameraIVA(Kerbal kerbal, bool updateCam)
+    {
+        if (kerbal == null || kerbal.InPart == null) return false;
+        if (kerbal.InPart.internalModel == null) kerbal.InPart.SpawnIVA();
+        IVACameraActiveKerbal = kerbal; currentCameraMode = CameraMode.IVA;
+        if (InternalCamera.Instance == null) new GameObject("InternalCamera").AddComponent<InternalCamera>().gameObject.AddComponent<Camera>();
+        InternalCamera.Instance.SetTarget(kerbal);
+        return true;
+    }
+    public void SetCameraFlight() { currentCameraMode = CameraMode.Flight; IVACameraActiveKerbal = null; }
+}
+
+// EVA: a kerbal leaves through the part's airlock unless the attempt is overridden or the hatch is blocked.
+public class FlightEVA : MonoBehaviour
+{
+    public static FlightEVA fetch { get; internal set; }
+    public bool overrideEVA;
+    void Awake() { fetch = this; }
+    public static bool HatchIsObstructedMore(Part part, Transform hatch)
+    {
+        if (hatch == null) return true;
+        foreach (Collider c in Physics.OverlapBox(hatch.position, Vector3.one * 0.25f, hatch.rotation))
+            if (c.GetComponentInParent<Part>() is Part p && p.vessel == part.vessel) return true;
+        return false;
+    }
+    public static Kerbal SpawnEVA(Kerbal kerbal)
+    {
+        if (kerbal == null || kerbal.InPart == null || fetch == null) return null;
+        Part from = kerbal.InPart; ProtoCrewMember crew = kerbal.protoCrewMember;
+        fetch.overrideEVA = false;
+        GameEvents.onAttemptEva.Fire(crew, from, from.airlock);
+        if (fetch.overrideEVA) return null;
+        if (HatchIsObstructedMore(from, from.airlock)) { ScreenMessages.PostScreenMessage("Hatch obstructed", 3f, ScreenMessageStyle.UPPER_CENTER); return null; }
+        from.RemoveCrewmember(crew);
+        kerbal.InPart = null;
+        kerbal.transform.position = from.airlock.position;
+        if (CameraManager.Instance != null) CameraManager.Instance.SetCameraFlight();
+        return kerbal;
+    }
+}
+
+public class Sun : MonoBehaviour
+{
+    public static Sun Instance { get; internal set; }
+    public Light sunLight;
+    void Awake() { Instance = this; sunLight = gameObject.AddComponent<Light>(); sunLight.type = LightType.Directional; }
+}

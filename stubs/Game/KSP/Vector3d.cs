@@ -1,0 +1,23 @@
+// Stand-in for the game's double-precision vector, Vector3d.
+using System;
+using UnityEngine;
+
+public struct Vector3d
+{
+    public double x, y, z;
+    public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+    public static Vector3d zero => new Vector3d(0, 0, 0);
+    public double magnitude => Math.Sqrt(x * x + y * y + z * z);
+    public double sqrMagnitude => x * x + y * y + z * z;
+    public Vector3d normalized { get { double m = magnitude; return m > 1e-12 ? this / m : zero; } }
+    public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
+    public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
+    public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
+    public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
+    public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
+    public static Vector3d operator *(double d, Vector3d a) => a * d;
+    public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
+    public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
+    public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
+    public override string ToString() => $"[{x:F3}, {y:F3}, {z:F3}]";
+}
