@@ -22,7 +22,8 @@ static class Program
 
         Console.WriteLine("Root: " + root);
         Host.Boot(root);
-        Show(GameScenes.LOADING);
+        Console.WriteLine("== " + GameScenes.LOADING);
+        Console.WriteLine("   addons created: " + string.Join(", ", Host.AddonsCreatedIn(GameScenes.LOADING)));
         Show(GameScenes.MAINMENU);
         Host.GoTo(GameScenes.SPACECENTER);
         Show(GameScenes.SPACECENTER);
