@@ -28,9 +28,27 @@ static class Program
         Host.GoTo(GameScenes.SPACECENTER);
         Show(GameScenes.SPACECENTER);
         Host.GoToEditor(EditorFacility.SPH);
+        Part body = Host.BuildCar("kda-coupe-body");
         Show(GameScenes.EDITOR);
-        Host.GoTo(GameScenes.FLIGHT);
+        Vessel car = Host.Launch();
         Show(GameScenes.FLIGHT);
+        Drive(car);
+    }
+
+    static void Drive(Vessel car)
+    {
+        KDAEngine engine = car.rootPart.FindModuleImplementing<KDAEngine>();
+        Host.Event(car.rootPart, "Engine ON");
+        Console.WriteLine("== driving: engine " + engine.status + ", holding W");
+        Host.Hold(KeyCode.W);
+        for (int i = 1; i <= 12; i++)
+        {
+            Host.Seconds(0.5f);
+            Console.WriteLine($"   t={i * 0.5f,4:F1}s  {engine.status,-12} rpm {engine.engineRpm,5:F0}  gear {engine.gearDisplay,-3}  speed {engine.speedKmh,5:F1} km/h");
+        }
+        Host.Release(KeyCode.W);
+        foreach (string line in Host.Log.Skip(logShown)) Console.WriteLine("   log: " + line);
+        logShown = Host.Log.Count;
     }
 
     static void Show(GameScenes scene)

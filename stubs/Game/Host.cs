@@ -123,13 +123,47 @@ public static class Host
     }
     public static void ActionGroup(KSPActionGroup group) { FlightGlobals.ActiveVessel.ActionGroups.ToggleGroup(group); Frames(1); }
 
+    // The editor: the player picks a part from the part list. The first becomes the ship's root,
+    // lying flat as the SPH places it; the next ones attach at a node of a placed part.
+    public static Part Place(string partName)
+    {
+        AvailablePart info = PartLoader.getPartInfoByName(partName) ?? throw new InvalidOperationException("No part " + partName);
+        Part part = PartLoader.Instantiate(info);
+        part.transform.position = new Vector3(0f, 2f, 0f);
+        part.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+        EditorLogic.fetch.ship.Add(part);
+        Frames(1);
+        return part;
+    }
+    public static Part Attach(Part parent, string nodeId, string partName)
+    {
+        AvailablePart info = PartLoader.getPartInfoByName(partName) ?? throw new InvalidOperationException("No part " + partName);
+        AttachNode node = parent.attachNodes.Find(n => n.id == nodeId) ?? (nodeId == "attach" ? parent.srfAttachNode : null) ?? throw new InvalidOperationException("No node " + nodeId);
+        Part part = PartLoader.Instantiate(info);
+        part.transform.SetParent(parent.transform, false);
+        part.transform.localPosition = node.position;
+        part.parent = parent; parent.children.Add(part); node.attachedPart = part;
+        EditorLogic.fetch.ship.Add(part);
+        Frames(1);
+        return part;
+    }
+    // The body with its four wheels <prefix>-FL/-FR/-RL/-RR at the nodes of the same names.
+    public static Part BuildCar(string bodyName)
+    {
+        Part body = Place(bodyName);
+        string prefix = bodyName.EndsWith("-body") ? bodyName.Substring(0, bodyName.Length - 5) : bodyName;
+        foreach (string corner in new[] { "FL", "FR", "RL", "RR" }) Attach(body, corner, prefix + "-" + corner);
+        return body;
+    }
+
     // The editor: loads a craft file the way the craft browser does.
     public static void LoadCraft(string path) { EditorLogic.fetch.ShipToLoadSelected(path, CraftBrowserDialog.LoadType.Normal); Frames(1); }
-    public static void Launch()
+    // The launch button: the ship is saved and launched, crewed from the roster, into flight.
+    public static Vessel Launch()
     {
-        string dir = Path.Combine(Root, "saves", HighLogic.SaveFolder, "Ships", "SPH");
-        string path = ShipConstruction.SaveShipToPath(EditorLogic.fetch.ship.shipName, dir);
+        string path = ShipConstruction.SaveShipToPath(EditorLogic.fetch.ship.shipName, ShipConstruction.GetCurrentGameShipsPathFor(EditorDriver.editorFacility));
         FlightDriver.StartWithNewLaunch(path, "Squad/Flags/default", "Runway", HighLogic.CurrentGame.CrewRoster.DefaultCrewForVessel(ConfigNode.Load(path), null, true, true));
-        Frames(1);
+        Frames(2);
+        return FlightGlobals.ActiveVessel;
     }
 }

@@ -35,28 +35,43 @@ public static class Flight
         }
     }
 
+    // The vessel moves along its root part's up axis: the grounded wheels' forces and the
+    // rigidbodies' forces accelerate its mass; it turns with the steered wheels.
     static void Step(Vessel v, float dt)
     {
-        Vector3 forward = v.rootPart.transform.up;
+        Transform root = v.rootPart.transform;
+        Vector3 up = Vector3.up, forward = Vector3.ProjectOnPlane(root.up, up).normalized;
+        float mass = Math.Max(0.01f, (float)v.totalMass);
+        Vector3 external = Vector3.zero;
+        foreach (Part p in v.parts) if (p.rb != null) { external += p.rb.AccumulatedForce; p.rb.AccumulatedForce = Vector3.zero; }
+        var bases = v.parts.Select(p => p.FindModuleImplementing<ModuleWheelBase>()).Where(w => w != null && w.Wheel != null).ToList();
+        int contact = Math.Max(1, bases.Count(b => b.Wheel.IsGrounded));
+        float load = Math.Max(0f, mass * 9.81f - Vector3.Dot(external, up)) / contact;
+        foreach (ModuleWheelBase b in bases) { b.Load = load; b.Wheel.OnUpdate(); }
+        var grounded = bases.Where(b => b.Wheel.IsGrounded).Select(b => b.Wheel).ToList();
         float speed = Vector3.Dot((Vector3)v.srf_velocity, forward);
-        var wheels = v.parts.Select(p => p.FindModuleImplementing<ModuleWheelBase>()).Where(w => w != null && w.Wheel != null).Select(w => w.Wheel).ToList();
-        foreach (KSPWheelController w in wheels)
+        float force = grounded.Sum(w => w.currentState.tireForce.y) + Vector3.Dot(external, forward);
+        speed += force / mass * dt;
+        foreach (KSPWheelController w in grounded) w.Roll(speed);
+        float yawRate = 0f;
+        var steered = grounded.Where(w => Math.Abs(w.currentState.steerAngle) > 0.01f).ToList();
+        if (steered.Count > 0 && grounded.Count > steered.Count)
         {
-            // A wheel without drive rolls with the ground before its brakes act.
-            if (w.IsGrounded && Math.Abs(w.driveInput * w.maxDriveTorque) < 1e-4f) w.currentState.angularVelocity = speed / Math.Max(0.05f, w.WheelRadius);
-            w.OnUpdate();
+            float front = steered.Average(w => Vector3.Dot(w.WheelCenter - root.position, forward));
+            float rear = grounded.Except(steered).Average(w => Vector3.Dot(w.WheelCenter - root.position, forward));
+            float wheelbase = Math.Max(0.5f, Math.Abs(front - rear));
+            yawRate = speed * (float)Math.Tan(steered.Average(w => w.currentState.steerAngle) * Mathf.Deg2Rad) / wheelbase;
         }
-        var grounded = wheels.Where(w => w.IsGrounded).ToList();
-        if (grounded.Count > 0) speed = grounded.Average(w => w.currentState.angularVelocity * w.WheelRadius);
+        if (grounded.Count > 0) root.rotation = Quaternion.AngleAxis(yawRate * dt * Mathf.Rad2Deg, up) * root.rotation;
         Vector3 velocity = forward * speed;
-        v.rootPart.transform.position += velocity * dt;
+        root.position += velocity * dt;
         v.srf_velocity = velocity;
         v.srfSpeed = Math.Abs(speed);
-        v.CoM = v.rootPart.transform.position;
-        v.altitude = v.rootPart.transform.position.y;
+        v.CoM = root.TransformPoint(v.rootPart.CoMOffset);
+        v.altitude = root.position.y;
         v.terrainAltitude = Physics.GroundHeight ?? 0f;
-        v.Landed = grounded.Count > 0 || wheels.Count == 0 && v.altitude - v.terrainAltitude < 2.0;
-        foreach (Part p in v.parts) if (p.rb != null) { p.rb.velocity = velocity; p.rb.AccumulatedForce = Vector3.zero; }
+        v.Landed = grounded.Count > 0;
+        foreach (Part p in v.parts) if (p.rb != null) { p.rb.velocity = velocity; p.rb.angularVelocity = up * yawRate; }
         v.CheckKill();
     }
 }

@@ -240,11 +240,7 @@ public static class PartLoader
         foreach (ConfigNode r in node.GetNodes("RESOURCE"))
         {
             string name = r.GetValue("name");
-            part.Resources.list.Add(new PartResource
-            {
-                resourceName = name, part = part, amount = Float(r, "amount", 0f), maxAmount = Float(r, "maxAmount", 0f),
-                density = GameDatabase.Instance.Configs("RESOURCE_DEFINITION").Where(d => d.config.GetValue("name") == name).Select(d => Float(d.config, "density", 0f)).FirstOrDefault()
-            });
+            part.Resources.list.Add(new PartResource { resourceName = name, part = part, amount = Float(r, "amount", 0f), maxAmount = Float(r, "maxAmount", 0f) });
         }
         foreach (ConfigNode m in node.GetNodes("MODULE"))
         {

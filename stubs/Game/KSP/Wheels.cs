@@ -75,57 +75,80 @@ public class KSPWheelController
     public TireFriction tireFriction = new TireFriction();
     public float maxSteerAngle = 30f, steerInput, steerState, steeringResponse = 10f;
     public bool keyboardSteering = true, keyboardBrakes = true;
-    public float brakeInput, brakeResponse = 10f, brakeState, maxBrakeTorque = 200f;
-    public float driveInput, maxDriveTorque = 100f;
-    public float wheelInertia = 1.5f;
+    public float brakeInput, brakeResponse = 10f, brakeState, maxBrakeTorque = 2f;
+    public float driveInput, maxDriveTorque = 1f;
+    bool slipping;
     public KSPWheelController(ModuleWheelBase owner, VPWheelCollider collider) { this.owner = owner; wheelCollider = collider; }
     public float WheelRadius => wheelCollider != null ? wheelCollider.radius : 0.5f;
     public bool IsGrounded => currentState.grounded;
     public Vector3 WheelCenter => wheelCollider != null ? wheelCollider.transform.TransformPoint(wheelCollider.center) : owner.transform.position;
+    // The wheel's rotational inertia, t·m², from its mass and radius.
+    float Inertia => Math.Max(1e-4f, 0.5f * owner.mass * WheelRadius * WheelRadius);
+    Vector3 Forward => owner.vessel != null && owner.vessel.rootPart != null ? owner.vessel.rootPart.transform.up : owner.transform.forward;
 
-    // Steering and brake states ease toward their inputs.
+    // Steering eases toward its input, then the wheel's physics block runs.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnUpdate()
     {
         float dt = Time.fixedDeltaTime;
         steerState = Mathf.MoveTowards(steerState, Mathf.Clamp(steerInput, -1f, 1f), steeringResponse * dt);
         currentState.steerAngle = steerState * maxSteerAngle;
-        brakeState = Mathf.MoveTowards(brakeState, Mathf.Clamp01(brakeInput), brakeResponse * dt);
         DoUpdateBlocks();
     }
 
-    // Contact with the ground below the wheel, then spin from drive and brake torque.
+    // Ground contact below the wheel, then spin from drive and brake torque. A grounded wheel
+    // rolls with the ground and passes its torque on as force, up to its grip (load × friction
+    // peak); beyond that it slips and spins on its own inertia.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoUpdateBlocks()
     {
-        float dt = Time.fixedDeltaTime;
+        float dt = Time.fixedDeltaTime, r = Math.Max(0.05f, WheelRadius);
         Vessel v = owner.vessel;
-        Transform t = owner.transform;
-        Vector3 center = WheelCenter, down = -t.up;
-        float reach = WheelRadius + (wheelCollider != null ? wheelCollider.suspensionDistance : 0.3f);
-        RaycastHit hit = Physics.RaycastAll(center, down, reach + 0.05f).FirstOrDefault(h => h.collider == null || h.collider.GetComponentInParent<Part>() == null || h.collider.GetComponentInParent<Part>().vessel != v);
-        currentState.grounded = hit.distance > 0f || hit.collider != null;
+        brakeState = Mathf.MoveTowards(brakeState, Mathf.Clamp01(brakeInput), brakeResponse * dt);
+        Vector3 up = v != null ? (Vector3)v.upAxis : owner.transform.up, forward = Forward;
+        float reach = r + (wheelCollider != null ? wheelCollider.suspensionDistance : 0.3f);
+        RaycastHit hit = Physics.RaycastAll(WheelCenter, -up, reach).FirstOrDefault(h => h.collider == null || h.collider.GetComponentInParent<Part>() == null || h.collider.GetComponentInParent<Part>().vessel != v);
+        currentState.grounded = hit.collider != null;
         currentState.hit = new WheelHit { point = hit.point, normal = hit.normal, collider = hit.collider };
-        currentState.contactDepth = currentState.grounded ? Math.Max(0f, reach - hit.distance) : 0f;
-        currentState.suspensionCompression = currentState.contactDepth;
+        currentState.contactDepth = currentState.suspensionCompression = currentState.grounded ? reach - hit.distance : 0f;
         Vector3 velocity = v != null ? (Vector3)v.srf_velocity : Vector3.zero;
-        Quaternion steer = Quaternion.AngleAxis(currentState.steerAngle, t.up);
-        Vector3 forward = steer * t.forward, right = steer * t.right;
-        currentState.localWheelVelocity = new Vector2(Vector3.Dot(velocity, right), Vector3.Dot(velocity, forward));
-        float drive = Mathf.Clamp(driveInput, -1f, 1f) * maxDriveTorque;
-        float braking = brakeState * maxBrakeTorque;
-        currentState.driveTorque = drive; currentState.brakeTorque = braking;
-        float w = currentState.angularVelocity;
-        w += drive / wheelInertia * dt;
-        float stop = braking / wheelInertia * dt;
-        w = Math.Abs(w) <= stop ? 0f : w - Math.Sign(w) * stop;
+        Vector3 wheelForward = Quaternion.AngleAxis(currentState.steerAngle, up) * forward, right = Vector3.Cross(up, wheelForward);
+        float ground = Vector3.Dot(velocity, wheelForward);
+        currentState.localWheelVelocity = new Vector2(Vector3.Dot(velocity, right), ground);
+        float drive = Mathf.Clamp(driveInput, -1f, 1f) * maxDriveTorque, brake = brakeState * maxBrakeTorque;
+        currentState.driveTorque = drive; currentState.brakeTorque = brake;
+        float w = currentState.angularVelocity, force = 0f;
+        currentState.downforce = currentState.grounded ? owner.Load : 0f;
+        if (currentState.grounded)
+        {
+            float grip = currentState.downforce * owner.frictionPeak * owner.frictionMultiplier;
+            float rolling = ground / r;
+            float held = Math.Abs(rolling) > 0.05f ? -Math.Sign(rolling) * brake : -Math.Sign(drive) * Math.Min(brake, Math.Abs(drive));
+            float needed = (drive + held) / r;
+            if (!slipping && Math.Abs(needed) <= grip) { force = needed; w = rolling; }
+            else
+            {
+                float dir = Math.Sign(w * r - ground); if (dir == 0f) dir = Math.Sign(needed);
+                force = grip * dir;
+                w = Spin(w, drive - force * r, brake, dt);
+                slipping = Math.Sign(w * r - ground) == dir && Math.Abs(w * r - ground) > 0.05f;
+            }
+        }
+        else { slipping = false; w = Spin(w, drive, brake, dt); }
         currentState.angularVelocity = w;
-        currentState.downforce = currentState.grounded && v != null ? (float)(v.totalMass * 9.81 / Math.Max(1, owner.WheelCount)) : 0f;
-        float surface = w * WheelRadius;
-        currentState.tireSlip = new Vector2(currentState.localWheelVelocity.x, surface - currentState.localWheelVelocity.y);
+        currentState.tireForce = new Vector2(0f, force);
+        currentState.tireSlip = new Vector2(currentState.localWheelVelocity.x, w * r - ground);
         currentState.combinedTireSlip = currentState.tireSlip.magnitude;
         currentState.hit.forwardSlip = currentState.tireSlip.y; currentState.hit.sidewaysSlip = currentState.tireSlip.x;
     }
+    float Spin(float w, float torque, float brake, float dt)
+    {
+        w += torque / Inertia * dt;
+        float stop = brake / Inertia * dt;
+        return Math.Abs(w) <= stop ? 0f : w - Math.Sign(w) * stop;
+    }
+    // After the vessel moved: a wheel that grips turns with the ground.
+    internal void Roll(float ground) { if (currentState.grounded && !slipping) currentState.angularVelocity = ground / Math.Max(0.05f, WheelRadius); }
 }
 
 public class ModuleWheelBase : PartModule
@@ -140,7 +163,8 @@ public class ModuleWheelBase : PartModule
     public KSPWheelController Wheel { get; private set; }
     public WheelSubsystems InopSystems = new WheelSubsystems();
     public int FrictionUpdates { get; private set; }
-    internal int WheelCount => vessel == null ? 4 : Math.Max(1, vessel.parts.Count(p => p.Modules.Contains<ModuleWheelBase>()));
+    // The wheel's share of the vessel's weight and downforce, kN.
+    internal float Load;
 
     [KSPEvent(guiActiveEditor = true, guiName = "Toggle auto friction")]
     public void EvtAutoFrictionToggle() { autoFriction = !autoFriction; }
