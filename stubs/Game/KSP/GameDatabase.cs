@@ -59,14 +59,15 @@ public class GameDatabase
         return textures[url] = tex;
     }
 
-    // A placeholder model (.mu) lists one transform per line, as a path under the model's root,
-    // then optional words: "mesh" (a unit mesh and renderer), "material=<name>", "collider",
-    // "pos=x,y,z", "rot=x,y,z" (Euler degrees), "scale=x,y,z".
+    // A placeholder model (.mu), its root named by its url as the game names a loaded model,
+    // lists one transform per line, as a path under that root, then optional words: "mesh" (a unit
+    // mesh and renderer), "material=<name>", "collider", "pos=x,y,z", "rot=x,y,z" (Euler degrees),
+    // "scale=x,y,z".
     internal Transform BuildModel(string url)
     {
         string path = url == null ? null : FileFor(url, ".mu");
         if (path == null) { Debug.LogWarning("[GameDatabase] no model " + url); return null; }
-        var root = new GameObject(Path.GetFileName(url)).transform;
+        var root = new GameObject(url).transform;
         foreach (string raw in File.ReadAllLines(path))
         {
             string[] words = raw.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);

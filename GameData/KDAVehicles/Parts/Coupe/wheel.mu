@@ -2,4 +2,4 @@
 suspensionPivot
 suspensionPivot/wheel mesh scale=0.25,0.62,0.62
 wheelCollider
-dorvoliaSelectionCollider collider
+dorvoliaSelectionCollider collider scale=0.25,0.62,0.62
