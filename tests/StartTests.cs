@@ -14,11 +14,9 @@ public class StartTests
     {
         Harness.Boot();
         Assert.Contains("DRALANIABootstrap", Host.AddonsCreatedIn(GameScenes.LOADING));
+        foreach (string addon in new[] { "KDAGarageLauncher", "KDAWorldGarage", "KDAWarpGrounding", "KDATerrainKillPatch", "AlveVoMassPatches" })
+            Assert.Contains(addon, Host.AddonsCreatedIn(GameScenes.MAINMENU));
         Assert.NotNull(Harness.Addon<KDAGarageLauncher>());
-        Assert.NotNull(Harness.Addon<KDAWorldGarage>());
-        Assert.NotNull(Harness.Addon<KDAWarpGrounding>());
-        Assert.NotNull(Harness.Addon<KDATerrainKillPatch>());
-        Assert.NotNull(Harness.Addon<AlveVoMassPatches>());
         Assert.Contains("kda.protected.car.terrain", Owners(typeof(Vessel), "CheckKill"));
         Assert.Contains("kda.warp.wheel.clearance", Owners(typeof(Vessel), "getLowestPoint"));
         Assert.Contains("dorvolia.cosmetic.crew.mass", Owners(typeof(Part), "UpdateMass"));

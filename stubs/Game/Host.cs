@@ -23,7 +23,7 @@ public static class Host
         KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
         if (booted) Engine.UnloadScene(); else Engine.Reset();
         booted = true;
-        Scenes.Reset(); Scenes.Created.Clear();
+        Scenes.Reset();
         Engine.BeginFrame -= Scenes.FrameStart; Engine.BeginFrame += Scenes.FrameStart;
         Engine.BeforeFixedUpdate -= Flight.BeforeFixedStep; Engine.BeforeFixedUpdate += Flight.BeforeFixedStep;
         Engine.AfterFixedUpdate -= Flight.AfterFixedStep; Engine.AfterFixedUpdate += Flight.AfterFixedStep;
@@ -50,6 +50,8 @@ public static class Host
     }
 
     public static GameScenes Scene => HighLogic.LoadedScene;
+    // The addons created in a scene since the process started: once-only ones are created by the
+    // first boot only, as in one game session.
     public static IEnumerable<string> AddonsCreatedIn(GameScenes scene) => Scenes.Created.Where(c => c.Key == scene).Select(c => c.Value.Name);
 
     // Asks for a scene and runs the frame that loads it.
