@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -249,10 +250,25 @@ public static class PartLoader
             var module = (PartModule)go.AddComponent(type);
             module.part = part;
             part.Modules.list.Add(module);
-            module.Load(m);
+            // The prefab loads its config; an instance is a copy of the prefab's serialized fields.
+            if (prefab) module.Load(m); else CopySerialized(info.partPrefab.Modules[part.Modules.Count - 1], module);
         }
         part.UpdateMass();
         return part;
+    }
+
+    // Unity's copy of a component: its public fields, lists and arrays copied, not object references.
+    static void CopySerialized(PartModule from, PartModule to)
+    {
+        for (Type t = from.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+            foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+            {
+                if (f.IsInitOnly || typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                object value = f.GetValue(from);
+                if (value is Array array) value = array.Clone();
+                else if (value is IList list && f.FieldType.IsGenericType) value = Activator.CreateInstance(f.FieldType, list);
+                f.SetValue(to, value);
+            }
     }
 
     internal static Type ModuleType(string name) =>
