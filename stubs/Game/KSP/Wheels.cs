@@ -128,7 +128,7 @@ public class KSPWheelController
             if (!slipping && Math.Abs(needed) <= grip) { force = needed; w = rolling; }
             else
             {
-                float dir = Math.Sign(w * r - ground); if (dir == 0f) dir = Math.Sign(needed);
+                float dir = slipping ? Math.Sign(w * r - ground) : 0f; if (dir == 0f) dir = Math.Sign(needed);
                 force = grip * dir;
                 w = Spin(w, drive - force * r, brake, dt);
                 slipping = Math.Sign(w * r - ground) == dir && Math.Abs(w * r - ground) > 0.05f;
