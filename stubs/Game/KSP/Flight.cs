@@ -1,6 +1,7 @@
 // Stand-in for the game's flight step: held keys give the FlightCtrlState (W/S throttle, A/D
-// steer, B brakes), vessel.OnFlyByWire runs on it each fixed step, then every wheel controller
-// updates and grounded wheels give the vessel its surface speed along its forward axis.
+// steer with A (left) positive, B brakes), vessel.OnFlyByWire runs on it each fixed step, then
+// every wheel controller updates and grounded wheels give the vessel its surface speed along its
+// forward axis.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -16,7 +17,7 @@ public static class Flight
         var st = new FlightCtrlState
         {
             wheelThrottle = locked ? 0f : (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f),
-            wheelSteer = InputLockManager.IsLocked(ControlTypes.WHEEL_STEER) ? 0f : (Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f),
+            wheelSteer = InputLockManager.IsLocked(ControlTypes.WHEEL_STEER) ? 0f : (Input.GetKey(KeyCode.A) ? 1f : 0f) - (Input.GetKey(KeyCode.D) ? 1f : 0f),
             wheelThrottleTrim = v.ctrlState.wheelThrottleTrim, wheelSteerTrim = v.ctrlState.wheelSteerTrim
         };
         bool brakes = GameSettings.BRAKES.GetKey();

@@ -218,14 +218,15 @@ namespace ModuleWheels
         [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "Auto steering adjust")] public bool autoSteeringAdjust = true;
         [KSPField] public float steeringRange = 30f;
         public float steeringInput, steerAngle;
-        // Turns the vessel's steering input into the wheel's steer input.
+        // Turns the vessel's steering input into the wheel's steer input: a positive wheelSteer
+        // steers left, counter-clockwise about the wheel's up axis (a negative steer angle).
         public override void OnFixedUpdate()
         {
             if (!baseSetup || wheelBase.Wheel == null) return;
             KSPWheelController w = wheelBase.Wheel;
             steeringInput = steeringEnabled ? Mathf.Clamp(vessel.ctrlState.wheelSteer + vessel.ctrlState.wheelSteerTrim, -1f, 1f) * (steeringInvert ? -1f : 1f) : 0f;
             w.maxSteerAngle = angleTweakable; w.steeringResponse = responseTweakable;
-            if (w.keyboardSteering) w.steerInput = steeringInput;
+            if (w.keyboardSteering) w.steerInput = -steeringInput;
             steerAngle = w.currentState.steerAngle;
         }
     }
