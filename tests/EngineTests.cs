@@ -58,7 +58,7 @@ public class EngineTests
         Assert.Equal("D1", engine.gearDisplay);
     }
 
-    // F3: automatic shifts up with speed and down as it falls; manual Shift UP/DOWN override, Resume automatic; a burnout holds first gear.
+    // F3: automatic shifts up with speed and down as it falls; manual Shift UP/DOWN override, Resume automatic; a burnout holds first gear and refuses a shift with a message.
     [Fact]
     public void GearboxShiftsAutomaticManualAndBurnout()
     {
@@ -82,8 +82,10 @@ public class EngineTests
 
         Host.Hold(KeyCode.W); Host.Hold(KeyCode.S); Host.Frames(5);
         Assert.True(engine.BurnoutActive);
+        int messages = Host.Messages.Count;
         Host.Event(car.rootPart, "Shift UP (manual)"); Host.Frames(5);
         Assert.Equal("D1", engine.gearDisplay);
+        Assert.Contains("Shift unavailable", Host.Messages.Skip(messages).Single());
         Assert.Equal("Automatic", engine.transmissionDisplay);
     }
 
