@@ -28,11 +28,33 @@ static class Program
         Host.GoTo(GameScenes.SPACECENTER);
         Show(GameScenes.SPACECENTER);
         Host.GoToEditor(EditorFacility.SPH);
-        Part body = Host.BuildCar("kda-coupe-body");
         Show(GameScenes.EDITOR);
+        Garage();
         Vessel car = Host.Launch();
         Show(GameScenes.FLIGHT);
         Drive(car);
+    }
+
+    // The garage from the toolbar: prebuild the car from its body, load it, then leave for launch.
+    static void Garage()
+    {
+        Host.Toolbar("KDA garage toolbar");
+        Console.WriteLine("== toolbar menu: " + string.Join(" | ", Host.Drawn));
+        Host.Click("GO TO KDA GARAGE");
+        Host.Frames(1);
+        Console.WriteLine("== garage: " + string.Join(" | ", Host.Drawn.Take(8)));
+        Host.Click("PREBUILD CAR");
+        Host.Frames(1);
+        Console.WriteLine("   prebuild: " + string.Join(" | ", Host.Drawn.Where(t => t.StartsWith("CHASSIS: ") || t.StartsWith("COMPLETE: ") || t.StartsWith("LOAD SAVED: "))));
+        Host.Click("CHASSIS: KDA Coupe");
+        Host.Frames(1);
+        Console.WriteLine("   " + Host.Drawn.First(t => t.StartsWith("LOAD ")));
+        Host.Click("LOAD CAR");
+        Host.Frames(5);
+        Console.WriteLine("   " + Host.Drawn.First(t => t.StartsWith("Loaded ")) + " Parts: " + string.Join(", ", EditorLogic.fetch.ship.parts.Select(p => p.partInfo.name)));
+        Host.Click("CREW / LAUNCH");
+        foreach (string line in Host.Log.Skip(logShown)) Console.WriteLine("   log: " + line);
+        logShown = Host.Log.Count;
     }
 
     static void Drive(Vessel car)

@@ -387,7 +387,7 @@ public sealed partial class KDAGarage : MonoBehaviour {
         if (deleteRequest != null) { DrawDeleteConfirmation(); return; }
         if (loadRequest != null) {
             GUI.Label(new Rect(450, 285, 540, 40), "LOAD " + loadRequest.Name + "?", heading);
-            GUI.Label(new Rect(450, 341, 540, 103), "This replaces the car in the editor. A recovery copy of your current craft will be kept in this save's DORVOLIA-Garage-Recovery folder. Unapplied tuning previews are discarded.", label);
+            GUI.Label(new Rect(450, 341, 540, 103), "This replaces the car in the editor. A recovery copy of your current craft will be kept in this save's KDA-Garage-Recovery folder. Unapplied tuning previews are discarded.", label);
             if (Button(new Rect(450, 529, 245, 44), "CANCEL", false)) CancelModal();
             // Returns so the dialog is not drawn further after the load is confirmed.
             if (Button(new Rect(717, 529, 273, 44), "LOAD CAR", true)) { ConfirmCarLoad(); return; }

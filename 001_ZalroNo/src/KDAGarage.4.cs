@@ -234,7 +234,7 @@ public sealed partial class KDAGarage : MonoBehaviour
     {
         Box(new Rect(0, 610, 1080, 220), PanelColor); Box(new Rect(1080, 100, 360, 730), PanelColor);
         GUI.Label(new Rect(22, 614, 180, 27), "YOUR COLLECTION", sectionStyle);
-        GUI.SetNextControlName("KDA.Text.CarSearch");
+        GUI.SetNextControlName("DORVOLIA.Text.CarSearch");
         search = GUI.TextField(new Rect(208, 615, 235, 28), search, field);
         if (Button(new Rect(453, 615, 130, 28), "REFRESH")) RefreshCars();
         if (Button(new Rect(593, 615, 175, 28), "PREBUILD CAR")) OpenPrebuild();

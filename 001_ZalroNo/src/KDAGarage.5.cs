@@ -530,7 +530,7 @@ public sealed partial class KDAGarage : MonoBehaviour
     private void DrawBuild()
     {
         GUI.Label(new Rect(24, 115, 282, 34), "KDA PARTS", heading);
-        GUI.SetNextControlName("KDA.Text.PartSearch");
+        GUI.SetNextControlName("DORVOLIA.Text.PartSearch");
         partSearch = GUI.TextField(new Rect(24, 162, 282, 30), partSearch, field);
         string[] groups = { "ALL", "CARS", "WHEELS", "CREW" };
         int oldBuildButtonSize = button.fontSize;
