@@ -34,6 +34,7 @@ public static class Host
         string gameData = Path.Combine(Root, "GameData");
         GameDatabase.Load(gameData);
         Scenes.ModAssemblies.Clear();
+        AppDomain.CurrentDomain.AssemblyResolve -= LoadedAssembly; AppDomain.CurrentDomain.AssemblyResolve += LoadedAssembly;
         if (Directory.Exists(gameData))
             foreach (string dll in Directory.GetFiles(gameData, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
                 Scenes.ModAssemblies.Add(LoadAssembly(dll));
@@ -48,6 +49,9 @@ public static class Host
         AssemblyName name = AssemblyName.GetAssemblyName(path);
         return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Assembly.LoadFrom(path);
     }
+    // As in the game's runtime, an assembly-qualified type name finds a mod assembly already loaded.
+    static Assembly LoadedAssembly(object sender, ResolveEventArgs e) =>
+        AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == new AssemblyName(e.Name).Name);
 
     public static GameScenes Scene => HighLogic.LoadedScene;
     // The addons created in a scene since the process started: once-only ones are created by the
@@ -83,7 +87,7 @@ public static class Host
     // Types into the text field named by GUI.SetNextControlName, which takes the focus.
     public static void Type(string controlName, string text) { GUI.Focus(controlName); GUI.typed[controlName] = text; Frames(1); }
     public static void Unfocus() { GUI.Focus(""); Frames(1); }
-    // Moves the slider drawn after the text that contains labelText.
+    // Moves the first slider drawn after the last text drawn that contains labelText.
     public static void Slide(string labelText, float value)
     {
         string key = GUI.drawn.LastOrDefault(t => t.Contains(labelText)) ?? labelText;

@@ -93,14 +93,16 @@ namespace UnityEngine
         internal static bool clicked;
         internal static readonly List<KeyCode> keyEvents = new List<KeyCode>();
         static bool Repainting => Event.current.type == EventType.Repaint;
-        static string nextControlName, focused = "", lastText = "";
+        static string nextControlName, focused = "";
+        // The texts drawn since the last slider: a slider takes the driver's value for one of them.
+        static readonly List<string> sinceSlider = new List<string>();
 
-        internal static void BeginFrame() { drawing.Clear(); clicked = false; }
-        internal static void BeginBehaviour() { color = backgroundColor = contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; nextControlName = null; }
+        internal static void BeginFrame() { drawing.Clear(); clicked = false; sinceSlider.Clear(); }
+        internal static void BeginBehaviour() { color = backgroundColor = contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; nextControlName = null; sinceSlider.Clear(); }
         internal static void EndFrame() { drawn.Clear(); drawn.AddRange(drawing); }
         internal static void Focus(string name) { focused = name ?? ""; GUIUtility.keyboardControl = string.IsNullOrEmpty(focused) ? 0 : 1 + Math.Abs(focused.GetHashCode() % 10000); }
 
-        static void Record(string text) { if (Repainting && !string.IsNullOrEmpty(text)) { drawing.Add(text); lastText = text; } }
+        static void Record(string text) { if (Repainting && !string.IsNullOrEmpty(text)) { drawing.Add(text); sinceSlider.Add(text); } }
         static string Take() { string n = nextControlName; nextControlName = null; return n; }
 
         public static void Label(Rect r, string text) => Record(text);
@@ -139,8 +141,9 @@ namespace UnityEngine
         public static float HorizontalSlider(Rect r, float value, float left, float right)
         {
             Take();
-            string key = lastText;
-            if (Repainting && enabled && slid.TryGetValue(key, out float v)) { slid.Remove(key); value = Mathf.Clamp(v, Math.Min(left, right), Math.Max(left, right)); }
+            string key = sinceSlider.LastOrDefault(slid.ContainsKey);
+            if (Repainting) sinceSlider.Clear();
+            if (Repainting && enabled && key != null) { value = Mathf.Clamp(slid[key], Math.Min(left, right), Math.Max(left, right)); slid.Remove(key); }
             return value;
         }
 
