@@ -68,7 +68,7 @@ public class EditorLogic : MonoBehaviour
     string vesselNameAtLastSave = "", savedCraftPath = "", lastSanitizedSaveName = "";
     readonly List<ConfigNode> undo = new List<ConfigNode>();
 
-    void Awake() { fetch = this; toolsUI = gameObject.AddComponent<EditorToolsUI>(); coordSpaceBtn = gameObject.AddComponent<UnityEngine.UI.Button>(); }
+    void Awake() { fetch = this; shipNameField.text = ship.shipName; toolsUI = gameObject.AddComponent<EditorToolsUI>(); coordSpaceBtn = gameObject.AddComponent<UnityEngine.UI.Button>(); }
     void OnDestroy() { if (fetch == this) fetch = null; }
 
     public void Lock(bool lockExit, bool lockSave, bool lockLaunch, string lockID) =>
