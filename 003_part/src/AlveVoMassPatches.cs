@@ -32,7 +32,7 @@ public sealed class AlveVoMassPatches : MonoBehaviour
             return;
 
         string name = part.partInfo.name;
-        if (name != "dorvolia-race-seat" && name != "dorvolia-doorway-marker")
+        if (name != "kda-race-seat" && name != "kda-doorway-marker")
             return;
         if (!HighLogic.LoadedSceneIsFlight && !HighLogic.LoadedSceneIsEditor)
             return;

@@ -160,12 +160,17 @@ public static class Host
 
     // The editor: loads a craft file the way the craft browser does.
     public static void LoadCraft(string path) { EditorLogic.fetch.ShipToLoadSelected(path, CraftBrowserDialog.LoadType.Normal); Frames(1); }
-    // The launch button: the ship is saved and launched, crewed from the roster, into flight.
-    public static Vessel Launch()
+    // The launch button: the ship is saved and launched, crewed from the roster, into flight. Every
+    // seat is filled, or, when kerbals are named, the crew panel keeps only those.
+    public static Vessel Launch(params string[] crew)
     {
         string path = ShipConstruction.SaveShipToPath(EditorLogic.fetch.ship.shipName, ShipConstruction.GetCurrentGameShipsPathFor(EditorDriver.editorFacility));
-        FlightDriver.StartWithNewLaunch(path, "Squad/Flags/default", "Runway", HighLogic.CurrentGame.CrewRoster.DefaultCrewForVessel(ConfigNode.Load(path), null, true, true));
+        VesselCrewManifest manifest = HighLogic.CurrentGame.CrewRoster.DefaultCrewForVessel(ConfigNode.Load(path), null, true, true);
+        if (crew.Length > 0) foreach (ProtoCrewMember c in manifest.GetAllCrew(false)) if (!crew.Contains(c.name)) manifest.RemoveCrewMember(c.name);
+        FlightDriver.StartWithNewLaunch(path, "Squad/Flags/default", "Runway", manifest);
         Frames(2);
         return FlightGlobals.ActiveVessel;
     }
+    // The EVA button of a crew portrait: the kerbal is asked out through its part's airlock.
+    public static Kerbal Eva(ProtoCrewMember crew) { Kerbal k = FlightEVA.SpawnEVA(crew.KerbalRef); Frames(1); return k; }
 }

@@ -13,6 +13,30 @@ public class Kerbal : MonoBehaviour
     public bool VisibleInPortrait { get; private set; } = true;
     public void SetVisibleInPortrait(bool visible) { VisibleInPortrait = visible; }
     public string crewMemberName => protoCrewMember?.name;
+
+    // The IVA kerbal: a body skinned on its pelvis bone, a helmet, and the portrait camera that
+    // films the kerbals' layer (16) into the portrait texture.
+    internal static Kerbal Create(ProtoCrewMember crew)
+    {
+        var go = new GameObject(crew.name) { layer = 16 };
+        Kerbal kerbal = go.AddComponent<Kerbal>();
+        kerbal.protoCrewMember = crew;
+        Transform pelvis = Child(go, "bn_pelvis");
+        SkinnedMeshRenderer body = Child(go, "body01").gameObject.AddComponent<SkinnedMeshRenderer>();
+        body.sharedMesh = Mesh.Primitive(PrimitiveType.Capsule); body.bones = new[] { pelvis }; body.rootBone = pelvis;
+        Transform helmet = Child(go, "helmet");
+        helmet.gameObject.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(PrimitiveType.Sphere);
+        helmet.gameObject.AddComponent<MeshRenderer>();
+        kerbal.kerbalCam = Child(go, "kerbalCam").gameObject.AddComponent<Camera>();
+        kerbal.kerbalCam.cullingMask = 1 << 16; kerbal.kerbalCam.targetTexture = new RenderTexture(128, 128, 24);
+        return kerbal;
+    }
+    static Transform Child(GameObject parent, string name)
+    {
+        var t = new GameObject(name) { layer = parent.layer }.transform;
+        t.SetParent(parent.transform, false);
+        return t;
+    }
 }
 
 public class InternalSeat
@@ -112,7 +136,8 @@ public class CameraManager : MonoBehaviour
     public void SetCameraFlight() { currentCameraMode = CameraMode.Flight; IVACameraActiveKerbal = null; }
 }
 
-// EVA: a kerbal leaves through the part's airlock unless the attempt is overridden or the hatch is blocked.
+// EVA: a kerbal leaves through the part's airlock unless the attempt is overridden or the hatch is
+// blocked (the airlock's trigger colliders do not block it).
 public class FlightEVA : MonoBehaviour
 {
     public static FlightEVA fetch { get; internal set; }
@@ -121,7 +146,7 @@ public class FlightEVA : MonoBehaviour
     public static bool HatchIsObstructedMore(Part part, Transform hatch)
     {
         if (hatch == null) return true;
-        foreach (Collider c in Physics.OverlapBox(hatch.position, Vector3.one * 0.25f, hatch.rotation))
+        foreach (Collider c in Physics.OverlapBox(hatch.position, Vector3.one * 0.25f, hatch.rotation, -1, QueryTriggerInteraction.Ignore))
             if (c.GetComponentInParent<Part>() is Part p && p.vessel == part.vessel) return true;
         return false;
     }
@@ -134,7 +159,6 @@ public class FlightEVA : MonoBehaviour
         if (fetch.overrideEVA) return null;
         if (HatchIsObstructedMore(from, from.airlock)) { ScreenMessages.PostScreenMessage("Hatch obstructed", 3f, ScreenMessageStyle.UPPER_CENTER); return null; }
         from.RemoveCrewmember(crew);
-        kerbal.InPart = null;
         kerbal.transform.position = from.airlock.position;
         if (CameraManager.Instance != null) CameraManager.Instance.SetCameraFlight();
         return kerbal;

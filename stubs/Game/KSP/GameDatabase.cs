@@ -61,8 +61,8 @@ public class GameDatabase
 
     // A placeholder model (.mu), its root named by its url as the game names a loaded model,
     // lists one transform per line, as a path under that root, then optional words: "mesh" (a unit
-    // mesh and renderer), "material=<name>", "collider", "pos=x,y,z", "rot=x,y,z" (Euler degrees),
-    // "scale=x,y,z".
+    // mesh and renderer), "material=<name>", "collider", "trigger" (a trigger collider), "pos=x,y,z",
+    // "rot=x,y,z" (Euler degrees), "scale=x,y,z".
     internal Transform BuildModel(string url)
     {
         string path = url == null ? null : FileFor(url, ".mu");
@@ -85,6 +85,7 @@ public class GameDatabase
                 if (w == "mesh") { t.gameObject.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(PrimitiveType.Cube); t.gameObject.GetComponent<MeshFilter>().sharedMesh.name = t.name; t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = t.name }; }
                 else if (w.StartsWith("material=")) t.GetComponent<Renderer>().sharedMaterial.name = value;
                 else if (w == "collider") t.gameObject.AddComponent<BoxCollider>();
+                else if (w == "trigger") t.gameObject.AddComponent<BoxCollider>().isTrigger = true;
                 else if (w.StartsWith("pos=")) t.localPosition = V(value);
                 else if (w.StartsWith("rot=")) t.localRotation = Quaternion.Euler(V(value));
                 else if (w.StartsWith("scale=")) t.localScale = V(value);

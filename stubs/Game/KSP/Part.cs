@@ -144,8 +144,8 @@ public class Part : MonoBehaviour
         if (seat < 0 || seat >= CrewCapacity || GetPartCrew()[seat] != null) return;
         crew.seatIdx = seat; crew.rosterStatus = ProtoCrewMember.RosterStatus.Assigned;
         protoModuleCrew.Add(crew);
-        crew.seat = internalModel != null && seat < internalModel.seats.Count ? internalModel.seats[seat] : null;
-        if (crew.seat != null) crew.seat.crew = crew;
+        crew.seat = null;
+        if (internalModel != null && seat < internalModel.seats.Count) SitInIVA(crew);
         GameEvents.onVesselCrewWasModified.Fire(vessel);
     }
     // Seats the kerbal in the first free seat.
@@ -162,6 +162,7 @@ public class Part : MonoBehaviour
         if (!protoModuleCrew.Remove(crew)) return;
         if (crew.seat != null) crew.seat.crew = null;
         crew.seat = null; crew.seatIdx = -1;
+        if (crew.KerbalRef != null) { crew.KerbalRef.InPart = null; crew.KerbalRef.transform.SetParent(null, true); }
         GameEvents.onVesselCrewWasModified.Fire(vessel);
     }
     public void SpawnIVA()
@@ -169,7 +170,16 @@ public class Part : MonoBehaviour
         if (internalModel != null || CrewCapacity == 0) return;
         internalModel = InternalModel.Create(this);
         foreach (ProtoCrewMember c in protoModuleCrew)
-            if (c.seatIdx < internalModel.seats.Count) { c.seat = internalModel.seats[c.seatIdx]; c.seat.crew = c; }
+            if (c.seatIdx < internalModel.seats.Count) SitInIVA(c);
+    }
+    // The crew member takes its interior seat: its IVA kerbal (made at its first seating) sits there.
+    void SitInIVA(ProtoCrewMember c)
+    {
+        c.seat = internalModel.seats[c.seatIdx]; c.seat.crew = c;
+        if (c.KerbalRef == null) c.KerbalRef = Kerbal.Create(c);
+        c.KerbalRef.InPart = this;
+        c.KerbalRef.transform.SetParent(c.seat.seatTransform, false);
+        c.KerbalRef.transform.localPosition = Vector3.zero; c.KerbalRef.transform.localRotation = Quaternion.identity;
     }
 }
 

@@ -120,7 +120,8 @@ public static class Scenes
         FlightDriver.newShipToLoadPath = null;
     }
 
-    // The craft becomes the active vessel, its lowest point resting on the ground, crew seated.
+    // The craft becomes the active vessel, its lowest point resting on the ground, crew seated in
+    // their parts' interiors.
     static void Launch(string path, VesselCrewManifest manifest)
     {
         ConfigNode craft = ConfigNode.Load(path);
@@ -139,6 +140,7 @@ public static class Scenes
             for (int i = 0; i < manifest.parts.Count && i < vessel.parts.Count; i++)
                 for (int s = 0; s < manifest.parts[i].crew.Count; s++)
                     if (manifest.parts[i].crew[s] != null) vessel.parts[i].AddCrewToSeat(manifest.parts[i].crew[s], s);
+        foreach (Part p in vessel.parts) if (p.protoModuleCrew.Count > 0) p.SpawnIVA();
         FlightGlobals.Vessels.Add(vessel);
         FlightGlobals.ActiveVessel = vessel;
     }

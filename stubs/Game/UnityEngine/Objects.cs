@@ -286,7 +286,8 @@ namespace UnityEngine
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     // The frame loop: Awake at AddComponent, Start before the first update, then FixedUpdate, Update,
-    // LateUpdate and OnGUI in [DefaultExecutionOrder] order, and coroutines between them.
+    // LateUpdate and OnGUI in [DefaultExecutionOrder] order, and coroutines between them; the enabled
+    // cameras render after LateUpdate.
     public static class Engine
     {
         internal static readonly List<GameObject> roots = new List<GameObject>();
@@ -394,6 +395,7 @@ namespace UnityEngine
             foreach (Behaviour b in Running()) if (!b.destroyed && b.isActiveAndEnabled) Send(b, "Update");
             RunCoroutines(null);
             foreach (Behaviour b in Running()) if (!b.destroyed && b.isActiveAndEnabled) Send(b, "LateUpdate");
+            foreach (Behaviour b in behaviours.ToList()) if (b is Camera c && !c.destroyed && c.isActiveAndEnabled) c.Render();
             foreach (KeyCode key in GUI.keyEvents.ToList()) GuiPass(new Event { type = EventType.KeyDown, keyCode = key });
             GUI.keyEvents.Clear();
             GUI.BeginFrame();

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's rendering types (textures, materials, meshes, renderers, cameras,
-// lights, particles): plain holders of state. Textures keep their pixels; nothing is drawn.
+// lights, particles): plain holders of state. Textures keep their pixels; nothing is drawn, a camera's
+// render only lists the renderers it would draw.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -261,7 +262,19 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public int RenderCount { get; private set; }
-        public void Render() { RenderCount++; Engine.Send(this, "OnPreRender"); foreach (Behaviour b in GetComponents<Behaviour>()) if (b != this) Engine.Send(b, "OnPostRender"); }
+        // The enabled renderers on the layers this camera sees, as it last drew them.
+        public List<Renderer> Drawn { get; } = new List<Renderer>();
+        // The scripts on the camera's object get OnPreCull, OnPreRender and OnPostRender around the draw.
+        public void Render()
+        {
+            RenderCount++;
+            Behaviour[] scripts = GetComponents<Behaviour>().Where(b => b != this && b.isActiveAndEnabled).ToArray();
+            foreach (Behaviour b in scripts) Engine.Send(b, "OnPreCull");
+            foreach (Behaviour b in scripts) Engine.Send(b, "OnPreRender");
+            Drawn.Clear();
+            Drawn.AddRange(Object.FindObjectsOfType<Renderer>().Where(r => r.enabled && ((1 << r.gameObject.layer) & cullingMask) != 0));
+            foreach (Behaviour b in scripts) Engine.Send(b, "OnPostRender");
+        }
         public Ray ScreenPointToRay(Vector3 screen)
         {
             float t = (float)Math.Tan(fieldOfView * Math.PI / 360.0);
