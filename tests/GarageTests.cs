@@ -281,9 +281,9 @@ public class GarageTests
         ControlTypes idle = Lock("KDA.Garage.Navigation");
         Host.Type("DORVOLIA.Text.PartSearch", "marker");
         Host.Frames(1);
-        Assert.Equal(new[] { "KDA Doorway marker\nCrew equipment" }, Host.Drawn.Where(t => t.Contains('\n') && t.StartsWith("KDA ")));
+        Assert.Equal(new[] { "KDA Doorway Marker\nCrew equipment" }, Host.Drawn.Where(t => t.Contains('\n') && t.StartsWith("KDA ")));
         Assert.NotEqual(idle, Lock("KDA.Garage.Navigation"));
-        Host.Click("KDA Doorway marker\nCrew equipment");
+        Host.Click("KDA Doorway Marker\nCrew equipment");
         Assert.Equal(6, EditorLogic.fetch.ship.parts.Count);
         Assert.Equal("kda-doorway-marker", EditorLogic.fetch.ship.parts[5].partInfo.name);
 
