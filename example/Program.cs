@@ -46,6 +46,7 @@ static class Program
             Host.Seconds(0.5f);
             Console.WriteLine($"   t={i * 0.5f,4:F1}s  {engine.status,-12} rpm {engine.engineRpm,5:F0}  gear {engine.gearDisplay,-3}  speed {engine.speedKmh,5:F1} km/h");
         }
+        Console.WriteLine("   HUD: " + string.Join(" | ", Host.Drawn));
         Host.Release(KeyCode.W);
         foreach (string line in Host.Log.Skip(logShown)) Console.WriteLine("   log: " + line);
         logShown = Host.Log.Count;

@@ -28,7 +28,7 @@ public static class Host
         Engine.BeforeFixedUpdate -= Flight.BeforeFixedStep; Engine.BeforeFixedUpdate += Flight.BeforeFixedStep;
         Engine.AfterFixedUpdate -= Flight.AfterFixedStep; Engine.AfterFixedUpdate += Flight.AfterFixedStep;
         Debug.Lines.Clear(); ScreenMessages.Posted.Clear(); InputLockManager.locks.Clear();
-        Input.held.Clear(); GUI.typed.Clear(); GUI.slid.Clear();
+        Input.held.Clear(); Input.mouseHeld.Clear(); GUI.typed.Clear(); GUI.slid.Clear();
         HighLogic.CurrentGame = new Game(); HighLogic.SaveFolder = "default";
         foreach (string name in new[] { "Jebediah Kerman", "Bill Kerman", "Bob Kerman", "Valentina Kerman" }) HighLogic.CurrentGame.CrewRoster.AddCrew(name);
         string gameData = Path.Combine(Root, "GameData");
@@ -71,7 +71,12 @@ public static class Host
     public static void Release(KeyCode key) => Input.held.Remove(key);
     public static void Press(KeyCode key) { Hold(key); GUI.keyEvents.Add(key); Frames(1); Release(key); }
 
-    // Clicks the first button drawn with this text in the next frame; false if none was.
+    // The left mouse button held at a screen point (origin at the bottom left) until released.
+    public static void HoldMouse(Vector2 point) { Input.mousePosition = point; Input.mouseHeld.Add(0); Frames(1); }
+    public static void ReleaseMouse() { if (Input.mouseHeld.Remove(0)) Input.mouseUp.Add(0); Frames(1); }
+
+    // Clicks the first button drawn with this text (an icon button: its tooltip) in the next frame;
+    // false if none was.
     public static bool Click(string text)
     {
         GUI.pendingClick = text;
@@ -83,7 +88,7 @@ public static class Host
     // Types into the text field named by GUI.SetNextControlName, which takes the focus.
     public static void Type(string controlName, string text) { GUI.Focus(controlName); GUI.typed[controlName] = text; Frames(1); }
     public static void Unfocus() { GUI.Focus(""); Frames(1); }
-    // Moves the slider drawn after the text that contains labelText.
+    // Moves the slider drawn after the label that contains labelText.
     public static void Slide(string labelText, float value)
     {
         string key = GUI.drawn.LastOrDefault(t => t.Contains(labelText)) ?? labelText;

@@ -13,6 +13,13 @@ public class Kerbal : MonoBehaviour
     public bool VisibleInPortrait { get; private set; } = true;
     public void SetVisibleInPortrait(bool visible) { VisibleInPortrait = visible; }
     public string crewMemberName => protoCrewMember?.name;
+    // The crew member's kerbal, sitting in its IVA seat.
+    internal static void Seat(ProtoCrewMember crew, Part part)
+    {
+        if (crew.KerbalRef == null) { crew.KerbalRef = new GameObject(crew.name).AddComponent<Kerbal>(); crew.KerbalRef.protoCrewMember = crew; }
+        crew.KerbalRef.InPart = part;
+        crew.KerbalRef.transform.SetParent(crew.seat.seatTransform, false);
+    }
 }
 
 public class InternalSeat

@@ -1,7 +1,8 @@
 // Stand-in for the game's flight step: held keys give the FlightCtrlState (W/S throttle, A/D
 // steer with A (left) positive, B brakes), vessel.OnFlyByWire runs on it each fixed step, then
 // every wheel controller updates and grounded wheels give the vessel its surface speed along its
-// forward axis.
+// forward axis. The vessel is landed while a wheel is grounded or a part's collider touches the
+// ground.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -71,7 +72,7 @@ public static class Flight
         v.CoM = root.TransformPoint(v.rootPart.CoMOffset);
         v.altitude = root.position.y;
         v.terrainAltitude = Physics.GroundHeight ?? 0f;
-        v.Landed = grounded.Count > 0;
+        v.Landed = grounded.Count > 0 || v.parts.Any(p => p.GetComponentsInChildren<Collider>().Any(c => c.enabled && !c.isTrigger && c.bounds.min.y <= v.terrainAltitude + 0.01));
         foreach (Part p in v.parts) if (p.rb != null) { p.rb.velocity = velocity; p.rb.angularVelocity = up * yawRate; }
         v.CheckKill();
     }

@@ -120,7 +120,8 @@ public static class Scenes
         FlightDriver.newShipToLoadPath = null;
     }
 
-    // The craft becomes the active vessel, its lowest point resting on the ground, crew seated.
+    // The craft becomes the active vessel, its lowest point resting on the ground, crew seated in
+    // their parts' IVA.
     static void Launch(string path, VesselCrewManifest manifest)
     {
         ConfigNode craft = ConfigNode.Load(path);
@@ -134,11 +135,12 @@ public static class Scenes
         foreach (Part p in vessel.parts) { p.vessel = vessel; p.rb = p.gameObject.AddComponent<Rigidbody>(); p.UpdateMass(); }
         float lowest = vessel.parts.Min(Bottom);
         root.transform.position += new Vector3(0f, -lowest, 0f);
-        vessel.Landed = true;
+        vessel.Landed = true; vessel.altitude = root.transform.position.y; vessel.terrainAltitude = Physics.GroundHeight ?? 0f;
         if (manifest != null)
             for (int i = 0; i < manifest.parts.Count && i < vessel.parts.Count; i++)
                 for (int s = 0; s < manifest.parts[i].crew.Count; s++)
                     if (manifest.parts[i].crew[s] != null) vessel.parts[i].AddCrewToSeat(manifest.parts[i].crew[s], s);
+        foreach (Part p in vessel.parts) if (p.protoModuleCrew.Count > 0) p.SpawnIVA();
         FlightGlobals.Vessels.Add(vessel);
         FlightGlobals.ActiveVessel = vessel;
     }

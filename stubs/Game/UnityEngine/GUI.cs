@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUIUtility, GUIStyle, GUISkin, GUIContent): each
 // call records the text it draws for the current frame; a button returns true when the Host driver
-// clicked that text; text fields and sliders return the driver's value.
+// clicked that text (a button without text by its tooltip); text fields and sliders return the
+// driver's value, a slider keyed by the last text other than a button's drawn before it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,7 +101,7 @@ namespace UnityEngine
         internal static void EndFrame() { drawn.Clear(); drawn.AddRange(drawing); }
         internal static void Focus(string name) { focused = name ?? ""; GUIUtility.keyboardControl = string.IsNullOrEmpty(focused) ? 0 : 1 + Math.Abs(focused.GetHashCode() % 10000); }
 
-        static void Record(string text) { if (Repainting && !string.IsNullOrEmpty(text)) { drawing.Add(text); lastText = text; } }
+        static void Record(string text, bool button = false) { if (Repainting && !string.IsNullOrEmpty(text)) { drawing.Add(text); if (!button) lastText = text; } }
         static string Take() { string n = nextControlName; nextControlName = null; return n; }
 
         public static void Label(Rect r, string text) => Record(text);
@@ -122,7 +123,8 @@ namespace UnityEngine
         {
             Take();
             string text = content?.text ?? "";
-            Record(text);
+            Record(text, true);
+            if (text == "") text = content?.tooltip ?? "";
             if (!Repainting || !enabled || clicked || pendingClick == null || text != pendingClick) return false;
             clicked = true;
             return true;
