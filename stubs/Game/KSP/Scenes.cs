@@ -135,7 +135,7 @@ public static class Scenes
         foreach (Part p in vessel.parts) { p.vessel = vessel; p.rb = p.gameObject.AddComponent<Rigidbody>(); p.UpdateMass(); }
         float lowest = vessel.parts.Min(Bottom);
         root.transform.position += new Vector3(0f, -lowest, 0f);
-        vessel.Landed = true;
+        vessel.Landed = true; vessel.altitude = root.transform.position.y; vessel.terrainAltitude = Physics.GroundHeight ?? 0f;
         if (manifest != null)
             for (int i = 0; i < manifest.parts.Count && i < vessel.parts.Count; i++)
                 for (int s = 0; s < manifest.parts[i].crew.Count; s++)

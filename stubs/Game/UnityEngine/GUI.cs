@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUIUtility, GUIStyle, GUISkin, GUIContent): each
 // call records the text it draws for the current frame; a button returns true when the Host driver
-// clicked that text; text fields and sliders return the driver's value.
+// clicked that text (a button without text by its tooltip); text fields and sliders return the
+// driver's value, a slider keyed by the last text other than a button's drawn before it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,6 +126,7 @@ namespace UnityEngine
             Take();
             string text = content?.text ?? "";
             Record(text);
+            if (text == "") text = content?.tooltip ?? "";
             if (!Repainting || !enabled || clicked || pendingClick == null || text != pendingClick) return false;
             clicked = true;
             return true;
