@@ -1,7 +1,9 @@
 // Stand-in for the game's crew and IVA pieces: Kerbal, InternalModel and seats, InternalProp and
 // InternalModule, InternalSpace, the cameras (CameraManager, InternalCamera, FlightCamera), FlightEVA, Sun.
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 public class Kerbal : MonoBehaviour
@@ -13,6 +15,14 @@ public class Kerbal : MonoBehaviour
     public bool VisibleInPortrait { get; private set; } = true;
     public void SetVisibleInPortrait(bool visible) { VisibleInPortrait = visible; }
     public string crewMemberName => protoCrewMember?.name;
+    // The crew member's kerbal, seated in the part's interior.
+    internal static Kerbal Spawn(ProtoCrewMember crew, Part part, Transform seat)
+    {
+        Kerbal k = new GameObject(crew.name).AddComponent<Kerbal>();
+        k.protoCrewMember = crew; k.InPart = part; crew.KerbalRef = k;
+        k.transform.SetParent(seat, false);
+        return k;
+    }
 }
 
 public class InternalSeat
@@ -24,7 +34,8 @@ public class InternalSeat
     public Kerbal kerbalRef => crew?.KerbalRef;
 }
 
-// The part's interior, placed in the internal space: one seat transform per crew slot.
+// The part's interior, placed in the internal space: one seat transform per crew slot, and the
+// props its INTERNAL config lists, each with its PROP config's model and internal modules.
 public class InternalModel : MonoBehaviour
 {
     public Part part;
@@ -41,6 +52,28 @@ public class InternalModel : MonoBehaviour
         {
             var seat = new GameObject("Seat" + i).transform; seat.SetParent(go.transform, false);
             model.seats.Add(new InternalSeat { seatTransform = seat, internalModel = model });
+        }
+        ConfigNode config = GameDatabase.Instance.GetConfigNodes("INTERNAL").FirstOrDefault(n => n.GetValue("name") == part.InternalModelName);
+        foreach (ConfigNode entry in config?.GetNodes("PROP") ?? new ConfigNode[0])
+        {
+            ConfigNode propConfig = GameDatabase.Instance.GetConfigNodes("PROP").FirstOrDefault(n => n.GetValue("name") == entry.GetValue("name"));
+            if (propConfig == null) continue;
+            InternalProp prop = new GameObject(entry.GetValue("name")).AddComponent<InternalProp>();
+            prop.part = part; prop.internalModel = model;
+            prop.transform.SetParent(go.transform, false);
+            if (entry.GetValue("position") != null) prop.transform.localPosition = (Vector3)ConfigNode.Convert(entry.GetValue("position"), typeof(Vector3));
+            foreach (ConfigNode m in propConfig.GetNodes("MODEL")) GameDatabase.Instance.BuildModel(m.GetValue("model"))?.SetParent(prop.transform, false);
+            foreach (ConfigNode m in propConfig.GetNodes("MODULE"))
+            {
+                Type type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return new Type[0]; } })
+                    .FirstOrDefault(t => t.Name == m.GetValue("name") && typeof(InternalModule).IsAssignableFrom(t));
+                if (type == null) { Debug.LogWarning("[InternalModel] no internal module " + m.GetValue("name")); continue; }
+                var module = (InternalModule)prop.gameObject.AddComponent(type);
+                module.internalProp = prop;
+                foreach (ConfigNode.Value v in m.values)
+                    if (type.GetField(v.name) is FieldInfo f && f.GetCustomAttribute<KSPField>() != null) f.SetValue(module, ConfigNode.Convert(v.value, f.FieldType));
+            }
+            model.props.Add(prop);
         }
         return model;
     }

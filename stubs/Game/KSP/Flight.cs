@@ -1,7 +1,7 @@
 // Stand-in for the game's flight step: held keys give the FlightCtrlState (W/S throttle, A/D
 // steer with A (left) positive, B brakes), vessel.OnFlyByWire runs on it each fixed step, then
 // every wheel controller updates and grounded wheels give the vessel its surface speed along its
-// forward axis.
+// forward axis. The focus key (]) switches the active vessel.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -11,6 +11,9 @@ public static class Flight
     internal static void BeforeFixedStep()
     {
         if (!HighLogic.LoadedSceneIsFlight) return;
+        // The focus key switches to the next vessel in the scene.
+        if (GameSettings.FOCUS_NEXT_VESSEL.GetKeyDown() && FlightGlobals.Vessels.Count > 1)
+            FlightGlobals.SetActiveVessel(FlightGlobals.Vessels[(FlightGlobals.Vessels.IndexOf(FlightGlobals.ActiveVessel) + 1) % FlightGlobals.Vessels.Count]);
         Vessel v = FlightGlobals.ActiveVessel;
         if (v == null || v.packed) return;
         bool locked = InputLockManager.IsLocked(ControlTypes.WHEEL_THROTTLE);

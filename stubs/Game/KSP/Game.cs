@@ -154,6 +154,7 @@ public static class GameSettings
         CustomActionGroup6 = new KeyBinding(KeyCode.Alpha6), CustomActionGroup7 = new KeyBinding(KeyCode.Alpha7), CustomActionGroup8 = new KeyBinding(KeyCode.Alpha8),
         CustomActionGroup9 = new KeyBinding(KeyCode.Alpha9), CustomActionGroup10 = new KeyBinding(KeyCode.Alpha0);
     public static KeyBinding BRAKES = new KeyBinding(KeyCode.B);
+    public static KeyBinding FOCUS_NEXT_VESSEL = new KeyBinding(KeyCode.RightBracket);
 }
 
 public static class KSPUtil

@@ -61,8 +61,8 @@ public class GameDatabase
 
     // A placeholder model (.mu), its root named by its url as the game names a loaded model,
     // lists one transform per line, as a path under that root, then optional words: "mesh" (a unit
-    // mesh and renderer), "material=<name>", "collider", "pos=x,y,z", "rot=x,y,z" (Euler degrees),
-    // "scale=x,y,z".
+    // box mesh and renderer; "mesh=quad" a unit quad), "material=<name>", "shader=<name>" (of that
+    // material), "collider", "pos=x,y,z", "rot=x,y,z" (Euler degrees), "scale=x,y,z".
     internal Transform BuildModel(string url)
     {
         string path = url == null ? null : FileFor(url, ".mu");
@@ -82,8 +82,9 @@ public class GameDatabase
             foreach (string w in words.Skip(1))
             {
                 string value = w.Contains('=') ? w.Substring(w.IndexOf('=') + 1) : null;
-                if (w == "mesh") { t.gameObject.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(PrimitiveType.Cube); t.gameObject.GetComponent<MeshFilter>().sharedMesh.name = t.name; t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = t.name }; }
+                if (w == "mesh" || w == "mesh=quad") { t.gameObject.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(w == "mesh" ? PrimitiveType.Cube : PrimitiveType.Quad); t.gameObject.GetComponent<MeshFilter>().sharedMesh.name = t.name; t.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = t.name }; }
                 else if (w.StartsWith("material=")) t.GetComponent<Renderer>().sharedMaterial.name = value;
+                else if (w.StartsWith("shader=")) t.GetComponent<Renderer>().sharedMaterial.shader = Shader.Find(value);
                 else if (w == "collider") t.gameObject.AddComponent<BoxCollider>();
                 else if (w.StartsWith("pos=")) t.localPosition = V(value);
                 else if (w.StartsWith("rot=")) t.localRotation = Quaternion.Euler(V(value));

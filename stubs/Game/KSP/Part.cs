@@ -169,7 +169,7 @@ public class Part : MonoBehaviour
         if (internalModel != null || CrewCapacity == 0) return;
         internalModel = InternalModel.Create(this);
         foreach (ProtoCrewMember c in protoModuleCrew)
-            if (c.seatIdx < internalModel.seats.Count) { c.seat = internalModel.seats[c.seatIdx]; c.seat.crew = c; }
+            if (c.seatIdx < internalModel.seats.Count) { c.seat = internalModel.seats[c.seatIdx]; c.seat.crew = c; if (c.KerbalRef == null) Kerbal.Spawn(c, this, c.seat.seatTransform); }
     }
 }
 

@@ -118,6 +118,7 @@ public class ProtoVessel
 public static class FlightGlobals
 {
     public static Vessel ActiveVessel { get; internal set; }
+    public static void SetActiveVessel(Vessel v) { if (v != null && Vessels.Contains(v)) ActiveVessel = v; }
     public static List<Vessel> Vessels = new List<Vessel>();
     public static List<CelestialBody> Bodies = new List<CelestialBody>();
     public static Vector3d getGeeForceAtPosition(Vector3d position) => new Vector3d(0, -9.81, 0);

@@ -104,6 +104,8 @@ namespace UnityEngine
             c.gameObject = this; c.name = name;
             components.Add(c);
             Engine.Added(c);
+            // As in Unity, a particle system comes with its renderer.
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
             return c;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));

@@ -174,10 +174,19 @@ namespace UnityEngine
             m.vertices = (Vector3[])vertices.Clone(); m.normals = (Vector3[])normals.Clone(); m.uv = (Vector2[])uv.Clone(); m.tris = (int[])tris.Clone(); m.tangents = (Vector4[])tangents.Clone(); m.colors = (Color[])colors.Clone();
             return m;
         }
-        // A unit box (for every primitive; the collider gives the shape its physics).
+        // A unit quad facing -Z, and a unit box for every other primitive (the collider gives the
+        // shape its physics).
         internal static Mesh Primitive(PrimitiveType type)
         {
             var m = new Mesh { name = type.ToString() };
+            if (type == PrimitiveType.Quad)
+            {
+                m.vertices = new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f), new Vector3(0.5f, 0.5f, 0f) };
+                m.triangles = new[] { 0, 3, 1, 3, 0, 2 };
+                m.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
+                m.normals = m.vertices.Select(_ => Vector3.back).ToArray(); m.RecalculateBounds();
+                return m;
+            }
             float h = 0.5f, y = type == PrimitiveType.Cylinder || type == PrimitiveType.Capsule ? 1f : 0.5f;
             m.vertices = new[] { new Vector3(-h, -y, -h), new Vector3(h, -y, -h), new Vector3(h, y, -h), new Vector3(-h, y, -h), new Vector3(-h, -y, h), new Vector3(h, -y, h), new Vector3(h, y, h), new Vector3(-h, y, h) };
             m.triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
@@ -386,7 +395,6 @@ namespace UnityEngine
         public int particleCount => particles.Count;
         public int TotalEmitted { get; private set; }
 
-        void Awake() { if (gameObject.GetComponent<ParticleSystemRenderer>() == null) gameObject.AddComponent<ParticleSystemRenderer>(); }
         public void Play() { playing = true; Engine.BeforeFixedUpdate -= Simulate; Engine.BeforeFixedUpdate += Simulate; }
         public void Play(bool withChildren) => Play();
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);

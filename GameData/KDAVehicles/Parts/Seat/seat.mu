@@ -1,0 +1,2 @@
+// Placeholder model: the seat's hatch, placed by the doorway marker.
+KDAAirlock
