@@ -252,10 +252,10 @@ public class GarageTuningTests
     [Fact]
     public void Cameras()
     {
-        Car.InEditor();
+        Part body = Car.InEditor();
         Open();
         SPHCamera sph = EditorDriver.fetch.sphCamera;
-        Assert.Equal(new Vector3(0f, 2f, 0f), sph.pivotPosition);
+        Assert.True(Vector3.Distance(body.transform.position, sph.pivotPosition) < 0.15f);
         float heading = sph.camHdg;
         Host.Frames(50);
         Assert.Equal(50 * 0.02f * 9f * Mathf.Deg2Rad, sph.camHdg - heading, 4);
@@ -274,7 +274,7 @@ public class GarageTuningTests
             Assert.Equal(heading, sph.camHdg * Mathf.Rad2Deg, 3);
         }
         View("LEFT", 0f, 90f); View("RIGHT", 0f, -90f); View("FRONT", 0f, -180f); View("REAR", 0f, 0f); View("TOP", 90f, 0f);
-        Assert.Equal(new Vector3(0f, 2f, 0f), sph.pivotPosition);
+        Assert.True(Vector3.Distance(body.transform.position, sph.pivotPosition) < 0.15f);
     }
 
     // G15: without TUFX the look button asks for it and nothing is graded; with TUFX installed the

@@ -2,7 +2,7 @@
 // steer with A (left) positive, B brakes), vessel.OnFlyByWire runs on it each fixed step, then
 // every wheel controller updates and grounded wheels give the vessel its surface speed along its
 // forward axis. The vessel is landed while a wheel is grounded or a part's collider touches the
-// ground.
+// ground. The focus key (]) switches the active vessel.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -12,6 +12,9 @@ public static class Flight
     internal static void BeforeFixedStep()
     {
         if (!HighLogic.LoadedSceneIsFlight) return;
+        // The focus key switches to the next vessel in the scene.
+        if (GameSettings.FOCUS_NEXT_VESSEL.GetKeyDown() && FlightGlobals.Vessels.Count > 1)
+            FlightGlobals.SetActiveVessel(FlightGlobals.Vessels[(FlightGlobals.Vessels.IndexOf(FlightGlobals.ActiveVessel) + 1) % FlightGlobals.Vessels.Count]);
         Vessel v = FlightGlobals.ActiveVessel;
         if (v == null || v.packed) return;
         bool locked = InputLockManager.IsLocked(ControlTypes.WHEEL_THROTTLE);
