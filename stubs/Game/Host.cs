@@ -1,6 +1,6 @@
 // The driver of the stand-in (not part of the game): boots the host at a root folder, moves between
-// scenes, runs frames, and gives the player's input (keys, clicks on drawn buttons, typed text,
-// sliders, toolbar buttons, part-menu events and fields, action groups); it reads back what was
+// scenes, runs frames, and gives the player's input (keys, the mouse, clicks on drawn buttons, typed
+// text, sliders, toolbar buttons, part-menu events and fields, action groups); it reads back what was
 // drawn, the screen messages and the log.
 using System;
 using System.Collections.Generic;
@@ -21,14 +21,14 @@ public static class Host
     {
         Root = Path.GetFullPath(root);
         KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
-        if (booted) Engine.UnloadScene(); else Engine.Reset();
+        if (booted) Engine.UnloadScene(); else { Engine.Reset(); AppDomain.CurrentDomain.AssemblyResolve += Loaded; }
         booted = true;
         Scenes.Reset();
         Engine.BeginFrame -= Scenes.FrameStart; Engine.BeginFrame += Scenes.FrameStart;
         Engine.BeforeFixedUpdate -= Flight.BeforeFixedStep; Engine.BeforeFixedUpdate += Flight.BeforeFixedStep;
         Engine.AfterFixedUpdate -= Flight.AfterFixedStep; Engine.AfterFixedUpdate += Flight.AfterFixedStep;
         Debug.Lines.Clear(); ScreenMessages.Posted.Clear(); InputLockManager.locks.Clear();
-        Input.held.Clear(); GUI.typed.Clear(); GUI.slid.Clear();
+        Input.held.Clear(); Input.mousePosition = Vector3.zero; GUI.typed.Clear(); GUI.slid.Clear(); GUI.Focus("");
         HighLogic.CurrentGame = new Game(); HighLogic.SaveFolder = "default";
         foreach (string name in new[] { "Jebediah Kerman", "Bill Kerman", "Bob Kerman", "Valentina Kerman" }) HighLogic.CurrentGame.CrewRoster.AddCrew(name);
         string gameData = Path.Combine(Root, "GameData");
@@ -42,6 +42,9 @@ public static class Host
         Scenes.CreateAddons(GameScenes.LOADING);
         Scenes.Load(GameScenes.MAINMENU);
     }
+
+    // A loaded mod's assembly is found by its name (Type.GetType("T, Name")), as in the game.
+    static Assembly Loaded(object sender, ResolveEventArgs e) => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == new AssemblyName(e.Name).Name);
 
     static Assembly LoadAssembly(string path)
     {
@@ -70,6 +73,11 @@ public static class Host
     public static void Hold(KeyCode key) { if (Input.held.Add(key)) Input.pressed.Add(key); }
     public static void Release(KeyCode key) => Input.held.Remove(key);
     public static void Press(KeyCode key) { Hold(key); GUI.keyEvents.Add(key); Frames(1); Release(key); }
+
+    // The mouse: moves the pointer to a screen point (pixels from the bottom left); a left click
+    // where it is.
+    public static void Mouse(Vector3 screenPoint) { Input.mousePosition = screenPoint; Frames(1); }
+    public static void MouseClick() { Input.mouseUp.Add(0); Frames(1); }
 
     // Clicks the first button drawn with this text in the next frame; false if none was.
     public static bool Click(string text)

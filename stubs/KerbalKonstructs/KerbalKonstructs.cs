@@ -1,5 +1,6 @@
 // Stand-in for the Kerbal Konstructs mod: a database of placed statics and a launch-site manager
-// that creates, opens and selects launch sites. A test or run places statics as the game loads them.
+// that creates (as game launch sites at a static's pad transform), opens and selects launch sites.
+// A test or run places statics as the game loads them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,13 +40,17 @@ namespace KerbalKonstructs.Core
         static readonly List<LaunchSite> sites = new List<LaunchSite>();
         public static LaunchSite Current { get; private set; }
         public static LaunchSite GetLaunchSiteByName(string name) => sites.FirstOrDefault(s => s.LaunchSiteName == name);
+        // The site is added to the game's launch sites, its craft spawning at the static's pad transform.
         public static void CreateLaunchSite(StaticInstance instance, ConfigNode cfg)
         {
-            sites.Add(new LaunchSite
+            var site = new LaunchSite
             {
                 LaunchSiteName = cfg.GetValue("LaunchSiteName"), LaunchPadTransform = cfg.GetValue("LaunchPadTransform"),
                 LaunchSiteType = cfg.GetValue("LaunchSiteType"), OpenCloseState = cfg.GetValue("OpenCloseState") ?? "Closed", staticInstance = instance
-            });
+            };
+            sites.Add(site);
+            Transform pad = instance.mesh == null ? null : instance.mesh.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == site.LaunchPadTransform);
+            if (pad != null) LaunchSites.Add(site.LaunchSiteName, pad);
         }
         public static void OpenLaunchSite(LaunchSite site) { site.OpenCloseState = "Open"; }
         public static void setLaunchSite(LaunchSite site) { Current = site; }

@@ -1,5 +1,5 @@
 // Stand-in for the game's editor (EditorLogic, EditorDriver, the part list) and craft files
-// (ShipConstruct, ShipConstruction), and FlightDriver's launch of a craft into flight.
+// (ShipConstruct, ShipConstruction), and FlightDriver's launch of a craft into flight at a launch site.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -129,7 +129,13 @@ public class EditorDriver : MonoBehaviour
     public Transform editorSceneryRoot;
     public SPHCamera sphCamera;
     public VABCamera vabCamera;
-    void Awake() { fetch = this; editorSceneryRoot = new GameObject("SPH scenery").transform; }
+    // The facility's scenery: the hangar building around the ship.
+    void Awake()
+    {
+        fetch = this; editorSceneryRoot = new GameObject("SPH scenery").transform;
+        var hangar = new GameObject("Hangar"); hangar.transform.SetParent(editorSceneryRoot, false);
+        hangar.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(PrimitiveType.Cube); hangar.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse"));
+    }
     public static void StartEditor(EditorFacility facility) { editorFacility = facility; StartupBehaviour = StartupBehaviours.START_CLEAN; filePathToLoad = ""; HighLogic.LoadScene(GameScenes.EDITOR); }
     public static void StartAndLoadVessel(string path, EditorFacility facility) { editorFacility = facility; StartupBehaviour = StartupBehaviours.LOAD_FROM_FILE; filePathToLoad = path; HighLogic.LoadScene(GameScenes.EDITOR); }
 }
@@ -236,12 +242,21 @@ public static class ShipConstruction
     }
 }
 
+// The launch sites besides the runway (the origin): a mod adds one by name with the transform its
+// craft spawn at.
+public static class LaunchSites
+{
+    static readonly Dictionary<string, Transform> spawnPoints = new Dictionary<string, Transform>();
+    public static void Add(string name, Transform spawnPoint) => spawnPoints[name] = spawnPoint;
+    internal static Transform SpawnPoint(string name) => name != null && spawnPoints.TryGetValue(name, out Transform t) ? t : null;
+}
+
 public static class FlightDriver
 {
     public static bool Pause;
     public static string newShipToLoadPath, newShipFlagURL, LaunchSiteName;
     public static VesselCrewManifest newShipManifest;
-    // The craft becomes the active vessel, landed on the ground, when the flight scene loads.
+    // The craft becomes the active vessel at the launch site, landed, when the flight scene loads.
     public static void StartWithNewLaunch(string fullFilePath, string flagURL, string launchSiteName, VesselCrewManifest manifest)
     {
         newShipToLoadPath = fullFilePath; newShipFlagURL = flagURL; LaunchSiteName = launchSiteName; newShipManifest = manifest;

@@ -26,6 +26,11 @@ public class Game
 public class FlightState
 {
     public List<ProtoVessel> protoVessels = new List<ProtoVessel>();
+    // The game's record of these vessels is brought up to date.
+    internal void Store(IEnumerable<Vessel> vessels)
+    {
+        foreach (Vessel v in vessels) { if (v == null) continue; protoVessels.RemoveAll(p => p.vesselID == v.id); protoVessels.Add(v.BackupVessel()); }
+    }
 }
 
 public static class HighLogic
@@ -184,7 +189,8 @@ public enum SaveMode { OVERWRITE, APPEND, ABORT }
 
 public static class GamePersistence
 {
-    // Writes the roster and the vessels of the current game to saves/<folder>/<name>.sfs.
+    // Writes the roster and the vessels of the current game (its flight state, with the loaded
+    // vessels brought up to date) to saves/<folder>/<name>.sfs.
     public static string SaveGame(string saveFileName, string saveFolder, SaveMode mode)
     {
         string dir = Path.Combine(KSPUtil.ApplicationRootPath, "saves", saveFolder);
@@ -193,7 +199,8 @@ public static class GamePersistence
         ConfigNode roster = game.AddNode("ROSTER");
         foreach (ProtoCrewMember c in HighLogic.CurrentGame.CrewRoster.Crew) { ConfigNode k = roster.AddNode("KERBAL"); k.AddValue("name", c.name); k.AddValue("state", c.rosterStatus); }
         ConfigNode flight = game.AddNode("FLIGHTSTATE");
-        foreach (Vessel v in FlightGlobals.Vessels) v.BackupVessel().Save(flight.AddNode("VESSEL"));
+        HighLogic.CurrentGame.flightState.Store(FlightGlobals.Vessels);
+        foreach (ProtoVessel v in HighLogic.CurrentGame.flightState.protoVessels) v.Save(flight.AddNode("VESSEL"));
         var root = new ConfigNode(); root.AddNode(game);
         string path = Path.Combine(dir, saveFileName + ".sfs");
         root.Save(path);

@@ -1,5 +1,6 @@
-// Stand-in for the game's scene loading: on a scene change the scene's objects are destroyed
-// (not DontDestroyOnLoad ones), the scene's own objects are set up (editor, flight, toolbar), the
+// Stand-in for the game's scene loading: on a scene change the flight's vessels are kept in the
+// game's flight state, the scene's objects are destroyed (not DontDestroyOnLoad ones), the scene's
+// own objects are set up (space center camera, editor, flight, toolbar), the
 // [KSPAddon] classes for the scene are created (once-only ones once) and the scene events fire.
 // Also the flight step: input into FlightCtrlState, OnFlyByWire, the wheels and the vessel's motion.
 using System;
@@ -54,6 +55,7 @@ public static class Scenes
     internal static void Load(GameScenes scene)
     {
         GameEvents.onGameSceneLoadRequested.Fire(scene);
+        if (HighLogic.LoadedSceneIsFlight) HighLogic.CurrentGame.flightState.Store(FlightGlobals.Vessels);
         Engine.UnloadScene();
         FlightGlobals.ActiveVessel = null; FlightGlobals.Vessels.Clear(); FlightGlobals.Bodies.Clear();
         Physics.GroundHeight = null; Physics.GroundCollider = null;
@@ -66,6 +68,7 @@ public static class Scenes
             new GameObject("UIMaster").AddComponent<UIMasterController>();
             new GameObject("ApplicationLauncher").AddComponent<ApplicationLauncher>();
         }
+        if (scene == GameScenes.SPACECENTER) new GameObject("KSC camera") { tag = "MainCamera" }.AddComponent<Camera>();
         if (scene == GameScenes.EDITOR) SetUpEditor();
         if (scene == GameScenes.FLIGHT) SetUpFlight();
         CreateAddons(scene);
@@ -120,7 +123,8 @@ public static class Scenes
         FlightDriver.newShipToLoadPath = null;
     }
 
-    // The craft becomes the active vessel, its lowest point resting on the ground, crew seated.
+    // The craft becomes the active vessel, crew seated: at the runway its lowest point rests on the
+    // ground at the origin; at another site it stands at the site's spawn point, turned as it is.
     static void Launch(string path, VesselCrewManifest manifest)
     {
         ConfigNode craft = ConfigNode.Load(path);
@@ -131,9 +135,11 @@ public static class Scenes
         vessel.vesselName = ship.shipName; vessel.rootPart = root; vessel.parts = ship.parts.ToList();
         vessel.mainBody = FlightGlobals.Bodies[0];
         root.transform.rotation = Quaternion.FromToRotation(root.transform.up, Vector3.forward) * root.transform.rotation;
+        Transform spawn = LaunchSites.SpawnPoint(FlightDriver.LaunchSiteName);
+        if (spawn != null) { root.transform.rotation = spawn.rotation * root.transform.rotation; root.transform.position = spawn.position; }
         foreach (Part p in vessel.parts) { p.vessel = vessel; p.rb = p.gameObject.AddComponent<Rigidbody>(); p.UpdateMass(); }
         float lowest = vessel.parts.Min(Bottom);
-        root.transform.position += new Vector3(0f, -lowest, 0f);
+        root.transform.position += new Vector3(0f, (spawn != null ? spawn.position.y : 0f) - lowest, 0f);
         vessel.Landed = true;
         if (manifest != null)
             for (int i = 0; i < manifest.parts.Count && i < vessel.parts.Count; i++)

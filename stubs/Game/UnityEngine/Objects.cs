@@ -100,6 +100,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            // A TextMesh draws through the MeshRenderer that comes with it.
+            if (type == typeof(TextMesh) && GetComponent(typeof(MeshRenderer)) == null) AddComponent(typeof(MeshRenderer));
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this; c.name = name;
             components.Add(c);
