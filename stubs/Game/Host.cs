@@ -149,6 +149,12 @@ public static class Host
         Frames(1);
         return part;
     }
+    // The editor's rotate tool: turns a placed part in place about the world axes by these angles.
+    public static void Rotate(Part part, Vector3 eulerAngles)
+    {
+        part.transform.rotation = Quaternion.Euler(eulerAngles) * part.transform.rotation;
+        Frames(1);
+    }
     // The body with its four wheels <prefix>-FL/-FR/-RL/-RR at the nodes of the same names.
     public static Part BuildCar(string bodyName)
     {

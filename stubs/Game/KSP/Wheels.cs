@@ -74,7 +74,8 @@ public class KSPWheelController
     public VehicleBase.WheelState currentState = new VehicleBase.WheelState();
     public TireFriction tireFriction = new TireFriction();
     public float maxSteerAngle = 30f, steerInput, steerState, steeringResponse = 10f;
-    public bool keyboardSteering = true, keyboardBrakes = true;
+    // A stock wheel brakes on the brakeInput its brakes module sets, not on the keyboard.
+    public bool keyboardSteering = true, keyboardBrakes;
     public float brakeInput, brakeResponse = 10f, brakeState, maxBrakeTorque = 2f;
     public float driveInput, maxDriveTorque = 1f;
     bool slipping;
@@ -147,8 +148,8 @@ public class KSPWheelController
         float stop = brake / Inertia * dt;
         return Math.Abs(w) <= stop ? 0f : w - Math.Sign(w) * stop;
     }
-    // After the vessel moved: a wheel that grips turns with the ground.
-    internal void Roll(float ground) { if (currentState.grounded && !slipping) currentState.angularVelocity = ground / Math.Max(0.05f, WheelRadius); }
+    // After the vessel moved: a wheel that grips turns with the ground along its heading.
+    internal void Roll(float ground) { if (currentState.grounded && !slipping) currentState.angularVelocity = ground * Mathf.Cos(currentState.steerAngle * Mathf.Deg2Rad) / Math.Max(0.05f, WheelRadius); }
 }
 
 public class ModuleWheelBase : PartModule
