@@ -97,7 +97,6 @@ public static class Host
     }
     // Types into the text field named by GUI.SetNextControlName, which takes the focus.
     public static void Type(string controlName, string text) { GUI.Focus(controlName); GUI.typed[controlName] = text; Frames(1); }
-    public static void Unfocus() { GUI.Focus(""); Frames(1); }
     // Moves the first slider drawn after the last text drawn that contains labelText.
     public static void Slide(string labelText, float value)
     {

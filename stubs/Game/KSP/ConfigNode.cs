@@ -20,7 +20,6 @@ public class ConfigNode
     public ConfigNode(string name) { this.name = name; }
 
     public bool HasValue(string key) => values.Any(v => v.name == key);
-    public bool HasNode(string key) => nodes.Any(n => n.name == key);
     public string GetValue(string key) => values.FirstOrDefault(v => v.name == key)?.value;
     public string[] GetValues(string key) => values.Where(v => v.name == key).Select(v => v.value).ToArray();
     public ConfigNode GetNode(string key) => nodes.FirstOrDefault(n => n.name == key);
@@ -35,12 +34,10 @@ public class ConfigNode
         return false;
     }
     public void RemoveValues(string key) => values.RemoveAll(v => v.name == key);
-    public void RemoveValue(string key) { Value v = values.FirstOrDefault(x => x.name == key); if (v != null) values.Remove(v); }
     public ConfigNode AddNode(string key) { var n = new ConfigNode(key); nodes.Add(n); return n; }
     public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
     public ConfigNode AddNode(string key, ConfigNode node) { node.name = key; nodes.Add(node); return node; }
     public void RemoveNodes(string key) => nodes.RemoveAll(n => n.name == key);
-    public void RemoveNode(ConfigNode node) => nodes.Remove(node);
     public ConfigNode CreateCopy()
     {
         var c = new ConfigNode(name) { id = id };

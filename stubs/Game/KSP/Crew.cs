@@ -14,7 +14,6 @@ public class Kerbal : MonoBehaviour
     public bool showHelmet = true;
     public bool VisibleInPortrait { get; private set; } = true;
     public void SetVisibleInPortrait(bool visible) { VisibleInPortrait = visible; }
-    public string crewMemberName => protoCrewMember?.name;
 
     // The IVA kerbal: a body skinned on its pelvis bone, a helmet, and the portrait camera that
     // films the kerbals' layer (16) into the portrait texture.

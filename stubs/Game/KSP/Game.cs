@@ -122,7 +122,6 @@ public static class InputLockManager
     public static void RemoveControlLock(string id) => locks.Remove(id);
     public static ControlTypes GetControlLock(string id) => locks.TryGetValue(id, out ControlTypes c) ? c : ControlTypes.None;
     public static bool IsLocked(ControlTypes controls) => locks.Values.Any(l => (l & controls) != 0);
-    public static bool IsUnlocked(ControlTypes controls) => !IsLocked(controls);
 }
 
 public enum ScreenMessageStyle { UPPER_LEFT, UPPER_CENTER, UPPER_RIGHT, LOWER_CENTER }

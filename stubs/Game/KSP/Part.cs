@@ -53,7 +53,7 @@ public class PartModuleList : IEnumerable<PartModule>
 
 public class AvailablePart
 {
-    public string name, title, description = "", manufacturer = "", partUrl = "";
+    public string name, title, description = "", partUrl = "";
     public PartCategories category = PartCategories.none;
     public ConfigNode partConfig;
     public Part partPrefab;

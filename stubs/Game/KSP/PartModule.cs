@@ -20,7 +20,6 @@ public class KSPEvent : Attribute
 {
     public string guiName = "", category = "";
     public bool guiActive, guiActiveEditor, active = true, externalToEVAOnly, guiActiveUnfocused;
-    public float unfocusedRange = 2f;
 }
 
 [AttributeUsage(AttributeTargets.Method)]
@@ -38,7 +37,6 @@ public enum UI_Scene { None = 0, Flight = 1, Editor = 2, All = 3 }
 public class UI_Control : Attribute
 {
     public UI_Scene scene = UI_Scene.All;
-    public bool controlEnabled = true;
 }
 
 public class UI_FloatRange : UI_Control
@@ -172,7 +170,6 @@ public class PartModule : MonoBehaviour
     public BaseEventList Events { get; private set; }
     public BaseActionList Actions { get; private set; }
     public Vessel vessel => part != null ? part.vessel : null;
-    public string ClassName => GetType().Name;
     internal bool moduleStarted;
 
     protected PartModule() { moduleName = GetType().Name; BuildLists(); }
@@ -208,7 +205,6 @@ public class PartModule : MonoBehaviour
     public virtual void OnSave(ConfigNode node) { }
     public virtual void OnDestroy() { }
     public virtual string GetInfo() => "";
-    public virtual string GetModuleDisplayName() => moduleName;
 
     // Persistent fields, then the module's own OnLoad; the game's MODULE node format.
     public void Load(ConfigNode node)

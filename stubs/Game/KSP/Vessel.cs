@@ -32,7 +32,6 @@ public class ActionGroupList
 public class CelestialBody : MonoBehaviour
 {
     public string bodyName = "Kerbin";
-    public double Radius = 600000, gravParameter = 3.5316e12, GeeASL = 1;
     public Vector3d position => transform.position;
 }
 

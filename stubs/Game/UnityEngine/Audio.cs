@@ -22,7 +22,7 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public bool loop, playOnAwake = true, mute, bypassEffects, spatialize;
+        public bool loop, playOnAwake = true;
         public float volume = 1f, pitch = 1f, spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f, spread, time, panStereo, reverbZoneMix = 1f;
         public int priority = 128, timeSamples;
         public AudioRolloffMode rolloffMode;

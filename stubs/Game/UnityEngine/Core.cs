@@ -15,7 +15,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => unscaledTime;
         public static float deltaTime => fixedDeltaTime * timeScale;
         public static float unscaledDeltaTime => fixedDeltaTime;
-        public static int frameCount => Engine.FrameCount;
         // One frame is one fixed step.
         internal static void Advance() { unscaledTime += fixedDeltaTime; time += deltaTime; fixedTime = time; }
         internal static void Reset() { time = fixedTime = unscaledTime = 0f; timeScale = 1f; }
@@ -35,7 +34,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Add("[WRN] ", message);
         public static void LogError(object message) => Add("[ERR] ", message);
         public static void LogException(Exception e) => Add("[EXC] ", e);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     }
 
     public static class Application

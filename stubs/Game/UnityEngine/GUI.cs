@@ -45,7 +45,6 @@ namespace UnityEngine
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
         public static GUIStyle none => new GUIStyle();
         public Vector2 CalcSize(GUIContent content) => new Vector2((content.text ?? "").Length * Math.Max(fontSize, 12) * 0.55f, Math.Max(fontSize, 12) * 1.3f);
-        public float CalcHeight(GUIContent content, float width) { Vector2 s = CalcSize(content); return s.y * Math.Max(1, (float)Math.Ceiling(s.x / Math.Max(1f, width))); }
     }
 
     public sealed class GUIContent

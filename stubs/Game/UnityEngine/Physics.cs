@@ -12,10 +12,9 @@ namespace UnityEngine
 
     public sealed class Rigidbody : Component
     {
-        public float mass = 1f, drag, angularDrag = 0.05f;
+        public float mass = 1f, drag;
         public Vector3 velocity, angularVelocity, centerOfMass, inertiaTensor = Vector3.one;
         public Quaternion inertiaTensorRotation = Quaternion.identity;
-        public bool isKinematic, useGravity = true, detectCollisions = true;
         public CollisionDetectionMode collisionDetectionMode;
         // Forces applied this step, read by the host's vehicle motion.
         public Vector3 AccumulatedForce;
@@ -26,9 +25,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode) { if (mode == ForceMode.Force) AccumulatedForce += force; else if (mode == ForceMode.Acceleration) AccumulatedForce += force * mass; else if (mode == ForceMode.Impulse) velocity += force / mass; else velocity += force; }
         public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForce(force);
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) => AddForce(force, mode);
-        public void AddTorque(Vector3 torque) { }
         public Vector3 GetPointVelocity(Vector3 world) => velocity + Vector3.Cross(angularVelocity, world - worldCenterOfMass);
-        public void WakeUp() { }
         public void Sleep() { }
     }
 

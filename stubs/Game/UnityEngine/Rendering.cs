@@ -48,9 +48,7 @@ namespace UnityEngine
         public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.Fill(Color.black); return t; } }
         void Fill(Color c) { Color32 v = c; for (int i = 0; i < pixels.Length; i++) pixels[i] = v; }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
-        public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply() { }
@@ -70,7 +68,6 @@ namespace UnityEngine
             Resize(data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19], data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23]);
             return true;
         }
-        public byte[] EncodeToPNG() => new byte[0];
     }
 
     public class RenderTexture : Texture
@@ -78,7 +75,6 @@ namespace UnityEngine
         internal Color32[] pixels;
         public int depth;
         public RenderTextureFormat format;
-        public int antiAliasing = 1;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; pixels = new Color32[width * height]; }
         public static RenderTexture active;
@@ -87,13 +83,11 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture t) { }
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
     }
 
     public sealed class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -114,9 +108,7 @@ namespace UnityEngine
         // The stand-in's shaders have a ShadowCaster pass unless their name says they are unlit or transparent.
         public int FindPass(string pass) => pass == "ShadowCaster" && shader != null && (shader.name.Contains("Unlit") || shader.name.Contains("Alpha") || shader.name.Contains("Particles")) ? -1 : 0;
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out string v) ? v : "";
         public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) disabledPasses.Remove(pass); else disabledPasses.Add(pass); }
-        public bool GetShaderPassEnabled(string pass) => !disabledPasses.Contains(pass);
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => values.ContainsKey(name) || name == "_Color" || name == "_MainTex";
         public void SetColor(string name, Color value) => values[name] = value;
@@ -124,13 +116,10 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => values[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => values.TryGetValue(name, out object v) ? v as Texture : null;
-        public void SetVector(string name, Vector4 value) => values[name] = value;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         internal override Object CloneShallow() => new Material(this);
     }
 
@@ -156,14 +145,12 @@ namespace UnityEngine
         public int[] triangles { get => tris; set => tris = value ?? new int[0]; }
         public Bounds bounds;
         public int vertexCount => vertices.Length;
-        public bool isReadable = true;
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = new Bounds(); return; }
             var b = new Bounds(vertices[0], Vector3.zero); foreach (Vector3 v in vertices) b.Encapsulate(v); bounds = b;
         }
         public void RecalculateNormals() { normals = vertices.Select(_ => Vector3.up).ToArray(); }
-        public void RecalculateTangents() { tangents = vertices.Select(_ => new Vector4(1, 0, 0, 1)).ToArray(); }
         public void Clear() { vertices = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; tris = new int[0]; }
         public void SetTriangles(int[] t, int submesh) { tris = t; }
         public int[] GetTriangles(int submesh) => tris;
@@ -226,7 +213,6 @@ namespace UnityEngine
                 return b;
             }
         }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         readonly Dictionary<int, MaterialPropertyBlock> slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
         public void SetPropertyBlock(MaterialPropertyBlock b) => SetPropertyBlock(b, -1);
         public void GetPropertyBlock(MaterialPropertyBlock b) => GetPropertyBlock(b, -1);
@@ -256,7 +242,6 @@ namespace UnityEngine
         public Rect rect = new Rect(0, 0, 1, 1);
         Matrix4x4? projection; float? aspectOverride;
         public Matrix4x4 projectionMatrix { get => projection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane); set => projection = value; }
-        public void ResetProjectionMatrix() => projection = null;
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, orthographicSize = 5f, depth;
         public bool orthographic;
         public int cullingMask = -1;
@@ -267,7 +252,6 @@ namespace UnityEngine
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         public CameraType cameraType = CameraType.Game;
         public float aspect { get => aspectOverride ?? (targetTexture != null ? (float)targetTexture.width / targetTexture.height : (float)Screen.width / Screen.height); set => aspectOverride = value; }
-        public void ResetAspect() => aspectOverride = null;
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public int RenderCount { get; private set; }
@@ -302,7 +286,7 @@ namespace UnityEngine
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f, spotAngle = 30f, shadowStrength = 1f, bounceIntensity = 1f;
+        public float intensity = 1f, range = 10f, spotAngle = 30f;
         public LightShadows shadows;
         public Texture cookie;
         public LightRenderMode renderMode;
@@ -388,7 +372,7 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace;
             public int maxParticles = 1000;
             public ParticleSystemCullingMode cullingMode;
-            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f;
             public MinMaxGradient startColor = new MinMaxGradient(Color.white);
         }
         public sealed class EmissionModule { public bool enabled = true; public MinMaxCurve rateOverTime = 10f; }
@@ -404,7 +388,6 @@ namespace UnityEngine
         readonly List<Particle> particles = new List<Particle>();
         bool playing;
         public bool isPlaying => playing;
-        public bool isEmitting => playing && emission.enabled;
         public int particleCount => particles.Count;
         public int TotalEmitted { get; private set; }
 

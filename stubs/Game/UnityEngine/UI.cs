@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public bool overrideSorting;
     }
 
     public interface ICanvasRaycastFilter
@@ -40,7 +39,6 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public Color color = Color.white;
-        public bool raycastTarget = true;
     }
     public sealed class Image : Graphic { }
     public sealed class GraphicRaycaster : Behaviour { }
@@ -51,7 +49,6 @@ namespace UnityEngine.Events
     public class UnityEvent
     {
         readonly System.Collections.Generic.List<System.Action> calls = new System.Collections.Generic.List<System.Action>();
-        public void AddListener(System.Action a) => calls.Add(a);
         public void Invoke() { foreach (var a in calls.ToArray()) a(); }
     }
 }
