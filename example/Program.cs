@@ -13,12 +13,8 @@ static class Program
     {
         string repo = AppContext.BaseDirectory;
         while (repo != null && !Directory.Exists(Path.Combine(repo, "001_ZalroNo"))) repo = Path.GetDirectoryName(repo);
-        string root = Path.Combine(Path.GetTempPath(), "kda-example-" + Guid.NewGuid().ToString("N"));
-        Copy(Path.Combine(repo, "GameData"), Path.Combine(root, "GameData"));
-        string plugins = Path.Combine(root, "GameData", "KDAVehicles", "Plugins");
-        Directory.CreateDirectory(plugins);
-        foreach (Type t in new[] { typeof(KDAEngine), typeof(DRALANIA), typeof(KDARaceSeat) })
-            File.Copy(t.Assembly.Location, Path.Combine(plugins, Path.GetFileName(t.Assembly.Location)), true);
+        string root = Host.Install(Path.Combine(repo, "GameData"), "KDAVehicles",
+            typeof(KDAEngine).Assembly.Location, typeof(DRALANIA).Assembly.Location, typeof(KDARaceSeat).Assembly.Location);
 
         Console.WriteLine("Root: " + root);
         Host.Boot(root);
@@ -82,17 +78,5 @@ static class Program
         if (toolbar.Length > 0) Console.WriteLine("   toolbar: " + toolbar);
         foreach (string line in Host.Log.Skip(logShown)) Console.WriteLine("   log: " + line);
         logShown = Host.Log.Count;
-    }
-
-    static void Copy(string from, string to)
-    {
-        Directory.CreateDirectory(to);
-        if (!Directory.Exists(from)) return;
-        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-        {
-            string target = Path.Combine(to, Path.GetRelativePath(from, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            File.Copy(file, target, true);
-        }
     }
 }

@@ -15,6 +15,24 @@ public static class Host
     public static string Root { get; private set; }
     static bool booted;
 
+    // A fresh game folder, as a player installs mods: a copy of a GameData folder, with the mod's
+    // assemblies under GameData/<folder>/Plugins. Returns the root.
+    public static string Install(string gameData, string folder, params string[] assemblies)
+    {
+        string root = Path.Combine(Path.GetTempPath(), "kda-" + Guid.NewGuid().ToString("N"));
+        string target = Path.Combine(root, "GameData"), plugins = Path.Combine(target, folder, "Plugins");
+        Directory.CreateDirectory(plugins);
+        if (Directory.Exists(gameData))
+            foreach (string file in Directory.GetFiles(gameData, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(target, Path.GetRelativePath(gameData, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
+        foreach (string dll in assemblies) File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)), true);
+        return root;
+    }
+
     // Sets the application root, loads GameData and the mod assemblies found under it
     // (GameData/**/*.dll), runs the Instantly addons and goes to the main menu.
     public static void Boot(string root)
