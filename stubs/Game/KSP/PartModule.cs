@@ -124,39 +124,31 @@ public class BaseAction
     public void Invoke(KSPActionParam p) => invoke(p);
 }
 
-public class BaseFieldList : IEnumerable<BaseField>
+// A module's fields, events or actions, by name.
+public class BaseList<T> : IEnumerable<T>
 {
-    internal readonly List<BaseField> items = new List<BaseField>();
-    public BaseField this[string name] => items.FirstOrDefault(f => f.name == name);
-    public BaseField this[int index] => items[index];
+    internal readonly List<T> items = new List<T>();
+    readonly Func<T, string> nameOf;
+    internal BaseList(Func<T, string> nameOf) { this.nameOf = nameOf; }
+    public T this[string name] => items.FirstOrDefault(x => nameOf(x) == name);
+    public T this[int index] => items[index];
     public int Count => items.Count;
+    public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+}
+
+public class BaseFieldList : BaseList<BaseField>
+{
+    internal BaseFieldList() : base(f => f.name) { }
     public bool TryGetValue<T>(string name, out T value)
     {
         BaseField f = this[name]; value = default;
         if (f == null || !(f.GetValue(f.host) is T v)) return false;
         value = v; return true;
     }
-    public IEnumerator<BaseField> GetEnumerator() => items.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
 }
-
-public class BaseEventList : IEnumerable<BaseEvent>
-{
-    internal readonly List<BaseEvent> items = new List<BaseEvent>();
-    public BaseEvent this[string name] => items.FirstOrDefault(e => e.name == name);
-    public int Count => items.Count;
-    public IEnumerator<BaseEvent> GetEnumerator() => items.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-}
-
-public class BaseActionList : IEnumerable<BaseAction>
-{
-    internal readonly List<BaseAction> items = new List<BaseAction>();
-    public BaseAction this[string name] => items.FirstOrDefault(a => a.name == name);
-    public int Count => items.Count;
-    public IEnumerator<BaseAction> GetEnumerator() => items.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-}
+public class BaseEventList : BaseList<BaseEvent> { internal BaseEventList() : base(e => e.name) { } }
+public class BaseActionList : BaseList<BaseAction> { internal BaseActionList() : base(a => a.name) { } }
 
 public class PartModule : MonoBehaviour
 {
