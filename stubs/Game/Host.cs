@@ -39,7 +39,7 @@ public static class Host
     {
         Root = Path.GetFullPath(root);
         KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
-        if (booted) Engine.UnloadScene(); else { Engine.Reset(); AppDomain.CurrentDomain.AssemblyResolve += Loaded; }
+        if (booted) Engine.UnloadScene(); else Engine.Reset();
         booted = true;
         Scenes.Reset();
         Engine.BeginFrame -= Scenes.FrameStart; Engine.BeginFrame += Scenes.FrameStart;
@@ -62,15 +62,13 @@ public static class Host
         Scenes.Load(GameScenes.MAINMENU);
     }
 
-    // A loaded mod's assembly is found by its name (Type.GetType("T, Name")), as in the game.
-    static Assembly Loaded(object sender, ResolveEventArgs e) => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == new AssemblyName(e.Name).Name);
-
     static Assembly LoadAssembly(string path)
     {
         AssemblyName name = AssemblyName.GetAssemblyName(path);
         return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Assembly.LoadFrom(path);
     }
-    // As in the game's runtime, an assembly-qualified type name finds a mod assembly already loaded.
+    // As in the game's runtime, an assembly-qualified type name ("T, Name") finds a mod assembly
+    // already loaded.
     static Assembly LoadedAssembly(object sender, ResolveEventArgs e) =>
         AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == new AssemblyName(e.Name).Name);
 

@@ -2,7 +2,7 @@
 // game's flight state, the scene's objects are destroyed (not DontDestroyOnLoad ones), the scene's
 // own objects are set up (space center camera, editor, flight, toolbar), the
 // [KSPAddon] classes for the scene are created (once-only ones once) and the scene events fire.
-// Also the flight step: input into FlightCtrlState, OnFlyByWire, the wheels and the vessel's motion.
+// Also the editor's cameras and the launch of a craft into flight.
 using System;
 using System.Collections.Generic;
 using System.Linq;
