@@ -80,8 +80,7 @@ public class InternalModel : MonoBehaviour
             foreach (ConfigNode m in propConfig.GetNodes("MODEL")) GameDatabase.Instance.BuildModel(m.GetValue("model"))?.SetParent(prop.transform, false);
             foreach (ConfigNode m in propConfig.GetNodes("MODULE"))
             {
-                Type type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return new Type[0]; } })
-                    .FirstOrDefault(t => t.Name == m.GetValue("name") && typeof(InternalModule).IsAssignableFrom(t));
+                Type type = PartLoader.ModuleType(m.GetValue("name"), typeof(InternalModule));
                 if (type == null) { Debug.LogWarning("[InternalModel] no internal module " + m.GetValue("name")); continue; }
                 var module = (InternalModule)prop.gameObject.AddComponent(type);
                 module.internalProp = prop;

@@ -281,7 +281,8 @@ public static class PartLoader
             }
     }
 
-    internal static Type ModuleType(string name) =>
-        AppDomain.CurrentDomain.GetAssemblies().Select(a => { try { return a.GetTypes().FirstOrDefault(t => t.Name == name && typeof(PartModule).IsAssignableFrom(t)); } catch { return null; } }).FirstOrDefault(t => t != null);
+    // The loaded class of this name that is a kind of the given module (PartModule by default).
+    internal static Type ModuleType(string name, Type kind = null) =>
+        AppDomain.CurrentDomain.GetAssemblies().Select(a => { try { return a.GetTypes().FirstOrDefault(t => t.Name == name && (kind ?? typeof(PartModule)).IsAssignableFrom(t)); } catch { return null; } }).FirstOrDefault(t => t != null);
     internal static float Float(ConfigNode node, string key, float fallback) => float.TryParse(node.GetValue(key), NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : fallback;
 }
