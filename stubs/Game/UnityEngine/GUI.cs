@@ -44,7 +44,6 @@ namespace UnityEngine
         }
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
         public static GUIStyle none => new GUIStyle();
-        public Vector2 CalcSize(GUIContent content) => new Vector2((content.text ?? "").Length * Math.Max(fontSize, 12) * 0.55f, Math.Max(fontSize, 12) * 1.3f);
     }
 
     public sealed class GUIContent
