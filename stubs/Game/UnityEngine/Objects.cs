@@ -372,9 +372,10 @@ namespace UnityEngine
             foreach (GameObject go in roots.ToList()) if (!go.destroyed && !go.keepOnLoad) Destroy(go);
         }
 
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+        static int Order(Type t) => orders.TryGetValue(t, out int o) ? o : orders[t] = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
         static IEnumerable<Behaviour> Running() =>
-            behaviours.ToList().Where(b => !b.destroyed && b.isActiveAndEnabled)
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0);
+            behaviours.ToList().Where(b => !b.destroyed && b.isActiveAndEnabled).OrderBy(b => Order(b.GetType()));
 
         public static void Frame()
         {
