@@ -82,12 +82,16 @@ public class CarSystemsTests
     }
 
     // X3: the game's lowest point of the car counts its wheels at full droop: the wheel centres,
-    // 0.12 m under the body, lowered by the 0.3 m travel (the plain probe gives the tyres' 0.43 m).
+    // 0.12 m under the body, lowered by the kit's travel, 0.16 m standard or 0.55 m desert.
     [Fact]
     public void WarpGroundingLowestPoint()
     {
-        Vessel v = Car.Launched();
-        Assert.Equal(-.42f, v.getLowestPoint(), 3);
+        float standard = Car.Launched().getLowestPoint();
+        Part body = Car.InEditor();
+        foreach (Part wheel in body.children.Where(p => p.FindModuleImplementing<KDASuspension>() != null))
+            Host.SetField(wheel.FindModuleImplementing<KDASuspension>(), "suspensionKit", 2);
+        float desert = Host.Launch().getLowestPoint();
+        Assert.Equal((-.28f, -.67f), ((float)Math.Round(standard, 3), (float)Math.Round(desert, 3)));
     }
 
     // X4: the shipped KDA_VEHICLE_LIGHTS node builds the lamps and glow surfaces; headlights (event,

@@ -58,7 +58,7 @@ public class EngineTests
         Assert.Equal("D1", engine.gearDisplay);
     }
 
-    // F3: automatic shifts up with speed and down as it falls; manual Shift UP/DOWN override, Resume automatic; a burnout holds first gear and refuses a shift with a message.
+    // F3: automatic shifts up with speed and down as it falls; manual Shift UP/DOWN override, Resume automatic, refused at the gear bound with a message; a shift asked during a burnout is dropped without a message, first gear held.
     [Fact]
     public void GearboxShiftsAutomaticManualAndBurnout()
     {
@@ -79,13 +79,15 @@ public class EngineTests
         Host.Event(car.rootPart, "Resume automatic shifting"); Host.Seconds(1.5f);
         Assert.Equal("D1", engine.gearDisplay);
         Assert.Equal("Automatic", engine.transmissionDisplay);
+        Host.Event(car.rootPart, "Shift DOWN (manual)");
+        Assert.Contains("Shift unavailable", Host.Messages.Last());
 
         Host.Hold(KeyCode.W); Host.Hold(KeyCode.S); Host.Frames(5);
         Assert.True(engine.BurnoutActive);
         int messages = Host.Messages.Count;
         Host.Event(car.rootPart, "Shift UP (manual)"); Host.Frames(5);
         Assert.Equal("D1", engine.gearDisplay);
-        Assert.Contains("Shift unavailable", Host.Messages.Skip(messages).Single());
+        Assert.Equal(messages, Host.Messages.Count);
         Assert.Equal("Automatic", engine.transmissionDisplay);
     }
 

@@ -279,7 +279,8 @@ public class GarageTuningTests
 
     // G15: without TUFX the look button asks for it and nothing is graded; with TUFX installed the
     // garage adds a global colour grade on the editor camera's volume layer, the button switches it
-    // off and on, and leaving the garage removes it.
+    // off and on (a garage reopened on the original look still offers it), and leaving the garage
+    // removes it.
     [Fact]
     public void CinematicLook()
     {
@@ -306,6 +307,12 @@ public class GarageTuningTests
         object contrast = grade.GetType().GetField("contrast").GetValue(grade);
         Assert.Equal(12f, contrast.GetType().GetField("value").GetValue(contrast));
         Assert.True(Host.Click("LOOK: CINEMATIC"));
+        Assert.Equal(0f, Weight());
+        Assert.True(Host.Click("RETURN TO SPH"));
+        Host.Frames(1);
+        Open();
+        look = GameObject.Find("KDA Garage cinematic look");
+        volume = look.GetComponents<Component>().First(c => c.GetType().Name == "PostProcessVolume");
         Assert.Equal(0f, Weight());
         Assert.True(Host.Click("LOOK: ORIGINAL"));
         Assert.Equal(1f, Weight());

@@ -28,16 +28,16 @@ public class WorldGarageTests : IDisposable
         return root;
     }
 
-    // A static placed as Kerbal Konstructs loads it: its model (name, prefab) and its mesh, an
-    // unscaled root with the 10 x 6 x 10 m building as a child, at this pose.
-    static object Place(Vector3 position, float heading = 0f, string model = "KDAGarage", CelestialBody body = null)
+    // A static placed as Kerbal Konstructs loads it: its model (name, prefab), its mesh, an unscaled
+    // root with the 10 x 6 x 10 m building as a child, at this pose, and the planet it stands on.
+    static object Place(Vector3 position, float heading = 0f, string model = "KDAGarage")
     {
         object staticModel = Activator.CreateInstance(KK("StaticModel")), instance = Activator.CreateInstance(KK("StaticInstance"));
         KK("StaticModel").GetField("name").SetValue(staticModel, model);
         KK("StaticModel").GetField("prefab").SetValue(staticModel, Building(false));
         GameObject mesh = Building(true);
         mesh.transform.position = position; mesh.transform.rotation = Quaternion.Euler(0f, heading, 0f);
-        foreach (var (field, value) in new (string, object)[] { ("model", staticModel), ("mesh", mesh), ("CelestialBody", body) })
+        foreach (var (field, value) in new (string, object)[] { ("model", staticModel), ("mesh", mesh), ("CelestialBody", FlightGlobals.Bodies[0]) })
             KK("StaticInstance").GetField(field).SetValue(instance, value);
         Statics.Add(instance);
         return instance;
@@ -123,7 +123,7 @@ public class WorldGarageTests : IDisposable
         Host.Attach(Host.BuildCar(Car.Body), "attach", "test-seat");
         Vessel car = Host.Launch();
         Guid vessel = car.id;
-        object garage = Place(new Vector3(0f, 0f, -10f), 0f, "KDAGarage", car.mainBody);
+        object garage = Place(new Vector3(0f, 0f, -10f));
         Discover();
         Assert.Contains(Host.Drawn, t => t.Contains("Press F8 to enter"));
 
@@ -175,7 +175,8 @@ public class WorldGarageTests : IDisposable
     }
 
     // W5: DRIVE OUT launches the car, with an available kerbal in its seat, at the garage's launch
-    // point: 7 m out from the door (5.65 m from the garage's origin), heading away from the garage.
+    // point: 7 m out from the door (5.65 m from the garage's origin), heading away from the garage;
+    // the drive-out done (4 s on), the car stopped there can drive in again (W3).
     [Fact]
     public void DriveOutLaunchesAtTheGarageDoor()
     {
@@ -191,6 +192,11 @@ public class WorldGarageTests : IDisposable
         Assert.True(Vector3.Distance(car.transform.position, new Vector3(62.65f, car.transform.position.y, 80f)) < 0.01f);
         Assert.True(Vector3.Angle(car.rootPart.transform.up, Vector3.right) < 0.1f);
         Assert.Equal("Jebediah Kerman", Assert.Single(car.GetVesselCrew()).name);
+        Host.Seconds(5);
+        Assert.Contains(Host.Drawn, t => t.Contains("Press F8 to enter"));
+        Host.Press(KeyCode.F8);
+        Host.Frames(5);
+        Assert.True(Host.Scene == GameScenes.EDITOR && KDAGarage.Instance.IsOpen);
     }
 
     // W6: RETURN TO SPH saves the session craft and stays in the SPH with the garage closed and the

@@ -707,9 +707,10 @@ public class KDAEngine : PartModule {
   public void ShiftDown() { ManualShift(-1); }
   private void ManualShift(int direction) {
     // Shifting is locked during a burnout, which holds first gear.
+    if (BurnoutActive) return;
     // The gearbox rejects the shift at its gear bounds, inside the shift
     // cooldown, or when a downshift would pass the rev limit.
-    if (BurnoutActive || !gearbox.RequestManualShift(direction, currentWheelRpm, core.LimitRpm))
+    if (!gearbox.RequestManualShift(direction, currentWheelRpm, core.LimitRpm))
       ScreenMessages.PostScreenMessage("Shift unavailable: gear limit, shift delay or RPM protection",
         2f, ScreenMessageStyle.UPPER_CENTER);
     selectedGear = gearbox.Gear;

@@ -445,7 +445,7 @@ public sealed partial class KDAGarage : MonoBehaviour {
 
     public void SetCinematic(bool enabled) {
         cinematic = enabled;
-        if (enabled) EnsureGarageGrade();
+        EnsureGarageGrade();
         // Weight 1 applies the grade fully and 0 disables it. The cinematic flag is kept even
         // without a volume, but CinematicEnabled also requires one.
         if (gradeVolume != null) gradeVolume.GetType().GetField("weight").SetValue(gradeVolume, enabled ? 1f : 0f);

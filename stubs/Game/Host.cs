@@ -41,6 +41,7 @@ public static class Host
         KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
         if (booted) Engine.UnloadScene(); else Engine.Reset();
         booted = true;
+        if (FlightGlobals.Bodies.Count == 0) Scenes.CreatePlanet();
         Scenes.Reset();
         Engine.BeginFrame -= Scenes.FrameStart; Engine.BeginFrame += Scenes.FrameStart;
         Engine.BeforeFixedUpdate -= Flight.BeforeFixedStep; Engine.BeforeFixedUpdate += Flight.BeforeFixedStep;

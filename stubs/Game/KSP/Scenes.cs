@@ -1,7 +1,8 @@
 // Stand-in for the game's scene loading: on a scene change the flight's vessels are kept in the
 // game's flight state, the scene's objects are destroyed (not DontDestroyOnLoad ones), the scene's
-// own objects are set up (space center camera, editor, flight, toolbar), the
-// [KSPAddon] classes for the scene are created (once-only ones once) and the scene events fire.
+// own objects are set up (space center camera, editor, flight, toolbar; the planet, made once
+// with the game, stays), the [KSPAddon] classes for the scene are created (once-only ones once)
+// and the scene events fire.
 // Also the editor's cameras and the launch of a craft into flight.
 using System;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ public static class Scenes
         GameEvents.onGameSceneLoadRequested.Fire(scene);
         if (HighLogic.LoadedSceneIsFlight) HighLogic.CurrentGame.flightState.Store(FlightGlobals.Vessels);
         Engine.UnloadScene();
-        FlightGlobals.ActiveVessel = null; FlightGlobals.Vessels.Clear(); FlightGlobals.Bodies.Clear();
+        FlightGlobals.ActiveVessel = null; FlightGlobals.Vessels.Clear();
         Physics.GroundHeight = null; Physics.GroundCollider = null;
         CameraManager.Instance = null; InternalCamera.Instance = null; FlightCamera.fetch = null; FlightEVA.fetch = null; Sun.Instance = null;
         EditorLogic.SelectedPart = null;
@@ -106,11 +107,17 @@ public static class Scenes
         new GameObject("UIPartActionController").AddComponent<UIPartActionController>();
     }
 
-    static void SetUpFlight()
+    // The planet is made once with the game and kept across scenes.
+    internal static void CreatePlanet()
     {
         var kerbin = new GameObject("Kerbin").AddComponent<CelestialBody>();
         kerbin.transform.position = new Vector3(0f, -600000f, 0f);
+        UnityEngine.Object.DontDestroyOnLoad(kerbin);
         FlightGlobals.Bodies.Add(kerbin);
+    }
+
+    static void SetUpFlight()
+    {
         new GameObject("Sun").AddComponent<Sun>();
         var ground = new GameObject("Ground");
         ground.transform.position = new Vector3(0f, -0.5f, 0f);

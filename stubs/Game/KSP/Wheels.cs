@@ -57,7 +57,10 @@ namespace VehiclePhysics
     public class VPWheelCollider : MonoBehaviour
     {
         public Vector3 center;
-        public float radius = 0.5f, suspensionDistance = 0.3f, springRate = 35000f, damperRate = 2500f, suspensionAnchor = 0.5f;
+        public float radius = 0.5f, springRate = 35000f, damperRate = 2500f, suspensionAnchor = 0.5f;
+        float travel = 0.3f;
+        // The travel passes through to the Unity collider, as radius and center do.
+        public float suspensionDistance { get => travel; set { travel = value; if (unityCollider != null) unityCollider.suspensionDistance = value; } }
         public float runtimeSpringRate, runtimeDamperRate, runtimeSuspensionTravel;
         public float suspensionOffset;
         public bool updateSuspension = true;
@@ -178,7 +181,7 @@ public class ModuleWheelBase : PartModule
         collider.radius = radius; collider.center = new Vector3(0f, center, 0f);
         collider.suspensionTransform = part.FindModelTransform(wheelTransformName);
         collider.unityCollider = colliderTransform.GetComponent<WheelCollider>() ?? colliderTransform.gameObject.AddComponent<WheelCollider>();
-        collider.unityCollider.radius = radius; collider.unityCollider.center = collider.center;
+        collider.unityCollider.radius = radius; collider.unityCollider.center = collider.center; collider.unityCollider.suspensionDistance = collider.suspensionDistance;
         Wheel = new KSPWheelController(this, collider);
         UpdateFriction();
     }
