@@ -31,7 +31,8 @@ static class Program
         Drive(car);
     }
 
-    // The garage from the toolbar: prebuild the car from its body, load it, then leave for launch.
+    // The garage from the toolbar: prebuild the car from its body, load it, add a race seat from
+    // the BUILD palette, then leave for launch.
     static void Garage()
     {
         Host.Toolbar("KDA garage toolbar");
@@ -47,7 +48,11 @@ static class Program
         Console.WriteLine("   " + Host.Drawn.First(t => t.StartsWith("LOAD ")));
         Host.Click("LOAD CAR");
         Host.Frames(5);
-        Console.WriteLine("   " + Host.Drawn.First(t => t.StartsWith("Loaded ")) + " Parts: " + string.Join(", ", EditorLogic.fetch.ship.parts.Select(p => p.partInfo.name)));
+        Console.WriteLine("   " + Host.Drawn.First(t => t.StartsWith("Loaded ")));
+        Host.Click("BUILD");
+        Host.Frames(1);
+        Host.Click("KDA Race Seat\nCrew equipment");
+        Console.WriteLine("   parts: " + string.Join(", ", EditorLogic.fetch.ship.parts.Select(p => p.partInfo.name)));
         Host.Click("CREW / LAUNCH");
         foreach (string line in Host.Log.Skip(logShown)) Console.WriteLine("   log: " + line);
         logShown = Host.Log.Count;

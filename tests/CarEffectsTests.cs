@@ -191,7 +191,7 @@ public class CarEffectsTests
         File.Copy(GroundBlastFxSession.Dll(), Path.Combine(plugins, "GroundBlastFx.dll"));
         Host.Boot(root);
         Host.GoToEditor(EditorFacility.SPH);
-        Host.BuildCar(Car.Body);
+        Host.Attach(Host.BuildCar(Car.Body), "driver", Car.Seat);
         Vessel v = Running(Host.Launch());
         Host.Event(v.rootPart, "Disable all driver aids");
         KDATireSmoke[] smoke = new[] { "FL", "FR", "RL", "RR" }.Select(c => v.Wheel(c).FindModuleImplementing<KDATireSmoke>()).ToArray();
@@ -229,7 +229,7 @@ public class CarEffectsTests
     [Fact]
     public void CockpitScreensAndSteeringWheel()
     {
-        Host.Attach(Car.InEditor(), "driver", "kda-race-seat");
+        Car.InEditor();
         Vessel v = Running(Host.Launch());
         Part seat = v.parts.Single(p => p.partInfo.name == "kda-race-seat");
         var engine = v.Module<KDAEngine>();

@@ -45,7 +45,7 @@ public class CarSystemsTests
         Host.Event(body, "Flip upright");
         Assert.Equal("Car flipped upright", Host.Messages.Last());
         Assert.Equal(1f, Vector3.Dot(-body.transform.forward, Vector3.up), 4);
-        Assert.Equal(.12f, v.parts.Skip(1).Select(p => p.FindModuleImplementing<ModuleWheelBase>().Wheel).Min(w => w.WheelCenter.y - w.WheelRadius), 3);
+        Assert.Equal(.12f, v.parts.Select(p => p.FindModuleImplementing<ModuleWheelBase>()).Where(w => w != null).Select(w => w.Wheel).Min(w => w.WheelCenter.y - w.WheelRadius), 3);
         Assert.True(v.Landed);
 
         Roll(v); Host.Seconds(1);

@@ -1,5 +1,5 @@
 // Seats and crew: the race seat and doorway marker on the car, its crew from the roster.
-using System.IO;
+using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -9,21 +9,10 @@ public class CrewTests
     const string Seat = "kda-race-seat", Marker = "kda-doorway-marker", Ready = "Door linked / stock B boarding + portrait EVA";
 
     // The car in the SPH with its race seat (and a passenger seat), and the doorway marker, which the
-    // rotate tool turns to point out of the right-hand side. An imported body carries KDAImportedCrew
-    // and a crew slot of its own, its config edited in the test's GameData copy.
-    static void InEditor(bool passenger = false, bool importedBody = false, bool inward = false)
+    // rotate tool turns to point out of the right-hand side.
+    static void InEditor(bool passenger = false, bool inward = false)
     {
-        string root = Harness.Boot();
-        if (importedBody)
-        {
-            string path = Path.Combine(root, "GameData", "KDAVehicles", "Parts", "Coupe", "body.cfg");
-            string cfg = File.ReadAllText(path);
-            File.WriteAllText(path, cfg.Insert(cfg.LastIndexOf('}'), "\tCrewCapacity = 1\n\tMODULE\n\t{\n\t\tname = KDAImportedCrew\n\t}\n"));
-            Host.Boot(root);
-        }
-        Host.GoToEditor(EditorFacility.SPH);
-        Part body = Host.BuildCar(Car.Body);
-        Host.Attach(body, "driver", Seat);
+        Part body = Car.InEditor();
         if (passenger) Host.Attach(body, "passenger", Seat);
         Host.Attach(body, "door", Marker).transform.localRotation = Quaternion.LookRotation(inward ? Vector3.right : Vector3.left, Vector3.back);
     }
@@ -140,31 +129,43 @@ public class CrewTests
         Assert.False(clone.gameObject.activeSelf);
     }
 
-    // C7: the car drives while its seat holds crew; with the driver out, throttle and steering are held at zero.
+    // C7: with no kerbal aboard the coupe's throttle and steering are held at zero and it stays put;
+    // with its race seat crewed it drives, until the driver steps out.
     [Fact]
     public void NoDriverGuard()
     {
-        InEditor(importedBody: true);
+        Harness.Boot();
+        Host.GoToEditor(EditorFacility.SPH);
+        Host.BuildCar(Car.Body);
         Vessel v = Host.Launch();
-        Host.Hold(KeyCode.W); Host.Hold(KeyCode.A); Host.Frames(2);
+        Host.Event(v.rootPart, "Engine ON");
+        Host.Hold(KeyCode.W); Host.Hold(KeyCode.A); Host.Seconds(1);
+        Assert.Equal((0f, 0f, 0.0), (v.ctrlState.wheelThrottle, v.ctrlState.wheelSteer, Math.Round(v.srfSpeed, 3)));
+        Host.Release(KeyCode.W); Host.Release(KeyCode.A);
+
+        InEditor();
+        v = Host.Launch();
+        Host.Event(v.rootPart, "Engine ON");
+        Host.Hold(KeyCode.W); Host.Hold(KeyCode.A); Host.Seconds(1);
         Assert.Equal(1f, v.ctrlState.wheelThrottle);
-        Host.Eva(Kerbal("Bill")); Host.Frames(2);
+        Assert.True(v.srfSpeed > 1);
+        Host.Eva(Kerbal("Jebediah")); Host.Frames(2);
         Assert.Equal(0f, v.ctrlState.wheelThrottle);
         Assert.Equal(0f, v.ctrlState.wheelSteer);
     }
 
-    // C8: crew launched in the body move to the free race seat and the body takes no more crew; with no seat free they go back to the roster with a message.
+    // C8: crew launched in the imported car's body move to the free race seat and the body takes no more crew; with no seat free they go back to the roster with a message.
     [Fact]
     public void BodyCrewMovedToSeat()
     {
-        InEditor(importedBody: true);
+        Car.ImportedInEditor();
         Vessel v = Host.Launch("Jebediah Kerman"); Host.Frames(1);
         Assert.Equal(new[] { Kerbal("Jebediah") }, Driver.part.protoModuleCrew);
         Assert.Same(Driver.part, Kerbal("Jebediah").KerbalRef.InPart);
         Assert.Empty(v.rootPart.protoModuleCrew);
         Assert.Equal(0, v.rootPart.CrewCapacity);
 
-        InEditor(importedBody: true);
+        Car.ImportedInEditor();
         v = Host.Launch(); Host.Frames(1);
         Assert.Equal(new[] { Kerbal("Bill") }, Driver.part.protoModuleCrew);
         Assert.Empty(v.rootPart.protoModuleCrew);
@@ -176,7 +177,7 @@ public class CrewTests
     [Fact]
     public void InteriorShellInIva()
     {
-        InEditor(importedBody: true);
+        InEditor();
         Vessel v = Host.Launch(); Host.Frames(1);
         var shell = v.rootPart.GetComponent<KDAInteriorShell>();
         Assert.False(shell.Visible);

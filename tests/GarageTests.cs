@@ -109,7 +109,7 @@ public class GarageTests
         EditorSave("Blue Coupe");
         File.WriteAllText(Craft("Crate"), "ship = Crate\nPART\n{\n\tpart = kda-doorway-marker_1\n}\n");
         KDAGarage garage = OpenGarage();
-        foreach (string text in new[] { "2 saved / included cars", "Red Coupe", "Blue Coupe", "Your save / 5 parts", "KDA Coupe", "AWD" })
+        foreach (string text in new[] { "2 saved / included cars", "Red Coupe", "Blue Coupe", "Your save / 6 parts", "KDA Coupe", "AWD" })
             Assert.Contains(text, Host.Drawn);
         Assert.DoesNotContain("Crate", Host.Drawn);
 
@@ -146,7 +146,7 @@ public class GarageTests
         Assert.Contains(Host.Drawn, t => t.Contains("KDA-Garage-Recovery folder"));
         Host.Click("LOAD CAR");
         Host.Frames(5);
-        Assert.Equal(("Blue Coupe", 6), (EditorLogic.fetch.ship.shipName, EditorLogic.fetch.ship.parts.Count));
+        Assert.Equal(("Blue Coupe", 7), (EditorLogic.fetch.ship.shipName, EditorLogic.fetch.ship.parts.Count));
         Assert.Contains("Loaded Blue Coupe.", Host.Drawn);
         string recovery = Directory.GetFiles(Path.Combine(Host.Root, "saves", "default", "KDA-Garage-Recovery")).Single();
         Assert.Equal("Work Car", ConfigNode.Load(recovery).GetValue("ship"));
@@ -244,8 +244,10 @@ public class GarageTests
         Assert.True(File.Exists(Craft("Red Coupe")));
     }
 
-    // G7: PREBUILD CAR builds the body's chassis with its four wheels and the doorway marker, saves
-    // it under a free "Name (n)" and offers it in the load dialog.
+    // G7: PREBUILD CAR lists the imported car as complete and the coupe as a chassis. The coupe's
+    // chassis gets its four wheels and the doorway marker at the door of its KDA_PREBUILD metadata,
+    // saved under a free "Name (n)" and offered in the load dialog; the imported car is copied from
+    // its template with its seat.
     [Fact]
     public void PrebuildBuildsTheChassisAndLoadsIt()
     {
@@ -259,12 +261,23 @@ public class GarageTests
         Host.Frames(1);
         Assert.True(File.Exists(Craft("KDA Coupe (2)")));
         Assert.Contains("LOAD KDA Coupe?", Host.Drawn);
+        Assert.Contains(Host.Drawn, t => t.Contains("Chassis created. Check the door marker and add a seat."));
         Host.Click("LOAD CAR");
         Host.Frames(5);
         Part body = EditorLogic.fetch.ship.parts[0];
         Assert.Equal(Car.Body, body.partInfo.name);
         Assert.Equal(new[] { "kda-coupe-FL", "kda-coupe-FR", "kda-coupe-RL", "kda-coupe-RR", "kda-doorway-marker" }, body.children.Select(p => p.partInfo.name));
+        Assert.True(Vector3.Distance(new Vector3(-0.86f, 0.85f, 0f), body.children[4].transform.localPosition) < 1e-3f);
         Assert.Contains("Loaded KDA Coupe.", Host.Drawn);
+
+        Host.Click("PREBUILD CAR");
+        Host.Click("COMPLETE: KDA Imported AWD");
+        Host.Frames(1);
+        Assert.Contains(Host.Drawn, t => t.Contains("Complete car created from its supplied template."));
+        Host.Click("LOAD CAR");
+        Host.Frames(5);
+        Assert.Contains("kda-race-seat", EditorLogic.fetch.ship.parts.Select(p => p.partInfo.name));
+        Assert.Equal("kda-imported-body", EditorLogic.fetch.ship.parts[0].partInfo.name);
     }
 
     // G8: the BUILD view lists the KDA parts, filters them by the typed search (typing holds the
@@ -284,8 +297,8 @@ public class GarageTests
         Assert.Equal(new[] { "KDA Doorway Marker\nCrew equipment" }, Host.Drawn.Where(t => t.Contains('\n') && t.StartsWith("KDA ")));
         Assert.NotEqual(idle, Lock("KDA.Garage.Navigation"));
         Host.Click("KDA Doorway Marker\nCrew equipment");
-        Assert.Equal(6, EditorLogic.fetch.ship.parts.Count);
-        Assert.Equal("kda-doorway-marker", EditorLogic.fetch.ship.parts[5].partInfo.name);
+        Assert.Equal(7, EditorLogic.fetch.ship.parts.Count);
+        Assert.Equal("kda-doorway-marker", EditorLogic.fetch.ship.parts[6].partInfo.name);
 
         Host.Click("2  MOVE");
         Assert.Equal(ConstructionMode.Move, EditorLogic.fetch.EditorConstructionMode);

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -9,17 +8,6 @@ public class WheelTests
     static readonly string[] Corners = { "FL", "FR", "RL", "RR" };
     static KSPWheelController Wheel(Vessel car, string corner) => car.Wheel(corner).FindModuleImplementing<ModuleWheelBase>().Wheel;
     static KDAWheelMotor Motor(Vessel car, string corner) => car.Wheel(corner).FindModuleImplementing<KDAWheelMotor>();
-
-    // The car in the SPH, built from the shipped parts with one config file edited in the test's GameData copy.
-    static Part CarWith(string file, Func<string, string> edit)
-    {
-        string root = Harness.Boot();
-        string path = Path.Combine(root, "GameData", "KDAVehicles", "Parts", "Coupe", file);
-        File.WriteAllText(path, edit(File.ReadAllText(path)));
-        Host.Boot(root);
-        Host.GoToEditor(EditorFacility.SPH);
-        return Host.BuildCar(Car.Body);
-    }
 
     // The editor's "Tire grip multiplier" on the given wheels: low grip, so that full throttle spins them.
     static void LowGrip(params string[] corners)
@@ -65,13 +53,11 @@ public class WheelTests
     [Fact]
     public void PassiveDifferentialSplitsEachAxle()
     {
-        Part body = CarWith("wheels.cfg", text =>
-        {
-            int at = text.IndexOf("frictionPeak = 1.2", text.IndexOf("name = kda-coupe-RL"));
-            return text.Remove(at, 18).Insert(at, "frictionPeak = 0.5");
-        });
+        Part body = Car.InEditor();
         Host.SetField(body.FindModuleImplementing<KDAEngine>(), "differentialMode", 2);
         Vessel car = Host.Launch();
+        // The rear left tyre alone on a slippery patch: its grip lowered on that wheel only.
+        car.Wheel("RL").FindModuleImplementing<KDAGrip>().gripMultiplier = 0.4f;
         KDAEngine engine = car.Module<KDAEngine>();
         Host.Event(car.rootPart, "Engine ON");
         Host.Hold(KeyCode.W);
@@ -85,11 +71,11 @@ public class WheelTests
         Assert.Equal(0.5f, engine.rearDriveFraction, 5);
     }
 
-    // F6: imported four-corner hardware (part config importedVehicle, importedActiveCenter): the active centre sends drive rearward while the front tyres spin; the handbrake opens the AWD clutch (no rear drive) and it closes again on release.
+    // F6: the shipped imported car's four-corner hardware (importedVehicle, importedActiveCenter): the active centre sends drive rearward while the front tyres spin; the handbrake opens the AWD clutch (no rear drive) and it closes again on release.
     [Fact]
     public void ActiveAwdSplitAndHandbrakeClutch()
     {
-        Part body = CarWith("body.cfg", text => text.Replace("name = KDAEngine", "name = KDAEngine\n\t\timportedVehicle = True\n\t\timportedActiveCenter = True"));
+        Part body = Car.ImportedInEditor();
         LowGrip("FL", "FR");
         Bind(body.FindModuleImplementing<KDACarControls>(), "HoldHandbrake", KSPActionGroup.Custom01);
         Vessel car = Host.Launch();

@@ -15,15 +15,13 @@ public class WorldGarageTests : IDisposable
     static object Get(object o, string field) => o.GetType().GetField(field).GetValue(o);
     static GameObject Mesh(object instance) => (GameObject)Get(instance, "mesh");
 
-    // Boots with Kerbal Konstructs installed and a one-seat part for a driver (the race seats are
-    // not in GameData yet).
+    // Boots with Kerbal Konstructs installed.
     static string Boot()
     {
         string root = Harness.Boot(), output = Path.GetRelativePath(Path.Combine(Harness.Repo, "tests"), AppContext.BaseDirectory);
-        string plugins = Path.Combine(root, "GameData", "KerbalKonstructs", "Plugins"), seat = Path.Combine(root, "GameData", "TestSeat");
-        Directory.CreateDirectory(plugins); Directory.CreateDirectory(seat);
+        string plugins = Path.Combine(root, "GameData", "KerbalKonstructs", "Plugins");
+        Directory.CreateDirectory(plugins);
         File.Copy(Path.Combine(Harness.Repo, "stubs", "KerbalKonstructs", output, "KerbalKonstructs.dll"), Path.Combine(plugins, "KerbalKonstructs.dll"));
-        File.WriteAllText(Path.Combine(seat, "seat.cfg"), "PART\n{\n\tname = test-seat\n\tmodule = Part\n\tcategory = Utility\n\tmass = 0.02\n\tCrewCapacity = 1\n}\n");
         Host.Boot(root);
         return root;
     }
@@ -120,7 +118,7 @@ public class WorldGarageTests : IDisposable
     {
         string root = Boot();
         Host.GoToEditor(EditorFacility.SPH);
-        Host.Attach(Host.BuildCar(Car.Body), "attach", "test-seat");
+        Host.Attach(Host.BuildCar(Car.Body), "driver", Car.Seat);
         Vessel car = Host.Launch();
         Guid vessel = car.id;
         object garage = Place(new Vector3(0f, 0f, -10f));
@@ -182,7 +180,7 @@ public class WorldGarageTests : IDisposable
     {
         Boot();
         Host.GoToEditor(EditorFacility.SPH);
-        Host.Attach(Host.BuildCar(Car.Body), "attach", "test-seat");
+        Host.Attach(Host.BuildCar(Car.Body), "driver", Car.Seat);
         Place(new Vector3(50f, 0f, 80f), 90f);
         OpenGarage();
         Assert.True(Host.Click("DRIVE OUT"));
