@@ -12,6 +12,12 @@ static class Car
     {
         Harness.Boot();
         Host.GoToEditor(EditorFacility.SPH);
+        return Build();
+    }
+
+    // Builds the car in the open editor: the body, its wheels and the race seat on the driver node.
+    public static Part Build()
+    {
         Part body = Host.BuildCar(Body);
         Host.Attach(body, "driver", Seat);
         return body;

@@ -191,7 +191,7 @@ public class CarEffectsTests
         File.Copy(GroundBlastFxSession.Dll(), Path.Combine(plugins, "GroundBlastFx.dll"));
         Host.Boot(root);
         Host.GoToEditor(EditorFacility.SPH);
-        Host.Attach(Host.BuildCar(Car.Body), "driver", Car.Seat);
+        Car.Build();
         Vessel v = Running(Host.Launch());
         Host.Event(v.rootPart, "Disable all driver aids");
         KDATireSmoke[] smoke = new[] { "FL", "FR", "RL", "RR" }.Select(c => v.Wheel(c).FindModuleImplementing<KDATireSmoke>()).ToArray();

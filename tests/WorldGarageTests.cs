@@ -118,7 +118,7 @@ public class WorldGarageTests : IDisposable
     {
         string root = Boot();
         Host.GoToEditor(EditorFacility.SPH);
-        Host.Attach(Host.BuildCar(Car.Body), "driver", Car.Seat);
+        Car.Build();
         Vessel car = Host.Launch();
         Guid vessel = car.id;
         object garage = Place(new Vector3(0f, 0f, -10f));
@@ -180,7 +180,7 @@ public class WorldGarageTests : IDisposable
     {
         Boot();
         Host.GoToEditor(EditorFacility.SPH);
-        Host.Attach(Host.BuildCar(Car.Body), "driver", Car.Seat);
+        Car.Build();
         Place(new Vector3(50f, 0f, 80f), 90f);
         OpenGarage();
         Assert.True(Host.Click("DRIVE OUT"));
