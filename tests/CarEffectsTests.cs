@@ -277,7 +277,7 @@ public class CarEffectsTests
         Host.Frames(10);
         Transform shock = v.rootPart.FindModelTransform("shockFL"), frame = shock.parent, bone = frame.Find("shockFL_travel");
         Transform pivot = v.Wheel("FL").FindModelTransform("suspensionPivot");
-        Assert.True(shock.GetComponent<SkinnedMeshRenderer>().enabled && !shock.GetComponent<MeshRenderer>().enabled);
+        Assert.True(shock.GetComponentInChildren<SkinnedMeshRenderer>().enabled && !shock.GetComponent<MeshRenderer>().enabled);
         Assert.Equal(0f, bone.localPosition.z, 3);
         var kerb = new GameObject("kerb").AddComponent<BoxCollider>();
         kerb.transform.position = new Vector3(.78f, .025f, 0f); kerb.size = new Vector3(.5f, .05f, 10f);
@@ -288,7 +288,7 @@ public class CarEffectsTests
         Transform rig = frame.Find("KDA Rally articulated suspension");
         Vector3 hub = frame.InverseTransformPoint(v.Wheel("RL").FindModelTransform("suspensionPivot").position);
         Assert.True((rig.Find("Lower pivot").localPosition - (hub + new Vector3(-.06f, 0f, .07f))).magnitude < 1e-4f);
-        Assert.False(v.rootPart.FindModelTransform("shockRL").GetComponent<SkinnedMeshRenderer>().enabled);
+        Assert.False(v.rootPart.FindModelTransform("shockRL").GetComponentInChildren<SkinnedMeshRenderer>().enabled);
     }
 }
 

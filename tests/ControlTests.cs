@@ -227,4 +227,17 @@ public class ControlRuleTests
         o.Step(.05, 0, 1, 1, 3);
         Assert.False(o.Active);
     }
+
+    // F9 rules: the recovery blend's steering starts from the previous output, also when recovery
+    // returns while the blend-out still decays: asked for the steering it still holds, it holds it.
+    [Fact]
+    public void RecoveryBlendContinuesFromTheOutput()
+    {
+        var b = new RaceRecoveryBlend();
+        double output = 0;
+        for (int i = 0; i < 20; i++) output = b.Step(.02, true, 0, .5, 0, output, 30, 1, 0, 0, 0);
+        for (int i = 0; i < 5; i++) output = b.Step(.02, false, 0, 0, 0, output, 30, 1, 0, 0, 0);
+        Assert.True(b.Blending && output > .1);
+        Assert.Equal(output, b.Step(.02, true, 0, output, 0, output, 30, 1, 0, 0, 0), 6);
+    }
 }

@@ -174,7 +174,8 @@ public class WorldGarageTests : IDisposable
 
     // W5: DRIVE OUT launches the car, with an available kerbal in its seat, at the garage's launch
     // point: 7 m out from the door (5.65 m from the garage's origin), heading away from the garage;
-    // the drive-out done (4 s on), the car stopped there can drive in again (W3).
+    // the drive-out done (4 s on), the car stopped there can drive in again (W3). A car left parked
+    // in the driveway refuses the next drive-out from the garage.
     [Fact]
     public void DriveOutLaunchesAtTheGarageDoor()
     {
@@ -195,6 +196,16 @@ public class WorldGarageTests : IDisposable
         Host.Press(KeyCode.F8);
         Host.Frames(5);
         Assert.True(Host.Scene == GameScenes.EDITOR && KDAGarage.Instance.IsOpen);
+
+        Host.Click("DRIVE OUT");
+        Host.Seconds(5);
+        Host.GoTo(GameScenes.SPACECENTER);
+        OpenGarage();
+        Host.Frames(5);
+        Host.Click("DRIVE OUT");
+        Host.Frames(1);
+        Assert.Equal(GameScenes.EDITOR, Host.Scene);
+        Assert.Contains("Move the vehicle parked in the driveway before launching.", Host.Drawn);
     }
 
     // W6: RETURN TO SPH saves the session craft and stays in the SPH with the garage closed and the

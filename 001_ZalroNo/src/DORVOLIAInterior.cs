@@ -18,6 +18,7 @@ public sealed class DORVOLIAInterior : PartModule
     readonly List<Mesh> meshes = new List<Mesh>();
     readonly List<Material> materials = new List<Material>();
     readonly List<ModuleWheelBase> wheels = new List<ModuleWheelBase>();
+    int scannedParts;
     Vector3 axis = Vector3.up;
     float lockDegrees = 450f;
     Transform steering;
@@ -190,6 +191,7 @@ public sealed class DORVOLIAInterior : PartModule
     {
         wheels.Clear();
         if (vessel == null) return;
+        scannedParts = vessel.parts.Count;
         foreach (Part candidate in vessel.parts)
         {
             // Parts at or below y = 0 in this part's local space are skipped.
@@ -202,9 +204,9 @@ public sealed class DORVOLIAInterior : PartModule
 
     float ActualSteering()
     {
-        // The wheel list is refilled only when empty, so it is rescanned every frame while no
-        // wheel qualifies.
-        if (wheels.Count == 0) FindWheels();
+        // The wheel list is refilled when empty or when the vessel's part count changes, so it is
+        // rescanned every frame while no wheel qualifies.
+        if (wheels.Count == 0 || (vessel != null && vessel.parts.Count != scannedParts)) FindWheels();
         float total = 0f; int count = 0;
         foreach (var worldPart in wheels)
         {

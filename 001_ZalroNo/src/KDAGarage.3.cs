@@ -204,7 +204,7 @@ public sealed partial class KDAGarage : MonoBehaviour
             {
                 double rpm = minRpm + (maxRpm - minRpm) * step / 160;
                 var point = GaragePowerRating.AtRpm(ratingSource, rpm);
-                var q = new Vector2(r.x + r.width * step / TravelMm, r.yMax - (float)((series == 0 ? point.PowerKw / maxKw : point.TorqueNm / maxNm) * r.height));
+                var q = new Vector2(r.x + r.width * step / 160, r.yMax - (float)((series == 0 ? point.PowerKw / maxKw : point.TorqueNm / maxNm) * r.height));
                 if (step > 0) Line(prev, q, series == 0 ? Accent : Orange, 2);
                 prev = q;
             }

@@ -283,7 +283,7 @@ public sealed class KDAHybridAudio : MonoBehaviour
         // Fires on a boost release, or on a shift while boost is above 0.08 bar.
         if (bov.clip != null && (boostRelease || (locked && engine.HasTurbo &&
             engine.boostBar > .08f)))
-        { bov.volume = master * levels[4];
+        { bov.volume = master * Mathf.Clamp01(fxVolume) * levels[4];
           bov.Stop(); bov.PlayOneShot(bov.clip, Mathf.Clamp(engine.boostBar /
               Mathf.Max(.1f, engine.HudMaximumBoost), .1f, .8f)); BovEvents++; }
         // Pops fire only on a shift with transmission setup 2.

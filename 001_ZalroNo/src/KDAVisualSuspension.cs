@@ -126,7 +126,10 @@ public class KDASuspensionVisual : PartModule
             // movingBone bends the mesh.
             copy.bindposes = new[] { frame.worldToLocalMatrix * mesh.transform.localToWorldMatrix,
                                       movingBone.worldToLocalMatrix * mesh.transform.localToWorldMatrix };
-            SkinnedMeshRenderer r = mesh.gameObject.AddComponent<SkinnedMeshRenderer>();
+            // A GameObject holds one renderer, so the skin sits on a child at the mesh's pose.
+            GameObject skin = new GameObject(mesh.name + "_skin") { layer = mesh.gameObject.layer };
+            skin.transform.SetParent(mesh.transform, false);
+            SkinnedMeshRenderer r = skin.AddComponent<SkinnedMeshRenderer>();
             r.sharedMesh = copy; r.sharedMaterials = original.sharedMaterials;
             // The bone order must match boneIndex0 (frame) and boneIndex1 (movingBone) set above.
             r.bones = new[] { frame, movingBone }; r.rootBone = frame;

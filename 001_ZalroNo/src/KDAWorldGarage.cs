@@ -484,10 +484,11 @@ public sealed class KDAWorldGarage : MonoBehaviour
             var KKSiteType = KK("LaunchSiteManager");
             Call(KKSiteType, "setLaunchSite", Call(KKSiteType, "GetLaunchSiteByName", siteName));
             var point = selected.Mesh.Find("KDALaunchPoint");
-            // Any vessel on the same body within 10 m of the launch point blocks the launch, since
-            // 100 is 10 squared.
-            foreach (var vessel in FlightGlobals.Vessels)
-                if (vessel != null && vessel.mainBody == selected.Body && (vessel.transform.position - point.position).sqrMagnitude < 100f)
+            // Any vessel of the game on the same body within 10 m of the launch point blocks the
+            // launch, since 100 is 10 squared. The editor holds no live vessels, so the saved ones
+            // are read.
+            foreach (var vessel in HighLogic.CurrentGame.flightState.protoVessels)
+                if (vessel != null && FlightGlobals.Bodies[vessel.orbitSnapShot.ReferenceBodyIndex] == selected.Body && ((Vector3)selected.Body.GetWorldSurfacePosition(vessel.latitude, vessel.longitude, vessel.altitude) - point.position).sqrMagnitude < 100f)
                 { message = "Move the vehicle parked in the driveway before launching."; return false; }
 
             Directory.CreateDirectory(SessionDirectory);

@@ -122,11 +122,12 @@ public sealed class RaceCorneringGuard {
 // decaying pathway bias allowed by already-announced excess angular error.
 public sealed class RaceRecoveryBlend {
     double balance,output;
+    bool released;
     public double Bias { get; private set; }
     public bool Blending { get; private set; }
     static double Clamp(double v,double cap){return Math.Max(-cap,Math.Min(cap,v));}
     static double Approach(double v,double target,double dt,double tau){return v+(target-v)*(1-Math.Exp(-dt/tau));}
-    public void Reset(){Bias=balance=output=0;Blending=false;}
+    public void Reset(){Bias=balance=output=0;Blending=released=false;}
 
     // Corrective directions: with a clear slip, countersteer opposes the slip;
     // otherwise input must follow the angular error.
@@ -146,8 +147,8 @@ public sealed class RaceRecoveryBlend {
         if(active)
         {
             // Balance is stored relative to ordinary steering, so the first output equals the
-            // previous one.
-            if(!Blending){ balance=previous-ordinary;Bias=0;Blending=true; }
+            // previous one, also when recovery returns during a blend-out.
+            if(!Blending||released){ balance=previous-ordinary;Bias=0;Blending=true;released=false; }
             // A shrinking or reversed correction is followed faster than a growing one.
             bool burned=Math.Abs(correction)<Math.Abs(balance)||balance*correction<0;
             balance=Approach(balance,correction,dt,burned?.015:.03);
@@ -169,6 +170,7 @@ public sealed class RaceRecoveryBlend {
         }
         else if(Blending)
         {
+            released=true;
             Bias=Approach(Bias,0,dt,.12);output=Approach(output,ordinary,dt,.08);
             if(Math.Abs(output-ordinary)<.002&&Math.Abs(Bias)<.002){Reset();output=ordinary;}
         }

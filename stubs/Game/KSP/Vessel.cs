@@ -1,5 +1,6 @@
 // Stand-in for the game's vessels and flight globals: Vessel, FlightCtrlState, action groups,
-// CelestialBody, FlightGlobals, Planetarium, TimeWarp. The flight scene has one flat landed ground.
+// CelestialBody, ProtoVessel, FlightGlobals, Planetarium, TimeWarp. The flight scene has one flat landed
+// ground; the body is a sphere whose pole is straight up from it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +33,14 @@ public class ActionGroupList
 public class CelestialBody : MonoBehaviour
 {
     public string bodyName = "Kerbin";
+    public double Radius = 600000;
     public Vector3d position => transform.position;
+    // A point over the sphere at this latitude and longitude (degrees); the y axis is the pole.
+    public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
+    {
+        double la = lat * Math.PI / 180, lo = lon * Math.PI / 180, r = Radius + alt;
+        return position + new Vector3d(r * Math.Cos(la) * Math.Cos(lo), r * Math.Sin(la), r * Math.Cos(la) * Math.Sin(lo));
+    }
 }
 
 public class Vessel : MonoBehaviour
@@ -101,13 +109,27 @@ public class Vessel : MonoBehaviour
     }
 }
 
+public class OrbitSnapshot
+{
+    public int ReferenceBodyIndex;
+}
+
 public class ProtoVessel
 {
     readonly ConfigNode node = new ConfigNode("VESSEL");
     public Guid vesselID;
+    public double latitude, longitude, altitude;
+    public OrbitSnapshot orbitSnapShot = new OrbitSnapshot();
+    // Where the vessel stands on its body, the inverse of GetWorldSurfacePosition.
     public ProtoVessel(Vessel v)
     {
         vesselID = v.id;
+        if (v.mainBody != null)
+        {
+            Vector3d d = (Vector3d)v.transform.position - v.mainBody.position;
+            latitude = Math.Atan2(d.y, Math.Sqrt(d.x * d.x + d.z * d.z)) * 180 / Math.PI; longitude = Math.Atan2(d.z, d.x) * 180 / Math.PI;
+            altitude = d.magnitude - v.mainBody.Radius; orbitSnapShot.ReferenceBodyIndex = FlightGlobals.Bodies.IndexOf(v.mainBody);
+        }
         node.AddValue("pid", v.id.ToString("N")); node.AddValue("name", v.vesselName);
         foreach (Part p in v.parts) { ConfigNode pn = node.AddNode("PART"); pn.AddValue("name", p.partInfo?.name); foreach (PartModule m in p.Modules) m.Save(pn.AddNode("MODULE")); }
     }

@@ -101,6 +101,8 @@ namespace UnityEngine
         {
             // A TextMesh draws through the MeshRenderer that comes with it.
             if (type == typeof(TextMesh) && GetComponent(typeof(MeshRenderer)) == null) AddComponent(typeof(MeshRenderer));
+            // As in Unity, a GameObject holds one renderer: a second is refused.
+            if (typeof(Renderer).IsAssignableFrom(type) && GetComponent(typeof(Renderer)) != null) { Debug.LogError("Can't add " + type.Name + " to " + name + ": it already has a renderer"); return null; }
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this; c.name = name;
             components.Add(c);
