@@ -104,7 +104,7 @@ public class CrewTests
         Assert.Equal(CameraManager.CameraMode.Flight, CameraManager.Instance.currentCameraMode);
     }
 
-    // C6: the seated kerbal's clone shows on the seat with the flight camera, not in IVA; the portrait camera draws the kerbal without the helmet the game took off.
+    // C6: the seated kerbal's clone shows on the seat with the flight camera, not in IVA; the portrait camera draws the kerbal without the helmet the game took off, nor a part hidden on it.
     [Fact]
     public void SeatedKerbalVisualAndPortrait()
     {
@@ -124,6 +124,8 @@ public class CrewTests
         Assert.DoesNotContain(helmet, jeb.kerbalCam.Drawn);
         Assert.True(helmet.enabled);
         Assert.False(clone.Find("helmet").GetComponent<Renderer>().enabled);
+        body.enabled = false; Host.Frames(1);
+        Assert.DoesNotContain(body, jeb.kerbalCam.Drawn);
 
         Host.Event(Driver.part, "Enter driver view");
         Assert.False(clone.gameObject.activeSelf);

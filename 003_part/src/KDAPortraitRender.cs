@@ -31,14 +31,15 @@ public sealed class KDAPortraitRender : MonoBehaviour
             meshes = Crew.GetComponentsInChildren<Renderer>(true);
             enabledBefore = new bool[meshes.Length];
         }
-        // Remember each renderer's state and hide the helmet unless it is shown.
+        // Remember each renderer's state and hide the helmet unless it is shown; a hidden renderer
+        // stays hidden.
         for (int i = 0; i < meshes.Length; ++i)
             if (meshes[i] != null)
             {
                 // States are captured every frame just before changing them, so OnPostRender
                 // restores exactly what this pass altered.
                 enabledBefore[i] = meshes[i].enabled;
-                meshes[i].enabled = !AlveVoVisual.IsHelmet(meshes[i].transform, Crew.transform) || Crew.showHelmet;
+                meshes[i].enabled = enabledBefore[i] && (!AlveVoVisual.IsHelmet(meshes[i].transform, Crew.transform) || Crew.showHelmet);
             }
     }
 
