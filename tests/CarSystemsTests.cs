@@ -120,7 +120,10 @@ public class CarSystemsTests
         Host.ActionGroup(KSPActionGroup.Light);
         Assert.Equal(0, lights.ActiveLights);
 
-        (int, int) Blink() { int l = 0, r = 0; for (int i = 0; i < 40; i++) { Host.Frames(1); l += lamp[1].enabled ? 1 : 0; r += lamp[2].enabled ? 1 : 0; } return (l, r); }
+        // Lit 0.44 s of each 0.8 s: 22 of 40 frames, give or take the frame that the float clock
+        // puts on an edge.
+        int Lit(int n) => Math.Abs(n - 22) <= 1 ? 22 : n;
+        (int, int) Blink() { int l = 0, r = 0; for (int i = 0; i < 40; i++) { Host.Frames(1); l += lamp[1].enabled ? 1 : 0; r += lamp[2].enabled ? 1 : 0; } return (Lit(l), Lit(r)); }
         Host.Event(body, "Left indicator");
         Assert.Equal((22, 0), Blink());
         Host.Event(body, "Right indicator");
