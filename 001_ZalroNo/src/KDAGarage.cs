@@ -55,7 +55,7 @@ public sealed partial class KDAGarage : MonoBehaviour {
             var sus = p.FindModuleImplementing<KDASuspension>();
             if (sus == null) continue;
             // A part counts as front when it lies on the positive local y side of the body.
-            // PreviewStance uses the same test.
+            // UpdatePreview uses the same test.
             bool front = body.transform.InverseTransformPoint(p.transform.position).y > 0;
             var link = p.FindModuleImplementing<KDAAxle>();
             if (link != null) links.Add(link);
@@ -246,31 +246,31 @@ public sealed partial class KDAGarage : MonoBehaviour {
             return;
         }
         float front = 0, rear = 0;
-        int af = 0, ar = 0;
+        int frontParts = 0, rearParts = 0;
         foreach (var p in body.children) {
             if (p.FindModuleImplementing<KDASuspension>() == null) continue;
             float y = body.transform.InverseTransformPoint(p.transform.position).y;
-            if (y > 0) { front += y; af++; }
-            else { rear += y; ar++; }
+            if (y > 0) { front += y; frontParts++; }
+            else { rear += y; rearParts++; }
         }
         // Both axles need at least one suspension part; otherwise there is no line to fit.
-        if (af == 0 || ar == 0) return;
-        front /= af; rear /= ar;
+        if (frontParts == 0 || rearParts == 0) return;
+        front /= frontParts; rear /= rearParts;
         float span = front - rear;
         // Axles closer than 0.1 m would make the slope blow up, so the pose is left as it was.
         if (span < 0.1f) return;
-        float mh = DisplayedSuspensionValue(true, "rideHeightMm") * 0.001f;
-        float mr = DisplayedSuspensionValue(false, "rideHeightMm") * 0.001f;
+        float frontHeight = DisplayedSuspensionValue(true, "rideHeightMm") * 0.001f;
+        float rearHeight = DisplayedSuspensionValue(false, "rideHeightMm") * 0.001f;
         // Worked example: front wheels average y = 1.2 and rear y = -1.3 give span 2.5. Front ride
-        // height 120 mm and rear 100 mm give slope 0.02 / 2.5 = 0.008. The rear heave is then 0.1
+        // height 120 mm and rear 100 mm give slope 0.02 / 2.5 = 0.008. The heave is then 0.1
         // + 0.008 * 1.3 = 0.1104 m (110.4 mm), and the pitch is about -0.46 degrees.
-        float slope = (mh - mr) / span;
+        float slope = (frontHeight - rearHeight) / span;
         // This is the height of the line through both axle heights, taken at the body origin (y =
         // 0), so the model pivots about that point.
-        float rearHeave = mr - slope * rear;
-        PreviewHeaveMm = rearHeave * 1000f;
+        float heave = rearHeight - slope * rear;
+        PreviewHeaveMm = heave * 1000f;
         PreviewPitchDegrees = -Mathf.Atan(slope) * Mathf.Rad2Deg;
-        model.localPosition = modelPosition + new Vector3(0f, 0f, -rearHeave);
+        model.localPosition = modelPosition + new Vector3(0f, 0f, -heave);
         model.localRotation = Quaternion.AngleAxis(PreviewPitchDegrees, Vector3.right) * modelRotation;
         UpdateTravelPreview();
     }
