@@ -74,14 +74,14 @@ public sealed partial class KDAGarage : MonoBehaviour {
                 float value = Convert.ToSingle(f.GetValue(s));
                 // Parts on the same axle share one Setting with a Target per part. Original keeps
                 // the first part's value, and a later part that differs marks it Mixed.
-                var old = Find(front, n);
+                var setting = Find(front, n);
                 var r = f.uiControlEditor as UI_FloatRange;
-                if (old == null) {
-                    old = new Setting{Name=n,Label=n,Unit="",Help="",Front=front,Value=value,Original=value,Text=Number(value),
+                if (setting == null) {
+                    setting = new Setting{Name=n,Label=n,Unit="",Help="",Front=front,Value=value,Original=value,Text=Number(value),
                         Min=r==null?0f:r.minValue,Max=r==null?2f:r.maxValue,Step=r==null?1f:r.stepIncrement,Integer=n=="suspensionKit"};
-                    settings.Add(old);
-                } else if (Mathf.Abs(old.Original - value)>.0001f) old.Mixed = true;
-                old.Targets.Add(new Target{Module=s,Field=f});
+                    settings.Add(setting);
+                } else if (Mathf.Abs(setting.Original - value)>.0001f) setting.Mixed = true;
+                setting.Targets.Add(new Target{Module=s,Field=f});
             }
             // This rest position is the zero every preview pose is offset from.
             var pivot=p.FindModelTransform("suspensionPivot"); if(pivot!=null) wheelPreviewPositions[pivot]=pivot.localPosition;
@@ -234,15 +234,15 @@ public sealed partial class KDAGarage : MonoBehaviour {
         get {
             for(int axle=0;axle<2;axle++){bool front=axle==0;
                 if(DraftValue(front,"suspensionKit")==0f)continue;
-                float tr=DraftTravel(front);float z=(float)LongTravelCore.StaticDepth(DraftLoad(front),DraftValue(front,"springRateNmm"),tr);
+                float tr=DraftTravel(front);float sag=(float)LongTravelCore.StaticDepth(DraftLoad(front),DraftValue(front,"springRateNmm"),tr);
                 // Flags a static depth of 80% of travel or more, e.g. 0.25 sag on 0.3 travel
                 // (limit 0.24).
-                if(z>=tr*.8f)return (front?"Front":"Rear")+": too little bump travel; use a stronger spring.";
+                if(sag>=tr*.8f)return (front?"Front":"Rear")+": too little bump travel; use a stronger spring.";
                 // Track extension is in millimetres and is converted to metres here, as is ride
                 // height below.
                 float reach=(float)LongTravelCore.ArmLength(tr)+DraftValue(front,"trackExtensionMm")*.001f;
                 float rest=DraftValue(front,"rideHeightMm")*.001f;
-                if(rest+z>reach*.96f)return (front?"Front":"Rear")+": full droop exceeds arm reach; reduce height or add track width.";
+                if(rest+sag>reach*.96f)return (front?"Front":"Rear")+": full droop exceeds arm reach; reduce height or add track width.";
             }
             // An empty string means both axles passed.
             return "";
