@@ -28,7 +28,7 @@ public sealed partial class KDAGarage : MonoBehaviour
             return;
         }
         double mass = 0, sprung = 0;
-        Vector3 mom = Vector3.zero;
+        Vector3 massMoment = Vector3.zero;
         float frontY = 0, rearY = 0;
         // Start values make the first wheel on each axle set both track edges.
         float fl = float.MaxValue, fr = float.MinValue, rl = float.MaxValue, rr = float.MinValue;
@@ -39,11 +39,11 @@ public sealed partial class KDAGarage : MonoBehaviour
             if (p == null) continue;
             double m = Math.Max(0, p.mass + p.GetResourceMass());
             mass += m;
-            mom += body.transform.InverseTransformPoint(p.transform.TransformPoint(p.CoMOffset)) * (float)m;
+            massMoment += body.transform.InverseTransformPoint(p.transform.TransformPoint(p.CoMOffset)) * (float)m;
             if (p.FindModuleImplementing<KDASuspension>() == null) sprung += m;
         }
         if (mass <= 0) { analysisIssue = "No usable craft mass."; return; }
-        Vector3 craftCg = mom / (float)mass;
+        Vector3 craftCg = massMoment / (float)mass;
         foreach (Part p in body.children)
         {
             KDASuspension sus = p.FindModuleImplementing<KDASuspension>();
@@ -78,8 +78,8 @@ public sealed partial class KDAGarage : MonoBehaviour
         foreach (bool front in new[] { true, false })
             if (DraftValue(front, "suspensionKit") > 0)
             {
-                double st = LongTravelCore.StaticDepth(DraftLoad(front), DraftValue(front, "springRateNmm"), DraftTravel(front));
-                double lat = LongTravelCore.Lateral(DraftTravel(front), DraftValue(front, "rideHeightMm"), st, st, DraftValue(front, "trackExtensionMm"));
+                double sag = LongTravelCore.StaticDepth(DraftLoad(front), DraftValue(front, "springRateNmm"), DraftTravel(front));
+                double lat = LongTravelCore.Lateral(DraftTravel(front), DraftValue(front, "rideHeightMm"), sag, sag, DraftValue(front, "trackExtensionMm"));
                 if (front) frontTrack += 2 * lat; else rearTrack += 2 * lat;
             }
         if (wheelbase < .2 || frontTrack < .2 || rearTrack < .2) { analysisIssue = "Wheel geometry is incomplete."; return; }
@@ -129,15 +129,15 @@ public sealed partial class KDAGarage : MonoBehaviour
             if (m.GetValue("name") != "KDAEngine") continue;
             ConfigNode curve = m.GetNode("engineTorqueCurve");
             if (curve == null || e == null) continue;
-            SortedDictionary<double, double> rpms = ReadRatingCurve(curve);
+            SortedDictionary<double, double> torquePoints = ReadRatingCurve(curve);
             // Interpolation needs at least two curve points; otherwise the next KDAEngine module
             // is tried.
-            if (rpms.Count < 2) continue;
-            var core = new ZalroNo.EngineCore { CurveRpm = new double[rpms.Count], CurveTorque = new double[rpms.Count] };
-            int n = 0; foreach (var p in rpms) { core.CurveRpm[n] = p.Key; core.CurveTorque[n++] = p.Value; }
-            SortedDictionary<double, double> bst = ReadRatingCurve(m.GetNode("importedBoostCurve"));
-            core.BoostRpm = new double[bst.Count]; core.BoostGauge = new double[bst.Count]; n = 0;
-            foreach (var p in bst) { core.BoostRpm[n] = p.Key; core.BoostGauge[n++] = p.Value; }
+            if (torquePoints.Count < 2) continue;
+            var core = new ZalroNo.EngineCore { CurveRpm = new double[torquePoints.Count], CurveTorque = new double[torquePoints.Count] };
+            int n = 0; foreach (var p in torquePoints) { core.CurveRpm[n] = p.Key; core.CurveTorque[n++] = p.Value; }
+            SortedDictionary<double, double> boostPoints = ReadRatingCurve(m.GetNode("importedBoostCurve"));
+            core.BoostRpm = new double[boostPoints.Count]; core.BoostGauge = new double[boostPoints.Count]; n = 0;
+            foreach (var p in boostPoints) { core.BoostRpm[n] = p.Key; core.BoostGauge[n++] = p.Value; }
             // Boost is capped at 8 bar with imported calibration and at 2 bar without.
             core.LimitRpm = e.referenceRpm; core.MaxBoost = ZalroNo.EngineCore.Clamp(e.maxBoostBar, 0, e.importedBoostCalibration ? 8 : 2);
             core.ImportedPeakBoost = e.importedPeakBoostBar; core.BoostTorqueGain = e.boostTorqueGain; core.BoostStartRpm = e.boostStartRpm; core.BoostFullRpm = e.boostFullRpm;
@@ -262,17 +262,17 @@ public sealed partial class KDAGarage : MonoBehaviour
         // invalid.
         float yMax = (float)Math.Max(.5, one.Valid ? one.Degrees * 1.7 : 2);
         Rect g = new Rect(1094, 296, 308, 188); Axes(g, yMax, "Body roll (degrees)", "0                    lateral acceleration                    1.5 g");
-        bool dd = false; Vector2 prev = Vector2.zero;
+        bool hasPrevious = false; Vector2 prev = Vector2.zero;
         // 76 samples from 0 to 1.5 g in 0.02 g steps.
         for (int i = 0; i <= 75; i++)
         {
             double ay = i * .02;
             var point = GarageRollCore.Estimate(rollInput, ay);
-            // Clearing dd breaks the line, so invalid points leave a gap instead of a joining
-            // segment.
-            if (!point.Valid) { dd = false; continue; }
+            // Clearing hasPrevious breaks the line, so invalid points leave a gap instead of a
+            // joining segment.
+            if (!point.Valid) { hasPrevious = false; continue; }
             Vector2 q = new Vector2(g.x + (float)(ay / 1.5) * g.width, g.yMax - (float)point.Degrees / yMax * g.height);
-            if (dd) Line(prev, q, Accent, 2f); prev = q; dd = true;
+            if (hasPrevious) Line(prev, q, Accent, 2f); prev = q; hasPrevious = true;
         }
         GUI.Label(new Rect(1094, 517, 310, 28), one.Valid ? "At 1 g: " + one.Degrees.ToString("0.00") + " deg" : "At 1 g: outside model limits", label);
         GUI.Label(new Rect(1094, 550, 310, 28), "CG above contact plane: " + cgHeight.ToString("0.000") + " m", small);
