@@ -33,12 +33,12 @@ public sealed partial class KDAGarage : MonoBehaviour
                 if (craft == null || !ShipConstruction.AllPartsFound(craft, ref missing)) throw new IOException("Prebuild requires missing parts: " + missing);
                 string folder = ShipConstruction.GetCurrentGameShipsPathFor(EditorDriver.editorFacility);
                 Directory.CreateDirectory(folder);
-                string name = craft.GetValue("ship") ?? entry.Body.title, stem = KDAEditorCraftNames.SaveStem(name, '_', true, folder), part = Path.Combine(folder, stem + ".craft");
+                string name = craft.GetValue("ship") ?? entry.Body.title, stem = KDAEditorCraftNames.SaveStem(name, '_', true, folder), path = Path.Combine(folder, stem + ".craft");
                 // Numbering starts at 2, so if "Car.craft" exists, the next names tried are "Car
                 // (2).craft" and then "Car (3).craft".
-                for (int i = 2; File.Exists(part); i++) part = Path.Combine(folder, stem + " (" + i + ").craft");
-                if (!craft.Save(part)) throw new IOException("Prebuilt craft could not be saved.");
-                source = part;
+                for (int i = 2; File.Exists(path); i++) path = Path.Combine(folder, stem + " (" + i + ").craft");
+                if (!craft.Save(path)) throw new IOException("Prebuilt craft could not be saved.");
+                source = path;
                 status = entry.Template != null ? "Complete car created from its supplied template." : approximate ? "Chassis created. Door position is approximate; check it and add a seat." : "Chassis created. Check the door marker and add a seat.";
             }
             ConfigNode selected = ConfigNode.Load(source);
@@ -76,41 +76,41 @@ public sealed partial class KDAGarage : MonoBehaviour
         ConfigNode craft = new ConfigNode(); craft.AddValue("ship", bodyInfo.title); craft.AddValue("version", VersioningBase.GetVersionString()); craft.AddValue("type", EditorDriver.editorFacility.ToString()); craft.AddValue("size", "2,2,5"); craft.AddValue("vesselType", "Rover");
         Quaternion flat = Quaternion.Euler(90f, 0f, 0f);
         Vector3 root = new Vector3(0f, 2.0f, 0f);
-        ConfigNode body = PrebuildPart(craft, bodyInfo.name, 100, root, flat, Vector3.zero, flat, -1);
+        ConfigNode bodyNode = PrebuildPart(craft, bodyInfo.name, 100, root, flat, Vector3.zero, flat, -1);
         // Wheels are found by naming convention. For "foo-body", the 5-character suffix is dropped
         // and "foo-FL" through "foo-RR" are looked up.
         string wheelPrefix = bodyInfo.name.EndsWith("-body", StringComparison.Ordinal) ? bodyInfo.name.Substring(0, bodyInfo.name.Length - 5) : bodyInfo.name;
-        body.AddValue("mass", bodyInfo.partPrefab.mass.ToString("R", CultureInfo.InvariantCulture));
-        int id = 101; float halfLength = 0.0f;
+        bodyNode.AddValue("mass", bodyInfo.partPrefab.mass.ToString("R", CultureInfo.InvariantCulture));
+        int id = 101; float halfWidth = 0.0f;
         foreach (string corner in new[] { "FL", "FR", "RL", "RR" }) {
             AttachNode node = bodyInfo.partPrefab.attachNodes.Find(n => n.id == corner);
             AvailablePart wheel = PartLoader.getPartInfoByName(wheelPrefix + "-" + corner);
             // All four corners are required. A missing node or wheel part aborts the whole
             // chassis.
             if (node == null || wheel == null) throw new IOException("Missing wheel or attachment node " + corner + ". This package cannot be prebuilt safely.");
-            // halfLength ends as the largest |x| over the wheel nodes. Wheels with negative x are
+            // halfWidth ends as the largest |x| over the wheel nodes. Wheels with negative x are
             // turned 180° about Y.
-            Vector3 pos = node.position; halfLength = Mathf.Max(halfLength, Mathf.Abs(pos.x)); bool right = pos.x < 0f;
+            Vector3 pos = node.position; halfWidth = Mathf.Max(halfWidth, Mathf.Abs(pos.x)); bool right = pos.x < 0f;
             Quaternion relative = right ? new Quaternion(0f, 1f, 0f, 0f) : Quaternion.identity;
             string wheelKey = wheel.name + "_" + id;
             // id is used and then incremented, so wheelKey, built just above from the same id,
             // matches the key this part is given. Wheels become 101 to 104, which leaves 105 for
             // the door marker.
             ConfigNode wheelPart = PrebuildPart(craft, wheel.name, id++, root + flat * pos, relative, pos, Quaternion.Inverse(flat) * relative, 0);
-            wheelPart.AddValue("mass", wheel.partPrefab.mass.ToString("R", CultureInfo.InvariantCulture)); body.AddValue("link", wheelKey); body.AddValue("attN", corner + "," + wheelKey); wheelPart.AddValue("attN", "top," + bodyInfo.name + "_100");
+            wheelPart.AddValue("mass", wheel.partPrefab.mass.ToString("R", CultureInfo.InvariantCulture)); bodyNode.AddValue("link", wheelKey); bodyNode.AddValue("attN", corner + "," + wheelKey); wheelPart.AddValue("attN", "top," + bodyInfo.name + "_100");
         }
         // This default lies 0.12 outside the widest wheel node on the negative-x side, and is
         // marked approximate until a mesh or metadata gives a better position.
-        Vector3 door = new Vector3(-halfLength - 0.12f, 0f, -0.45f); approximate = true;
+        Vector3 door = new Vector3(-halfWidth - 0.12f, 0f, -0.45f); approximate = true;
         foreach (MeshFilter filter in bodyInfo.partPrefab.GetComponentsInChildren<MeshFilter>(true)) {
             string name = filter.name.ToLowerInvariant();
             if (!name.Contains("door") || name.Contains("handle") || name.Contains("hinge") || filter.sharedMesh == null) continue;
             Vector3 center = bodyInfo.partPrefab.transform.InverseTransformPoint(filter.transform.TransformPoint(filter.sharedMesh.bounds.center));
-            if (Mathf.Abs(center.x) < halfLength * 0.5f || center.x > 0f) continue;
+            if (Mathf.Abs(center.x) < halfWidth * 0.5f || center.x > 0f) continue;
             // A door mesh counts only if its centre lies on the negative-x side and at least half
-            // of halfLength out. It is pushed outward to clear the body, for example with
-            // halfLength 0.9 and centre x -0.8 the result is -max(1.02, 0.85) = -1.02.
-            door = center; door.x = -Mathf.Max(halfLength + 0.12f, Mathf.Abs(center.x) + 0.05f); approximate = false; break;
+            // of halfWidth out. It is pushed outward to clear the body, for example with
+            // halfWidth 0.9 and centre x -0.8 the result is -max(1.02, 0.85) = -1.02.
+            door = center; door.x = -Mathf.Max(halfWidth + 0.12f, Mathf.Abs(center.x) + 0.05f); approximate = false; break;
         }
         foreach (ConfigNode meta in GameDatabase.Instance.GetConfigNodes("KDA_PREBUILD"))
             if (meta.GetValue("part") == bodyInfo.name && meta.HasValue("doorPosition")) { door = ParsePosition(meta.GetValue("doorPosition")); if (float.IsNaN(door.x) || float.IsInfinity(door.x) || float.IsNaN(door.y) || float.IsInfinity(door.y) || float.IsNaN(door.z) || float.IsInfinity(door.z) || Mathf.Abs(door.x) < 0.05f) throw new IOException("Invalid door position in package prebuild metadata."); approximate = false; break; }
@@ -119,7 +119,7 @@ public sealed partial class KDAGarage : MonoBehaviour
         // flat rotation as the body.
         Vector3 outward = flat * (door.x < 0f ? Vector3.left : Vector3.right);
         Quaternion direction = Quaternion.LookRotation(outward, Vector3.up); string markerKey = "kda-doorway-marker_" + id;
-        body.AddValue("link", markerKey);
+        bodyNode.AddValue("link", markerKey);
         ConfigNode marker = PrebuildPart(craft, "kda-doorway-marker", id, root + flat * door, direction, door, Quaternion.Inverse(flat) * direction, 0);
         marker.AddValue("mass", PartLoader.getPartInfoByName("kda-doorway-marker").partPrefab.mass.ToString("R", CultureInfo.InvariantCulture));
         // The marker is surface-attached to the body rather than node-attached like the wheels.
