@@ -52,7 +52,7 @@ EditorPartListFilter<AvailablePart> garageFilter;Target exhaustTarget;int exhaus
 GarageRollCore.Input rollInput;float assumedRollAxis;double carMass,cgHeight,frontTrack,rearTrack,wheelbase,frontWeight,peakKw,peakTorque;ZalroNo.EngineCore ratingSource;
 ScriptableObject gradeProfile,gradeSettings;Component gradeVolume;GameObject gradeObject;
 
-void Graphs(){bool front=graphAxle==0;float spring=DraftValue(front,"springRateNmm"),travel=DraftTravel(front);bool kit=DraftValue(front,"suspensionKit")>0;
+void DrawSpringGraph(){bool front=graphAxle==0;float spring=DraftValue(front,"springRateNmm"),travel=DraftTravel(front);bool kit=DraftValue(front,"suspensionKit")>0;
 // The scale is the full-travel spring force plus the bump-stop peak, so the curve stays inside the
 // box. The floor of 1 keeps the divide below safe when the spring rate is zero.
 Rect r=new Rect(1094,226,308,142);float max=Mathf.Max(1,spring*travel*(kit?1+.5f*DraftValue(front,"bumpStopStrength"):1));

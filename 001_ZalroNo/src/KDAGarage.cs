@@ -449,7 +449,7 @@ public sealed partial class KDAGarage : MonoBehaviour {
         if (Button(new Rect(1094, 147, 150, 32), "FRONT", graphAxle == 0)) graphAxle = 0;
         if (Button(new Rect(1252, 147, 150, 32), "REAR", graphAxle == 1)) graphAxle = 1;
         if (graphPage == 2) { DrawDampingGraphs(); return; }
-        Graphs();
+        DrawSpringGraph();
         GUI.Label(new Rect(1094, 684, 310, 25), "Wheel travel: " + (DraftTravel(graphAxle == 0) * 1000).ToString("0") + " mm", label);
         GUI.Label(new Rect(1094, 714, 310, 67), "Stance is a model preview. Curves describe the current spring and damping model; they are not a measured roll or handling prediction.", small);
     }
