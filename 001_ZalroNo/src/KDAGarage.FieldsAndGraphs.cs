@@ -67,7 +67,7 @@ GUI.Label(new Rect(1094,554,308,97),"Spring = support as the wheel compresses.\n
 
 void DrawDampingGraphs(){bool front=graphAxle==0;bool kit=DraftValue(front,"suspensionKit")>0;float travel=DraftTravel(front);float staticDepth=(float)LongTravelCore.StaticDepth(DraftLoad(front),DraftValue(front,"springRateNmm"),travel);
 GUI.Label(new Rect(1094,191,308,28),"DAMPER FORCE / ONE WHEEL",sectionStyle);GUI.Label(new Rect(1094,221,308,33),"Higher force = more resistance to wheel movement.",small);
-// Position gain only applies with the kit (see DampingGainPreview), so the stroke controls are
+// Position gain only applies with the kit (see DampingForcePreview), so the stroke controls are
 // disabled without it. AT REST jumps to the parked sag fraction.
 GUI.Label(new Rect(1094,261,210,23),kit?"Compressed: "+(graphStroke*100).ToString("0")+"% of travel":"Standard: no position gain",small);bool enabled=GUI.enabled;GUI.enabled=enabled&&kit;if(Button(new Rect(1313,257,89,28),"AT REST",false))graphStroke=Mathf.Clamp01(staticDepth/travel);
 graphStroke=GUI.HorizontalSlider(new Rect(1094,293,308,13),graphStroke,0,1);GUI.enabled=enabled;GUI.Label(new Rect(1094,316,308,23),"Test wheel speed: "+(graphDamperSpeed*1000).ToString("0")+" mm/s",small);
