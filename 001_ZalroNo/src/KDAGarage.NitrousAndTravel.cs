@@ -28,7 +28,7 @@ public sealed partial class KDAGarage : MonoBehaviour {
         if (key == KeyCode.Escape) { pickingNitrousKey = false; Event.current.Use(); return true; }
         // In Unity's KeyCode, values from 323 up are mouse and joystick buttons. Only lower codes
         // are stored, so a mouse click never becomes the binding.
-        if (key != KeyCode.None && (int)key < 323) {
+        if (key != KeyCode.None && key < KeyCode.Mouse0) {
             var s = Find(false, "nitrousKey");
             if (s != null) Set(s, (int)key, true);
             pickingNitrousKey = false;
