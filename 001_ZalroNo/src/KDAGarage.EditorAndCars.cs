@@ -171,7 +171,7 @@ public sealed partial class KDAGarage : MonoBehaviour
     public bool SelectTuningCamera(TuningCamera next)
     {
         // 0–5 are the six presets drawn by DrawTuningCameras and mapped by TuningCameraOffset.
-        if (!open || view != GarageView.Tune || loadingCar || ModalOpen || body == null || (int)next < 0 || (int)next > 5) return false;
+        if (!open || view != GarageView.Tune || loadingCar || ModalOpen || body == null || next < TuningCamera.ThreeQuarter || next > TuningCamera.Top) return false;
         tuningCamera = (int)next;
         FrameCar();
         return true;
