@@ -308,7 +308,7 @@ public sealed partial class KDAGarage : MonoBehaviour {
             var rect = CarRect;
             // In Build view stock input is allowed only in the car area minus 108 px at the top
             // and 62 px at the bottom. Every other garage state blocks it.
-            return !new Rect(rect.x, CarRect.y + 108f, CarRect.width, CarRect.height - 170f).Contains(mouse);
+            return !new Rect(rect.x, rect.y + 108f, rect.width, rect.height - 170f).Contains(mouse);
         }
         return true;
     }
