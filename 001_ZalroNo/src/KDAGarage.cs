@@ -1,315 +1,500 @@
 using System;
+using System.Globalization;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
-using ModuleWheels;
-using ZalroNo;
+using KSP.UI.Screens;
 
-[KSPAddon(KSPAddon.Startup.EditorAny, false)]
 public sealed partial class KDAGarage : MonoBehaviour {
-    private const string LockName = "KDA.Garage";
-    public const float TravelMm = 160f;
+    public static KDAGarage Instance { get; private set; }
+    void Awake() { Instance = this; }
+    public bool IsOpen { get { return open; } }
+    public void ReportWorldStatus(string text) { status = text; }
+    public Part Body { get { return body; } }
+    public int DrawFrames { get; private set; }
 
-    private bool pickingNitrousKey;
-    private int travelAxle;
-    private int travelPose;
+    private Part FindBody() {
+        if (EditorLogic.fetch == null || EditorLogic.fetch.ship == null) return null;
+        // The first part carrying a KDAEngine is taken as the car body.
+        foreach (Part p in EditorLogic.fetch.ship.parts)
+            if (p != null && p.FindModuleImplementing<KDAEngine>() != null) return p;
+        return null;
+    }
 
-    private void BindNitrous() {
+    public bool Open() {
+        if (!HighLogic.LoadedSceneIsEditor || EditorLogic.fetch == null) return false;
+        // Reopening closes first so the model pose and input lock are restored before rebinding.
+        if (open) Close();
+        stockPresentation = false;
+        BindCraft();
+        open = true;
+        section = graphAxle = 0;
+        scroll = Vector2.zero;
+        OpenEditor();
+        UpdatePreview();
+        FrameCar();
+        return true;
+    }
+
+    private void BindCraft() {
+        RestoreTravelPreview();
+        if (model != null) { model.localPosition = modelPosition; model.localRotation = modelRotation; }
+        body = FindBody();
+        model = null;
+        PreviewHeaveMm = PreviewPitchDegrees = 0f;
+        ship = EditorLogic.fetch.ship;
+        partCount = ship.parts.Count;
+        settings.Clear();
+        links.Clear();
+        statsBody = null;
+        BindExhaust();
+        BindExtraTuning();
+        BindNitrous();
         if (body == null) return;
-        var engine = body.FindModuleImplementing<KDAEngine>(); if (engine == null) return;
-        AddExtra(engine, "nitrousKit", "Nitrous kit", "", 0f, 1f, 1f, "Installs canister and feed. Check emissions rules first.");
-        AddExtra(engine, "nitrousShotHp", "Shot size", "hp", 25f, 300f, 25f, "Added crank horsepower while spraying.");
-        AddExtra(engine, "nitrousBottle", "Bottle size", "", 0f, 2f, 1f, "Small about 3s, medium about 6s, large about 12s at default shot.");
-        AddExtra(engine, "nitrousKey", "Activation key", "", 0f, 329f, 1f, "");
-        foreach (string n in new[] { "nitrousKit", "nitrousBottle", "nitrousKey" }) { var s = Find(false, n); if (s != null) s.Integer = true; }
-        pickingNitrousKey = false;
-    }
-    private bool CaptureNitrousKey() {
-        if (!pickingNitrousKey || view != GarageView.Tune || section != 6 || Event.current.type != EventType.KeyDown) return false;
-        var key = Event.current.keyCode;
-        if (key == KeyCode.Escape) { pickingNitrousKey = false; Event.current.Use(); return true; }
-        // In Unity's KeyCode, values from 323 up are mouse and joystick buttons. Only lower codes
-        // are stored, so a mouse click never becomes the binding.
-        if (key != KeyCode.None && (int)key < 323) {
-            var s = Find(false, "nitrousKey");
-            if (s != null) Set(s, (int)key, true);
-            pickingNitrousKey = false;
-            Event.current.Use(); return true;
-        }
-        // An unaccepted key leaves the picker waiting and the event unconsumed.
-        return false;
-    }
-    private void DrawNitrous() {
-        GUI.BeginGroup(new Rect(24f, 310f, 406f, 474f));
-        GUI.Label(new Rect(4f, 0f, 375f, 28f), "RECHARGING NITROUS", sectionStyle);
-        var kit = Find(false, "nitrousKit"); var bottle = Find(false, "nitrousBottle"); var shot = Find(false, "nitrousShotHp"); var key = Find(false, "nitrousKey");
-        if (kit == null || bottle == null || shot == null || key == null) { GUI.EndGroup(); return; }
-        for (int i = 0; i < 2; i++) if (Button(new Rect(4f + i * 190f, 35f, 180f, 36f), i == 0 ? "OFF" : "INSTALLED", (int)kit.Value == i)) Set(kit, i, true);
-        Row(shot, 84f);
-        GUI.Label(new Rect(4f, 182f, 375f, 25f), "BOTTLE SIZE", sectionStyle);
-        string[] sizes = { "SMALL", "MEDIUM", "LARGE" };
-        for (int i = 0; i < 3; i++) if (Button(new Rect(4f + i * 126f, 215f, 118f, 36f), sizes[i], (int)bottle.Value == i)) Set(bottle, i, true);
-        // Capacity is scaled so that a 100 hp shot sprays for exactly Capacity seconds; 50 hp
-        // doubles that and 200 hp halves it. The floor of 25 keeps the divisor at the slider
-        // minimum.
-        double duration = NitrousCore.Capacity((int)bottle.Value) * 100.0 / Mathf.Max(25f, shot.Value);
-        GUI.Label(new Rect(4f, 259f, 375f, 43f), "About " + duration.ToString("0.#") + " seconds of spray at this shot size.", small);
-        if (Button(new Rect(4f, 304f, 370f, 37f), pickingNitrousKey ? "PRESS A KEY / ESC TO CANCEL" : "HOLD KEY: " + ((KeyCode)(int)key.Value) + "  /  CHANGE", pickingNitrousKey)) {
-            pickingNitrousKey = !pickingNitrousKey;
-            // Clearing keyboard focus lets the next key press reach CaptureNitrousKey instead of a
-            // focused text field.
-            GUI.FocusControl(""); GUIUtility.keyboardControl = 0;
-        }
-        GUI.Label(new Rect(4f, 352f, 375f, 110f), "Hold while accelerating in Drive above 1500 rpm. Release to recharge. Grounded drifts above 15 km/h recharge 3x faster.\n\nApply, then Save Car. You can also bind the engine's Nitrous (hold key) action in KSP.", small);
-        GUI.EndGroup();
-    }
-
-    private void BindTravelFields() {
-        if (body == null) return;
-        foreach (var p in body.children) {
-            var s = p.FindModuleImplementing<KDASuspension>(); if (s == null) continue;
-            // Front means positive local y relative to the body; a part exactly at y 0 counts as
-            // rear.
-            bool front = body.transform.InverseTransformPoint(p.transform.position).y > 0f;
-            foreach (var n in TravelFields) {
-                var f = s.Fields[n]; if (f == null) continue;
-                float value = Convert.ToSingle(f.GetValue(s));
-                // Parts on the same axle share one Setting with a Target per part. Original keeps
-                // the first part's value, and a later part that differs marks it Mixed.
-                var old = Find(front, n);
-                var r = f.uiControlEditor as UI_FloatRange;
-                if (old == null) {
-                    old = new Setting{Name=n,Label=n,Unit="",Help="",Front=front,Value=value,Original=value,Text=Number(value),
-                        Min=r==null?0f:r.minValue,Max=r==null?2f:r.maxValue,Step=r==null?1f:r.stepIncrement,Integer=n=="suspensionKit"};
-                    settings.Add(old);
-                } else if (Mathf.Abs(old.Original - value)>.0001f) old.Mixed = true;
-                old.Targets.Add(new Target{Module=s,Field=f});
+        foreach (Part p in body.children) {
+            var sus = p.FindModuleImplementing<KDASuspension>();
+            if (sus == null) continue;
+            // A part counts as front when it lies on the positive local y side of the body.
+            // UpdatePreview uses the same test.
+            bool front = body.transform.InverseTransformPoint(p.transform.position).y > 0;
+            var link = p.FindModuleImplementing<KDAAxle>();
+            if (link != null) links.Add(link);
+            for (int i = 0; i < Names.Length; i++) {
+                var f = sus.Fields[Names[i]];
+                var range = f == null ? null : f.uiControlEditor as UI_FloatRange;
+                if (f == null || range == null || !f.guiActiveEditor) continue;
+                // Convert.ToSingle lets integer fields be read as floats.
+                float original = Convert.ToSingle(f.GetValue(sus), CultureInfo.InvariantCulture);
+                var setting = Find(front, Names[i]);
+                if (setting == null) {
+                    setting = new Setting {
+                        Name = Names[i], Label = Labels[i], Unit = Units[i], Help = Help[i],
+                        Front = front, Value = original, Original = original, Min = range.minValue,
+                        Max = range.maxValue, Step = Mathf.Max(0.001f, range.stepIncrement)
+                    };
+                    setting.Text = Number(original);
+                    settings.Add(setting);
+                } else if (Mathf.Abs(setting.Original - original) > 0.00001f) setting.Mixed = true;
+                setting.Targets.Add(new Target { Module = sus, Field = f });
             }
-            // This rest position is the zero every preview pose is offset from.
-            var pivot=p.FindModelTransform("suspensionPivot"); if(pivot!=null) wheelPreviewPositions[pivot]=pivot.localPosition;
         }
-        SetTravelLabels();
+        BindTireGrip();
+        BindTravelFields();
+        model = body.transform.Find("model");
+        if (model != null) { modelPosition = model.localPosition; modelRotation = model.localRotation; }
+        status = settings.Count > 0
+            ? "Preview changes, then Apply to car. Save the craft normally in the editor."
+            : "This car has no supported adjustable suspension.";
+    }
+
+    public void Close() {
+        RestoreTravelPreview();
+        if (carLoadRoutine != null) StopCoroutine(carLoadRoutine);
+        carLoadRoutine = null;
+        loadingCar = false;
+        loadingName = "";
+        if (model != null) { model.localPosition = modelPosition; model.localRotation = modelRotation; }
+        model = null;
+        open = false;
+        PreviewHeaveMm = PreviewPitchDegrees = 0f;
+        CloseEditor();
+        if (locked && EditorLogic.fetch != null) EditorLogic.fetch.Unlock(LockName);
+        locked = false;
+        if (Event.current != null) GUIUtility.keyboardControl = 0;
+        stockPresentation = false;
+        // During teardown the stock presentation is not refreshed.
+        if (!destroying) UpdateStockPresentation();
+    }
+
+    private Setting Find(bool front, string name) {
+        foreach (var setting in settings)
+            if (setting.Front == front && setting.Name == name) return setting;
+        return null;
+    }
+    public float DraftValue(bool front, string name) { var setting = Find(front, name); return setting != null ? setting.Value : 0f; }
+    public bool PreviewValue(bool front, string name, float input) {
+        var setting = Find(front, name);
+        // Values from outside are clamped but not snapped to the step.
+        if (!open || loadingCar || setting == null || float.IsNaN(input) || float.IsInfinity(input)) return false;
+        Set(setting, input, false);
+        UpdatePreview();
+        return true;
+    }
+    private static string Number(float v) { return v.ToString("0.###", CultureInfo.InvariantCulture); }
+    private void Set(Setting s, float input, bool snap) {
+        float value = Mathf.Clamp(input, s.Min, s.Max);
+        // Snaps to the grid that starts at Min, not at zero. With Min 0.2, Step 0.5 and an input
+        // of 1.3, round(2.2) = 2 gives 1.2. The outer clamp keeps a rounded-up value from passing
+        // Max.
+        if (snap) value = Mathf.Clamp(s.Min + Mathf.Round((value - s.Min) / s.Step) * s.Step, s.Min, s.Max);
+        s.Value = value;
+        s.Text = Number(value);
+        s.Edited = true;
+    }
+    public int PendingChanges {
+        get {
+            // All exhaust changes together count as one pending change.
+            int n = ExhaustDirty ? 1 : 0;
+            foreach (var s in settings) if (s.Dirty) ++n;
+            return n;
+        }
+    }
+    public int SettingCount { get { return settings.Count; } }
+    public bool ValidInputs {
+        get { foreach (var s in settings) if (!s.Valid) return false; return TravelSetupIssue.Length == 0; }
+    }
+    public void DiscardPreview() {
+        foreach (var s in settings) { s.Value = s.Original; s.Text = Number(s.Value); s.Edited = false; }
         AdjustTravelDraftRanges();
-    }
-    private void SetTravelLabels() {
-        foreach (var s in settings) switch (s.Name) {
-            case "rideHeightMm":s.Help="Static body height; independent of wheel travel.";break;
-            case "springRateNmm":s.Help="Effective wheel rate; calculator can suggest a value.";break;
-            case "travelMm":s.Label="Total wheel travel";s.Unit="mm";s.Help="Full bump to full droop; separate from ride height.";break;
-            case "targetSagPercent":s.Label="Sag ceiling for spring calculator";s.Unit="%";s.Help="Suggest adds 75% load reserve; actual sag is shown above.";break;
-            case "bumpStopStart":s.Label="Bump stop begins";s.Unit="% travel";s.Help="Progressive resistance beyond this compression.";break;
-            case "bumpStopStrength":s.Label="Bump stop strength";s.Help="Resistance rises smoothly near full bump.";break;
-            case "bypassDamping":s.Label="Position damping gain";s.Help="More damping toward full compression.";break;
-            case "droopDamping":s.Label="Extension limit damping";s.Help="Slows rebound as wheels approach full droop.";break;
-            case "trackExtensionMm":s.Label="Track extension per side";s.Unit="mm";s.Help="Widens the long-travel kit; inspect body clearance.";break;
-        }
-    }
-    private void AdjustTravelDraftRanges() {
-        for(int axle=0;axle<2;axle++){bool front=axle==0; bool kit=DraftValue(front,"suspensionKit")>0f;
-            // Long-travel hardware allows softer springs in finer steps and up to 350 ride height.
-            // Standard hardware keeps the spring at 93.75 or more and the height at 30 or less.
-            var spring=Find(front,"springRateNmm"); if(spring!=null){spring.Min=kit?5f:93.75f;spring.Step=kit?1f:2.5f;}
-            var height=Find(front,"rideHeightMm"); if(height!=null){height.Max=kit?350:30;height.Step=kit?5:2;}
-        }
-    }
-    private float DraftTravel(bool front){return (float)LongTravelCore.Travel((int)DraftValue(front,"suspensionKit"),DraftValue(front,"travelMm"));}
-    private float DraftLoad(bool front){
-        // 2.5 is the fallback load when there is no body or no suspension part on that axle.
-        if(body==null)return 2.5f;
-        foreach(var p in body.children){var s=p.FindModuleImplementing<KDASuspension>();
-            if(s!=null&&body.transform.InverseTransformPoint(p.transform.position).y>0f==front)return s.EditorCornerLoad();}
-        return 2.5f;
-    }
-
-    public bool PreviewHardware(bool front, int mode) {
-        if (!open || loadingCar || body == null || mode < 0 || mode > 2) return false;
-        var hardware = Find(front, "suspensionKit"); if (hardware == null) return false;
-        // Ranges are switched to the new hardware before any preset value below is written.
-        Set(hardware, mode, true); AdjustTravelDraftRanges();
-        if (mode == 0) {
-            var c = body.FindModuleImplementing<KDAController>();
-            // Without a controller, chassis preset 1 is used.
-            var preset = KDACore.Preset(c == null ? 1 : c.chassisMode);
-            DraftSet(front, "springRateNmm", (float)(front ? preset.FrontSpring : preset.RearSpring));
-            DraftSet(front, "rideHeightMm", (float)preset.Height);
-            DraftSet(front, "antiRollRate", (float)(front ? preset.FrontBar : preset.RearBar));
-            DraftSet(front, "bumpDamping", (float)preset.Bump);
-            DraftSet(front, "reboundDamping", (float)preset.Rebound);
-            DraftSet(front, "fastBumpDamping", (float)preset.FastBump);
-            DraftSet(front, "fastReboundDamping", (float)preset.FastRebound);
-        } else {
-            bool desert = mode == 2;
-            DraftSet(front, "travelMm", desert ? 550f : 300f);
-            DraftSet(front, "rideHeightMm", desert ? 180f : 80f); DraftSet(front, "targetSagPercent", desert ? 40f : 35f);
-            DraftSet(front, "trackExtensionMm", desert ? 150f : 0f);
-            DraftSet(front, "bumpStopStart", desert ? 75f : 80f); DraftSet(front, "bumpStopStrength", desert ? 3.5f : 3f);
-            DraftSet(front, "bypassDamping", desert ? 1.7f : 1.0f); DraftSet(front, "droopDamping", 1.0f);
-            DraftSet(front, "antiRollRate", front ? (desert ? 3 : 5) : (desert ? 2 : 3));
-            DraftSet(front, "bumpDamping", .65f); DraftSet(front, "reboundDamping", .9f);
-            DraftSet(front, "fastBumpDamping", .70f); DraftSet(front, "fastReboundDamping", .80f);
-            // The spring is suggested last so it uses the travel and sag ceiling just set.
-            SuggestDraftSpring(front);
-        }
-        travelPose = 0; UpdatePreview(); return true;
-    }
-    private void DraftSet(bool front, string name, float value) { var s=Find(front,name); if(s!=null) Set(s,value,false); }
-    public bool SuggestDraftSpring(bool front) {
-        // No suggestion is made for standard hardware.
-        if (!open || loadingCar || DraftValue(front, "suspensionKit") == 0f) return false;
-        DraftSet(front, "springRateNmm", (float)LongTravelCore.SuggestedSpring(DraftLoad(front), DraftTravel(front), DraftValue(front, "targetSagPercent")));
-        UpdatePreview(); return true;
-    }
-    public void SetTravelPreview(int pose) { travelPose = Mathf.Clamp(pose, 0, 3); UpdatePreview(); }
-    private void RestoreTravelPreview() {
-        // Pivots whose transforms were destroyed are skipped.
-        foreach (var p in wheelPreviewPositions) if (p.Key != null) p.Key.localPosition = p.Value;
-        wheelPreviewPositions.Clear();
-        if (body!=null) foreach (var v in body.FindModulesImplementing<KDASuspensionVisual>()) v.StopGarageRig();
         travelPose = 0;
+        exhaustDraft = exhaustOriginal;
+        status = "Unapplied changes discarded.";
+        UpdatePreview();
     }
-    /// <summary>
-    /// Draft values are shown only in the garage outside Build. Otherwise the value read from the
-    /// parts is shown.
-    /// </summary>
-    private float DisplayedSuspensionValue(bool front,string name){var s=Find(front,name);return s==null?0f:(!stockPresentation && view!=GarageView.Build ? s.Value : s.Original);}
-    private void UpdateStockPresentation(){
-        if(destroying) return;
-        if(!HighLogic.LoadedSceneIsEditor||EditorLogic.fetch==null||EditorLogic.fetch.ship==null){
-            if(stockPresentation){
-                RestoreTravelPreview();
-                if(model!=null){model.localPosition=modelPosition;model.localRotation=modelRotation;}
-                model=null;
-                stockPresentation=false;
+    public bool ApplyPreview() {
+        // Refuses to write if the editor now holds another ship than the one the drafts were read
+        // from.
+        if (!open || loadingCar || !ValidInputs || EditorLogic.fetch == null || EditorLogic.fetch.ship != ship || body == null) return false;
+        var changed = new List<Target>();
+        var oldValues = new List<object>();
+        try {
+            foreach (var setting in settings) {
+                if (!setting.Dirty) continue;
+                foreach (var t in setting.Targets) {
+                    changed.Add(t);
+                    oldValues.Add(t.Field.GetValue(t.Module));
+                    // Integer settings and afterfireTune are written as int. Passing the float
+                    // would not match an int field.
+                    t.Field.SetValue(setting.Integer || setting.Name == "afterfireTune" ? (object)(int)setting.Value : setting.Value, t.Module);
+                }
             }
+            if (ExhaustDirty) {
+                changed.Add(exhaustTarget);
+                oldValues.Add(exhaustTarget.Field.GetValue(exhaustTarget.Module));
+                exhaustTarget.Field.SetValue(exhaustDraft, exhaustTarget.Module);
+            }
+            // Every suspension child accepts the setup, not only those with dirty settings.
+            foreach (var p in body.children) {
+                var s = p.FindModuleImplementing<KDASuspension>();
+                if (s != null) s.AcceptGarageSetup();
+            }
+            foreach (var link in links) if (link != null) link.Capture();
+        } catch (Exception exception) {
+            // Each changed field gets back the value read just before it was written. The links
+            // are then captured again so they match the restored values.
+            for (int i = 0; i < changed.Count; i++) changed[i].Field.SetValue(oldValues[i], changed[i].Module);
+            foreach (var link in links) if (link != null) link.Capture();
+            status = "Could not apply tuning: " + exception.Message;
+            return false;
+        }
+        // Originals are committed only after every write succeeded, so a failed apply leaves the
+        // drafts pending.
+        foreach (var setting in settings) {
+            if (!setting.Dirty) continue;
+            setting.Original = setting.Value;
+            setting.Mixed = false;
+            setting.Edited = false;
+        }
+        exhaustOriginal = exhaustDraft;
+        EditorLogic.fetch.SetBackup();
+        status = "Applied to this craft. Use the editor Save button to keep the setup.";
+        return true;
+    }
+    void Update() {
+        if (!open) { UpdateStockPresentation(); return; }
+        if (loadingCar) {
+            if (!HighLogic.LoadedSceneIsEditor) { Close(); return; }
+            if (EditorLogic.fetch != null) { MaintainGarageCanvases(); UpdateGarageProjection(); UpdateLock(); }
             return;
         }
-        // Rebind whenever the craft, its part count or its body changes.
-        if(!stockPresentation||EditorLogic.fetch.ship!=ship||ship.parts.Count!=partCount||FindBody()!=body){stockPresentation=true;BindCraft();}
-        if(body==null)return;
-        foreach(var s in settings){bool first=true;
-            foreach(var t in s.Targets){if(t.Module==null)continue;
-                float v=Convert.ToSingle(t.Field.GetValue(t.Module));
-                // The first live target resets Value, Original, Mixed and Edited, so unapplied
-                // draft edits are discarded.
-                if(first){s.Value=s.Original=v;s.Text=Number(v);s.Mixed=s.Edited=false;first=false;}
-                else if(Mathf.Abs(v-s.Original)>.0001f)s.Mixed=true;
-            }
+        if (!HighLogic.LoadedSceneIsEditor || EditorLogic.fetch == null || EditorLogic.fetch.ship == null) {
+            Close();
+            return;
         }
-        travelPose=0;UpdatePreview();
+        // The craft is rebound when it is replaced, when its part count changes, or when the body
+        // part is gone.
+        if (EditorLogic.fetch.ship != ship || ship.parts.Count != partCount || (body != null && !ship.parts.Contains(body)))
+            BindCraft();
+        UpdatePreview();
+        UpdateEditor();
+        UpdateLock();
     }
-    private void UpdateTravelPreview() {
-        if (body == null) return;
+    private void UpdateLock() {
+        var m = GarageMouse();
+        // The mouse stays locked when the pointer is off the car area or over its top strip (62 px
+        // in Build, 108 px otherwise) or its bottom 62 px strip.
+        bool lockMouse = loadingCar || ModalOpen || editingText || !CarRect.Contains(m)
+            || m.y < CarRect.y + (view == GarageView.Build ? 62 : 108) || m.y > CarRect.yMax - 62;
+        EditorLogic.fetch.Lock(lockMouse, true, view == GarageView.Build ? lockMouse : true, LockName);
+        locked = true; cameraLocked = lockMouse;
+        if (!lockMouse) {
+            // Over the open car area, bit 10 is released, and in Build view bit 39 too. Every
+            // other control in this lock stays held.
+            var controls = InputLockManager.GetControlLock(LockName) & ~(ControlTypes)(1UL << 10);
+            if (view == GarageView.Build) controls &= ~(ControlTypes)(1UL << 39);
+            InputLockManager.SetControlLock(controls, LockName);
+        }
+        UpdateNavigationLock();
+    }
+    private void UpdatePreview() {
+        if ((!open && !stockPresentation) || body == null || model == null) return;
+        // Build view shows the car in its unmodified pose.
+        if (!stockPresentation && view == GarageView.Build) {
+            model.localPosition = modelPosition; model.localRotation = modelRotation;
+            PreviewHeaveMm = PreviewPitchDegrees = 0f;
+            UpdateTravelPreview();
+            return;
+        }
+        float front = 0, rear = 0;
+        int frontParts = 0, rearParts = 0;
         foreach (var p in body.children) {
-            var s = p.FindModuleImplementing<KDASuspension>(); if(s==null)continue;
-            var pivot=p.FindModelTransform("suspensionPivot"); if(pivot==null)continue;
-            Vector3 zero; if(!wheelPreviewPositions.TryGetValue(pivot,out zero))continue;
-            bool front=body.transform.InverseTransformPoint(p.transform.position).y>0f;
-            int mode=(int)DisplayedSuspensionValue(front,"suspensionKit");
-            float track=DisplayedSuspensionValue(front,"trackExtensionMm");
-            float height=DisplayedSuspensionValue(front,"rideHeightMm");
-            float travel=(float)LongTravelCore.Travel(mode,DisplayedSuspensionValue(front,"travelMm"));
-            float spring=DisplayedSuspensionValue(front,"springRateNmm");
-            float sag=(float)LongTravelCore.StaticDepth(DraftLoad(front),spring,travel);
-            float side=Mathf.Sign(body.transform.InverseTransformPoint(p.transform.position).x);
-            int pose=!stockPresentation&&view==GarageView.Tune?travelPose:0;
-            float extension;
-            // Poses: 1 is full bump, 2 is full droop, and 3 is articulate, with bump on the
-            // negative side and droop on the other. With travel 0.3 and sag 0.1, bump is -0.2 and
-            // droop is 0.1.
-            switch(pose){case 1:extension=sag-travel;break;case 2:extension=sag;break;
-                case 3:extension=side<0f?sag-travel:sag;break;default:extension=0f;break;}
-            // In the garage Build view the pivot keeps its rest position and gets no lateral
-            // offset.
-            bool noPhysicsPose = stockPresentation || view != GarageView.Build;
-            // The offset is multiplied by the side sign so left and right wheels mirror each
-            // other. Standard hardware (mode 0) gets none.
-            float lateral=noPhysicsPose&&mode>0?(float)LongTravelCore.Lateral(travel,height,sag,sag-extension,track)*side:0f;
-            pivot.localPosition=zero+pivot.parent.InverseTransformVector(body.transform.forward*(noPhysicsPose?extension:0f)+body.transform.right*lateral);
-            foreach(var v in body.FindModulesImplementing<KDASuspensionVisual>())
-                v.UpdateGarageRig(p,pivot,noPhysicsPose&&mode>0,travel,mode,track);
+            if (p.FindModuleImplementing<KDASuspension>() == null) continue;
+            float y = body.transform.InverseTransformPoint(p.transform.position).y;
+            if (y > 0) { front += y; frontParts++; }
+            else { rear += y; rearParts++; }
         }
-        CheckTravelClearance();
+        // Both axles need at least one suspension part; otherwise there is no line to fit.
+        if (frontParts == 0 || rearParts == 0) return;
+        front /= frontParts; rear /= rearParts;
+        float span = front - rear;
+        // Axles closer than 0.1 m would make the slope blow up, so the pose is left as it was.
+        if (span < 0.1f) return;
+        float frontHeight = DisplayedSuspensionValue(true, "rideHeightMm") * 0.001f;
+        float rearHeight = DisplayedSuspensionValue(false, "rideHeightMm") * 0.001f;
+        // Worked example: front wheels average y = 1.2 and rear y = -1.3 give span 2.5. Front ride
+        // height 120 mm and rear 100 mm give slope 0.02 / 2.5 = 0.008. The heave is then 0.1
+        // + 0.008 * 1.3 = 0.1104 m (110.4 mm), and the pitch is about -0.46 degrees.
+        float slope = (frontHeight - rearHeight) / span;
+        // This is the height of the line through both axle heights, taken at the body origin (y =
+        // 0), so the model pivots about that point.
+        float heave = rearHeight - slope * rear;
+        PreviewHeaveMm = heave * 1000f;
+        PreviewPitchDegrees = -Mathf.Atan(slope) * Mathf.Rad2Deg;
+        model.localPosition = modelPosition + new Vector3(0f, 0f, -heave);
+        model.localRotation = Quaternion.AngleAxis(PreviewPitchDegrees, Vector3.right) * modelRotation;
+        UpdateTravelPreview();
     }
-    private float nextClearance=0f;private int clearanceKey;
-    public string ClearanceStatus{get{return clearance;}}
-    public string TravelSetupIssue {
-        get {
-            for(int axle=0;axle<2;axle++){bool front=axle==0;
-                if(DraftValue(front,"suspensionKit")==0f)continue;
-                float tr=DraftTravel(front);float z=(float)LongTravelCore.StaticDepth(DraftLoad(front),DraftValue(front,"springRateNmm"),tr);
-                // Flags a static depth of 80% of travel or more, e.g. 0.25 sag on 0.3 travel
-                // (limit 0.24).
-                if(z>=tr*.8f)return (front?"Front":"Rear")+": too little bump travel; use a stronger spring.";
-                // Track extension is in millimetres and is converted to metres here, as is ride
-                // height below.
-                float reach=(float)LongTravelCore.ArmLength(tr)+DraftValue(front,"trackExtensionMm")*.001f;
-                float rest=DraftValue(front,"rideHeightMm")*.001f;
-                if(rest+z>reach*.96f)return (front?"Front":"Rear")+": full droop exceeds arm reach; reduce height or add track width.";
+    public float PreviewHeaveMm { get; private set; }
+    public float PreviewPitchDegrees { get; private set; }
+
+    private void Styles() {
+        pixel = new Texture2D(1, 1);
+        pixel.SetPixel(0, 0, Color.white);
+        pixel.Apply();
+        label = new GUIStyle(GUI.skin.label) {
+            fontSize = 15,
+            alignment = TextAnchor.MiddleLeft,
+            wordWrap = true
+        };
+        label.normal.textColor = new Color(0.92f, 0.95f, 0.97f);
+        small = new GUIStyle(label) { fontSize = 12 };
+        heading = new GUIStyle(label) { fontSize = 25, fontStyle = FontStyle.Bold };
+        valueStyle = new GUIStyle(label) { alignment = TextAnchor.MiddleRight, fontSize = 16 };
+        button = new GUIStyle(GUI.skin.button) { fontSize = 14, fontStyle = FontStyle.Bold, wordWrap = true };
+        field = new GUIStyle(GUI.skin.textField) { fontSize = 15, alignment = TextAnchor.MiddleCenter };
+        sectionStyle = new GUIStyle(label) { fontSize = 14, fontStyle = FontStyle.Bold };
+        sectionStyle.normal.textColor = Accent;
+    }
+    private void Box(Rect r, Color color) {
+        var old = GUI.color;
+        GUI.color = color;
+        GUI.DrawTexture(r, pixel);
+        GUI.color = old;
+    }
+    private void Line(Vector2 a, Vector2 b, Color color, float width) {
+        var old = GUI.matrix;
+        var d = b - a;
+        // The old matrix is multiplied in so lines keep the 1440x900 scaling. The rotation turns a
+        // horizontal box into a segment from a to b.
+        GUI.matrix = old * Matrix4x4.TRS(new Vector3(a.x, a.y, 0),
+            Quaternion.Euler(0, 0, Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg), Vector3.one);
+        // The box is centred on the line by offsetting it by half its width.
+        Box(new Rect(0, -width * 0.5f, d.magnitude, width), color);
+        GUI.matrix = old;
+    }
+    private bool Button(Rect r, string text, bool selected = false) {
+        var old = GUI.backgroundColor;
+        GUI.backgroundColor = selected ? Accent : new Color(0.30f, 0.37f, 0.43f);
+        bool pushed = GUI.Button(r, text, button);
+        GUI.backgroundColor = old;
+        return pushed;
+    }
+    private void OnGUI() {
+        if (!HighLogic.LoadedSceneIsEditor) return;
+        // When the game UI is hidden the garage draws nothing, except while a car is loading.
+        if (!loadingCar && KSP.UI.UIMasterController.Instance != null && !KSP.UI.UIMasterController.Instance.IsUIShowing) return;
+        // Styles are built here because GUI.skin can only be read inside OnGUI.
+        if (pixel == null) Styles();
+        if (!open) return;
+        var oldMatrix = GUI.matrix;
+        var oldColor = GUI.color;
+        // All rects are laid out for 1440x900 and scaled to the screen. At 2880x1800 everything
+        // draws at twice the size.
+        GUI.matrix = Matrix4x4.Scale(new Vector3(Screen.width / 1440f, Screen.height / 900f, 1));
+        try {
+            DrawEditor();
+            // A text field counts as focused only if its control name starts with this prefix. New
+            // text fields must use it (as at 350 and 420) to suppress keyboard-driven editor
+            // actions.
+            editingText = GUI.GetNameOfFocusedControl().StartsWith("DORVOLIA.Text.", StringComparison.Ordinal);
+        } finally { GUI.matrix = oldMatrix; GUI.color = oldColor; }
+        // A captured nitrous key ends the event handling, so Escape is not handled in the same
+        // event.
+        if (CaptureNitrousKey()) return;
+        // Escape first cancels a modal, then leaves a world garage session, and otherwise closes.
+        // While a car loads it is consumed and ignored.
+        if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape) {
+            if (!loadingCar) {
+                if (ModalOpen) CancelModal(); else if (KDAWorldGarage.ActiveSession) KDAWorldGarage.Instance.ExitEditor(); else Close();
             }
-            // An empty string means both axles passed.
-            return "";
+            Event.current.Use();
         }
     }
-    private void CheckTravelClearance(){
-        // This runs at most every half second of real time and only while the Tune view is open.
-        // Real time keeps it running even when game time is scaled.
-        if(!open||Time.realtimeSinceStartup<nextClearance||view!=GarageView.Tune)return;nextClearance=Time.realtimeSinceStartup+.5f;
-        // The key folds the body id and every setting value together. An unchanged key skips the
-        // physics queries entirely.
-        int key=body.GetInstanceID();foreach(var s in settings)key=key*31+s.Value.GetHashCode();if(key==clearanceKey)return;clearanceKey=key;
-        int hits=0;
-        foreach(var p in body.children){var s=p.FindModuleImplementing<KDASuspension>();if(s==null)continue;
-            bool front=body.transform.InverseTransformPoint(p.transform.position).y>0f;
-            if(DraftValue(front,"suspensionKit")==0f)continue;
-            var w=p.FindModuleImplementing<ModuleWheelBase>();float r=w==null?.3f:w.radius;
-            float tr=DraftTravel(front),sag=(float)LongTravelCore.StaticDepth(DraftLoad(front),DraftValue(front,"springRateNmm"),tr);
-            float side=Mathf.Sign(body.transform.InverseTransformPoint(p.transform.position).x);
-            var pivot=p.FindModelTransform("suspensionPivot");if(pivot==null){continue;}Vector3 zero;if(!wheelPreviewPositions.TryGetValue(pivot,out zero))continue;Vector3 home=pivot.parent.TransformPoint(zero);
-            var steer=p.FindModuleImplementing<ModuleWheelSteering>();var c=body.FindModuleImplementing<KDAController>();
-            // The sweep angle is the larger of the steering angle and, in drive mode 3, the drift
-            // lock plus 15, capped at 85. It is zero when the wheel has no steering enabled.
-            float angle=steer!=null&&steer.steeringEnabled?Mathf.Min(85f,Mathf.Max(steer.steerAngle,c!=null&&c.driveMode==3?c.driftSteeringLock+15f:0f)):0f;
-            // Samples run from zero to full travel inclusive in eighths, e.g. 0.3 travel gives
-            // steps of 0.0375.
-            for(int st=0;st<=8;st++){float ext=tr*st/8f,lat=side*(float)LongTravelCore.Lateral(tr,DraftValue(front,"rideHeightMm"),sag,ext,DraftValue(front,"trackExtensionMm"));Vector3 center=home+body.transform.forward*(sag-ext)+body.transform.right*lat;
-                // Each of the nine travel samples is tested at yaw minus, zero and plus the sweep
-                // angle, or only once when there is no steering. Each box has half extents of
-                // 0.38r across and 0.92r on the other two axes. Only colliders under the body part
-                // count, and the first one found ends that yaw's check, so hits counts poses
-                // rather than colliders.
-                for(int yaw=angle>0?-1:0;yaw<=1;yaw++){foreach(var col in Physics.OverlapBox(center,new Vector3(r*.38f,r*.92f,r*.92f),body.transform.rotation*Quaternion.AngleAxis(yaw*angle,Vector3.back),~0,QueryTriggerInteraction.Ignore))if(col!=null&&col.GetComponentInParent<Part>()==body){hits++;break;} if(angle==0f)break;}}}
-        clearance=hits>0?"Body overlap in travel / steering sweep. Adjust height, travel or track; inspect full bump.":"No body overlap in sampled travel / steering sweep. Approximate tire boxes; inspect visually.";
-    }
-    private void DrawTravelTuning() {
-        if(Button(new Rect(29f,310f,181f,32f),"FRONT AXLE",travelAxle==0))travelAxle=0;
-        if(Button(new Rect(222f,310f,181f,32f),"REAR AXLE",travelAxle==1))travelAxle=1;
-        bool front=travelAxle==0;int mode=(int)DraftValue(front,"suspensionKit");
-        // The content height of 1160 fits nine rows spaced 92 apart from 160 plus the note ending
-        // at 1137.
-        scroll=GUI.BeginScrollView(new Rect(24f,352f,406f,432f),scroll,new Rect(0f,0f,380f,1160f));
-        string[] kits={"STANDARD","RALLY 300","DESERT 550"};for(int i=0;i<3;i++)if(Button(new Rect(4f+i*126f,0f,118f,35f),kits[i],mode==i))PreviewHardware(front,i);
-        float tr=DraftTravel(front),load=DraftLoad(front),sp=DraftValue(front,"springRateNmm"),sag=(float)LongTravelCore.StaticDepth(load,sp,tr);
-        // Bump is travel minus sag, floored at zero.
-        GUI.Label(new Rect(4f,44f,370f,56f),"Travel "+(tr*1000).ToString("0")+" mm · estimated sag "+(sag/tr*100).ToString("0")+"%\nDroop "+(sag*1000).ToString("0")+" / bump "+((Mathf.Max(tr-sag,0f)*1000).ToString("0"))+" mm",small);
-        // This disables the suggest button and every tuning row for standard hardware. The kit
-        // buttons above stay usable, and the previous state is restored after the rows.
-        bool was=GUI.enabled;GUI.enabled=was&&mode!=0;if(Button(new Rect(4f,109f,370f,34f),"SUGGEST STIFFER OFF-ROAD SPRING",false))SuggestDraftSpring(front);
-        string[] names={"travelMm","rideHeightMm","targetSagPercent","springRateNmm","trackExtensionMm","bumpStopStart","bumpStopStrength","bypassDamping","droopDamping"};
-        for(int i=0;i<names.Length;i++){var s=Find(front,names[i]);if(s!=null)Row(s,160+i*92);}
-        GUI.enabled=was;
-        GUI.Label(new Rect(4f,1002f,370f,135f),"Suggest uses weight + 75% load reserve. Sag ceiling is a calculator input; actual estimated sag is shown above. Changing the input alone does not change the spring. Rate limit: 280 N/mm. Apply then Save. Desert hardware still needs body clearance.",small);
-        GUI.EndScrollView();
-        var rect=CarRect;
-        string[] poses={"RIDE","FULL BUMP","FULL DROOP","ARTICULATE"};
-        for(int i=0;i<4;i++)if(Button(new Rect(rect.x+20f+i*120f,rect.yMax-126f,112f,31f),poses[i],travelPose==i))SetTravelPreview(i);
-        GUI.Label(new Rect(rect.x+20f,rect.yMax-91f,rect.width-40f,38f),clearance,small);
-    }
-    public bool StockPointerBlocked(Vector2 mouse) {
-        if (!open) return false;
-        if (!loadingCar && !ModalOpen && !editingText && view == GarageView.Build) {
-            var rect = CarRect;
-            // In Build view stock input is allowed only in the car area minus 108 px at the top
-            // and 62 px at the bottom. Every other garage state blocks it.
-            return !new Rect(rect.x, CarRect.y + 108f, CarRect.width, CarRect.height - 170f).Contains(mouse);
+    private void DrawFooter() {
+        Box(new Rect(0, 830, 1440, 70), PanelColor);
+        Box(new Rect(0, 830, 1440, 1), new Color(0.16f, 0.22f, 0.25f));
+        string message = error.Length > 0 ? error
+            : !ValidInputs ? (TravelSetupIssue.Length > 0 ? TravelSetupIssue : "Enter a value within the slider limits.")
+            : PendingChanges > 0 ? PendingChanges + " changes in preview" : status;
+        GUI.Label(new Rect(24, 842, view == GarageView.Tune ? 700 : 980, 42), message, small);
+        if (view == GarageView.Tune) {
+            if (Button(new Rect(750, 847, 176, 36), "DISCARD", false)) DiscardPreview();
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && PendingChanges > 0 && ValidInputs;
+            if (Button(new Rect(936, 847, 176, 36), "APPLY TO CAR", true)) ApplyPreview();
+            GUI.enabled = wasEnabled;
         }
-        return true;
+        bool enabled = GUI.enabled;
+        // Saving requires applied, valid tuning and no loose part, so the saved file matches the
+        // car.
+        GUI.enabled = enabled && ship != null && ship.parts.Count > 0 && PendingChanges == 0 && ValidInputs && !HasLoosePart;
+        if (Button(new Rect(1124, 847, 140, 36), "SAVE CAR", false)) {
+            saveName = SuggestedCarName();
+            saveDialog = true;
+            error = "";
+        }
+        if (Button(new Rect(1276, 847, 140, 36), KDAWorldGarage.ActiveSession ? "DRIVE OUT" : "CREW / LAUNCH", false)) {
+            if (KDAWorldGarage.ActiveSession) KDAWorldGarage.Instance.Launch();
+            else { Close(); EditorLogic.fetch.SelectPanelCrew(); }
+        }
+        GUI.enabled = enabled;
+    }
+    private void DrawModal() {
+        Box(new Rect(0, 0, 1440, 900), new Color(0f, 0f, 0f, 0.68f));
+        Box(new Rect(420, 260, 600, 344), PanelColor);
+        Box(new Rect(420, 260, 600, 3), Accent);
+        if (prebuildDialog) { DrawPrebuild(); return; }
+        if (deleteRequest != null) { DrawDeleteConfirmation(); return; }
+        if (loadRequest != null) {
+            GUI.Label(new Rect(450, 285, 540, 40), "LOAD " + loadRequest.Name + "?", heading);
+            GUI.Label(new Rect(450, 341, 540, 103), "This replaces the car in the editor. A recovery copy of your current craft will be kept in this save's KDA-Garage-Recovery folder. Unapplied tuning previews are discarded.", label);
+            if (Button(new Rect(450, 529, 245, 44), "CANCEL", false)) CancelModal();
+            // Returns so the dialog is not drawn further after the load is confirmed.
+            if (Button(new Rect(717, 529, 273, 44), "LOAD CAR", true)) { ConfirmCarLoad(); return; }
+        } else {
+            GUI.Label(new Rect(450, 285, 540, 40), "SAVE CAR", heading);
+            GUI.Label(new Rect(450, 337, 540, 32), "Car name", label);
+            GUI.SetNextControlName("DORVOLIA.Text.SaveName");
+            string typed = GUI.TextField(new Rect(450, 379, 540, 38), saveName, field);
+            // Changing the name drops any earlier overwrite confirmation.
+            if (typed != saveName) {
+                saveName = typed;
+                overwrite = false;
+            }
+            GUI.Label(new Rect(450, 433, 540, 68), error.Length > 0 ? error
+                : overwrite ? "A craft with this name already exists. Confirm to replace it."
+                : "Saves the complete craft and its applied tuning to this game's save.", label);
+            if (Button(new Rect(450, 529, 245, 44), "CANCEL", false)) CancelModal();
+            if (Button(new Rect(717, 529, 273, 44), overwrite ? "REPLACE SAVED CAR" : "SAVE", true)) SaveCar(saveName, overwrite);
+        }
+    }
+    private void DrawTuning() {
+        if (body == null) {
+            GUI.Label(new Rect(25, 180, 380, 100), "Load a DORVOLIA car from Cars to tune it.", label);
+            return;
+        }
+        DrawPresets();
+        string[] names = { "SPRINGS", "DAMPERS", "ROLL / TOE", "BRAKES", "SOUND / FX", "TRAVEL / KIT", "NITROUS", "TIRES" };
+        for (int i = 0; i < 8; i++)
+            if (Button(new Rect(25 + i % 4 * 103, 223 + i / 4 * 38, 99, 32), names[i], section == i)) {
+                section = i;
+                travelPose = 0;
+                scroll = Vector2.zero;
+                GUIUtility.keyboardControl = 0;
+            }
+        if (section == 7) DrawTireGrip();
+        else if (section == 6) DrawNitrous();
+        else if (section == 5) DrawTravelTuning();
+        else if (section == 4) DrawExhaust();
+        else if (section == 3) DrawBrakeTuning();
+        else {
+            // Dampers have four rows per axle, so the scroll content is taller.
+            scroll = GUI.BeginScrollView(new Rect(24, 310, 406, 474), scroll, new Rect(0, 0, 380, section == 1 ? 830 : 480));
+            float y = 4;
+            for (int side = 0; side < 2; side++) {
+                bool front = side == 0;
+                GUI.Label(new Rect(4, y, 370, 28), front ? "FRONT AXLE" : "REAR AXLE", sectionStyle);
+                y += 34;
+                foreach (var s in settings) if (s.Front == front && InSection(s.Name)) { Row(s, y); y += 87; }
+                y += 20;
+            }
+            GUI.EndScrollView();
+        }
+        if (!showGraphs) return;
+        Box(new Rect(1076, 100, 364, 730), PanelColor);
+        if (Button(new Rect(1094, 111, 97, 29), "SPRING", graphPage == 0)) graphPage = 0;
+        if (Button(new Rect(1200, 111, 97, 29), "DAMPING", graphPage == 2)) graphPage = 2;
+        if (Button(new Rect(1306, 111, 97, 29), "BODY ROLL", graphPage == 1)) graphPage = 1;
+        if (graphPage == 1) { DrawAnalysis(); return; }
+        if (Button(new Rect(1094, 147, 150, 32), "FRONT", graphAxle == 0)) graphAxle = 0;
+        if (Button(new Rect(1252, 147, 150, 32), "REAR", graphAxle == 1)) graphAxle = 1;
+        if (graphPage == 2) { DrawDampingGraphs(); return; }
+        DrawSpringGraph();
+        GUI.Label(new Rect(1094, 684, 310, 25), "Wheel travel: " + (DraftTravel(graphAxle == 0) * 1000).ToString("0") + " mm", label);
+        GUI.Label(new Rect(1094, 714, 310, 67), "Stance is a model preview. Curves describe the current spring and damping model; they are not a measured roll or handling prediction.", small);
+    }
+    private bool InSection(string name) {
+        if (section == 0) return name == "rideHeightMm" || name == "springRateNmm";
+        if (section == 2) return name == "antiRollRate" || name == "toeIn";
+        // This falls through for section 1 (dampers). It is only reached for sections 0 to 2.
+        return name == "bumpDamping" || name == "reboundDamping" || name == "fastBumpDamping" || name == "fastReboundDamping";
+    }
+    private void Row(Setting s, float y) {
+        GUI.Label(new Rect(4, y, 250, 25), s.Label + (s.Mixed && !s.Edited ? " (mixed)" : ""), label);
+        GUI.Label(new Rect(267, y, 108, 25), s.Unit, valueStyle);
+        if (Button(new Rect(4, y + 29, 32, 27), "−", false)) Set(s, s.Value - s.Step, true);
+        float sliderValue = GUI.HorizontalSlider(new Rect(44, y + 39, 184, 16), s.Value, s.Min, s.Max);
+        // The tolerance keeps an untouched slider from snapping the value or marking it edited on
+        // every repaint.
+        if (Mathf.Abs(sliderValue - s.Value) > 0.00001f) Set(s, sliderValue, true);
+        var oldColor = GUI.color;
+        if (!s.Valid) GUI.color = new Color(1f, 0.5f, 0.4f);
+        GUI.SetNextControlName("DORVOLIA.Text." + s.Front + s.Name);
+        string typed = GUI.TextField(new Rect(237, y + 29, 96, 27), s.Text, field);
+        GUI.color = oldColor;
+        if (typed != s.Text) {
+            s.Text = typed;
+            float parsed;
+            // A parsed value is clamped but not snapped. Text keeps what was typed, and unparsable
+            // text leaves Value unchanged.
+            if (float.TryParse(typed, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed) && !float.IsNaN(parsed) && !float.IsInfinity(parsed)) {
+                s.Value = Mathf.Clamp(parsed, s.Min, s.Max);
+                s.Edited = true;
+            }
+        }
+        if (Button(new Rect(341, y + 29, 32, 27), "+", false)) Set(s, s.Value + s.Step, true);
+        GUI.Label(new Rect(4, y + 59, 370, 25), s.Help, small);
+    }
+    private void Axes(Rect r, float ymax, string top, string bottom) {
+        GUI.Label(new Rect(r.x, r.y - 29, r.width, 25), top, label);
+        Box(r, new Color(0.06f, 0.08f, 0.10f));
+        for (int i = 0; i <= 4; i++) {
+            float y = r.yMax - r.height * i / 4;
+            Line(new Vector2(r.x, y), new Vector2(r.xMax, y), new Color(0.18f, 0.23f, 0.27f), 1);
+            // Labels are clamped inside the plot. With ymax 2000 they read 0, 500, 1000, 1500 and
+            // 2000 from the bottom up.
+            GUI.Label(new Rect(r.x + 3, Mathf.Clamp(y - 19, r.y + 2, r.yMax - 20), 65, 20), (ymax * i / 4).ToString("0.##", CultureInfo.InvariantCulture), small);
+        }
+        GUI.Label(new Rect(r.x, r.yMax + 4, r.width, 23), bottom, small);
     }
 }

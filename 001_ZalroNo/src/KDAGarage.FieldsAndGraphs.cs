@@ -52,7 +52,7 @@ EditorPartListFilter<AvailablePart> garageFilter;Target exhaustTarget;int exhaus
 GarageRollCore.Input rollInput;float assumedRollAxis;double carMass,cgHeight,frontTrack,rearTrack,wheelbase,frontWeight,peakKw,peakTorque;ZalroNo.EngineCore ratingSource;
 ScriptableObject gradeProfile,gradeSettings;Component gradeVolume;GameObject gradeObject;
 
-void Graphs(){bool front=graphAxle==0;float spring=DraftValue(front,"springRateNmm"),travel=DraftTravel(front);bool kit=DraftValue(front,"suspensionKit")>0;
+void DrawSpringGraph(){bool front=graphAxle==0;float spring=DraftValue(front,"springRateNmm"),travel=DraftTravel(front);bool kit=DraftValue(front,"suspensionKit")>0;
 // The scale is the full-travel spring force plus the bump-stop peak, so the curve stays inside the
 // box. The floor of 1 keeps the divide below safe when the spring rate is zero.
 Rect r=new Rect(1094,226,308,142);float max=Mathf.Max(1,spring*travel*(kit?1+.5f*DraftValue(front,"bumpStopStrength"):1));
@@ -67,7 +67,7 @@ GUI.Label(new Rect(1094,554,308,97),"Spring = support as the wheel compresses.\n
 
 void DrawDampingGraphs(){bool front=graphAxle==0;bool kit=DraftValue(front,"suspensionKit")>0;float travel=DraftTravel(front);float staticDepth=(float)LongTravelCore.StaticDepth(DraftLoad(front),DraftValue(front,"springRateNmm"),travel);
 GUI.Label(new Rect(1094,191,308,28),"DAMPER FORCE / ONE WHEEL",sectionStyle);GUI.Label(new Rect(1094,221,308,33),"Higher force = more resistance to wheel movement.",small);
-// Position gain only applies with the kit (see DampingGainPreview), so the stroke controls are
+// Position gain only applies with the kit (see DampingForcePreview), so the stroke controls are
 // disabled without it. AT REST jumps to the parked sag fraction.
 GUI.Label(new Rect(1094,261,210,23),kit?"Compressed: "+(graphStroke*100).ToString("0")+"% of travel":"Standard: no position gain",small);bool enabled=GUI.enabled;GUI.enabled=enabled&&kit;if(Button(new Rect(1313,257,89,28),"AT REST",false))graphStroke=Mathf.Clamp01(staticDepth/travel);
 graphStroke=GUI.HorizontalSlider(new Rect(1094,293,308,13),graphStroke,0,1);GUI.enabled=enabled;GUI.Label(new Rect(1094,316,308,23),"Test wheel speed: "+(graphDamperSpeed*1000).ToString("0")+" mm/s",small);
