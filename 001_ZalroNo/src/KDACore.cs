@@ -59,7 +59,7 @@ public static class KDACore {
         return Clamp(friction * aero, .65, 3);
     }
 
-    // Drift mode's recovery lock is configurable (#28); unreadable values
+    // Drift mode's recovery lock is configurable; unreadable values
     // keep the observed 50 d behavior.
     public static double DriftLock(double degrees) {
         return Finite(degrees) ? Clamp(degrees, 25d, 75d) : 50d;

@@ -64,7 +64,7 @@ public sealed class StabilityObserver {
     }
 }
 
-// Release-keyed neutralization weight for Advanced recovery (#28).
+// Release-keyed neutralization weight for Advanced recovery.
 public sealed class RaceNeutralSettling {
     public double Weight { get; private set; }
     double released, quiet;
