@@ -472,10 +472,10 @@ public class KDAEngine : PartModule {
         if (module.GetValue("name") != "KDAEngine") continue;
         LoadActiveDriveline(module);
         foreach (FieldInfo field in typeof(KDAEngine).GetFields()) {
-          var field_attrs = field.GetCustomAttributes(typeof(KSPField), true);
+          var attributes = field.GetCustomAttributes(typeof(KSPField), true);
           // Only non-persistent float fields are copied from the part config, so saved player
           // settings keep their values.
-          if (field_attrs.Length == 0 || ((KSPField)field_attrs[0]).isPersistant || field.FieldType != typeof(float)) continue;
+          if (attributes.Length == 0 || ((KSPField)attributes[0]).isPersistant || field.FieldType != typeof(float)) continue;
           float value;
           if (float.TryParse(module.GetValue(field.Name), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             field.SetValue(this, value);
