@@ -69,7 +69,7 @@ public class KDAEngine : PartModule {
     driftGrounded = driftContacts >= 2;
     // Slip angle from the body-frame velocity.
     Vector3 local = part.transform.InverseTransformDirection(
-        (Vector3)vessel.srf_velocity);
+        vessel.srf_velocity);
     // Local y is treated as forward. Using |y| gives the same angle when moving backward, so the
     // result lies between 0 and 90°. Example: lateral 3 and forward 5.2 give about 30°.
     double slipAngle = Math.Abs(Math.Atan2(local.x,
@@ -617,7 +617,7 @@ public class KDAEngine : PartModule {
     // same editor pass both when it is switched and on a save/flight refresh.
     if (!preserveImportedRatios)
       gearbox.Ratios = ZalroNo.TuningCore.Ratios(
-        (int)Math.Round((double)forwardGears), gearSpacing,
+        (int)Math.Round(forwardGears), gearSpacing,
         gearedTopSpeed, Mathf.Clamp(revLimitRpm, 5500f, maximumSupportedRpm), drivenWheelRadius,
         Mathf.Clamp(finalDrive, 1f, 8f));
     ratioSummary = string.Join(" / ", Array.ConvertAll(gearbox.Ratios,
@@ -1057,7 +1057,7 @@ public class KDAEngine : PartModule {
     var controls = part.FindModuleImplementing<KDACarControls>();
     bool placePower = engineRunning && gearbox.Selector != 0 &&
       Math.Abs(pedal) > 0.01 && (controls == null || !controls.HandbrakeActive);
-    double vertical = Vector3.Dot((Vector3)vessel.srf_velocity, part.transform.up);
+    double vertical = Vector3.Dot(vessel.srf_velocity, part.transform.up);
     double yawRate = Vector3.Dot(part.rb.angularVelocity, -part.transform.forward);
     // The axle distance is floored at 1 so that the yaw term cannot blow up on a short or odd
     // layout.
@@ -1070,7 +1070,7 @@ public class KDAEngine : PartModule {
         Math.Max(0.0, vertical) / axle;
     // The yaw limit is 2.5 g / speed, floored at 3 m/s and capped at 1.5. Example: 9.81 m/s² at 30
     // m/s gives 0.82 rad/s; below 3 m/s the cap of 1.5 applies.
-    double yawLimit = Math.Min(1.5, 2.5 * FlightGlobals.getGeeForceAtPosition((Vector3d)part.transform.position).magnitude / Math.Max(3.0, vertical));
+    double yawLimit = Math.Min(1.5, 2.5 * FlightGlobals.getGeeForceAtPosition(part.transform.position).magnitude / Math.Max(3.0, vertical));
     yaw = Math.Max(-yawLimit, Math.Min(yawLimit, yaw));
     bool allGrounded = fl.DriveGrounded && fr.DriveGrounded && rl.DriveGrounded && rr.DriveGrounded;
     bool awdDriftDemand = ImportedAwdDriveline && controller != null &&
@@ -1078,7 +1078,7 @@ public class KDAEngine : PartModule {
       controller.assistance > 0f && vertical >= 4.0 && allGrounded &&
       awdHandbrakeClutch.Coupling >= 1.0;
     double slip = awdDriftDemand ? Math.Atan2(Vector3.Dot(
-      (Vector3)vessel.srf_velocity, part.transform.right), vertical) * 180.0 / Math.PI : 0.0;
+      vessel.srf_velocity, part.transform.right), vertical) * 180.0 / Math.PI : 0.0;
     if (awdDriftDemand) yaw = ZalroNo.AwdDriftDemand.YawTarget(
       yawRate, controller.AwdRotationIntent, yawLimit);
     // In drive mode 3 the active allocation only runs while the AWD drift demand holds.
