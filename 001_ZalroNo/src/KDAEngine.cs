@@ -1185,7 +1185,7 @@ public class KDAEngine : PartModule {
     // 190 Nm is the floor, so braking never scales below 1×. Example: a 380 Nm peak gives √2 ≈
     // 1.41, capped at 2.3.
     double peakTorque = 190.0;
-    foreach (double t in core.CurveTorque) { double torque = t; peakTorque = Math.Max(peakTorque, torque); }
+    foreach (double torque in core.CurveTorque) { peakTorque = Math.Max(peakTorque, torque); }
     double torqueScale = Math.Sqrt(peakTorque / 190.0) *
       Mathf.Clamp(engineBrakingScale, 0f, 2f);
     return (float)ZalroNo.TuningCore.Drag(rpm, gearbox.Ratio,
