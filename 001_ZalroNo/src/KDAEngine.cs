@@ -33,7 +33,7 @@ public class KDAEngine : PartModule {
         InputLockManager.IsLocked(ControlTypes.KEYBOARDINPUT)) return false;
     // The configured key is authoritative: read it directly, so what the
     // player sets is what they get.
-    if (nitrousKey > 0 && nitrousKey < 323 &&
+    if (nitrousKey > 0 && nitrousKey < (int)KeyCode.Mouse0 &&
         Enum.IsDefined(typeof(KeyCode), nitrousKey) &&
         Input.GetKey((KeyCode)nitrousKey)) return true;
     // Fallback: the part action binding.
