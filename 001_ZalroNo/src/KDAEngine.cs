@@ -965,26 +965,26 @@ public class KDAEngine : PartModule {
     if (awdHandbrakeClutch.Coupling >= 1.0) return;
     // Handbrake opening: weighted average over drive-capable legs only,
     // weight axle load by leg attenuation; a fully open leg is excluded.
-    double wRpmW = 0, wRpm = 0, load = 0, loadSum = 0; drivenCount = 0;
+    double rpmWeight = 0, weightedRpm = 0, load = 0, loadWeight = 0; drivenCount = 0;
     foreach (KDAWheelMotor m in motors) {
       if (!m.motorEnabled || !m.CanDrive) continue;
       double k = DriveClutchForWheel(m);
       // A fully open leg adds to neither the rpm nor the load.
       if (k <= 0.0) continue;
       drivenCount++;
-      wRpmW += m.DriveWeight * k;
-      wRpm += m.WheelRpm * m.DriveRatio * m.DriveWeight * k;
+      rpmWeight += m.DriveWeight * k;
+      weightedRpm += m.WheelRpm * m.DriveRatio * m.DriveWeight * k;
       load += m.EstimatedLoad * k;
-      loadSum += k;
+      loadWeight += k;
     }
     // Multiplied back by driveWeights because the caller divides by driveWeights afterwards, so
     // the final figure is the clutch-weighted mean. Example: two rear legs at k 0.5 with weight 1
     // and rpm-ratio 300, plus two front legs at k 1 and 200, give 700/3 = 233; with driveWeights 4
     // this becomes 933, and dividing by 4 gives 233 again.
-    wheelRpm = wRpmW > 0 ? wRpm / wRpmW * driveWeights : 0.0;
+    wheelRpm = rpmWeight > 0 ? weightedRpm / rpmWeight * driveWeights : 0.0;
     // Scaled by drivenCount because the step divides axle load by drivenCount again. drivenCount
     // was recounted above, so it covers only legs that are still coupled.
-    axleLoad = loadSum > 0 ? load / loadSum * drivenCount : 0.0;
+    axleLoad = loadWeight > 0 ? load / loadWeight * drivenCount : 0.0;
   }
 
   private void ApplyAwdClutchAllocation() {
