@@ -992,11 +992,11 @@ public class KDAEngine : PartModule {
     double front = 0, rear = 0;
     foreach (KDAWheelMotor m in motors) {
       if (!m.motorEnabled || !m.CanDrive) continue;
-      double wv;
-      if (!differentialWeights.TryGetValue(m, out wv)) wv = m.DriveWeight;
+      double weight;
+      if (!differentialWeights.TryGetValue(m, out weight)) weight = m.DriveWeight;
       if (part.transform.InverseTransformPoint(m.part.transform.position).y > 0f)
-        front += wv;
-      else rear += wv;
+        front += weight;
+      else rear += weight;
     }
     // Gating needs drive at both ends; a single driven axle is left untouched.
     if (front <= 0 || rear <= 0) return;
@@ -1004,13 +1004,13 @@ public class KDAEngine : PartModule {
       awdHandbrakeClutch.Coupling);
     foreach (KDAWheelMotor m in motors) {
       if (!m.motorEnabled || !m.CanDrive) continue;
-      double wv;
-      if (!differentialWeights.TryGetValue(m, out wv)) wv = m.DriveWeight;
+      double weight;
+      if (!differentialWeights.TryGetValue(m, out weight)) weight = m.DriveWeight;
       // Each axle's total is passed to Gate as a single leg, and the gated total is spread back in
       // proportion to each wheel's weight. Example: front 2 gated to 1.5 scales every front wheel
       // by 0.75.
       double scale = part.transform.InverseTransformPoint(m.part.transform.position).y > 0f ? gated.FL / front : gated.RL / rear;
-      differentialWeights[m] = wv * scale;
+      differentialWeights[m] = weight * scale;
     }
     UpdateAllocationReadouts();
   }
