@@ -544,7 +544,7 @@ public class KDAEngine : PartModule {
     SetupGearing();
     core.IdleRpm = ZalroNo.EngineCore.ConfiguredIdle(idleRpm, importedVehicle);
     core.LimitRpm = Mathf.Clamp(revLimitRpm, 5500f, maximumSupportedRpm);
-    core.LaunchRpm = Mathf.Clamp(launchRpm, coreIdle(), (float)core.LimitRpm - 500f);
+    core.LaunchRpm = Mathf.Clamp(launchRpm, CoreIdle(), (float)core.LimitRpm - 500f);
     core.GearRatio = Mathf.Clamp(fixedGearRatio, 0.2f, 5f);
     core.FinalDrive = Mathf.Clamp(finalDrive, 1f, 8f);
     core.Efficiency = Mathf.Clamp(drivetrainEfficiency, 0.1f, 1f);
@@ -593,7 +593,7 @@ public class KDAEngine : PartModule {
   }
 
   // Idle as configured in the core, for clamping the launch RPM.
-  private float coreIdle() { return (float)core.IdleRpm; }
+  private float CoreIdle() { return (float)core.IdleRpm; }
 
   private void Update() {
     // KSP can change these click targets while its editor UI is being rebuilt,
@@ -839,7 +839,7 @@ public class KDAEngine : PartModule {
       Math.Min(core.LimitRpm - 500.0, Math.Max(launchRpm, boostFullRpm + 300f)) :
       BurnoutLaunching ?
         Math.Min(core.LimitRpm, burnout.LaunchFloor) :
-        Mathf.Clamp(launchRpm, coreIdle(), (float)core.LimitRpm - 500f);
+        Mathf.Clamp(launchRpm, CoreIdle(), (float)core.LimitRpm - 500f);
     core.Step(dt, engineRunning, effective, wheels);
     selectedGear = gearbox.Gear;
     driveSelector = gearbox.Selector;
