@@ -159,12 +159,12 @@ public class KDAWheelMotor : ModuleWheels.ModuleWheelMotor
 		{
 			KDABurnout burnout = p.FindModuleImplementing<KDABurnout>();
 			if (burnout == null || !burnout.Active) continue;
-			bool e; bool a; float s; float l;
-			if (!burnout.OriginalMotor(this, out e, out a, out s, out l)) continue;
-			node.SetValue("motorEnabled", e.ToString(), true);
-			node.SetValue("autoTorque", a.ToString(), true);
-			node.SetValue("tractionControlScale", s.ToString(CultureInfo.InvariantCulture), true);
-			node.SetValue("driveLimiter", l.ToString(CultureInfo.InvariantCulture), true);
+			bool originalEnabled; bool originalAuto; float originalScale; float originalLimiter;
+			if (!burnout.OriginalMotor(this, out originalEnabled, out originalAuto, out originalScale, out originalLimiter)) continue;
+			node.SetValue("motorEnabled", originalEnabled.ToString(), true);
+			node.SetValue("autoTorque", originalAuto.ToString(), true);
+			node.SetValue("tractionControlScale", originalScale.ToString(CultureInfo.InvariantCulture), true);
+			node.SetValue("driveLimiter", originalLimiter.ToString(CultureInfo.InvariantCulture), true);
 		}
 	}
 	public bool CanDrive => baseSetup && wheelBase != null && wheelBase.Wheel != null && !wheelBase.InopSystems.HasType(WheelSubsystem.SystemTypes.WheelRotation);
