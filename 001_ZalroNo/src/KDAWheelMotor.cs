@@ -416,9 +416,8 @@ public static class KDAAudioMix
 	static void Measure(float[] samples, out float peak, out float rms)
 	{
 		peak = 0; double sum = 0;
-		foreach (float sample in samples)
+		foreach (float value in samples)
 		{
-			float value = sample;
 			peak = Mathf.Max(peak, Mathf.Abs(value));
 			sum += (double)value * value;
 		}
