@@ -380,15 +380,15 @@ public class KDAController:PartModule
         }
         hasOutput=true;
         state.wheelSteer=outputSteer-state.wheelSteerTrim;
-        bool extreme=cc!=null&&cc.TcsActive;
+        bool tcs=cc!=null&&cc.TcsActive;
         // Yaw braking only acts during slide recovery, and it fades as the speed governor takes
         // over.
         yawBrake=observer.Active&&!ignition?(float)DriverAidsCore.ExcessYaw(observer.Yaw,desired):0f;
         if(extremeGovernorActive)yawBrake*=1f-(float)ExtremeSpeedGovernor.Weight(forwardSpeed);
-        float powerCut=(float)DriverAidsCore.RollPower(slope,driveMode); float target=extreme?Mathf.Lerp(1f,powerCut,Mathf.Clamp01(throttleAid)):1f;
+        float powerCut=(float)DriverAidsCore.RollPower(slope,driveMode); float target=tcs?Mathf.Lerp(1f,powerCut,Mathf.Clamp01(throttleAid)):1f;
         // Throttle falls at 0.5 per second and recovers at 0.7 per second. Going from 1 to 0.6
         // takes 0.8 s.
-        filteredThrottle=extreme?Mathf.MoveTowards(filteredThrottle,target,Time.fixedDeltaTime*(target<filteredThrottle?.5f:.7f)):1f; ThrottleScale=filteredThrottle;
+        filteredThrottle=tcs?Mathf.MoveTowards(filteredThrottle,target,Time.fixedDeltaTime*(target<filteredThrottle?.5f:.7f)):1f; ThrottleScale=filteredThrottle;
         bool corrective=observer.Active&&Mathf.Abs(SteeringCorrection*maxSteer)>.15f,limiter=Mathf.Abs(rawSteer)>driverLimit+.02f;
         // Earlier conditions take priority in the status text.
         status=ignition?"Burnout / steering safety":Math.Abs(awdCornering.AddedSteering)*maxSteer>.03?"AWD "+ModeName+" / powered cornering":ThrottleScale<.98f?"Stability / throttle cut":driveMode==3&&driftKeyboard.Blending&&Mathf.Abs(rawSteer)>.02f?"Drift / progressive steering":corrective?"SC / correcting slide":driveMode==2&&raceTurnInScale<.98f?"Race / balancing corner":limiter?"SC / cornering limit":"Monitoring";
