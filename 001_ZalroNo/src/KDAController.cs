@@ -242,7 +242,7 @@ public class KDAController:PartModule
             // Otherwise the stored native angle (at least 40°) is put back.
             ms.angleTweakable = a>0f && driveMode==3?Mathf.Max(60f,(float)KDACore.DriftLock(driftSteeringLock)+15f):originalSteering[ms].Angle;ms.steeringRange=ms.angleTweakable;wh.maxSteerAngle=ms.angleTweakable;if(a>0f || imported){ms.autoSteeringAdjust=false;ms.responseTweakable=10;}else{var n=originalSteering[ms];ms.autoSteeringAdjust=n.Auto;ms.responseTweakable=n.Response;}maxSteer=Mathf.Max(maxSteer,Mathf.Abs(wh.maxSteerAngle));}if(wh.IsGrounded){grounded++;normal+=wh.currentState.hit.normal;float dn=Mathf.Max(0,wh.currentState.downforce);if(l.x<0)frontLoad+=dn;else rearLoad+=dn;}}
         float rawSteer=Mathf.Clamp(state.wheelSteer+state.wheelSteerTrim,-1f,1f);
-        bool ignition=engine!=null&&(engine.BurnoutActive||engine.BurnoutLaunching);
+        bool burnout=engine!=null&&(engine.BurnoutActive||engine.BurnoutLaunching);
         // Needs at least two grounded wheels, four wheels in total and a usable steer angle.
         // Otherwise the filters are cleared.
         if(a<=0f||grounded<2||wheels<4||maxSteer<.01f)
@@ -254,7 +254,7 @@ public class KDAController:PartModule
             observer.Reset(); driftIntent.Reset(); driftKeyboard.Reset(); raceKeyboard.Reset(); raceSettling.Reset(); raceCornering.Reset(); ResetRoad();
             // Above 65 m/s with too few wheels down, steering stays bounded instead of being
             // released. Until a ground budget exists, 0.95 g is assumed.
-            if(ExtremeSpeedGovernor.Applies(imported,driveMode,ignition,a)&&grounded<2&&wheels>=4&&maxSteer>.01f&&vel.magnitude>65f)
+            if(ExtremeSpeedGovernor.Applies(imported,driveMode,burnout,a)&&grounded<2&&wheels>=4&&maxSteer>.01f&&vel.magnitude>65f)
             {
                 float liftedLimit=(float)ExtremeSpeedGovernor.Limit(vel.magnitude,maxSteer,front-rear,FlightGlobals.getGeeForceAtPosition(part.transform.position).magnitude,corneringBudgetG>0f?corneringBudgetG:.95);
                 outputSteer=driverSteer=Mathf.Clamp(rawSteer,-liftedLimit,liftedLimit);
@@ -286,19 +286,19 @@ public class KDAController:PartModule
         // Road allows 2° less slip and Drift 7° more. Road and Sport replace this with their own
         // tolerance.
         float allowedDrift=allowedOversteer+(driveMode==0?-2f:driveMode==3?7f:0f); if(roadSport)allowedDrift=(float)RoadSportCore.Tolerance(driveMode,allowedOversteer);
-        double settling=raceSettling.Step(Time.fixedDeltaTime,driveMode==2&&!ignition&&forwardSpeed>=12f,rawSteer,yaw,Vector3.Dot(part.rb.angularVelocity,forward),observer.Active);
+        double settling=raceSettling.Step(Time.fixedDeltaTime,driveMode==2&&!burnout&&forwardSpeed>=12f,rawSteer,yaw,Vector3.Dot(part.rb.angularVelocity,forward),observer.Active);
         raceSettlingWeight=(float)settling;
-        if(roadSport){settling=roadSettling.Step(Time.fixedDeltaTime,!ignition&&forwardSpeed>=8f,rawSteer,yaw,Vector3.Dot(part.rb.angularVelocity,forward),observer.Active);roadSportSettlingWeight=(float)settling;}
+        if(roadSport){settling=roadSettling.Step(Time.fixedDeltaTime,!burnout&&forwardSpeed>=8f,rawSteer,yaw,Vector3.Dot(part.rb.angularVelocity,forward),observer.Active);roadSportSettlingWeight=(float)settling;}
         // The settling weight pulls the slip allowance toward at most 1.5°. At weight 1 the
         // allowance becomes min(allowance, 1.5).
         allowedDrift=Mathf.Lerp(allowedDrift,Mathf.Min(allowedDrift,1.5f),(float)settling);
         // First pass uses raw steering and raw slip and yaw to get the limits. The pass below
         // repeats it with the filtered steering and the observer's estimates.
-        KDACore.Result c=roadSport?RoadSportCore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,rawSteer,maxSteer,front-rear,gee,yaw,Vector3.Dot(part.rb.angularVelocity,forward),slope,crossTerrain,true,ignition,corneringGrip,0d,double.NaN,0d,0d):KDACore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,rawSteer,maxSteer,front-rear,gee,yaw,Vector3.Dot(part.rb.angularVelocity,forward),slope,crossTerrain,true,ignition,corneringGrip,driftSteeringLock,0d,double.NaN,0d,0d);
+        KDACore.Result c=roadSport?RoadSportCore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,rawSteer,maxSteer,front-rear,gee,yaw,Vector3.Dot(part.rb.angularVelocity,forward),slope,crossTerrain,true,burnout,corneringGrip,0d,double.NaN,0d,0d):KDACore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,rawSteer,maxSteer,front-rear,gee,yaw,Vector3.Dot(part.rb.angularVelocity,forward),slope,crossTerrain,true,burnout,corneringGrip,driftSteeringLock,0d,double.NaN,0d,0d);
         SteeringLimit=(float)c.Limit;
         SteeringCorrection=(float)c.Correction;
         if(observer.Active) c.RecoveryLimit=Math.Max(c.Limit,roadSport?RoadSportCore.RecoveryLock(maxSteer,a):KDACore.RecoveryLock(driveMode,maxSteer,a,driftSteeringLock));
-        if(ignition||forwardSpeed<4f)driftIntent.Reset();
+        if(burnout||forwardSpeed<4f)driftIntent.Reset();
         else driftIntent.Step(Time.fixedDeltaTime,driveMode,observer.Active);
         float driverLimit=(float)KDACore.DriverLimit(rawSteer,observer.Slip,observer.Yaw,observer.Active,c);
         if(driveMode==2||roadSport)driverLimit=(float)c.Limit;
@@ -306,7 +306,7 @@ public class KDAController:PartModule
         float command=Mathf.Clamp(rawSteer,-driverLimit,driverLimit);
         // Assistance blends the turn-in scale. With a = 0.5 and a scale of 0.8, the command is
         // multiplied by 0.9.
-        double turnIn=raceCornering.Step(Time.fixedDeltaTime,driveMode==2&&!ignition&&forwardSpeed>=12f,rawSteer,yaw,observer.SlipRate,allowedOversteer);raceTurnInScale=(float)turnIn;if(roadSport){turnIn=roadCornering.Step(Time.fixedDeltaTime,!ignition&&forwardSpeed>=8f,rawSteer,yaw,observer.SlipRate,allowedDrift);roadSportTurnScale=(float)turnIn;}if(driveMode==2||roadSport)command*=Mathf.Lerp(1f,(float)turnIn,a);if(!hasOutput)driverSteer=0;
+        double turnIn=raceCornering.Step(Time.fixedDeltaTime,driveMode==2&&!burnout&&forwardSpeed>=12f,rawSteer,yaw,observer.SlipRate,allowedOversteer);raceTurnInScale=(float)turnIn;if(roadSport){turnIn=roadCornering.Step(Time.fixedDeltaTime,!burnout&&forwardSpeed>=8f,rawSteer,yaw,observer.SlipRate,allowedDrift);roadSportTurnScale=(float)turnIn;}if(driveMode==2||roadSport)command*=Mathf.Lerp(1f,(float)turnIn,a);if(!hasOutput)driverSteer=0;
         // Deadband snaps the smoothed steer to zero once input is released, so the exponential
         // tail does not leave a residual angle.
         float tau=(float)(roadSport?RoadSportCore.SteeringTau(driveMode,driverSteer,command,keyboardSmoothing):KDACore.SteeringTau(driverSteer,command,keyboardSmoothing,driveMode)); driverSteer=Mathf.Lerp(driverSteer,command,1f-Mathf.Exp(-Time.fixedDeltaTime/tau)); if(Mathf.Abs(rawSteer)<.002f&&Mathf.Abs(driverSteer)<.0005f)driverSteer=0;
@@ -320,14 +320,14 @@ public class KDAController:PartModule
         double desired=-(driveMode==3?Math.Tan(limitedDriver*maxSteer*Mathf.Deg2Rad):limitedDriver*Math.Tan(maxSteer*Mathf.Deg2Rad))*Math.Max(0f,forwardSpeed)/Math.Max(1f,front-rear);DesiredYaw=desired;
         // The observer needs this tick's desired yaw, so it must step after it is computed. It is
         // cleared during burnout and below 4 m/s.
-        if(ignition||forwardSpeed<4f)observer.Reset();else observer.Step(Time.fixedDeltaTime,yaw,Vector3.Dot(part.rb.angularVelocity,forward),desired,allowedDrift);
+        if(burnout||forwardSpeed<4f)observer.Reset();else observer.Step(Time.fixedDeltaTime,yaw,Vector3.Dot(part.rb.angularVelocity,forward),desired,allowedDrift);
         float yawRate=Vector3.Dot(part.rb.angularVelocity,forward);
-        c=roadSport?RoadSportCore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,driverSteer,maxSteer,front-rear,gee,observer.Slip,observer.Yaw,slope,crossTerrain,true,ignition,corneringGrip,observer.SlipRate,yawRate,observer.YawRate,settling):KDACore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,driverSteer,maxSteer,front-rear,gee,observer.Slip,observer.Yaw,slope,crossTerrain,true,ignition,corneringGrip,driftSteeringLock,observer.SlipRate,yawRate,observer.YawRate,settling);
+        c=roadSport?RoadSportCore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,driverSteer,maxSteer,front-rear,gee,observer.Slip,observer.Yaw,slope,crossTerrain,true,burnout,corneringGrip,observer.SlipRate,yawRate,observer.YawRate,settling):KDACore.Evaluate(driveMode,a,allowedDrift,forwardSpeed,driverSteer,maxSteer,front-rear,gee,observer.Slip,observer.Yaw,slope,crossTerrain,true,burnout,corneringGrip,driftSteeringLock,observer.SlipRate,yawRate,observer.YawRate,settling);
         SteeringCorrection=observer.Active?(float)c.Correction:0f;
         c.RecoveryLimit=observer.Active||(driveMode==3&&driftIntent.Active)?Math.Max(c.Limit,roadSport?RoadSportCore.RecoveryLock(maxSteer,a):KDACore.RecoveryLock(driveMode,maxSteer,a,driftSteeringLock)):c.Limit;
         LastRecoveryLimit=(float)c.RecoveryLimit;
         float recoveryInput=Mathf.Clamp(driverSteer+SteeringCorrection,-(float)c.RecoveryLimit,(float)c.RecoveryLimit);
-        if(driveMode==2&&!ignition&&forwardSpeed>=4f)
+        if(driveMode==2&&!burnout&&forwardSpeed>=4f)
         {
             driftKeyboard.Reset();
             float normalRecovery=Mathf.Clamp(driverSteer,-(float)c.Limit,(float)c.Limit);
@@ -335,7 +335,7 @@ public class KDAController:PartModule
             // it starts from the limited driver steer.
             outputSteer=(float)raceKeyboard.Step(Time.fixedDeltaTime,observer.Active,rawSteer,SteeringCorrection,normalRecovery,hasOutput?outputSteer-priorAutomaticSteering:normalRecovery,maxSteer,Math.Max(c.Limit,KDACore.RecoveryLock(2,maxSteer,a,50)),yaw,yawRate,desired);
         }
-        else if(driveMode==3&&!ignition)
+        else if(driveMode==3&&!burnout)
         {
             raceKeyboard.Reset();
             bool keyboardAwdDrift=observer.Active||driftIntent.Active;
@@ -355,7 +355,7 @@ public class KDAController:PartModule
                     KDACore.DriftLock(driftSteeringLock));
             }
         }
-        else if(roadSport&&!ignition&&forwardSpeed>=4f)
+        else if(roadSport&&!burnout&&forwardSpeed>=4f)
         {
             driftKeyboard.Reset();raceKeyboard.Reset();
             float normalRecovery=Mathf.Clamp(driverSteer,-(float)c.Limit,(float)c.Limit);
@@ -367,11 +367,11 @@ public class KDAController:PartModule
         // AWD powered-cornering steer needs all four wheels grounded, forward throttle, no brake
         // or handbrake and no slide recovery. In Race the turn-in guard must be idle; Road and
         // Sport need their blend idle.
-        bool allowDisturbance=engine!=null && engine.ImportedAwdDriveline && engine.engineRunning && engine.driveSelector>0 && engine.RearDrivelineCoupling>=1 && a>0f && !ignition && driveMode!=3 && grounded==4 && wheels==4
+        bool allowDisturbance=engine!=null && engine.ImportedAwdDriveline && engine.engineRunning && engine.driveSelector>0 && engine.RearDrivelineCoupling>=1 && a>0f && !burnout && driveMode!=3 && grounded==4 && wheels==4
             && Math.Abs(state.wheelThrottle+state.wheelThrottleTrim)>.05 && state.wheelThrottle+state.wheelThrottleTrim>0f && engine.RequestedThrottle>.05 && !vessel.ActionGroups[KSPActionGroup.Brakes] && (cc==null || !cc.HandbrakeActive)
             && !observer.Active && (driveMode==2 ? !raceKeyboard.Blending && raceTurnInScale>.98f : roadSport && !roadKeyboard.Blending && roadSportTurnScale>.98f);
         outputSteer=(float)awdCornering.Step(Time.fixedDeltaTime,allowDisturbance,driveMode,a,rawSteer,outputSteer,desired,yawRate,observer.YawRate,forwardSpeed,front-rear,maxSteer,yaw,observer.SlipRate,allowedDrift,crossTerrain,slope,frontSlip,rearSlip,awdFrontPower,awdRearPower);
-        if(ExtremeSpeedGovernor.Applies(imported,driveMode,ignition,a)&&ExtremeSpeedGovernor.Weight(forwardSpeed)>0)
+        if(ExtremeSpeedGovernor.Applies(imported,driveMode,burnout,a)&&ExtremeSpeedGovernor.Weight(forwardSpeed)>0)
         {
             outputSteer=(float)ExtremeSpeedGovernor.Command(outputSteer,driverSteer,forwardSpeed,maxSteer,front-rear,c.Limit,yawRate,desired,observer.YawRate,a);
             // Prevent the displayed correction and heading brake from acting against the bounded morphing result.
@@ -383,7 +383,7 @@ public class KDAController:PartModule
         bool tcs=cc!=null&&cc.TcsActive;
         // Yaw braking only acts during slide recovery, and it fades as the speed governor takes
         // over.
-        yawBrake=observer.Active&&!ignition?(float)DriverAidsCore.ExcessYaw(observer.Yaw,desired):0f;
+        yawBrake=observer.Active&&!burnout?(float)DriverAidsCore.ExcessYaw(observer.Yaw,desired):0f;
         if(extremeGovernorActive)yawBrake*=1f-(float)ExtremeSpeedGovernor.Weight(forwardSpeed);
         float powerCut=(float)DriverAidsCore.RollPower(slope,driveMode); float target=tcs?Mathf.Lerp(1f,powerCut,Mathf.Clamp01(throttleAid)):1f;
         // Throttle falls at 0.5 per second and recovers at 0.7 per second. Going from 1 to 0.6
@@ -391,7 +391,7 @@ public class KDAController:PartModule
         filteredThrottle=tcs?Mathf.MoveTowards(filteredThrottle,target,Time.fixedDeltaTime*(target<filteredThrottle?.5f:.7f)):1f; ThrottleScale=filteredThrottle;
         bool corrective=observer.Active&&Mathf.Abs(SteeringCorrection*maxSteer)>.15f,limiter=Mathf.Abs(rawSteer)>driverLimit+.02f;
         // Earlier conditions take priority in the status text.
-        status=ignition?"Burnout / steering safety":Math.Abs(awdCornering.AddedSteering)*maxSteer>.03?"AWD "+ModeName+" / powered cornering":ThrottleScale<.98f?"Stability / throttle cut":driveMode==3&&driftKeyboard.Blending&&Mathf.Abs(rawSteer)>.02f?"Drift / progressive steering":corrective?"SC / correcting slide":driveMode==2&&raceTurnInScale<.98f?"Race / balancing corner":limiter?"SC / cornering limit":"Monitoring";
+        status=burnout?"Burnout / steering safety":Math.Abs(awdCornering.AddedSteering)*maxSteer>.03?"AWD "+ModeName+" / powered cornering":ThrottleScale<.98f?"Stability / throttle cut":driveMode==3&&driftKeyboard.Blending&&Mathf.Abs(rawSteer)>.02f?"Drift / progressive steering":corrective?"SC / correcting slide":driveMode==2&&raceTurnInScale<.98f?"Race / balancing corner":limiter?"SC / cornering limit":"Monitoring";
     }
     private Vessel subscribed;
     private readonly Dictionary<ModuleWheels.ModuleWheelSteering,NativeSteering> originalSteering=new Dictionary<ModuleWheels.ModuleWheelSteering,NativeSteering>();private struct NativeSteering{public bool Auto;public float Response,Angle;}
