@@ -275,10 +275,10 @@ public class KDAController:PartModule
         // Yaw here is the slip angle in degrees. crossTerrain is the load imbalance from 0 to 1.
         float yaw=Mathf.Atan2(sideSpeed,forwardSpeed)*Mathf.Rad2Deg; float slope=normal.sqrMagnitude>.01f?Vector3.Angle(forward,normal.normalized):0f; float crossTerrain=Mathf.Abs(frontLoad-rearLoad)/Mathf.Max(.01f,frontLoad+rearLoad);
         float gee=(float)FlightGlobals.getGeeForceAtPosition(part.transform.position).magnitude;
-        KDAAero ae=imported?part.FindModuleImplementing<KDAAero>():null;
+        KDAAero aero=imported?part.FindModuleImplementing<KDAAero>():null;
         // A grip of 1.15 is assumed when no front wheels are found.
         double peakMu=awdFront>0?frontFriction/awdFront:1.15;
-        double corneringGrip=imported?KDACore.ImportedCapacity(peakMu,ae==null?0:ae.downforceN,vessel.totalMass*1000d,gee):1d;
+        double corneringGrip=imported?KDACore.ImportedCapacity(peakMu,aero==null?0:aero.downforceN,vessel.totalMass*1000d,gee):1d;
         corneringGrip=KDACore.CorneringScale(imported,driveMode,corneringGrip,corneringAdjustmentPercent);
         // Road 0.48 g, Sport 0.7 g, Race and Drift 0.95 g, times the grip factor. Example: Sport
         // at grip 1.2 gives 0.84 g.
