@@ -201,8 +201,8 @@ public static class KDACore {
         if (Finite(rate) && motion * rate < 0) {
             // For example, motion 0.3 with rate −2 gives 0.18. With rate −10 the result would
             // cross the arc, so it becomes 0.
-            double ref1 = motion + Clamp(rate, -20, 20) * .06;
-            motion = ref1 * motion > 0 ? ref1 : 0;
+            double reference = motion + Clamp(rate, -20, 20) * .06;
+            motion = reference * motion > 0 ? reference : 0;
         }
         return desired + motion;
     }
