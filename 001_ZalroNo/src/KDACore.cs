@@ -69,8 +69,8 @@ public static class KDACore {
     public static double RecoveryLock(int mode, double maxAngle, double strength, double driftLockDegrees = 50) {
         // The lock is floored at 0.001 degrees to avoid dividing by zero. For example, with
         // maxAngle 40, Drift's 50 gives 1.25 (clamped to 1) and Race's 32 gives 0.8.
-        double recoveryDegrees = (mode == 3 ? DriftLock(driftLockDegrees) : mode == 2 ? 32 : 25) / Math.Max(.001, maxAngle);
-        return Clamp(recoveryDegrees * Clamp(strength,0,1), 0, 1);
+        double recoveryFraction = (mode == 3 ? DriftLock(driftLockDegrees) : mode == 2 ? 32 : 25) / Math.Max(.001, maxAngle);
+        return Clamp(recoveryFraction * Clamp(strength,0,1), 0, 1);
     }
 
     // Compound Cornering × Handling adjustment. Imported vehicles get a
