@@ -49,8 +49,8 @@ public sealed class DriftKeyboardBlend {
             {
                 // A bias being reversed moves at 1.4 × cap per second; one being extended moves at
                 // 0.9 × cap.
-                double x=input*Bias<0?1.4:.9;
-                Bias=Clamp(Bias+input*cap*x*dt,maxBias);
+                double rate=input*Bias<0?1.4:.9;
+                Bias=Clamp(Bias+input*cap*rate*dt,maxBias);
             }
             else Bias=Approach(Bias,0,dt,decay);
             Bias=Clamp(Bias,maxBias);
