@@ -150,8 +150,8 @@ public sealed class RaceRecoveryBlend {
             // previous one, also when recovery returns during a blend-out.
             if(!Blending||released){ balance=previous-ordinary;Bias=0;Blending=true;released=false; }
             // A shrinking or reversed correction is followed faster than a growing one.
-            bool burned=Math.Abs(correction)<Math.Abs(balance)||balance*correction<0;
-            balance=Approach(balance,correction,dt,burned?.015:.03);
+            bool shrinking=Math.Abs(correction)<Math.Abs(balance)||balance*correction<0;
+            balance=Approach(balance,correction,dt,shrinking?.015:.03);
             bool sameDirection=Corrective(input,slip,yaw,desired);
             // A bias that no longer points in a corrective direction decays with a 0.04 s time
             // constant.
@@ -161,9 +161,9 @@ public sealed class RaceRecoveryBlend {
             {
                 // The rate is in degrees per second and is divided by the lock to give a fraction.
                 // For example, 60 at maxAngle 30 is 2 per second.
-                double x=input*Bias<0?90:60;
+                double rate=input*Bias<0?90:60;
                 // The bias is bounded to 12 degrees of lock.
-                Bias=Clamp(Bias+input*x/maxAngle*dt,Math.Min(cap,12/maxAngle));
+                Bias=Clamp(Bias+input*rate/maxAngle*dt,Math.Min(cap,12/maxAngle));
             }
             else if(!stale)Bias=Approach(Bias,0,dt,.12);
             output=Clamp(balance+ordinary+Bias,cap);
