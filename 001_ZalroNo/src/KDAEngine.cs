@@ -33,7 +33,7 @@ public class KDAEngine : PartModule {
         InputLockManager.IsLocked(ControlTypes.KEYBOARDINPUT)) return false;
     // The configured key is authoritative: read it directly, so what the
     // player sets is what they get.
-    if (nitrousKey > 0 && nitrousKey < 323 &&
+    if (nitrousKey > 0 && nitrousKey < (int)KeyCode.Mouse0 &&
         Enum.IsDefined(typeof(KeyCode), nitrousKey) &&
         Input.GetKey((KeyCode)nitrousKey)) return true;
     // Fallback: the part action binding.
@@ -69,7 +69,7 @@ public class KDAEngine : PartModule {
     driftGrounded = driftContacts >= 2;
     // Slip angle from the body-frame velocity.
     Vector3 local = part.transform.InverseTransformDirection(
-        (Vector3)vessel.srf_velocity);
+        vessel.srf_velocity);
     // Local y is treated as forward. Using |y| gives the same angle when moving backward, so the
     // result lies between 0 and 90°. Example: lateral 3 and forward 5.2 give about 30°.
     double slipAngle = Math.Abs(Math.Atan2(local.x,
@@ -472,10 +472,10 @@ public class KDAEngine : PartModule {
         if (module.GetValue("name") != "KDAEngine") continue;
         LoadActiveDriveline(module);
         foreach (FieldInfo field in typeof(KDAEngine).GetFields()) {
-          var field_attrs = field.GetCustomAttributes(typeof(KSPField), true);
+          var attributes = field.GetCustomAttributes(typeof(KSPField), true);
           // Only non-persistent float fields are copied from the part config, so saved player
           // settings keep their values.
-          if (field_attrs.Length == 0 || ((KSPField)field_attrs[0]).isPersistant || field.FieldType != typeof(float)) continue;
+          if (attributes.Length == 0 || ((KSPField)attributes[0]).isPersistant || field.FieldType != typeof(float)) continue;
           float value;
           if (float.TryParse(module.GetValue(field.Name), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             field.SetValue(this, value);
@@ -544,7 +544,7 @@ public class KDAEngine : PartModule {
     SetupGearing();
     core.IdleRpm = ZalroNo.EngineCore.ConfiguredIdle(idleRpm, importedVehicle);
     core.LimitRpm = Mathf.Clamp(revLimitRpm, 5500f, maximumSupportedRpm);
-    core.LaunchRpm = Mathf.Clamp(launchRpm, coreIdle(), (float)core.LimitRpm - 500f);
+    core.LaunchRpm = Mathf.Clamp(launchRpm, CoreIdle(), (float)core.LimitRpm - 500f);
     core.GearRatio = Mathf.Clamp(fixedGearRatio, 0.2f, 5f);
     core.FinalDrive = Mathf.Clamp(finalDrive, 1f, 8f);
     core.Efficiency = Mathf.Clamp(drivetrainEfficiency, 0.1f, 1f);
@@ -593,7 +593,7 @@ public class KDAEngine : PartModule {
   }
 
   // Idle as configured in the core, for clamping the launch RPM.
-  private float coreIdle() { return (float)core.IdleRpm; }
+  private float CoreIdle() { return (float)core.IdleRpm; }
 
   private void Update() {
     // KSP can change these click targets while its editor UI is being rebuilt,
@@ -617,7 +617,7 @@ public class KDAEngine : PartModule {
     // same editor pass both when it is switched and on a save/flight refresh.
     if (!preserveImportedRatios)
       gearbox.Ratios = ZalroNo.TuningCore.Ratios(
-        (int)Math.Round((double)forwardGears), gearSpacing,
+        (int)Math.Round(forwardGears), gearSpacing,
         gearedTopSpeed, Mathf.Clamp(revLimitRpm, 5500f, maximumSupportedRpm), drivenWheelRadius,
         Mathf.Clamp(finalDrive, 1f, 8f));
     ratioSummary = string.Join(" / ", Array.ConvertAll(gearbox.Ratios,
@@ -839,7 +839,7 @@ public class KDAEngine : PartModule {
       Math.Min(core.LimitRpm - 500.0, Math.Max(launchRpm, boostFullRpm + 300f)) :
       BurnoutLaunching ?
         Math.Min(core.LimitRpm, burnout.LaunchFloor) :
-        Mathf.Clamp(launchRpm, coreIdle(), (float)core.LimitRpm - 500f);
+        Mathf.Clamp(launchRpm, CoreIdle(), (float)core.LimitRpm - 500f);
     core.Step(dt, engineRunning, effective, wheels);
     selectedGear = gearbox.Gear;
     driveSelector = gearbox.Selector;
@@ -965,26 +965,26 @@ public class KDAEngine : PartModule {
     if (awdHandbrakeClutch.Coupling >= 1.0) return;
     // Handbrake opening: weighted average over drive-capable legs only,
     // weight axle load by leg attenuation; a fully open leg is excluded.
-    double wRpmW = 0, wRpm = 0, load = 0, loadSum = 0; drivenCount = 0;
+    double rpmWeight = 0, weightedRpm = 0, load = 0, loadWeight = 0; drivenCount = 0;
     foreach (KDAWheelMotor m in motors) {
       if (!m.motorEnabled || !m.CanDrive) continue;
       double k = DriveClutchForWheel(m);
       // A fully open leg adds to neither the rpm nor the load.
       if (k <= 0.0) continue;
       drivenCount++;
-      wRpmW += m.DriveWeight * k;
-      wRpm += m.WheelRpm * m.DriveRatio * m.DriveWeight * k;
+      rpmWeight += m.DriveWeight * k;
+      weightedRpm += m.WheelRpm * m.DriveRatio * m.DriveWeight * k;
       load += m.EstimatedLoad * k;
-      loadSum += k;
+      loadWeight += k;
     }
     // Multiplied back by driveWeights because the caller divides by driveWeights afterwards, so
     // the final figure is the clutch-weighted mean. Example: two rear legs at k 0.5 with weight 1
     // and rpm-ratio 300, plus two front legs at k 1 and 200, give 700/3 = 233; with driveWeights 4
     // this becomes 933, and dividing by 4 gives 233 again.
-    wheelRpm = wRpmW > 0 ? wRpm / wRpmW * driveWeights : 0.0;
+    wheelRpm = rpmWeight > 0 ? weightedRpm / rpmWeight * driveWeights : 0.0;
     // Scaled by drivenCount because the step divides axle load by drivenCount again. drivenCount
     // was recounted above, so it covers only legs that are still coupled.
-    axleLoad = loadSum > 0 ? load / loadSum * drivenCount : 0.0;
+    axleLoad = loadWeight > 0 ? load / loadWeight * drivenCount : 0.0;
   }
 
   private void ApplyAwdClutchAllocation() {
@@ -992,11 +992,11 @@ public class KDAEngine : PartModule {
     double front = 0, rear = 0;
     foreach (KDAWheelMotor m in motors) {
       if (!m.motorEnabled || !m.CanDrive) continue;
-      double wv;
-      if (!differentialWeights.TryGetValue(m, out wv)) wv = m.DriveWeight;
+      double weight;
+      if (!differentialWeights.TryGetValue(m, out weight)) weight = m.DriveWeight;
       if (part.transform.InverseTransformPoint(m.part.transform.position).y > 0f)
-        front += wv;
-      else rear += wv;
+        front += weight;
+      else rear += weight;
     }
     // Gating needs drive at both ends; a single driven axle is left untouched.
     if (front <= 0 || rear <= 0) return;
@@ -1004,13 +1004,13 @@ public class KDAEngine : PartModule {
       awdHandbrakeClutch.Coupling);
     foreach (KDAWheelMotor m in motors) {
       if (!m.motorEnabled || !m.CanDrive) continue;
-      double wv;
-      if (!differentialWeights.TryGetValue(m, out wv)) wv = m.DriveWeight;
+      double weight;
+      if (!differentialWeights.TryGetValue(m, out weight)) weight = m.DriveWeight;
       // Each axle's total is passed to Gate as a single leg, and the gated total is spread back in
       // proportion to each wheel's weight. Example: front 2 gated to 1.5 scales every front wheel
       // by 0.75.
       double scale = part.transform.InverseTransformPoint(m.part.transform.position).y > 0f ? gated.FL / front : gated.RL / rear;
-      differentialWeights[m] = wv * scale;
+      differentialWeights[m] = weight * scale;
     }
     UpdateAllocationReadouts();
   }
@@ -1057,7 +1057,7 @@ public class KDAEngine : PartModule {
     var controls = part.FindModuleImplementing<KDACarControls>();
     bool placePower = engineRunning && gearbox.Selector != 0 &&
       Math.Abs(pedal) > 0.01 && (controls == null || !controls.HandbrakeActive);
-    double vertical = Vector3.Dot((Vector3)vessel.srf_velocity, part.transform.up);
+    double vertical = Vector3.Dot(vessel.srf_velocity, part.transform.up);
     double yawRate = Vector3.Dot(part.rb.angularVelocity, -part.transform.forward);
     // The axle distance is floored at 1 so that the yaw term cannot blow up on a short or odd
     // layout.
@@ -1070,7 +1070,7 @@ public class KDAEngine : PartModule {
         Math.Max(0.0, vertical) / axle;
     // The yaw limit is 2.5 g / speed, floored at 3 m/s and capped at 1.5. Example: 9.81 m/s² at 30
     // m/s gives 0.82 rad/s; below 3 m/s the cap of 1.5 applies.
-    double yawLimit = Math.Min(1.5, 2.5 * FlightGlobals.getGeeForceAtPosition((Vector3d)part.transform.position).magnitude / Math.Max(3.0, vertical));
+    double yawLimit = Math.Min(1.5, 2.5 * FlightGlobals.getGeeForceAtPosition(part.transform.position).magnitude / Math.Max(3.0, vertical));
     yaw = Math.Max(-yawLimit, Math.Min(yawLimit, yaw));
     bool allGrounded = fl.DriveGrounded && fr.DriveGrounded && rl.DriveGrounded && rr.DriveGrounded;
     bool awdDriftDemand = ImportedAwdDriveline && controller != null &&
@@ -1078,7 +1078,7 @@ public class KDAEngine : PartModule {
       controller.assistance > 0f && vertical >= 4.0 && allGrounded &&
       awdHandbrakeClutch.Coupling >= 1.0;
     double slip = awdDriftDemand ? Math.Atan2(Vector3.Dot(
-      (Vector3)vessel.srf_velocity, part.transform.right), vertical) * 180.0 / Math.PI : 0.0;
+      vessel.srf_velocity, part.transform.right), vertical) * 180.0 / Math.PI : 0.0;
     if (awdDriftDemand) yaw = ZalroNo.AwdDriftDemand.YawTarget(
       yawRate, controller.AwdRotationIntent, yawLimit);
     // In drive mode 3 the active allocation only runs while the AWD drift demand holds.
@@ -1185,7 +1185,7 @@ public class KDAEngine : PartModule {
     // 190 Nm is the floor, so braking never scales below 1×. Example: a 380 Nm peak gives √2 ≈
     // 1.41, capped at 2.3.
     double peakTorque = 190.0;
-    foreach (double t in core.CurveTorque) { double torque = t; peakTorque = Math.Max(peakTorque, torque); }
+    foreach (double torque in core.CurveTorque) { peakTorque = Math.Max(peakTorque, torque); }
     double torqueScale = Math.Sqrt(peakTorque / 190.0) *
       Mathf.Clamp(engineBrakingScale, 0f, 2f);
     return (float)ZalroNo.TuningCore.Drag(rpm, gearbox.Ratio,

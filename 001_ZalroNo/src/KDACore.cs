@@ -59,7 +59,7 @@ public static class KDACore {
         return Clamp(friction * aero, .65, 3);
     }
 
-    // Drift mode's recovery lock is configurable (#28); unreadable values
+    // Drift mode's recovery lock is configurable; unreadable values
     // keep the observed 50 d behavior.
     public static double DriftLock(double degrees) {
         return Finite(degrees) ? Clamp(degrees, 25d, 75d) : 50d;
@@ -69,8 +69,8 @@ public static class KDACore {
     public static double RecoveryLock(int mode, double maxAngle, double strength, double driftLockDegrees = 50) {
         // The lock is floored at 0.001 degrees to avoid dividing by zero. For example, with
         // maxAngle 40, Drift's 50 gives 1.25 (clamped to 1) and Race's 32 gives 0.8.
-        double recoveryDegrees = (mode == 3 ? DriftLock(driftLockDegrees) : mode == 2 ? 32 : 25) / Math.Max(.001, maxAngle);
-        return Clamp(recoveryDegrees * Clamp(strength,0,1), 0, 1);
+        double recoveryFraction = (mode == 3 ? DriftLock(driftLockDegrees) : mode == 2 ? 32 : 25) / Math.Max(.001, maxAngle);
+        return Clamp(recoveryFraction * Clamp(strength,0,1), 0, 1);
     }
 
     // Compound Cornering × Handling adjustment. Imported vehicles get a
@@ -201,8 +201,8 @@ public static class KDACore {
         if (Finite(rate) && motion * rate < 0) {
             // For example, motion 0.3 with rate −2 gives 0.18. With rate −10 the result would
             // cross the arc, so it becomes 0.
-            double ref1 = motion + Clamp(rate, -20, 20) * .06;
-            motion = ref1 * motion > 0 ? ref1 : 0;
+            double reference = motion + Clamp(rate, -20, 20) * .06;
+            motion = reference * motion > 0 ? reference : 0;
         }
         return desired + motion;
     }
