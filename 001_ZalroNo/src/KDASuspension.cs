@@ -100,12 +100,12 @@ public class KDASuspension : ModuleWheelSuspension
     public float EditorCornerLoad()
     {
         if (Body == null || EditorLogic.fetch == null || EditorLogic.fetch.ship == null) return 2.5f;
-        float total = 0f, xmoment = 0f, front = float.MinValue, rear = float.MaxValue;
+        float total = 0f, axialMoment = 0f, front = float.MinValue, rear = float.MaxValue;
         int fc = 0, rc = 0;
         foreach (Part p in EditorLogic.fetch.ship.parts)
         {
             float m = Mathf.Max(0f, p.mass + (float)p.GetResourceMass()); total += m;
-            xmoment += m * Body.transform.InverseTransformPoint(p.transform.TransformPoint(p.CoMOffset)).y;
+            axialMoment += m * Body.transform.InverseTransformPoint(p.transform.TransformPoint(p.CoMOffset)).y;
         }
         foreach (Part p in Body.children)
         {
@@ -115,7 +115,7 @@ public class KDASuspension : ModuleWheelSuspension
         }
         // Same axle split as in flight, but the moment is built from part masses including
         // resources. No body or ship yields the fixed 2.5.
-        float frac = total > 0f && front > rear ? Mathf.Clamp((xmoment / total - rear) / (front - rear), 0.1f, 0.9f) : 0.5f;
+        float frac = total > 0f && front > rear ? Mathf.Clamp((axialMoment / total - rear) / (front - rear), 0.1f, 0.9f) : 0.5f;
         // Example: total 2, frac 0.6, two front wheels gives 2 * 9.80665 * 0.6 / 2 ≈ 5.88.
         return total * 9.80665f * (Front ? frac : 1f - frac) / Mathf.Max(1, Front ? fc : rc);
     }
@@ -214,8 +214,8 @@ public class KDASuspension : ModuleWheelSuspension
         {
             if (HighLogic.LoadedSceneIsEditor || HighLogic.LoadedSceneIsFlight)
             {
-                KDAController dorvoliaParent = Body == null ? null : Body.FindModuleImplementing<KDAController>();
-                float factor = (dorvoliaParent != null && dorvoliaParent.chassisMode == 2) ? 1.30f : 1.25f;
+                KDAController carController = Body == null ? null : Body.FindModuleImplementing<KDAController>();
+                float factor = (carController != null && carController.chassisMode == 2) ? 1.30f : 1.25f;
                 // Damping scales with the square root of the spring factor, which keeps the
                 // damping ratio (c proportional to sqrt(k)) unchanged. Example: 1.25 gives about
                 // 1.118.
@@ -323,7 +323,6 @@ public class KDASuspension : ModuleWheelSuspension
         // The counts are per suspension part, not per axle, so each side's share is split among
         // its wheels. The 0.01 floor keeps the later rate and damper maths away from zero mass.
         supportedMass = Mathf.Max(0.01f, (float)vessel.totalMass * (Front ? frac : 1f - frac) / Mathf.Max(1, Front ? frontAxles : rearAxles));
-        float supMass = supportedMass;
 
         col.suspensionDistance = travel;
         col.runtimeSuspensionTravel = travel;
@@ -332,14 +331,14 @@ public class KDASuspension : ModuleWheelSuspension
         // Local gravitational acceleration at the wheel.
         float geeMag = (float)FlightGlobals.getGeeForceAtPosition(part.transform.position).magnitude;
 
-        float offset = LongTravel ? (float)LongTravelCore.Reference(LongTravelCore.Height(suspensionKit, rideHeightMm), supMass * geeMag, rateN, travel) : (float)SuspensionCore.ReferenceOffset(Mathf.Clamp(rideHeightMm, -20f, 30f), supMass * geeMag, rateN);
+        float offset = LongTravel ? (float)LongTravelCore.Reference(LongTravelCore.Height(suspensionKit, rideHeightMm), supportedMass * geeMag, rateN, travel) : (float)SuspensionCore.ReferenceOffset(Mathf.Clamp(rideHeightMm, -20f, 30f), supportedMass * geeMag, rateN);
         float physical = LongTravel && controller.IsGrounded ? Mathf.Clamp(controller.currentState.contactDepth - col.center.y, 0f, travel) : 0f;
         // The bar preload from the last step is subtracted, so the bar's own offset is not fed
         // back as compression. The result lies in [0, travel] and is 0 while airborne.
         physicalDepth = controller.IsGrounded ? Mathf.Clamp((LongTravel ? physical : controller.currentState.contactDepth) - BarPreload, 0f, travel) : 0f;
         PhysicalCompression = LongTravel ? physical : physicalDepth;
         baseCenter = originalCenter + Vector3.down * offset;
-        StaticSag = (float)LongTravelCore.StaticDepth(supMass * geeMag, rateN, travel);
+        StaticSag = (float)LongTravelCore.StaticDepth(supportedMass * geeMag, rateN, travel);
         LateralOffset = LongTravel ? (float)LongTravelCore.Lateral(travel, rideHeightMm, StaticSag, physicalDepth, trackExtensionMm) : 0f;
         if (LongTravel)
         {
@@ -369,7 +368,7 @@ public class KDASuspension : ModuleWheelSuspension
         col.runtimeSpringRate = EffectiveRate;
 
         // Bump/rebound damping is chosen by suspension velocity.
-        AppliedDamper = (float)SuspensionCore.Damper(rateN, supMass, controller.currentState.contactSpeed,
+        AppliedDamper = (float)SuspensionCore.Damper(rateN, supportedMass, controller.currentState.contactSpeed,
             Mathf.Clamp(bumpDamping, .3f, 2.1f), Mathf.Clamp(reboundDamping, .45f, 2.6f), Mathf.Clamp(fastBumpDamping, .25f, 2.1f),
             Mathf.Clamp(fastReboundDamping, .375f, 2.6f));
         if (LongTravel) AppliedDamper *= (float)LongTravelCore.DampingGain(travel, physical, controller.currentState.contactSpeed, bypassDamping, droopDamping);
@@ -377,7 +376,7 @@ public class KDASuspension : ModuleWheelSuspension
         col.runtimeDamperRate = AppliedDamper;
 
         suspCompression = controller.currentState.suspensionCompression;
-        suspMass = supMass;
+        suspMass = supportedMass;
         ObserveTravel(Time.fixedDeltaTime, controller.IsGrounded, PhysicalCompression,
             (Body.rb == null ? 0f : Vector3.Dot(Body.rb.GetPointVelocity(part.transform.position), Body.transform.forward)));
 
@@ -422,21 +421,21 @@ public class KDASuspension : ModuleWheelSuspension
             BarPartnerId = p.flightID;
             other.AppliedAntiRoll = 0f; other.SetBarPreload(0f);
             if (!own.IsGrounded && !opp.IsGrounded) { BarGate = "both_airborne"; return; }
-            float r1 = (float)LongTravelCore.Rate(suspensionKit, springRateNmm), r2 = (float)LongTravelCore.Rate(other.suspensionKit, other.springRateNmm), res = Mathf.Min(Travel, other.Travel);
+            float ownSpring = (float)LongTravelCore.Rate(suspensionKit, springRateNmm), otherSpring = (float)LongTravelCore.Rate(other.suspensionKit, other.springRateNmm), travel = Mathf.Min(Travel, other.Travel);
             // This value is only recorded. The applied force comes from CoupledBar and is clamped
             // to the cap.
             BarRequested = (physicalDepth - other.physicalDepth) * Mathf.Clamp(antiRollRate, 0f, 120f);
             // Standard gravity is used here, unlike the local gee used for ride height in
             // FixedUpdate.
-            BarForceCap = LongTravel || other.LongTravel ? (float)LongTravelCore.BarCap(r1, r2, res, supportedMass * 9.80665, other.supportedMass * 9.80665) : (float)SuspensionCore.BarCapacity(r1, r2, .16);
-            float force = (float)SuspensionCore.CoupledBar(physicalDepth, other.physicalDepth, antiRollRate, r1, r2, res);
+            BarForceCap = LongTravel || other.LongTravel ? (float)LongTravelCore.BarCap(ownSpring, otherSpring, travel, supportedMass * 9.80665, other.supportedMass * 9.80665) : (float)SuspensionCore.BarCapacity(ownSpring, otherSpring, .16);
+            float force = (float)SuspensionCore.CoupledBar(physicalDepth, other.physicalDepth, antiRollRate, ownSpring, otherSpring, travel);
             force = Mathf.Clamp(force, -BarForceCap, BarForceCap);
             BarComputed = BarForceApplied = true; BarCapped = AppliedAntiRoll = force; other.AppliedAntiRoll = -force;
             // Dividing force by rate turns the bar force into a spring displacement, e.g. 500 / 50
             // = 10. Long-travel wheels divide by the larger of the base rate and the
             // bump-stop-stiffened rate, so the offset shrinks once the bump stop engages.
-            SetBarPreload(force / (LongTravel ? Mathf.Max(r1, EffectiveRate) : r1));
-            other.SetBarPreload(-force / (other.LongTravel ? Mathf.Max(r2, other.EffectiveRate) : r2));
+            SetBarPreload(force / (LongTravel ? Mathf.Max(ownSpring, EffectiveRate) : ownSpring));
+            other.SetBarPreload(-force / (other.LongTravel ? Mathf.Max(otherSpring, other.EffectiveRate) : otherSpring));
             BarGate = own.IsGrounded && opp.IsGrounded ? "spring_coupled" : "one_contact_spring_coupled";
             return;
         }
