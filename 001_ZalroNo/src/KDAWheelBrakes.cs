@@ -61,26 +61,26 @@ public class KDAWheelBrakes : ModuleWheels.ModuleWheelBrakes {
         bool brakesOk = !wheelBase.InopSystems.HasType(ModuleWheels.WheelSubsystem.SystemTypes.BRAKES);
         float basePressure = brakesOk ? Mathf.Clamp01(ApplyTorqueAdjustments(brakeInput) * brakeTweakable * .01f) : 0;
         KDACarControls driver = engine == null ? null : engine.part.FindModuleImplementing<KDACarControls>();
-        KDAController mode = engine == null ? null : engine.part.FindModuleImplementing<KDAController>();
+        KDAController controller = engine == null ? null : engine.part.FindModuleImplementing<KDAController>();
         bool serviceFront = driver != null ? driver.Front(part) : engine != null && engine.DrivingEffects.IsFront(part);
-        basePressure = (float)DriverAidsCore.ServiceBrake(basePressure, mode == null ? 2 : mode.driveMode, serviceFront);
+        basePressure = (float)DriverAidsCore.ServiceBrake(basePressure, controller == null ? 2 : controller.driveMode, serviceFront);
         basePressure *= capacity / capacitySupply;
         // Driveline drag is expressed as a fraction of max torque; the .01 floor avoids dividing
         // by zero.
         float pressure = Mathf.Clamp01(basePressure + dragTorque / Mathf.Max(.01f, wheel.maxBrakeTorque));
         // driver being non-null implies engine is non-null, so engine is safe to dereference here.
         bool tcsAvailable = brakesOk && driver != null && driver.TcsActive && motor != null && motor.motorEnabled && motor.CanDrive && engine.ProducingPower && engine.AllowsDriveInput;
-        float tcs = tcsAvailable ? (float)DriverAidsCore.TractionBrake(wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, wheel.IsGrounded, mode == null ? 2 : mode.driveMode) : 0;
-        if (tcsAvailable && mode != null && RoadSportCore.Applies(mode.driveMode))
-            tcs = (float)RoadSportCore.TractionBrake(wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, wheel.IsGrounded, mode.driveMode);
+        float tcs = tcsAvailable ? (float)DriverAidsCore.TractionBrake(wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, wheel.IsGrounded, controller == null ? 2 : controller.driveMode) : 0;
+        if (tcsAvailable && controller != null && RoadSportCore.Applies(controller.driveMode))
+            tcs = (float)RoadSportCore.TractionBrake(wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, wheel.IsGrounded, controller.driveMode);
         if (engine != null && engine.BurnoutLaunching) tcs *= engine.DrivingEffects.LaunchTcsBlend;
-        float stability = brakesOk && wheel.IsGrounded && mode != null ? mode.StabilityBrake(part) : 0;
-        bool aidAvailable = brakesOk && mode != null && mode.stabilityEnabled && mode.assistance > 0 && mode.driveMode != 3;
+        float stability = brakesOk && wheel.IsGrounded && controller != null ? controller.StabilityBrake(part) : 0;
+        bool aidAvailable = brakesOk && controller != null && controller.stabilityEnabled && controller.assistance > 0 && controller.driveMode != 3;
         aidPressure = (float)aids.Step(Time.fixedDeltaTime, tcsAvailable, aidAvailable, tcs, stability);
         // Aid pressure is scaled like the handbrake, so full aid never exceeds base torque.
         pressure = Mathf.Max(pressure, aidPressure / capacitySupply);
         float release = (float)abs.Step(Time.fixedDeltaTime, driver != null && driver.absEnabled, wheel.IsGrounded, wheel.currentState.localWheelVelocity.y, angularSpeed * wheel.WheelRadius, pressure);
-        wheel.brakeInput = (float)(pressure * release);
+        wheel.brakeInput = pressure * release;
         // Aids or ABS need instant response. A plain pedal uses the configured rate, and drag
         // alone eases in at 8.
         wheel.brakeResponse = aidPressure > 0 || driver != null && driver.absEnabled && basePressure > 0 ? 100 : basePressure > 0 ? brakeResponse : 8;
