@@ -16,11 +16,11 @@ public class KDATireSmoke : PartModule {
   /// <summary>
   /// These per-slot arrays must stay the size of ParticleBudget.
   /// </summary>
-  readonly ParticleSystem.Particle[] cloud = new ParticleSystem.Particle[1000];
-  readonly Vector3[] floors = new Vector3[1000], normals = new Vector3[1000];
-  readonly bool[] burnoutPuff = new bool[1000], nearWheelPuff = new bool[1000];
-  readonly Vector3[] puffBack = new Vector3[1000];
-  readonly float[] rearwardSpeed = new float[1000], puffHeat = new float[1000];
+  readonly ParticleSystem.Particle[] cloud = new ParticleSystem.Particle[ParticleBudget];
+  readonly Vector3[] floors = new Vector3[ParticleBudget], normals = new Vector3[ParticleBudget];
+  readonly bool[] burnoutPuff = new bool[ParticleBudget], nearWheelPuff = new bool[ParticleBudget];
+  readonly Vector3[] puffBack = new Vector3[ParticleBudget];
+  readonly float[] rearwardSpeed = new float[ParticleBudget], puffHeat = new float[ParticleBudget];
   readonly TireHeatCore heat = new TireHeatCore();
   readonly TireSmokeEnvelope envelope = new TireSmokeEnvelope();
   Vector3 contact, normal = Vector3.up;
