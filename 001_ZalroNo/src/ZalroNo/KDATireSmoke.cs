@@ -149,7 +149,7 @@ public class KDATireSmoke : PartModule {
     // vessel.
     if (engine == null || engine.vessel != vessel) {
       engine = null;
-      foreach (var pm in vessel.parts) { engine = pm.FindModuleImplementing<KDAEngine>();
+      foreach (var vesselPart in vessel.parts) { engine = vesselPart.FindModuleImplementing<KDAEngine>();
         if (engine != null) break; }
     }
     var effects = engine == null ? null : engine.DrivingEffects;
@@ -329,7 +329,7 @@ public static class GroundFXSmokeBridge {
   static bool tried, failed;
   static Func<CelestialBody, Vector3, Vector3> sampleWind;
   static object settings;
-  static System.Reflection.FieldInfo brightness;
+  static System.Reflection.FieldInfo brightnessField;
   static float nextSettings, light = 1f;
   public static bool Available { get { return sampleWind != null && !failed; } }
   public static void Discover() {
@@ -337,17 +337,17 @@ public static class GroundFXSmokeBridge {
     if (tried) return; tried = true;
     try {
       foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies()) {
-        var field = assembly.GetType("GroundBlastFx.Core.WindField", false);
-        if (field == null) continue;
-        var method = field.GetMethod("At", System.Reflection.BindingFlags.Public
+        var windFieldType = assembly.GetType("GroundBlastFx.Core.WindField", false);
+        if (windFieldType == null) continue;
+        var method = windFieldType.GetMethod("At", System.Reflection.BindingFlags.Public
             | System.Reflection.BindingFlags.Static, null, new[] { typeof(CelestialBody), typeof(Vector3) }, null);
         // Only a static At(CelestialBody, Vector3) that returns Vector3 is accepted.
         if (method == null || method.ReturnType != typeof(Vector3)) continue;
         sampleWind = (Func<CelestialBody, Vector3, Vector3>)Delegate.CreateDelegate(typeof(Func<CelestialBody, Vector3, Vector3>), method);
-        var config=assembly.GetType("GroundBlastFx.Config.GeSettings",false);
-        var node=config==null?null:config.GetField("Renderer");
-        settings=node==null?null:node.GetValue(null);
-        brightness=settings==null?null:settings.GetType().GetField("EffectBrightness");
+        var settingsType=assembly.GetType("GroundBlastFx.Config.GeSettings",false);
+        var rendererField=settingsType==null?null:settingsType.GetField("Renderer");
+        settings=rendererField==null?null:rendererField.GetValue(null);
+        brightnessField=settings==null?null:settings.GetType().GetField("EffectBrightness");
         Debug.Log("[KDA] GroundFX tire-smoke compatibility: shared wind and brightness; independent grounded tire particles");
         break;
       }
@@ -360,9 +360,9 @@ public static class GroundFXSmokeBridge {
     Debug.LogWarning("[KDA] GroundFX smoke integration unavailable; keeping KDA smoke: " + e.Message); }
   public static float Brightness{get{
     // The setting is polled at most every 0.5 s.
-    if(!failed && brightness!=null&&Time.unscaledTime>=nextSettings){
+    if(!failed && brightnessField!=null&&Time.unscaledTime>=nextSettings){
       nextSettings=Time.unscaledTime+.5f;
-      try{float value=(float)brightness.GetValue(settings);
+      try{float value=(float)brightnessField.GetValue(settings);
         // A NaN or infinite value leaves the last brightness in place.
         if(!(float.IsNaN(value)||float.IsInfinity(value)))light=Mathf.Clamp(value,.5f,1.5f);
       }catch(Exception e){Disable(e);}
