@@ -166,7 +166,7 @@ public class KDATireSmoke : PartModule {
       wind = GroundFXSmokeBridge.Wind(vessel.mainBody, contact);
       if (FlightGlobals.Bodies.Count > 0) {
         // The first body in the list is used as the light source.
-        Vector3 starDirection = ((Vector3d)FlightGlobals.Bodies[0].position
+        Vector3 starDirection = (FlightGlobals.Bodies[0].position
             - (Vector3d)contact).normalized;
         Vector3 zenith = ((Vector3d)contact - vessel.mainBody.position).normalized;
         // The dot product is the star's height over the local horizon. At -0.08 or lower the light
