@@ -35,10 +35,10 @@ namespace ZalroNo
             double weighted = leftWeight / total;
             if (mode <= 0) return weighted;
             double diff = leftSlip - rightSlip;
-            bool troubleshooting = mode == 3;
-            double error = Math.Max(0.0, Math.Abs(diff) - (troubleshooting ? 0.015 : 0.08));
-            double limit = Math.Min(troubleshooting ? 0.30 : 1.0 / 6.0, error * (troubleshooting ? 1.2 : mode == 2 ? 0.55 : 0.30));
-            double floor = troubleshooting ? 0.20 : 1.0 / 3.0;
+            bool drift = mode == 3;
+            double error = Math.Max(0.0, Math.Abs(diff) - (drift ? 0.015 : 0.08));
+            double limit = Math.Min(drift ? 0.30 : 1.0 / 6.0, error * (drift ? 1.2 : mode == 2 ? 0.55 : 0.30));
+            double floor = drift ? 0.20 : 1.0 / 3.0;
             return Math.Max(floor, Math.Min(1.0 - floor, weighted - Math.Sign(diff) * limit));
         }
 
@@ -298,19 +298,19 @@ namespace ZalroNo
             if (!(Valid(fl) && Valid(fr) && Valid(rl) && Valid(rr) && Finite(desiredYaw) && Finite(actualYaw) && Finite(dt) && dt >= 0.0))
             {
                 Reset();
-                double a = Finite(fl.Weight) && fl.Weight > 0 ? fl.Weight : 0;
-                double b = Finite(fr.Weight) && fr.Weight > 0 ? fr.Weight : 0;
-                double e = Finite(rl.Weight) && rl.Weight > 0 ? rl.Weight : 0;
-                double f = Finite(rr.Weight) && rr.Weight > 0 ? rr.Weight : 0;
-                double total = a + b + e + f;
+                double flWeight = Finite(fl.Weight) && fl.Weight > 0 ? fl.Weight : 0;
+                double frWeight = Finite(fr.Weight) && fr.Weight > 0 ? fr.Weight : 0;
+                double rlWeight = Finite(rl.Weight) && rl.Weight > 0 ? rl.Weight : 0;
+                double rrWeight = Finite(rr.Weight) && rr.Weight > 0 ? rr.Weight : 0;
+                double total = flWeight + frWeight + rlWeight + rrWeight;
                 if (!(total > 0)) return new ActiveDriveAllocation();
-                return new ActiveDriveAllocation { FL = a / total, FR = b / total, RL = e / total, RR = f / total,
-                    RearShare = (e + f) / total, FrontLeftShare = a + b > 0 ? a / (a + b) : .5, RearLeftShare = e + f > 0 ? e / (e + f) : .5 };
+                return new ActiveDriveAllocation { FL = flWeight / total, FR = frWeight / total, RL = rlWeight / total, RR = rrWeight / total,
+                    RearShare = (rlWeight + rrWeight) / total, FrontLeftShare = flWeight + frWeight > 0 ? flWeight / (flWeight + frWeight) : .5, RearLeftShare = rlWeight + rrWeight > 0 ? rlWeight / (rlWeight + rrWeight) : .5 };
             }
             dt = Clamp(dt, 0.0, 0.1);
-            double front = fl.Weight + fr.Weight, rearWeight = rl.Weight + rr.Weight, total2 = front + rearWeight;
-            if (total2 <= 0.0) { Reset(); return new ActiveDriveAllocation(); }
-            double neutralRear = rearWeight / total2;
+            double front = fl.Weight + fr.Weight, rearWeight = rl.Weight + rr.Weight, totalWeight = front + rearWeight;
+            if (totalWeight <= 0.0) { Reset(); return new ActiveDriveAllocation(); }
+            double neutralRear = rearWeight / totalWeight;
             double neutralFrontLeft = front > 0.0 ? fl.Weight / front : 0.5, neutralRearLeft = rearWeight > 0.0 ? rl.Weight / rearWeight : 0.5;
             // The first valid step starts at neutral instead of ramping from zero.
             if (!initialized) { rear = neutralRear; frontLeft = neutralFrontLeft; rearLeft = neutralRearLeft; initialized = true; }
@@ -336,14 +336,14 @@ namespace ZalroNo
                 targetRear = Math.Max(targetRear, Clamp(c.PoweredRearMinimum, Math.Max(0.05, neutralRear - Clamp(c.CenterOffset, 0.0, 0.95)), Math.Min(0.95, neutralRear + Clamp(c.CenterOffset, 0.0, 0.95))));
             rear = c.Center && front > 0.0 && rearWeight > 0.0 ? Move(rear, targetRear, Clamp(c.CenterRate, 0.0, 20.0), dt) : neutralRear;
             double yawError = Clamp(desiredYaw - actualYaw, -1.0, 1.0);
-            double leftBaseline = DrivelineCore.LeftShare(fl.Weight, fr.Weight, fl.Slip, fr.Slip, c.PassiveMode);
-            double rearBaseline = DrivelineCore.LeftShare(rl.Weight, rr.Weight, rl.Slip, rr.Slip, c.PassiveMode);
-            double leftTarget = leftBaseline, rearTarget = rearBaseline;
-            if (c.FrontVectoring) leftTarget = powered ? VectorTarget(fl, fr, neutralFrontLeft, Clamp(c.FrontOffset, 0.0, 0.95), yawError, yawAllowed) : neutralFrontLeft;
-            if (c.RearVectoring) rearTarget = powered ? VectorTarget(rl, rr, neutralRearLeft, Clamp(c.RearOffset, 0.0, 0.95), yawError, yawAllowed) : neutralRearLeft;
+            double frontLeftBaseline = DrivelineCore.LeftShare(fl.Weight, fr.Weight, fl.Slip, fr.Slip, c.PassiveMode);
+            double rearLeftBaseline = DrivelineCore.LeftShare(rl.Weight, rr.Weight, rl.Slip, rr.Slip, c.PassiveMode);
+            double frontLeftTarget = frontLeftBaseline, rearLeftTarget = rearLeftBaseline;
+            if (c.FrontVectoring) frontLeftTarget = powered ? VectorTarget(fl, fr, neutralFrontLeft, Clamp(c.FrontOffset, 0.0, 0.95), yawError, yawAllowed) : neutralFrontLeft;
+            if (c.RearVectoring) rearLeftTarget = powered ? VectorTarget(rl, rr, neutralRearLeft, Clamp(c.RearOffset, 0.0, 0.95), yawError, yawAllowed) : neutralRearLeft;
             // Without vectoring, the passive share moves 5 per second, or 12.5 in mode 3.
-            frontLeft = Move(frontLeft, leftTarget, c.FrontVectoring ? Clamp(c.FrontRate, 0.0, 20.0) : (c.PassiveMode == 3 ? 12.5 : 5.0), dt);
-            rearLeft = Move(rearLeft, rearTarget, c.RearVectoring ? Clamp(c.RearRate, 0.0, 20.0) : (c.PassiveMode == 3 ? 12.5 : 5.0), dt);
+            frontLeft = Move(frontLeft, frontLeftTarget, c.FrontVectoring ? Clamp(c.FrontRate, 0.0, 20.0) : (c.PassiveMode == 3 ? 12.5 : 5.0), dt);
+            rearLeft = Move(rearLeft, rearLeftTarget, c.RearVectoring ? Clamp(c.RearRate, 0.0, 20.0) : (c.PassiveMode == 3 ? 12.5 : 5.0), dt);
             // An axle with no weight sends all torque to the other, overriding the smoothed share.
             if (front <= 0.0) rear = 1.0;
             if (rearWeight <= 0.0) rear = 0.0;
