@@ -61,24 +61,24 @@ public sealed class EngineCore {
         dt = Clamp(dt, 0, .1);
         throttle = Clamp(Math.Abs(throttle), 0, 1);
         Throttle = Approach(Throttle, running ? throttle : 0, dt, .12);
-        double load = Math.Abs(drivenWheelRpm) * GearRatio * FinalDrive;
+        double gearedWheelRpm = Math.Abs(drivenWheelRpm) * GearRatio * FinalDrive;
         double launchTarget = IdleRpm + (LaunchRpm - IdleRpm) * Throttle;
         // In neutral, rpm follows throttle up to 100 below the limit, or 60 over it with the race
         // limiter. In gear it is the larger of the launch target and the wheel-driven rpm. For
         // example, 200 wheel rpm × 0.95 × 3.89 gives about 739 rpm.
-        double target = running ? (GearRatio == 0 ? IdleRpm + (LimitRpm - IdleRpm + (RaceLimiter ? 60 : -100)) * Throttle : Math.Max(launchTarget, load)) : 0;
+        double target = running ? (GearRatio == 0 ? IdleRpm + (LimitRpm - IdleRpm + (RaceLimiter ? 60 : -100)) * Throttle : Math.Max(launchTarget, gearedWheelRpm)) : 0;
         // While the race limiter cuts, the target is held 100 below the limit, unless the wheels
         // force it more than 300 over.
         if (RaceLimiter && Limiter && target < LimitRpm + 300) target = Math.Min(target, LimitRpm - 100);
         Rpm = Approach(Rpm, target, dt, running ? RpmResponseSeconds : .35);
-        double rule=RaceLimiter ? Math.Max(Rpm,load) : Rpm;
-        if (rule >= LimitRpm && running!=false) {
+        double limiterRpm=RaceLimiter ? Math.Max(Rpm,gearedWheelRpm) : Rpm;
+        if (limiterRpm >= LimitRpm && running) {
             if (!LimiterActive) limiterPhase = 0;
             LimiterActive = true;
-        } else if (rule < LimitRpm - (RaceLimiter ? 80 : 250) || !running) LimiterActive = false;
+        } else if (limiterRpm < LimitRpm - (RaceLimiter ? 80 : 250) || !running) LimiterActive = false;
         // The race limiter cuts only the first 0.04 s of each 0.12 s cycle, unless rpm is more
         // than 300 over the limit.
-        Limiter = LimiterActive && (!RaceLimiter || limiterPhase < .04 || rule > LimitRpm + 300);
+        Limiter = LimiterActive && (!RaceLimiter || limiterPhase < .04 || limiterRpm > LimitRpm + 300);
         if (LimiterActive) limiterPhase = (limiterPhase + dt) % .12; else limiterPhase = 0;
         double spool = Clamp((Rpm - BoostStartRpm) / Math.Max(100, BoostFullRpm - BoostStartRpm), 0, 1);
         // Smoothstep from start to full rpm. At 2700 with the defaults, 0.5 stays 0.5. An exponent
@@ -116,11 +116,11 @@ public sealed class EngineCore {
         Boost = Approach(Boost, boostTarget, dt, boostTarget > Boost ? .08 : (Shifting ? ShiftReleaseSeconds : ReleaseSeconds));
         AvailableTorqueNm = running && !Limiter ? EvaluateTorque(Rpm * TorqueRpmScale) * (1 + Boost * BoostTorqueGain) * Clamp(ParasiticFactor, .5, 1) : 0;
         // Torque fades from full at 20 below the limit to zero at 80 above it.
-        if (RaceLimiter && LimiterActive) AvailableTorqueNm *= Clamp((LimitRpm + 80 - rule) / 100, 0, 1);
+        if (RaceLimiter && LimiterActive) AvailableTorqueNm *= Clamp((LimitRpm + 80 - limiterRpm) / 100, 0, 1);
         OutputTorqueNm = AvailableTorqueNm * Throttle;
         // Wheels driving the engine above 1.5× idle with the throttle closed count as a fuel cut,
         // like the limiter.
-        bool coast = GearRatio != 0 && !Shifting && throttle < .01 && Throttle < .02 && load > IdleRpm * 1.5;
+        bool coast = GearRatio != 0 && !Shifting && throttle < .01 && Throttle < .02 && gearedWheelRpm > IdleRpm * 1.5;
         FuelRate = FuelConsumptionCore.UnitsPerSecond(running, Limiter || coast, Rpm, OutputTorqueNm, Throttle, EngineLoad, GearRatio == 0, FuelConsumptionMultiplier);
     }
     public double WheelTorqueKnM(int drivenWheels) {
