@@ -40,16 +40,16 @@ namespace ZalroNo
             if (held)
             {
                 if (!eligible || Charge <= 0) return 0;
-                double dmg = dt * shot / 100.0;
-                double used = Math.Min(Charge * cap, dmg);
+                double requested = dt * shot / 100.0;
+                double used = Math.Min(Charge * cap, requested);
                 Charge = Math.Max(0, Charge - used / cap);
                 Active = used > 0;
                 // 745.699872 = 1 hp in W
-                double hp = used / dmg * shot * 745.699872;
+                double watts = used / requested * shot * 745.699872;
                 // Flooring rpm at 1500 caps the torque that low revs would otherwise inflate.
-                double now = Math.Max(1500, Safe(rpm, 1500));
+                double flooredRpm = Math.Max(1500, Safe(rpm, 1500));
                 // Torque equals watts over rad/s. At 3000 rpm: 74570 × 60 / (2π × 3000) ≈ 237 N·m.
-                return hp / now * 60.0 / (2 * Math.PI);
+                return watts / flooredRpm * 60.0 / (2 * Math.PI);
             }
             DriftRecharge = driftTime >= 0.5 && Charge < 1;
             // Refill runs at 0.2 units/s: 30 s for the 6-unit bottle, 10 s while drifting.
