@@ -62,15 +62,15 @@ namespace ZalroNo
         {
             tone = Clean(tone, 0.55, 0, 1);
             load = Clean(load, 0, 0, 1);
-            double mass = Clean(liters, 2, 0.5, 10);
+            double engineLiters = Clean(liters, 2, 0.5, 10);
             idleBlend = Clean(idleBlend, 0, 0, 1);
             // Larger engines sound slightly darker than compact ones.
-            double displacement = Math.Pow(mass / 2.0, -0.08);
+            double sizeFactor = Math.Pow(engineLiters / 2.0, -0.08);
             // Example: tone 0.55, closed throttle, STANDARD, 2 L, at idle gives (600 + 1980) *
             // 0.62 * 0.75 = 1200 Hz. A 4 L engine scales this by 2^-0.08, about 0.95. NaN gives
             // 1500.
             return Clean((600 + 3600 * tone) * (0.62 + 0.38 * load)
-                * ExhaustFilter(pipe) * displacement
+                * ExhaustFilter(pipe) * sizeFactor
                 * (0.75 + 0.25 * idleBlend), 1500, 120, 8500);
         }
 
@@ -78,13 +78,13 @@ namespace ZalroNo
         // above idle or as throttle is applied.
         public static double IdleBlend(double rpm, double idle, double load)
         {
-            double point = Clean(idle, 900, 500, 5000);
-            double speed = Clean(rpm, point, 300, 24000);
-            double work = Clean(load, 0, 0, 1);
+            double idleRpm = Clean(idle, 900, 500, 5000);
+            double engineRpm = Clean(rpm, idleRpm, 300, 24000);
+            double clampedLoad = Clean(load, 0, 0, 1);
             // Reaches 1 at 1.9 times idle, for example 1710 rpm with a 900 rpm idle.
-            double near = Clean((speed / point - 1.0) / 0.9, 0, 0, 1);
+            double near = Clean((engineRpm / idleRpm - 1.0) / 0.9, 0, 0, 1);
             // Half throttle alone is enough for the full blend.
-            double over = Math.Min(1.0, work * 2.0);
+            double over = Math.Min(1.0, clampedLoad * 2.0);
             double c = Math.Max(near, over);
             // Smoothstep, so the blend has zero slope at both 0 and 1.
             return c * c * (3.0 - 2.0 * c);
