@@ -7,7 +7,7 @@ public class KDACarControls : PartModule {
  /// Index-aligned with the key array in ReadHandbrake: group i is read from key i.
  /// </summary>
  private static readonly KSPActionGroup[] handbrakeGroups={KSPActionGroup.Custom01,KSPActionGroup.Custom02,KSPActionGroup.Custom03,KSPActionGroup.Custom04,KSPActionGroup.Custom05,KSPActionGroup.Custom06,KSPActionGroup.Custom07,KSPActionGroup.Custom08,KSPActionGroup.Custom09,KSPActionGroup.Custom10};
- private KDAEngine engine;bool previous;
+ private KDAEngine engine;bool previousTcsEnabled;
  public bool HandbrakeActive{get;private set;}
  /// <summary>
  /// Intentionally empty. Only the action groups it is assigned to matter, and their keys are polled
@@ -61,5 +61,5 @@ public class KDACarControls : PartModule {
  /// Editor toggles change tcsEnabled without calling Apply, so a change is detected by comparing
  /// with the last value.
  /// </summary>
- private void Update(){ ReadHandbrake();if(HighLogic.LoadedSceneIsEditor && previous!=tcsEnabled){previous=tcsEnabled;Apply();} }
+ private void Update(){ ReadHandbrake();if(HighLogic.LoadedSceneIsEditor && previousTcsEnabled!=tcsEnabled){previousTcsEnabled=tcsEnabled;Apply();} }
 }
