@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using ZalroNo;
 
-// Exhaust pops and bangs on throttle lift and shifts, drawn from a
-// fixed-seed RNG of their own.
 public sealed class KDAGarageInputShield : MonoBehaviour, ICanvasRaycastFilter
 {
     public KDAGarage Garage;
@@ -15,6 +13,8 @@ public sealed class KDAGarageInputShield : MonoBehaviour, ICanvasRaycastFilter
     }
 }
 
+// Exhaust pops and bangs on throttle lift and shifts, drawn from a
+// fixed-seed RNG of their own.
 public sealed class KDAAfterfire : MonoBehaviour
 {
     public KDAEngine Engine;
