@@ -50,7 +50,7 @@ public sealed class KDAAfterfire : MonoBehaviour
     {
         float[] data = AfterfireSoundCore.Samples(bang, variation);
         // Mono at 22050 Hz, one sample per frame of data.
-        AudioClip clip = AudioClip.Create((bang ? "KDA exhaust bang " : "KDA exhaust pop ") + variation, data.Length, 1, 22050, false);
+        AudioClip clip = AudioClip.Create((bang ? "KDA exhaust bang " : "KDA exhaust pop ") + variation, data.Length, 1, AfterfireSoundCore.Rate, false);
         clip.SetData(data, 0); return clip;
     }
     void Update()
