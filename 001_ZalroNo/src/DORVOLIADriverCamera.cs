@@ -40,8 +40,8 @@ public sealed class DORVOLIADriverCamera : MonoBehaviour
         Hud.SetCameraPosition(Hud.cameraSide, Hud.cameraForward, Hud.cameraHeight);
         Vector3 body = Hud.CameraPositionBody;
         // The body offset is in part axes and is rotated into internal space.
-        Quaternion driftDriverIva = InternalSpace.WorldToInternal(Hud.part.transform.rotation);
-        driver.transform.position += driftDriverIva * body;
+        Quaternion partToInternal = InternalSpace.WorldToInternal(Hud.part.transform.rotation);
+        driver.transform.position += partToInternal * body;
         // This keeps the world flight camera on the moved internal camera.
         SyncWorld(driver);
         AppliedBodyOffset = body;
