@@ -203,7 +203,7 @@ public class DORVOLIAHud: PartModule
         // DrawWindow also runs for layout and input events, so only Repaint passes are counted.
         if (Event.current.type == EventType.Repaint)
             DrawFrames++;
-        var drift = part.FindModuleImplementing<KDAController> (); float driftBand = drift != null && drift.driveMode == 3 ? 32 : 0;
+        var controller = part.FindModuleImplementing<KDAController> (); float driftBand = controller != null && controller.driveMode == 3 ? 32 : 0;
         var lights = part.FindModuleImplementing<KDALighting> (); float lightingBand = lights != null && lights.Supported ? 32 : 0;
         // nitrousY is taken before the nitrous rows are added, so the nitrous bar fills the 36
         // added pixels. With drift mode and lights both present: 385 + 32 + 32 = 449, so nitrousY
@@ -283,39 +283,39 @@ public class DORVOLIAHud: PartModule
         GUI.color = engine.BurnoutActive || engine.LimiterEngaged ? new Color (1, .68f, .22f) : Color.white;
         GUI.Label (new Rect (12, 235, 421, 19), state, small);
         GUI.color = oldColour;
-        if (drift != null)
+        if (controller != null)
         {
-            GUI.Label (new Rect (12, 258, 104, 23), "SC / " + drift.ModeName, small);
+            GUI.Label (new Rect (12, 258, 104, 23), "SC / " + controller.ModeName, small);
             for (int m = 0; m < 4; m++)
             {
-                GUI.color = m == drift.driveMode ? new Color (.35f, 1, .85f) : Color.white;
+                GUI.color = m == controller.driveMode ? new Color (.35f, 1, .85f) : Color.white;
                 if (Button (new Rect (120 + m * 76, 258, 72, 23), m == 2 ? "RACE" : m == 1 ? "SPORT" : m == 0 ? "ROAD" : "DRIFT"))
-                    drift.SelectDriveMode (m);
+                    controller.SelectDriveMode (m);
             }
             GUI.color = oldColour;
             if (driftBand > 0)
             {
-                GUI.Label (new Rect (12, 285, 150, 23), "SC lock: " + drift.driftSteeringLock.ToString ("F0") + "° (+15° keys)", small);
+                GUI.Label (new Rect (12, 285, 150, 23), "SC lock: " + controller.driftSteeringLock.ToString ("F0") + "° (+15° keys)", small);
                 // The slider is rounded to whole degrees within 25 to 75, and the buttons step by
                 // 5.
-                drift.SetDriftSteeringLock (Mathf.Round (GUI.HorizontalSlider (new Rect (166, 293, 205, 20), drift.driftSteeringLock, 25, 75)));
+                controller.SetDriftSteeringLock (Mathf.Round (GUI.HorizontalSlider (new Rect (166, 293, 205, 20), controller.driftSteeringLock, 25, 75)));
                 if (Button (new Rect (379, 285, 25, 23), "−"))
-                    drift.SetDriftSteeringLock (drift.driftSteeringLock - 5);
+                    controller.SetDriftSteeringLock (controller.driftSteeringLock - 5);
                 if (Button (new Rect (408, 285, 25, 23), "+"))
-                    drift.SetDriftSteeringLock (drift.driftSteeringLock + 5);
+                    controller.SetDriftSteeringLock (controller.driftSteeringLock + 5);
             }
             // Shown power is ThrottleScale times PowerCap in modes where RoadSportCore applies.
             // For example, 0.8 × 0.9 shows 72%.
-            float cap = drift.ThrottleScale;
-            if (RoadSportCore.Applies (drift.driveMode))
-                cap *= (float)RoadSportCore.PowerCap (drift.driveMode, drift.stabilityEnabled && drift.assistance > 0f, control != null && control.TcsActive);
-            GUI.Label (new Rect (12, 285 + driftBand, 421, 19), drift.status + " / power " + (cap * 100).ToString ("F0") + "%", small);
+            float cap = controller.ThrottleScale;
+            if (RoadSportCore.Applies (controller.driveMode))
+                cap *= (float)RoadSportCore.PowerCap (controller.driveMode, controller.stabilityEnabled && controller.assistance > 0f, control != null && control.TcsActive);
+            GUI.Label (new Rect (12, 285 + driftBand, 421, 19), controller.status + " / power " + (cap * 100).ToString ("F0") + "%", small);
             if (control != null)
             {
                 if (Button (new Rect (12, 312 + driftBand, 104, 25), control.absEnabled ? "ABS: ON" : "ABS: OFF"))
                     control.absEnabled = !control.absEnabled;
-                if (Button (new Rect (120, 312 + driftBand, 104, 25), drift.stabilityEnabled ? "SC: ON" : "SC: OFF"))
-                    drift.stabilityEnabled = !drift.stabilityEnabled;
+                if (Button (new Rect (120, 312 + driftBand, 104, 25), controller.stabilityEnabled ? "SC: ON" : "SC: OFF"))
+                    controller.stabilityEnabled = !controller.stabilityEnabled;
                 if (Button (new Rect (228, 312 + driftBand, 98, 25), "ALL OFF"))
                     control.DisableAll ();
                 if (Button (new Rect (330, 312 + driftBand, 103, 25), "ALL ON"))
