@@ -431,7 +431,7 @@ public class DORVOLIAHud: PartModule
             // Seven labels at sixths of full scale, with rpm in thousands. A 9000 rpm scale reads
             // 0.0, 1.5, … 9.0.
             float unit = max * tick / 6 / (rpm ? 1000 : 1);
-            GUI.Label (new Rect (Point (center, radius - 23, angle).x - 15, Point (center, radius - 23, angle).y - 9, 30, 18), unit.ToString (rpm ? "F1" : "F1"), small);
+            GUI.Label (new Rect (Point (center, radius - 23, angle).x - 15, Point (center, radius - 23, angle).y - 9, 30, 18), unit.ToString ("F1"), small);
         }
         Line (center, Point (center, radius - 15, Mathf.Lerp (-130, 130, Mathf.Clamp01 (value / max))), new Color (1, .67f, .28f), 2);
         Box (new Rect (center.x - 3, center.y - 3, 6, 6), Color.white);
