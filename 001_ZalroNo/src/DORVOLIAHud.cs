@@ -254,12 +254,12 @@ public class DORVOLIAHud: PartModule
         var protection = part.FindModuleImplementing<KDAProtection> ();
         if (protection != null)
         {
-            bool oldLock = GUI.enabled;
-            GUI.enabled = oldLock && protection.CanFlip; if (Button (new Rect (310, 36, 123, 25), new GUIContent ("FLIP UPRIGHT", "Upside down, landed, and settled below 1.8 km/h"))) {
+            bool oldEnabled = GUI.enabled;
+            GUI.enabled = oldEnabled && protection.CanFlip; if (Button (new Rect (310, 36, 123, 25), new GUIContent ("FLIP UPRIGHT", "Upside down, landed, and settled below 1.8 km/h"))) {
                 protection.FlipUpright ();
             }
             // Restoring GUI.enabled keeps the later controls clickable.
-            GUI.enabled = oldLock;
+            GUI.enabled = oldEnabled;
         }
 
         // Readouts.
