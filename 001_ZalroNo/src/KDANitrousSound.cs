@@ -19,7 +19,7 @@ public sealed class KDANitrousSound : MonoBehaviour {
 
   void Update() {
     if(spray==null)return;
-    var engine=Engine; bool active=engine!=null&&engine.vessel!=null&&engine.NitrousActive&&engine.vessel==FlightGlobals.ActiveVessel&&!engine.vessel.packed&&!FlightDriver.Pause&&Time.timeScale>0f&&TimeWarp.CurrentRate<=1f&&Application.isFocused&&!MapView.MapIsEnabled;
+    bool active=Engine!=null&&Engine.vessel!=null&&Engine.NitrousActive&&Engine.vessel==FlightGlobals.ActiveVessel&&!Engine.vessel.packed&&!FlightDriver.Pause&&Time.timeScale>0f&&TimeWarp.CurrentRate<=1f&&Application.isFocused&&!MapView.MapIsEnabled;
     spray.volume=Mathf.Clamp01(GameSettings.SHIP_VOLUME)*0.6f;
     if(active){ if(!spray.isPlaying)spray.Play(); } else if(spray.isPlaying)spray.Stop();
   }
