@@ -221,11 +221,11 @@ public sealed class KDAHybridAudio : MonoBehaviour
         tone = (float)HybridAudioCore.Clean(tone, 0.55, 0, 1);
         Budget(); float now = Time.realtimeSinceStartup;
         float dt = Mathf.Clamp(now - lastTick, 0, 0.1f); lastTick = now;
-        for (int stem = 0; stem < levels.Length; stem++)
-            levels[stem] = Mathf.Lerp(levels[stem], desired[stem],
+        for (int slot = 0; slot < levels.Length; slot++)
+            levels[slot] = Mathf.Lerp(levels[slot], desired[slot],
                 1 - (float)Math.Exp(-dt / 0.05));
         // Read every tick, even while silent, so a shift made during silence does not fire later.
-        bool locked = engine.ShiftSerial != shiftSerial;
+        bool shifted = engine.ShiftSerial != shiftSerial;
         shiftSerial = engine.ShiftSerial;
         // Stepped every tick before the run check, so its state keeps up with the throttle while
         // muted.
@@ -281,13 +281,13 @@ public sealed class KDAHybridAudio : MonoBehaviour
               : engine.HasTurbo ? fill * .35f : 0);
           Loop(turbo); }
         // Fires on a boost release, or on a shift while boost is above 0.08 bar.
-        if (bov.clip != null && (boostRelease || (locked && engine.HasTurbo &&
+        if (bov.clip != null && (boostRelease || (shifted && engine.HasTurbo &&
             engine.boostBar > .08f)))
         { bov.volume = master * Mathf.Clamp01(fxVolume) * levels[4];
           bov.Stop(); bov.PlayOneShot(bov.clip, Mathf.Clamp(engine.boostBar /
               Mathf.Max(.1f, engine.HudMaximumBoost), .1f, .8f)); BovEvents++; }
         // Pops fire only on a shift with transmission setup 2.
-        if (locked && engine.transmissionSetup == 2 && pop.clip != null)
+        if (shifted && engine.transmissionSetup == 2 && pop.clip != null)
         { pop.volume = KDAAudioMix.ExhaustVolume(master * Mathf.Clamp01(volume) *
                 Mathf.Clamp01(engine.afterfireVolume) *
                 Mathf.Clamp01(engine.afterfireAmount), pipe)
