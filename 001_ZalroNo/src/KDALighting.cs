@@ -329,13 +329,13 @@ public sealed class KDALighting : PartModule
                 bool roof = Vector3.Dot(lamp.Direction, Vector3.up) > 0.4f;
                 if ((pass == 0) != roof) continue;
                 Channel active = null;
-                float power2 = 0;
+                float strongest = 0;
                 foreach (Channel c in lamp.Channels)
                 {
                     float s = (float)Signal(c.Function, powered) * c.Power;
                     // A strict comparison means a lamp whose channels all signal zero gets no
                     // channel and is switched off.
-                    if (s > power2) { power2 = s; active = c; }
+                    if (s > strongest) { strongest = s; active = c; }
                 }
                 bool on = active != null && ActiveLights < 8;
                 lamp.Light.enabled = on;
@@ -346,7 +346,7 @@ public sealed class KDALighting : PartModule
                 lamp.Light.spotAngle = active.Angle;
                 // For example, channel power 1 and brightness 1 give intensity 3. The result is
                 // capped at 8.
-                lamp.Light.intensity = Mathf.Clamp(power2 * 3f * brightness, 0, 8);
+                lamp.Light.intensity = Mathf.Clamp(strongest * 3f * brightness, 0, 8);
                 lamp.Light.cookie = lamp.Point ? null : lamp.Indicator || !roof || highBeams ? highCookie : lowCookie;
                 bool area = roof && !lamp.Indicator;
                 // Only upward, non-indicator lamps on the active vessel may cast shadows, at most
