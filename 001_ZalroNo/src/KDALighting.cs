@@ -267,11 +267,11 @@ public sealed class KDALighting : PartModule
                     {
                         Material gm = new Material(shader);
                         ownedMaterials.Add(gm);
-                        gm.mainTexture = i == slot ? (Texture)tex : Texture2D.blackTexture;
+                        gm.mainTexture = i == slot ? tex : Texture2D.blackTexture;
                         if (rearLamp)
                         {
                             gm.SetColor("_Color", Color.black);
-                            gm.SetTexture("_Emissive", i == slot ? (Texture)tex : Texture2D.blackTexture);
+                            gm.SetTexture("_Emissive", i == slot ? tex : Texture2D.blackTexture);
                             gm.SetColor("_EmissiveColor", Color.black);
                         }
                         else
