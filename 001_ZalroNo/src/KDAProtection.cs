@@ -86,20 +86,20 @@ public class KDAProtection : PartModule {
         foreach (Part p in vessel.parts)
             foreach (Collider c in p.GetComponentsInChildren<Collider>(true)) ownColliders.Add(c);
 
-        Vector3 carTop = part.transform.position;
-        Vector3 downAxis = ((Vector3)vessel.upAxis).normalized;
+        Vector3 rootPoint = part.transform.position;
+        Vector3 upAxis = ((Vector3)vessel.upAxis).normalized;
         RaycastHit hit = default(RaycastHit);
         float bestDistance = 3f;
         bool foundGround = false;
         // The ray starts 3 m along upAxis from the root and runs 6 m back, covering 3 m on either
         // side of it.
         foreach (RaycastHit candidate in Physics.RaycastAll(
-            carTop + downAxis * 3f, -downAxis, 6f, ~0,
+            rootPoint + upAxis * 3f, -upAxis, 6f, ~0,
             QueryTriggerInteraction.Ignore)) {
             // Only ground whose normal is within 60 degrees of up counts.
             if (ownColliders.Contains(candidate.collider) ||
-                Vector3.Dot(candidate.normal, downAxis) < 0.5f) continue;
-            float distance = Vector3.Dot(carTop - candidate.point, downAxis);
+                Vector3.Dot(candidate.normal, upAxis) < 0.5f) continue;
+            float distance = Vector3.Dot(rootPoint - candidate.point, upAxis);
             // Keeps the nearest surface under the root, allowing it to sit up to 0.1 m above the
             // root point.
             if (distance < -0.1f || distance >= bestDistance) continue;
@@ -129,14 +129,14 @@ public class KDAProtection : PartModule {
                 collider is WheelCollider || !collider.gameObject.activeInHierarchy) continue;
             foreach (Vector3 corner in Corners(collider.bounds))
                 lowest = Mathf.Min(lowest, Vector3.Dot(
-                    carTop + delta * (corner - carTop) - hit.point, up));
+                    rootPoint + delta * (corner - rootPoint) - hit.point, up));
         }
         foreach (Part p in vessel.parts) {
             ModuleWheelBase wheel = p.FindModuleImplementing<ModuleWheelBase>();
             if (wheel == null || wheel.Wheel == null) continue;
             // Wheel colliders are skipped above, so wheels count as center minus radius.
             lowest = Mathf.Min(lowest, Vector3.Dot(
-                carTop + delta * (wheel.Wheel.WheelCenter - carTop) - hit.point, up) -
+                rootPoint + delta * (wheel.Wheel.WheelCenter - rootPoint) - hit.point, up) -
                 wheel.Wheel.WheelRadius);
         }
         if (float.IsInfinity(lowest) || float.IsNaN(lowest)) return false;
@@ -154,7 +154,7 @@ public class KDAProtection : PartModule {
             if (collider == null || !collider.enabled || collider.isTrigger ||
                 collider is WheelCollider || !collider.gameObject.activeInHierarchy) continue;
             Bounds b = collider.bounds;
-            Vector3 center = carTop + delta * (b.center - carTop) + adjustment;
+            Vector3 center = rootPoint + delta * (b.center - rootPoint) + adjustment;
             // Each collider's world bounds, rotated and lifted, must not touch anything but the
             // car itself.
             foreach (Collider other in Physics.OverlapBox(center, b.extents, delta,
