@@ -128,12 +128,12 @@ public void Stop(string reason){if(!Recording)return;Recording=false;disk.Add("e
 void FixedUpdate(){if(!Recording)return;if(disk.Error!=""){Stop("Writer error");Status="Log error: "+disk.Error;return;}if(!HighLogic.LoadedSceneIsFlight||Body==null||Body.vessel!=car||car!=FlightGlobals.ActiveVessel||car.packed||car.parts.Count!=partCount){Stop("Vessel/scene changed");return;}if(Time.timeScale==0f)return;try{Sample();}catch(Exception ex){Stop("Sampling error");Status="Log error: "+ex.Message;Debug.LogError("[KDA Telemetry] "+ex);}}
 void Sample(){
 double ut=Planetarium.GetUniversalTime(),dt=ut-previousUt,time=ut-startUt;
-// The variable forward is the body's -z axis, which the README defines as up. Yaw below is
+// The variable up is the body's -z axis, which the README defines as up. Yaw below is
 // therefore the angular rate about the vehicle's up axis.
-Vector3 velocity=(Vector3)car.srf_velocity,local=Body.transform.InverseTransformDirection(velocity),forward=-Body.transform.forward;
+Vector3 velocity=(Vector3)car.srf_velocity,local=Body.transform.InverseTransformDirection(velocity),up=-Body.transform.forward;
 // Slip is atan2(lateral, forward) in degrees. Example: 2 m/s lateral at 20 m/s forward gives about
 // 5.7°. Yaw is 0 when the body has no rigidbody.
-float slip=Mathf.Atan2(local.x,local.y)*Mathf.Rad2Deg;float yaw=Body.rb==null?0f:Vector3.Dot(Body.rb.angularVelocity,forward);
+float slip=Mathf.Atan2(local.x,local.y)*Mathf.Rad2Deg;float yaw=Body.rb==null?0f:Vector3.Dot(Body.rb.angularVelocity,up);
 // Finite-difference acceleration of surface velocity, expressed in current body axes. It is zero
 // on the first sample or when dt <= 0. Example: a 0.2 m/s change over 0.02 s gives 10 m/s².
 Vector3 accel=first||dt<=0?Vector3.zero:Body.transform.InverseTransformDirection((velocity-previousVelocity)/(float)dt);
@@ -157,7 +157,7 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
  // Unsigned total tilt: the angle between the body up axis and the summed contact normals. It
  // falls back to gravity up when the normal sum is shorter than 0.1, which happens when airborne
  // or when the normals nearly cancel.
- float smoothedAccuracy=normalSum.sqrMagnitude>0.01f?Vector3.Angle(forward,normalSum.normalized):Vector3.Angle(forward,(Vector3)car.upAxis);
+ float smoothedAccuracy=normalSum.sqrMagnitude>0.01f?Vector3.Angle(up,normalSum.normalized):Vector3.Angle(up,(Vector3)car.upAxis);
  FlightCtrlState ctrl=car.ctrlState;Vector3 bodyPosition=Body.transform.position;bool tilted=grounded>0&&normalSum.sqrMagnitude>0.01f;
  // Mean contact point of the grounded wheels in body axes. It is zero when nothing is grounded and
  // blanked in the output unless tilted.
