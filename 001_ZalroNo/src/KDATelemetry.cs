@@ -157,7 +157,7 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
  // Unsigned total tilt: the angle between the body up axis and the summed contact normals. It
  // falls back to gravity up when the normal sum is shorter than 0.1, which happens when airborne
  // or when the normals nearly cancel.
- float smoothedAccuracy=normalSum.sqrMagnitude>0.01f?Vector3.Angle(up,normalSum.normalized):Vector3.Angle(up,(Vector3)car.upAxis);
+ float groundTilt=normalSum.sqrMagnitude>0.01f?Vector3.Angle(up,normalSum.normalized):Vector3.Angle(up,(Vector3)car.upAxis);
  FlightCtrlState ctrl=car.ctrlState;Vector3 bodyPosition=Body.transform.position;bool tilted=grounded>0&&normalSum.sqrMagnitude>0.01f;
  // Mean contact point of the grounded wheels in body axes. It is zero when nothing is grounded and
  // blanked in the output unless tilted.
@@ -171,7 +171,7 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
  // local z points down. Speed is m/s × 3.6, so 25 m/s logs as 90 km/h.
  disk.Add("vehicle.csv",TelemetryCsv.Row(Samples,time,ut,dt,Time.fixedDeltaTime,velocity.magnitude*3.6f,
    local.y,local.x,-local.z,slip,first||dt<=0?0.0:Mathf.DeltaAngle(previousSlip,slip)/dt,yaw,first||dt<=0?0.0:(yaw-previousYaw)/dt,
-   smoothedAccuracy,accel.x,accel.y,-accel.z,velocity.x,velocity.y,velocity.z,bodyPosition.x,bodyPosition.y,bodyPosition.z,car.totalMass,grounded,
+   groundTilt,accel.x,accel.y,-accel.z,velocity.x,velocity.y,velocity.z,bodyPosition.x,bodyPosition.y,bodyPosition.z,car.totalMass,grounded,
    Input.GetKey(KeyCode.A),Input.GetKey(KeyCode.D),Input.GetKey(KeyCode.W),Input.GetKey(KeyCode.S),
    sc==null?ctrl.wheelSteer:sc.RawSteering,ctrl.wheelSteerTrim,ctrl.wheelThrottle,ctrl.wheelThrottleTrim,car.ActionGroups[KSPActionGroup.Brakes],car.ActionGroups[KSPActionGroup.SAS],
    sc==null?-1:sc.driveMode,sc!=null&&sc.stabilityEnabled,sc!=null&&sc.ObserverActive,
