@@ -158,10 +158,10 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
  // falls back to gravity up when the normal sum is shorter than 0.1, which happens when airborne
  // or when the normals nearly cancel.
  float groundTilt=normalSum.sqrMagnitude>0.01f?Vector3.Angle(up,normalSum.normalized):Vector3.Angle(up,(Vector3)car.upAxis);
- FlightCtrlState ctrl=car.ctrlState;Vector3 bodyPosition=Body.transform.position;bool tilted=grounded>0&&normalSum.sqrMagnitude>0.01f;
+ FlightCtrlState ctrl=car.ctrlState;Vector3 bodyPosition=Body.transform.position;bool referenceValid=grounded>0&&normalSum.sqrMagnitude>0.01f;
  // Mean contact point of the grounded wheels in body axes. It is zero when nothing is grounded and
- // blanked in the output unless tilted.
- Vector3 referenceLocal=grounded>0?Body.transform.InverseTransformDirection((Vector3)(contactSum/grounded)):Vector3.zero;Vector3 groundNormalLocal=tilted?Body.transform.InverseTransformDirection(normalSum.normalized):Vector3.zero;
+ // blanked in the output unless referenceValid.
+ Vector3 referenceLocal=grounded>0?Body.transform.InverseTransformDirection((Vector3)(contactSum/grounded)):Vector3.zero;Vector3 groundNormalLocal=referenceValid?Body.transform.InverseTransformDirection(normalSum.normalized):Vector3.zero;
  Vector3 comLocal=Relative(car.CoM);Vector3 upLocal=Body.transform.InverseTransformDirection((Vector3)car.upAxis);Vector3 worldRate=Body.rb==null?Vector3.zero:Body.rb.angularVelocity;
  // The z component is negated so the third argument is the up component of the ground normal.
  double signedRollGround,signedPitchGround;TelemetryGeometryCore.Angles(groundNormalLocal.x,groundNormalLocal.y,-groundNormalLocal.z,out signedRollGround,out signedPitchGround);
@@ -186,9 +186,9 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
    controls!=null&&controls.HandbrakeActive,sc==null?0.0:sc.ObservedYawRate,
    engine!=null&&engine.ActiveCenterHardware,engine!=null&&engine.FrontVectoringHardware,engine!=null&&engine.RearVectoringHardware,
    engine==null?0f:engine.rearDriveFraction,engine==null?0.5:engine.frontLeftDriveFraction,engine==null?0.5:engine.rearLeftDriveFraction,
-   engine==null?0f:engine.vectorYawError,comLocal.x,comLocal.y,comLocal.z,tilted,grounded,Available(tilted,referenceLocal.x),Available(tilted,referenceLocal.y),Available(tilted,referenceLocal.z),
-   Available(tilted,groundNormalLocal.x),Available(tilted,groundNormalLocal.y),Available(tilted,groundNormalLocal.z),Available(tilted,Vector3.Dot(comLocal-referenceLocal,groundNormalLocal)),Available(tilted,Vector3.Dot(comLocal-referenceLocal,upLocal)),
-   Available(tilted,signedRollGround),Available(tilted,signedPitchGround),signedRollGravity,signedPitchGravity,
+   engine==null?0f:engine.vectorYawError,comLocal.x,comLocal.y,comLocal.z,referenceValid,grounded,Available(referenceValid,referenceLocal.x),Available(referenceValid,referenceLocal.y),Available(referenceValid,referenceLocal.z),
+   Available(referenceValid,groundNormalLocal.x),Available(referenceValid,groundNormalLocal.y),Available(referenceValid,groundNormalLocal.z),Available(referenceValid,Vector3.Dot(comLocal-referenceLocal,groundNormalLocal)),Available(referenceValid,Vector3.Dot(comLocal-referenceLocal,upLocal)),
+   Available(referenceValid,signedRollGround),Available(referenceValid,signedPitchGround),signedRollGravity,signedPitchGravity,
    -Vector3.Dot(worldRate,Body.transform.up)*Mathf.Rad2Deg,-Vector3.Dot(worldRate,Body.transform.right)*Mathf.Rad2Deg,gravity,engine==null?1f:engine.RearDrivelineCoupling,
    sc==null?0.0:sc.AwdRotationIntent,sc==null?0.0:sc.AwdAddedSteering,engine==null?0f:engine.ActiveYawTarget,engine==null?0f:engine.DriftRearMinimum,
    sc==null?0.0:sc.AwdCorneringSteer,sc==null?0.0:sc.AwdCorneringYawDeficit,sc==null?0.0:sc.AwdCorneringSupport,sc==null?0.0:sc.AwdCorneringRearAssist,engine==null?0f:engine.PoweredRearMinimum,
