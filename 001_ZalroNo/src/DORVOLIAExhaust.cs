@@ -38,7 +38,7 @@ public class DORVOLIAExhaust:PartModule {
   if(integratedOutlet){flameObject.transform.localPosition=ParseVector(outletPosition);
   // The cone emits along local +Z, so +Z is turned onto the outlet direction. Hull outlets use
   // part +Y to match the editor arrow.
-  Vector3 configuredDirection=ParseVector(outletDirection);localDirection=configuredDirection.normalized;}flameObject.transform.localRotation=Quaternion.FromToRotation(Vector3.forward,localDirection);
+  localDirection=ParseVector(outletDirection).normalized;}flameObject.transform.localRotation=Quaternion.FromToRotation(Vector3.forward,localDirection);
   // Emission stays disabled, so particles appear only through the Emit calls in Update. Play at
   // the end keeps the system simulating them.
   flames=flameObject.AddComponent<ParticleSystem>();flames.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);
