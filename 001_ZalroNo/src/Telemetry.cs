@@ -159,8 +159,8 @@ public static class TelemetryGeometryCore
     public static bool Angles(double right, double forward, double up, out double roll, out double pitch)
     {
         roll = pitch = double.NaN;
-        double len = right * right + forward * forward + up * up;
-        if (double.IsNaN(len) || double.IsInfinity(len) || len < 1e-12) return false;
+        double lengthSquared = right * right + forward * forward + up * up;
+        if (double.IsNaN(lengthSquared) || double.IsInfinity(lengthSquared) || lengthSquared < 1e-12) return false;
         roll = Math.Atan2(-right, up) * 180.0 / Math.PI;
         pitch = Math.Atan2(forward, Math.Sqrt(right * right + up * up)) * 180.0 / Math.PI;
         return true;
