@@ -102,7 +102,7 @@ static double ResourceAmount(Part p,string name){double amount=0;foreach(PartRes
 /// One row per part. Rigidbody columns are blank when the part has no rigidbody, and the guard also
 /// keeps p.rb.mass from being read then.
 /// </summary>
-void SampleMass(double time){var sb=new StringBuilder();foreach(Part p in car.parts){Vector3 offset=Relative(p.transform.position),com=p.CoMOffset,rbCom=p.rb==null?Vector3.zero:Relative(p.rb.worldCenterOfMass);Vector3 inertia=p.rb==null?Vector3.zero:p.rb.inertiaTensor;Quaternion rotation=p.rb==null?Quaternion.identity:p.rb.inertiaTensorRotation;bool body=p.rb!=null;double resources=p.GetResourceMass();sb.Append(TelemetryCsv.Row(Samples,time,p.flightID,p.prefabMass,p.mass,resources,p.mass+resources,NativeMass(p,"kerbalMass"),NativeMass(p,"kerbalInventoryMass"),NativeMass(p,"kerbalResourceMass"),NativeMass(p,"inventoryMass"),NativeMass(p,"moduleMass"),p.physicsMass,p.protoModuleCrew.Count,offset.x,offset.y,offset.z,com.x,com.y,com.z,body?(object)p.rb.GetInstanceID():null,Available(body,body?p.rb.mass:0f),Available(body,rbCom.x),Available(body,rbCom.y),Available(body,rbCom.z),Available(body,inertia.x),Available(body,inertia.y),Available(body,inertia.z),Available(body,rotation.x),Available(body,rotation.y),Available(body,rotation.z),Available(body,rotation.w),ResourceAmount(p,"LiquidFuel"),ResourceAmount(p,"ElectricCharge")));}disk.Add("parts.csv",sb.ToString());}
+void SampleMass(double time){var sb=new StringBuilder();foreach(Part p in car.parts){Vector3 offset=Relative(p.transform.position),com=p.CoMOffset,rbCom=p.rb==null?Vector3.zero:Relative(p.rb.worldCenterOfMass);Vector3 inertia=p.rb==null?Vector3.zero:p.rb.inertiaTensor;Quaternion rotation=p.rb==null?Quaternion.identity:p.rb.inertiaTensorRotation;bool hasRigidbody=p.rb!=null;double resources=p.GetResourceMass();sb.Append(TelemetryCsv.Row(Samples,time,p.flightID,p.prefabMass,p.mass,resources,p.mass+resources,NativeMass(p,"kerbalMass"),NativeMass(p,"kerbalInventoryMass"),NativeMass(p,"kerbalResourceMass"),NativeMass(p,"inventoryMass"),NativeMass(p,"moduleMass"),p.physicsMass,p.protoModuleCrew.Count,offset.x,offset.y,offset.z,com.x,com.y,com.z,hasRigidbody?(object)p.rb.GetInstanceID():null,Available(hasRigidbody,hasRigidbody?p.rb.mass:0f),Available(hasRigidbody,rbCom.x),Available(hasRigidbody,rbCom.y),Available(hasRigidbody,rbCom.z),Available(hasRigidbody,inertia.x),Available(hasRigidbody,inertia.y),Available(hasRigidbody,inertia.z),Available(hasRigidbody,rotation.x),Available(hasRigidbody,rotation.y),Available(hasRigidbody,rotation.z),Available(hasRigidbody,rotation.w),ResourceAmount(p,"LiquidFuel"),ResourceAmount(p,"ElectricCharge")));}disk.Add("parts.csv",sb.ToString());}
 static string VectorText(Vector3 v){return TelemetryCsv.Value(v.x)+","+TelemetryCsv.Value(v.y)+","+TelemetryCsv.Value(v.z);}
 /// <summary>
 /// A Vector3 expands to three comma-joined values. Any getter exception yields
@@ -128,12 +128,12 @@ public void Stop(string reason){if(!Recording)return;Recording=false;disk.Add("e
 void FixedUpdate(){if(!Recording)return;if(disk.Error!=""){Stop("Writer error");Status="Log error: "+disk.Error;return;}if(!HighLogic.LoadedSceneIsFlight||Body==null||Body.vessel!=car||car!=FlightGlobals.ActiveVessel||car.packed||car.parts.Count!=partCount){Stop("Vessel/scene changed");return;}if(Time.timeScale==0f)return;try{Sample();}catch(Exception ex){Stop("Sampling error");Status="Log error: "+ex.Message;Debug.LogError("[KDA Telemetry] "+ex);}}
 void Sample(){
 double ut=Planetarium.GetUniversalTime(),dt=ut-previousUt,time=ut-startUt;
-// The variable forward is the body's -z axis, which the README defines as up. Yaw below is
+// The variable up is the body's -z axis, which the README defines as up. Yaw below is
 // therefore the angular rate about the vehicle's up axis.
-Vector3 velocity=(Vector3)car.srf_velocity,local=Body.transform.InverseTransformDirection(velocity),forward=-Body.transform.forward;
+Vector3 velocity=(Vector3)car.srf_velocity,local=Body.transform.InverseTransformDirection(velocity),up=-Body.transform.forward;
 // Slip is atan2(lateral, forward) in degrees. Example: 2 m/s lateral at 20 m/s forward gives about
 // 5.7°. Yaw is 0 when the body has no rigidbody.
-float slip=Mathf.Atan2(local.x,local.y)*Mathf.Rad2Deg;float yaw=Body.rb==null?0f:Vector3.Dot(Body.rb.angularVelocity,forward);
+float slip=Mathf.Atan2(local.x,local.y)*Mathf.Rad2Deg;float yaw=Body.rb==null?0f:Vector3.Dot(Body.rb.angularVelocity,up);
 // Finite-difference acceleration of surface velocity, expressed in current body axes. It is zero
 // on the first sample or when dt <= 0. Example: a 0.2 m/s change over 0.02 s gives 10 m/s².
 Vector3 accel=first||dt<=0?Vector3.zero:Body.transform.InverseTransformDirection((velocity-previousVelocity)/(float)dt);
@@ -157,11 +157,11 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
  // Unsigned total tilt: the angle between the body up axis and the summed contact normals. It
  // falls back to gravity up when the normal sum is shorter than 0.1, which happens when airborne
  // or when the normals nearly cancel.
- float smoothedAccuracy=normalSum.sqrMagnitude>0.01f?Vector3.Angle(forward,normalSum.normalized):Vector3.Angle(forward,(Vector3)car.upAxis);
- FlightCtrlState ctrl=car.ctrlState;Vector3 bodyPosition=Body.transform.position;bool tilted=grounded>0&&normalSum.sqrMagnitude>0.01f;
+ float groundTilt=normalSum.sqrMagnitude>0.01f?Vector3.Angle(up,normalSum.normalized):Vector3.Angle(up,(Vector3)car.upAxis);
+ FlightCtrlState ctrl=car.ctrlState;Vector3 bodyPosition=Body.transform.position;bool referenceValid=grounded>0&&normalSum.sqrMagnitude>0.01f;
  // Mean contact point of the grounded wheels in body axes. It is zero when nothing is grounded and
- // blanked in the output unless tilted.
- Vector3 referenceLocal=grounded>0?Body.transform.InverseTransformDirection((Vector3)(contactSum/grounded)):Vector3.zero;Vector3 groundNormalLocal=tilted?Body.transform.InverseTransformDirection(normalSum.normalized):Vector3.zero;
+ // blanked in the output unless referenceValid.
+ Vector3 referenceLocal=grounded>0?Body.transform.InverseTransformDirection((Vector3)(contactSum/grounded)):Vector3.zero;Vector3 groundNormalLocal=referenceValid?Body.transform.InverseTransformDirection(normalSum.normalized):Vector3.zero;
  Vector3 comLocal=Relative(car.CoM);Vector3 upLocal=Body.transform.InverseTransformDirection((Vector3)car.upAxis);Vector3 worldRate=Body.rb==null?Vector3.zero:Body.rb.angularVelocity;
  // The z component is negated so the third argument is the up component of the ground normal.
  double signedRollGround,signedPitchGround;TelemetryGeometryCore.Angles(groundNormalLocal.x,groundNormalLocal.y,-groundNormalLocal.z,out signedRollGround,out signedPitchGround);
@@ -171,7 +171,7 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
  // local z points down. Speed is m/s × 3.6, so 25 m/s logs as 90 km/h.
  disk.Add("vehicle.csv",TelemetryCsv.Row(Samples,time,ut,dt,Time.fixedDeltaTime,velocity.magnitude*3.6f,
    local.y,local.x,-local.z,slip,first||dt<=0?0.0:Mathf.DeltaAngle(previousSlip,slip)/dt,yaw,first||dt<=0?0.0:(yaw-previousYaw)/dt,
-   smoothedAccuracy,accel.x,accel.y,-accel.z,velocity.x,velocity.y,velocity.z,bodyPosition.x,bodyPosition.y,bodyPosition.z,car.totalMass,grounded,
+   groundTilt,accel.x,accel.y,-accel.z,velocity.x,velocity.y,velocity.z,bodyPosition.x,bodyPosition.y,bodyPosition.z,car.totalMass,grounded,
    Input.GetKey(KeyCode.A),Input.GetKey(KeyCode.D),Input.GetKey(KeyCode.W),Input.GetKey(KeyCode.S),
    sc==null?ctrl.wheelSteer:sc.RawSteering,ctrl.wheelSteerTrim,ctrl.wheelThrottle,ctrl.wheelThrottleTrim,car.ActionGroups[KSPActionGroup.Brakes],car.ActionGroups[KSPActionGroup.SAS],
    sc==null?-1:sc.driveMode,sc!=null&&sc.stabilityEnabled,sc!=null&&sc.ObserverActive,
@@ -186,9 +186,9 @@ foreach(Tire t in tires){KSPWheelController w=t.Base.Wheel;if(w==null)continue;V
    controls!=null&&controls.HandbrakeActive,sc==null?0.0:sc.ObservedYawRate,
    engine!=null&&engine.ActiveCenterHardware,engine!=null&&engine.FrontVectoringHardware,engine!=null&&engine.RearVectoringHardware,
    engine==null?0f:engine.rearDriveFraction,engine==null?0.5:engine.frontLeftDriveFraction,engine==null?0.5:engine.rearLeftDriveFraction,
-   engine==null?0f:engine.vectorYawError,comLocal.x,comLocal.y,comLocal.z,tilted,grounded,Available(tilted,referenceLocal.x),Available(tilted,referenceLocal.y),Available(tilted,referenceLocal.z),
-   Available(tilted,groundNormalLocal.x),Available(tilted,groundNormalLocal.y),Available(tilted,groundNormalLocal.z),Available(tilted,Vector3.Dot(comLocal-referenceLocal,groundNormalLocal)),Available(tilted,Vector3.Dot(comLocal-referenceLocal,upLocal)),
-   Available(tilted,signedRollGround),Available(tilted,signedPitchGround),signedRollGravity,signedPitchGravity,
+   engine==null?0f:engine.vectorYawError,comLocal.x,comLocal.y,comLocal.z,referenceValid,grounded,Available(referenceValid,referenceLocal.x),Available(referenceValid,referenceLocal.y),Available(referenceValid,referenceLocal.z),
+   Available(referenceValid,groundNormalLocal.x),Available(referenceValid,groundNormalLocal.y),Available(referenceValid,groundNormalLocal.z),Available(referenceValid,Vector3.Dot(comLocal-referenceLocal,groundNormalLocal)),Available(referenceValid,Vector3.Dot(comLocal-referenceLocal,upLocal)),
+   Available(referenceValid,signedRollGround),Available(referenceValid,signedPitchGround),signedRollGravity,signedPitchGravity,
    -Vector3.Dot(worldRate,Body.transform.up)*Mathf.Rad2Deg,-Vector3.Dot(worldRate,Body.transform.right)*Mathf.Rad2Deg,gravity,engine==null?1f:engine.RearDrivelineCoupling,
    sc==null?0.0:sc.AwdRotationIntent,sc==null?0.0:sc.AwdAddedSteering,engine==null?0f:engine.ActiveYawTarget,engine==null?0f:engine.DriftRearMinimum,
    sc==null?0.0:sc.AwdCorneringSteer,sc==null?0.0:sc.AwdCorneringYawDeficit,sc==null?0.0:sc.AwdCorneringSupport,sc==null?0.0:sc.AwdCorneringRearAssist,engine==null?0f:engine.PoweredRearMinimum,
