@@ -248,8 +248,8 @@ public sealed class KDAWorldGarage : MonoBehaviour
         // Selection, session and incoming state belong to one save folder and are dropped when it
         // changes.
         if (saveFolder != HighLogic.SaveFolder) { saveFolder = HighLogic.SaveFolder; selected = null; editorSession = opening = launching = false; incomingId = ""; incomingCrew.Clear(); if (room != null) { room.Dispose(); room = null; } }
-        bool app = HighLogic.LoadedScene == GameScenes.SPACECENTER || HighLogic.LoadedSceneIsFlight || HighLogic.LoadedSceneIsEditor;
-        if (!app) { if (room != null) { room.Dispose(); room = null; } editorSession = opening = launching = false; return; }
+        bool supportedScene = HighLogic.LoadedScene == GameScenes.SPACECENTER || HighLogic.LoadedSceneIsFlight || HighLogic.LoadedSceneIsEditor;
+        if (!supportedScene) { if (room != null) { room.Dispose(); room = null; } editorSession = opening = launching = false; return; }
         // Garage discovery runs at most once per real-time second, even while the game is paused
         // or time-scaled.
         if (Time.realtimeSinceStartup >= scanAt)
@@ -448,11 +448,11 @@ public sealed class KDAWorldGarage : MonoBehaviour
         prefabPoint.localPosition = point.localPosition;
         prefabPoint.localRotation = point.localRotation;
 
-        var KKSiteType = KK("LaunchSiteManager");
-        if (KKSiteType == null) throw new InvalidOperationException("Kerbal Konstructs is not loaded.");
+        var siteManager = KK("LaunchSiteManager");
+        if (siteManager == null) throw new InvalidOperationException("Kerbal Konstructs is not loaded.");
         // The site is looked up by "KDA Garage <Id>", so it is created once per garage and
         // reopened on later launches.
-        var existing = Call(KKSiteType, "GetLaunchSiteByName", location.SiteName);
+        var existing = Call(siteManager, "GetLaunchSiteByName", location.SiteName);
         if (existing == null)
         {
             var cfg = new ConfigNode("LaunchSite");
@@ -464,11 +464,11 @@ public sealed class KDAWorldGarage : MonoBehaviour
             cfg.AddValue("LaunchSiteLength", 20); cfg.AddValue("LaunchSiteWidth", 12); cfg.AddValue("LaunchSiteHeight", 12);
             cfg.AddValue("OpenCost", 0); cfg.AddValue("CloseValue", 0); cfg.AddValue("InitialCameraRotation", 180);
             cfg.AddValue("OpenCloseState", "Open");
-            Call(KKSiteType, "CreateLaunchSite", location.Native, cfg);
-            existing = Call(KKSiteType, "GetLaunchSiteByName", location.SiteName);
+            Call(siteManager, "CreateLaunchSite", location.Native, cfg);
+            existing = Call(siteManager, "GetLaunchSiteByName", location.SiteName);
         }
         if (existing == null) throw new InvalidOperationException("Could not register the garage driveway.");
-        Call(KKSiteType, "OpenLaunchSite", existing);
+        Call(siteManager, "OpenLaunchSite", existing);
         return location.SiteName;
     }
 
@@ -481,8 +481,8 @@ public sealed class KDAWorldGarage : MonoBehaviour
         try
         {
             var siteName = EnsureLaunchSite(selected);
-            var KKSiteType = KK("LaunchSiteManager");
-            Call(KKSiteType, "setLaunchSite", Call(KKSiteType, "GetLaunchSiteByName", siteName));
+            var siteManager = KK("LaunchSiteManager");
+            Call(siteManager, "setLaunchSite", Call(siteManager, "GetLaunchSiteByName", siteName));
             var point = selected.Mesh.Find("KDALaunchPoint");
             // Any vessel of the game on the same body within 10 m of the launch point blocks the
             // launch, since 100 is 10 squared. The editor holds no live vessels, so the saved ones
