@@ -276,26 +276,26 @@ public sealed class KDAWorkshopRoom : IDisposable
     }
     private void Tire(Vector3 position)
     {
-        const int segments = 24, radius = 8;
-        Vector3[] vertices = new Vector3[segments * radius];
+        const int segments = 24, sides = 8;
+        Vector3[] vertices = new Vector3[segments * sides];
         Vector2[] uv = new Vector2[vertices.Length];
-        for (int segment = 0; segment < segments; segment++) for (int point = 0; point < radius; point++)
+        for (int segment = 0; segment < segments; segment++) for (int point = 0; point < sides; point++)
         {
-            float theta = segment * 2 * Mathf.PI / segments, phi = point * 2 * Mathf.PI / radius;
+            float theta = segment * 2 * Mathf.PI / segments, phi = point * 2 * Mathf.PI / sides;
             // Major radius 0.42 plus tube radius 0.14 gives an outer radius of 0.56 m. The bottom
             // tire therefore sits at local y = 0, and the stack step of 1.12 is one diameter. The
             // tube extends ±0.19 along the axle.
-            vertices[segment * radius + point] = new Vector3((0.42f + 0.14f * Mathf.Cos(phi)) * Mathf.Cos(theta),
+            vertices[segment * sides + point] = new Vector3((0.42f + 0.14f * Mathf.Cos(phi)) * Mathf.Cos(theta),
                 (0.42f + 0.14f * Mathf.Cos(phi)) * Mathf.Sin(theta), 0.19f * Mathf.Sin(phi));
-            uv[segment * radius + point] = new Vector2(segment / (float)segments, point / (float)radius);
+            uv[segment * sides + point] = new Vector2(segment / (float)segments, point / (float)sides);
         }
         // Two triangles per vertex: 24 × 8 = 192 vertices give 1152 indices.
         int[] triangles = new int[vertices.Length * 6]; int t = 0;
-        for (int segment = 0; segment < segments; segment++) for (int point = 0; point < radius; point++)
+        for (int segment = 0; segment < segments; segment++) for (int point = 0; point < sides; point++)
         {
             // The modulo closes both rings, so the last segment and the last point join index 0
             // without duplicate seam vertices.
-            int a = segment * radius + point, b = (segment + 1) % segments * radius + point, c = segment * radius + (point + 1) % radius, d = (segment + 1) % segments * radius + (point + 1) % radius;
+            int a = segment * sides + point, b = (segment + 1) % segments * sides + point, c = segment * sides + (point + 1) % sides, d = (segment + 1) % segments * sides + (point + 1) % sides;
             triangles[t++] = a; triangles[t++] = b; triangles[t++] = c; triangles[t++] = c; triangles[t++] = b; triangles[t++] = d;
         }
         Mesh mesh = new Mesh(); mesh.name = "KDA workshop tire"; mesh.vertices = vertices; mesh.uv = uv; mesh.triangles = triangles; mesh.RecalculateNormals(); mesh.RecalculateBounds();
@@ -382,8 +382,8 @@ public sealed class KDAWorkshopRoom : IDisposable
         if (ship == bound && firstPart == first && parts == count) return;
         bound = ship; first = firstPart; count = parts;
         Bounds bounds = new Bounds(new Vector3(0, 5, 0), Vector3.zero); bool any = false;
-        if (ship != null) foreach (Part key in ship.parts) if (key != null)
-                foreach (Renderer rend in key.GetComponentsInChildren<Renderer>(false))
+        if (ship != null) foreach (Part part in ship.parts) if (part != null)
+                foreach (Renderer rend in part.GetComponentsInChildren<Renderer>(false))
                 {
                     // Only enabled mesh and skinned renderers count. This reads as !enabled ||
                     // (not mesh && not skinned).
