@@ -136,13 +136,13 @@ public sealed class KDAGarageLauncher : MonoBehaviour
         GUI.Label(new Rect(r.x + 14f, r.y + 5f, width - 28f, 23f), "KDA GARAGE", title);
         GUIStyle help = new GUIStyle(GUI.skin.label) { wordWrap = true, fontSize = 12 };
         const string message = "Open the placed garage workshop. Your current editor car is kept.";
-        KDAWorldGarage locations = KDAWorldGarage.Instance;
-        GUI.Label(new Rect(r.x + 14f, r.y + 30f, width - 28f, 49f), locations != null && locations.Locations.Count > 0 ?
+        KDAWorldGarage worldGarage = KDAWorldGarage.Instance;
+        GUI.Label(new Rect(r.x + 14f, r.y + 30f, width - 28f, 49f), worldGarage != null && worldGarage.Locations.Count > 0 ?
             message : "Open the garage overlay in the SPH. A placed KK garage is optional.", help);
         if (GUI.Button(new Rect(r.x + 14f, r.y + 84f, width - 28f, 36f), "GO TO KDA GARAGE")) {
             Dismiss();
             // Without a placed-garage registry, the overlay opens directly.
-            if (locations != null) locations.OpenFromToolbar();
+            if (worldGarage != null) worldGarage.OpenFromToolbar();
             else if (KDAGarage.Instance != null) KDAGarage.Instance.Open();
         }
         if (GUI.Button(new Rect(r.x + 14f, r.y + 126f, width - 28f, 25f), "CLOSE")) Dismiss();
