@@ -116,10 +116,10 @@ public sealed class KDAExteriorDepth : MonoBehaviour
                 Material[] depth = new Material[materials.Length];
                 for (int i = 0; i < depth.Length; i++)
                 {
-                    Material source_material = materials[i];
-                    if (source_material == null || source_material.shader == null ||
-                        !NeedsDepth(source_material.shader.name,
-                        source_material.FindPass("ShadowCaster")))
+                    Material sourceMaterial = materials[i];
+                    if (sourceMaterial == null || sourceMaterial.shader == null ||
+                        !NeedsDepth(sourceMaterial.shader.name,
+                        sourceMaterial.FindPass("ShadowCaster")))
                     {
                         // One clear material, created on first use, fills every slot that needs no
                         // depth; its alpha of 0 falls under the 0.5 cutoff.
@@ -136,15 +136,15 @@ public sealed class KDAExteriorDepth : MonoBehaviour
                         continue;
                     }
                     Material material = CreateMasked(standard);
-                    material.name = "KDA masked depth " + source_material.name;
-                    material.mainTexture = source_material.mainTexture;
-                    material.mainTextureScale = source_material.mainTextureScale;
-                    material.mainTextureOffset = source_material.mainTextureOffset;
-                    material.color = source_material.HasProperty("_Color") ? source_material.color : Color.white;
+                    material.name = "KDA masked depth " + sourceMaterial.name;
+                    material.mainTexture = sourceMaterial.mainTexture;
+                    material.mainTextureScale = sourceMaterial.mainTextureScale;
+                    material.mainTextureOffset = sourceMaterial.mainTextureOffset;
+                    material.color = sourceMaterial.HasProperty("_Color") ? sourceMaterial.color : Color.white;
                     // Copies the alpha-test cutoff into Standard's _Cutoff, with 0.5 as the
                     // default.
-                    material.SetFloat("_Cutoff", source_material.HasProperty("_AlphaCutoff") ?
-                        source_material.GetFloat("_AlphaCutoff") : 0.5f);
+                    material.SetFloat("_Cutoff", sourceMaterial.HasProperty("_AlphaCutoff") ?
+                        sourceMaterial.GetFloat("_AlphaCutoff") : 0.5f);
                     material.renderQueue = 2450;
                     owned.Add(material);
                     depth[i] = material;
