@@ -100,18 +100,18 @@ public class KDASuspensionVisual : PartModule
         Vector3[] fixedAnchors = Points(fixedPoints), movingAnchors = Points(movingPoints);
         movingBone = new GameObject(visualRoot + "_travel").transform;
         movingBone.SetParent(frame, false);
-        foreach (MeshFilter mesh in visual.GetComponentsInChildren<MeshFilter>())
+        foreach (MeshFilter filter in visual.GetComponentsInChildren<MeshFilter>())
         {
-            MeshRenderer original = mesh.GetComponent<MeshRenderer>();
-            if (original == null || mesh.sharedMesh == null) continue;
-            Mesh copy = UnityEngine.Object.Instantiate(mesh.sharedMesh);
+            MeshRenderer original = filter.GetComponent<MeshRenderer>();
+            if (original == null || filter.sharedMesh == null) continue;
+            Mesh copy = UnityEngine.Object.Instantiate(filter.sharedMesh);
             Vector3[] vertices = copy.vertices; var weights = new BoneWeight[vertices.Length];
             // Maps mesh-local vertices into frame space, the space the anchor points and
             // hubReference are given in.
-            Matrix4x4 sibling = frame.worldToLocalMatrix * mesh.transform.localToWorldMatrix;
+            Matrix4x4 meshToFrame = frame.worldToLocalMatrix * filter.transform.localToWorldMatrix;
             for (int i = 0; i < vertices.Length; i++)
             {
-                Vector3 p = sibling.MultiplyPoint3x4(vertices[i]);
+                Vector3 p = meshToFrame.MultiplyPoint3x4(vertices[i]);
                 float fixedD = Distance(p, fixedAnchors), movingD = Distance(p, movingAnchors);
                 // Weight on the moving bone is the vertex's share of distance away from the fixed
                 // anchors, eased by SmoothStep. For example, fixedD 0.1 and movingD 0.3 give 0.25,
@@ -124,11 +124,11 @@ public class KDASuspensionVisual : PartModule
             // Both bind poses are taken while movingBone still sits at frame's origin, so they
             // match and the skin starts undeformed. Only a later localPosition offset on
             // movingBone bends the mesh.
-            copy.bindposes = new[] { frame.worldToLocalMatrix * mesh.transform.localToWorldMatrix,
-                                      movingBone.worldToLocalMatrix * mesh.transform.localToWorldMatrix };
+            copy.bindposes = new[] { frame.worldToLocalMatrix * filter.transform.localToWorldMatrix,
+                                      movingBone.worldToLocalMatrix * filter.transform.localToWorldMatrix };
             // A GameObject holds one renderer, so the skin sits on a child at the mesh's pose.
-            GameObject skin = new GameObject(mesh.name + "_skin") { layer = mesh.gameObject.layer };
-            skin.transform.SetParent(mesh.transform, false);
+            GameObject skin = new GameObject(filter.name + "_skin") { layer = filter.gameObject.layer };
+            skin.transform.SetParent(filter.transform, false);
             SkinnedMeshRenderer r = skin.AddComponent<SkinnedMeshRenderer>();
             r.sharedMesh = copy; r.sharedMaterials = original.sharedMaterials;
             // The bone order must match boneIndex0 (frame) and boneIndex1 (movingBone) set above.
