@@ -239,11 +239,11 @@ public sealed class KDALongTravelRig : IDisposable
         upperJoint = Primitive("Upper pivot", PrimitiveType.Sphere, steel);
         lowerJoint = Primitive("Lower pivot", PrimitiveType.Sphere, steel);
         coilMesh = Coil();
-        GameObject cw = new GameObject("Coil spring");
-        cw.transform.SetParent(root.transform, false);
-        cw.AddComponent<MeshFilter>().sharedMesh = coilMesh;
-        cw.AddComponent<MeshRenderer>().sharedMaterial = spring;
-        coil = cw.transform;
+        GameObject coilObject = new GameObject("Coil spring");
+        coilObject.transform.SetParent(root.transform, false);
+        coilObject.AddComponent<MeshFilter>().sharedMesh = coilMesh;
+        coilObject.AddComponent<MeshRenderer>().sharedMaterial = spring;
+        coil = coilObject.transform;
     }
     Transform Primitive(string name, PrimitiveType type, Material material)
     {
@@ -280,19 +280,19 @@ public sealed class KDALongTravelRig : IDisposable
             // ArmLengthError is the X-Z distance from the inboard pivot to the hub minus the
             // required length plus track extension. For example, length 0.5, extension 0.05 and
             // measured 0.58 give 0.03.
-            float z2 = movingHub.z - hub.z;
-            float x2 = movingHub.x - (hub.x - side * length);
-            float measured = Mathf.Sqrt(z2 * z2 + x2 * x2), required = length + trackExtension;
+            float dz = movingHub.z - hub.z;
+            float dx = movingHub.x - (hub.x - side * length);
+            float measured = Mathf.Sqrt(dz * dz + dx * dx), required = length + trackExtension;
             error = Mathf.Max(error, Mathf.Abs(measured - required));
         }
         ArmLengthError = error;
         Vector3 top = hub + new Vector3(-side * length * .65f, 0f, -.34f), bottom = movingHub + new Vector3(-side * .06f, 0f, .07f);
         Vector3 d = bottom - top; float full = d.magnitude; Vector3 u = d.normalized;
         // The body covers 70% of the span, capped at 0.25 m. A 0.3 m span gives 0.21 m of body.
-        float shaftLength = Mathf.Min(.25f, full * .7f);
+        float bodyLength = Mathf.Min(.25f, full * .7f);
         // The shaft stays external from the end of the body to the lower mount.
-        Rod(shockBody, top, top + u * shaftLength, .034f);
-        Rod(shaft, top + u * shaftLength, bottom, .012f);
+        Rod(shockBody, top, top + u * bodyLength, .034f);
+        Rod(shaft, top + u * bodyLength, bottom, .012f);
         upperJoint.localPosition = top; lowerJoint.localPosition = bottom;
         upperJoint.localScale = lowerJoint.localScale = Vector3.one * .055f;
         coil.localPosition = top;
