@@ -208,10 +208,10 @@ public sealed class DORVOLIAInterior : PartModule
         // rescanned every frame while no wheel qualifies.
         if (wheels.Count == 0 || (vessel != null && vessel.parts.Count != scannedParts)) FindWheels();
         float total = 0f; int count = 0;
-        foreach (var worldPart in wheels)
+        foreach (var module in wheels)
         {
-            if (worldPart == null || worldPart.Wheel == null || worldPart.Wheel.currentState == null) continue;
-            var wheel = worldPart.Wheel;
+            if (module == null || module.Wheel == null || module.Wheel.currentState == null) continue;
+            var wheel = module.Wheel;
             float angle = wheel.currentState.steerAngle;
             Vector3 front = part.transform.InverseTransformDirection(wheel.wheelCollider.transform.TransformDirection(Quaternion.AngleAxis(angle, Vector3.up) * Vector3.forward));
             Vector3 neutralFront = part.transform.InverseTransformDirection(wheel.wheelCollider.transform.forward);
