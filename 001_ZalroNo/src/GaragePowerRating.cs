@@ -50,15 +50,13 @@ public static class GaragePowerRating
         var probes = new SortedSet<double>();
         // Probe every torque curve point and, for an imported map, every
         // boost map point.
-        foreach (double value in source.CurveRpm)
+        foreach (double rpm in source.CurveRpm)
         {
-            double rpm = value;
             probes.Add(rpm);
         }
         if (source.ImportedBoostMap)
-            foreach (double value in source.BoostRpm)
+            foreach (double rpm in source.BoostRpm)
             {
-                double rpm = value;
                 probes.Add(rpm);
             }
         foreach (double probe in probes)
