@@ -376,11 +376,11 @@ public sealed class KDAWorkshopRoom : IDisposable
     {
         if (hideEditorScenery) HideScenery();
         Part firstPart = ship != null && ship.parts.Count > 0 ? ship.parts[0] : null;
-        int parts = ship == null ? 0 : ship.parts.Count;
+        int partCount = ship == null ? 0 : ship.parts.Count;
         // Recentring runs only when the ship reference, its first part or its part count changes;
         // any other edit leaves the room where it is.
-        if (ship == bound && firstPart == first && parts == count) return;
-        bound = ship; first = firstPart; count = parts;
+        if (ship == bound && firstPart == first && partCount == count) return;
+        bound = ship; first = firstPart; count = partCount;
         Bounds bounds = new Bounds(new Vector3(0, 5, 0), Vector3.zero); bool any = false;
         if (ship != null) foreach (Part part in ship.parts) if (part != null)
                 foreach (Renderer rend in part.GetComponentsInChildren<Renderer>(false))
