@@ -100,18 +100,18 @@ public class KDASuspensionVisual : PartModule
         Vector3[] fixedAnchors = Points(fixedPoints), movingAnchors = Points(movingPoints);
         movingBone = new GameObject(visualRoot + "_travel").transform;
         movingBone.SetParent(frame, false);
-        foreach (MeshFilter mesh in visual.GetComponentsInChildren<MeshFilter>())
+        foreach (MeshFilter filter in visual.GetComponentsInChildren<MeshFilter>())
         {
-            MeshRenderer original = mesh.GetComponent<MeshRenderer>();
-            if (original == null || mesh.sharedMesh == null) continue;
-            Mesh copy = UnityEngine.Object.Instantiate(mesh.sharedMesh);
+            MeshRenderer original = filter.GetComponent<MeshRenderer>();
+            if (original == null || filter.sharedMesh == null) continue;
+            Mesh copy = UnityEngine.Object.Instantiate(filter.sharedMesh);
             Vector3[] vertices = copy.vertices; var weights = new BoneWeight[vertices.Length];
             // Maps mesh-local vertices into frame space, the space the anchor points and
             // hubReference are given in.
-            Matrix4x4 sibling = frame.worldToLocalMatrix * mesh.transform.localToWorldMatrix;
+            Matrix4x4 meshToFrame = frame.worldToLocalMatrix * filter.transform.localToWorldMatrix;
             for (int i = 0; i < vertices.Length; i++)
             {
-                Vector3 p = sibling.MultiplyPoint3x4(vertices[i]);
+                Vector3 p = meshToFrame.MultiplyPoint3x4(vertices[i]);
                 float fixedD = Distance(p, fixedAnchors), movingD = Distance(p, movingAnchors);
                 // Weight on the moving bone is the vertex's share of distance away from the fixed
                 // anchors, eased by SmoothStep. For example, fixedD 0.1 and movingD 0.3 give 0.25,
@@ -124,11 +124,11 @@ public class KDASuspensionVisual : PartModule
             // Both bind poses are taken while movingBone still sits at frame's origin, so they
             // match and the skin starts undeformed. Only a later localPosition offset on
             // movingBone bends the mesh.
-            copy.bindposes = new[] { frame.worldToLocalMatrix * mesh.transform.localToWorldMatrix,
-                                      movingBone.worldToLocalMatrix * mesh.transform.localToWorldMatrix };
+            copy.bindposes = new[] { frame.worldToLocalMatrix * filter.transform.localToWorldMatrix,
+                                      movingBone.worldToLocalMatrix * filter.transform.localToWorldMatrix };
             // A GameObject holds one renderer, so the skin sits on a child at the mesh's pose.
-            GameObject skin = new GameObject(mesh.name + "_skin") { layer = mesh.gameObject.layer };
-            skin.transform.SetParent(mesh.transform, false);
+            GameObject skin = new GameObject(filter.name + "_skin") { layer = filter.gameObject.layer };
+            skin.transform.SetParent(filter.transform, false);
             SkinnedMeshRenderer r = skin.AddComponent<SkinnedMeshRenderer>();
             r.sharedMesh = copy; r.sharedMaterials = original.sharedMaterials;
             // The bone order must match boneIndex0 (frame) and boneIndex1 (movingBone) set above.
@@ -239,11 +239,11 @@ public sealed class KDALongTravelRig : IDisposable
         upperJoint = Primitive("Upper pivot", PrimitiveType.Sphere, steel);
         lowerJoint = Primitive("Lower pivot", PrimitiveType.Sphere, steel);
         coilMesh = Coil();
-        GameObject cw = new GameObject("Coil spring");
-        cw.transform.SetParent(root.transform, false);
-        cw.AddComponent<MeshFilter>().sharedMesh = coilMesh;
-        cw.AddComponent<MeshRenderer>().sharedMaterial = spring;
-        coil = cw.transform;
+        GameObject coilObject = new GameObject("Coil spring");
+        coilObject.transform.SetParent(root.transform, false);
+        coilObject.AddComponent<MeshFilter>().sharedMesh = coilMesh;
+        coilObject.AddComponent<MeshRenderer>().sharedMaterial = spring;
+        coil = coilObject.transform;
     }
     Transform Primitive(string name, PrimitiveType type, Material material)
     {
@@ -280,19 +280,19 @@ public sealed class KDALongTravelRig : IDisposable
             // ArmLengthError is the X-Z distance from the inboard pivot to the hub minus the
             // required length plus track extension. For example, length 0.5, extension 0.05 and
             // measured 0.58 give 0.03.
-            float z2 = movingHub.z - hub.z;
-            float x2 = movingHub.x - (hub.x - side * length);
-            float measured = Mathf.Sqrt(z2 * z2 + x2 * x2), required = length + trackExtension;
+            float dz = movingHub.z - hub.z;
+            float dx = movingHub.x - (hub.x - side * length);
+            float measured = Mathf.Sqrt(dz * dz + dx * dx), required = length + trackExtension;
             error = Mathf.Max(error, Mathf.Abs(measured - required));
         }
         ArmLengthError = error;
         Vector3 top = hub + new Vector3(-side * length * .65f, 0f, -.34f), bottom = movingHub + new Vector3(-side * .06f, 0f, .07f);
         Vector3 d = bottom - top; float full = d.magnitude; Vector3 u = d.normalized;
         // The body covers 70% of the span, capped at 0.25 m. A 0.3 m span gives 0.21 m of body.
-        float shaftLength = Mathf.Min(.25f, full * .7f);
+        float bodyLength = Mathf.Min(.25f, full * .7f);
         // The shaft stays external from the end of the body to the lower mount.
-        Rod(shockBody, top, top + u * shaftLength, .034f);
-        Rod(shaft, top + u * shaftLength, bottom, .012f);
+        Rod(shockBody, top, top + u * bodyLength, .034f);
+        Rod(shaft, top + u * bodyLength, bottom, .012f);
         upperJoint.localPosition = top; lowerJoint.localPosition = bottom;
         upperJoint.localScale = lowerJoint.localScale = Vector3.one * .055f;
         coil.localPosition = top;
