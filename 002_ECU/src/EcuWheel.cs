@@ -11,8 +11,8 @@ internal sealed class EcuWheel
     internal readonly ModuleWheels.ModuleWheelSteering Steering;
     internal readonly ModuleWheels.ModuleWheelMotor Motor;
     internal bool FrontSteer;
-    bool captured, nativeSteering, autoSteering, nativeKeyboard;
-    float angle, range, response, nativeMaxAngle, nativeServo;
+    bool captured, nativeSteering, nativeAutoSteering, nativeKeyboard;
+    float nativeAngle, nativeRange, nativeResponse, nativeMaxAngle, nativeServo;
     ConfigNode savedSteering;
     readonly AntiLockCore abs = new AntiLockCore();
     readonly AidBrakeCore brakes = new AidBrakeCore();
@@ -49,11 +49,11 @@ internal sealed class EcuWheel
                 savedSteering = new ConfigNode();
                 Steering.Save(savedSteering);
                 nativeSteering = Steering.steeringEnabled;
-                autoSteering = Steering.autoSteeringAdjust;
-                angle = Steering.angleTweakable;
-                range = Steering.steeringRange;
+                nativeAutoSteering = Steering.autoSteeringAdjust;
+                nativeAngle = Steering.angleTweakable;
+                nativeRange = Steering.steeringRange;
                 nativeMaxAngle = Wheel.maxSteerAngle;
-                response = Steering.responseTweakable;
+                nativeResponse = Steering.responseTweakable;
             }
             captured = true;
             EcuHooks.Register(this);
@@ -68,15 +68,15 @@ internal sealed class EcuWheel
         if (Steering != null)
         {
             Steering.steeringEnabled = steer;
-            Steering.autoSteeringAdjust = steer && !Owner.adaptiveSteering && autoSteering;
-            Steering.responseTweakable = steer && (Owner.adaptiveSteering || Owner.yawStability) ? 10f : response;
+            Steering.autoSteeringAdjust = steer && !Owner.adaptiveSteering && nativeAutoSteering;
+            Steering.responseTweakable = steer && (Owner.adaptiveSteering || Owner.yawStability) ? 10f : nativeResponse;
         }
     }
 
     internal float OriginalAngle {
         // At least 1 degree, so the angle is never zero when a steering module exists. Without one
         // it is 0.
-        get { return Steering == null ? 0f : Mathf.Max(1f, angle); }
+        get { return Steering == null ? 0f : Mathf.Max(1f, nativeAngle); }
     }
 
     internal float ControlAngle { get { return OriginalAngle; } }
@@ -190,10 +190,10 @@ internal sealed class EcuWheel
         if (Steering != null)
         {
             Steering.steeringEnabled = nativeSteering;
-            Steering.autoSteeringAdjust = autoSteering;
-            Steering.angleTweakable = angle;
-            Steering.steeringRange = range;
-            Steering.responseTweakable = response;
+            Steering.autoSteeringAdjust = nativeAutoSteering;
+            Steering.angleTweakable = nativeAngle;
+            Steering.steeringRange = nativeRange;
+            Steering.responseTweakable = nativeResponse;
             Steering.steeringInput = 0f;
             if (Wheel != null)
             {
