@@ -98,9 +98,8 @@ internal sealed class EcuWheel
         // Orientation below 0.5 in size counts as a non-steering wheel. Example: 15 degrees,
         // orientation 1, maxSteerAngle 30 gives -0.5. Max(1, ...) keeps a zero max angle from
         // dividing by zero.
-        float pwm = inoperative || Mathf.Abs(orientation) < 0.5f
+        Wheel.steerInput = inoperative || Mathf.Abs(orientation) < 0.5f
             ? 0f : Mathf.Clamp(-angle * orientation / Mathf.Max(1f, Wheel.maxSteerAngle), -1f, 1f);
-        Wheel.steerInput = pwm;
         Wheel.steeringResponse = 40f;
         if (!FrontSteer || inoperative || Mathf.Abs(orientation) < 0.5f)
             Wheel.steerState = 0f;
