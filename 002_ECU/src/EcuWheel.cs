@@ -126,8 +126,8 @@ internal sealed class EcuWheel
         if (state == null) return;
 
         bool grounded = Wheel.IsGrounded;
-        float velocity = state.localWheelVelocity.y;
-        float ground = Mathf.Abs(state.angularVelocity * Wheel.WheelRadius);
+        float roadSpeed = state.localWheelVelocity.y;
+        float treadSpeed = Mathf.Abs(state.angularVelocity * Wheel.WheelRadius);
         // Keyboard brakes read Space as all-or-nothing. Otherwise the analogue input is clamped to
         // 0..1.
         float requested = Wheel.keyboardBrakes
@@ -137,7 +137,7 @@ internal sealed class EcuWheel
                                 ModuleWheels.WheelSubsystem.SystemTypes.WheelNoBrakes);
         float traction = brakeModule && Owner.brakeTraction && Motor != null && Motor.motorEnabled
             ? (float)ZalroNo.ECU.AddonProfile.TractionBrake(
-                Owner.addonProfile, velocity, ground, grounded) : 0f;
+                Owner.addonProfile, roadSpeed, treadSpeed, grounded) : 0f;
         float yaw = brakeModule && Owner.yawStability && grounded
             ? (float)ZalroNo.ECU.AddonProfile.YawBrake(
                 Owner.addonProfile, Owner.YawError, Owner.Local(Part).x - Owner.SteeringCentreX, FrontSteer) : 0f;
@@ -145,7 +145,7 @@ internal sealed class EcuWheel
         // The stronger of player and aid braking is used, then scaled by the owner's allowance.
         float command = Mathf.Max(requested, total) * Owner.AddonBrakeAllowance(this);
 
-        float factor = (float)abs.Step(Time.fixedDeltaTime, Owner.absEnabled, grounded, velocity, ground, command);
+        float factor = (float)abs.Step(Time.fixedDeltaTime, Owner.absEnabled, grounded, roadSpeed, treadSpeed, command);
         // Stops the controller from reading the keys, so the computed brakeInput is what brakes.
         Wheel.keyboardBrakes = false;
         Wheel.brakeInput = command * factor;
