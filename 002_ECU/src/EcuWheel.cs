@@ -136,10 +136,10 @@ internal sealed class EcuWheel
                            !Base.InopSystems.HasType(
                                 ModuleWheels.WheelSubsystem.SystemTypes.WheelNoBrakes);
         float traction = brakeModule && Owner.brakeTraction && Motor != null && Motor.motorEnabled
-            ? (float)ZalroNo.ECU.AddonProfile.TractionBrake(
+            ? (float)AddonProfile.TractionBrake(
                 Owner.addonProfile, roadSpeed, treadSpeed, grounded) : 0f;
         float yaw = brakeModule && Owner.yawStability && grounded
-            ? (float)ZalroNo.ECU.AddonProfile.YawBrake(
+            ? (float)AddonProfile.YawBrake(
                 Owner.addonProfile, Owner.YawError, Owner.Local(Part).x - Owner.SteeringCentreX, FrontSteer) : 0f;
         float total = (float)brakes.Step(Time.fixedDeltaTime, Owner.brakeTraction, Owner.yawStability, traction, yaw);
         // The stronger of player and aid braking is used, then scaled by the owner's allowance.
