@@ -144,7 +144,7 @@ public sealed class DRALANIA : PartModule
         // addonPhysicsStep to -1 forces the next call to run.
         if (!Active || addonPhysicsStep == Time.fixedTime) return;
         addonPhysicsStep = Time.fixedTime;
-        int rearWheels = 0, loadedWheels = 0, frontWheels = 0; double rearLoad = 0, totalLoad = 0, maxDemand = 0; bool unloaded = false; Vector3 surfaceNormal = Vector3.zero;
+        int rearWheels = 0, groundedRearWheels = 0, loadedFrontWheels = 0; double rearLoad = 0, totalLoad = 0, maxDemand = 0; bool unloaded = false; Vector3 surfaceNormal = Vector3.zero;
         foreach (EcuWheel w in Wheels)
         {
             VehiclePhysics.VehicleBase.WheelState state = w.Wheel.currentState; if (state == null) continue;
@@ -154,11 +154,11 @@ public sealed class DRALANIA : PartModule
             if (!front)
             {
                 rearWheels++; rearLoad += load;
-                if (grounded) loadedWheels++;
+                if (grounded) groundedRearWheels++;
                 // A single airborne or near-zero-load rear wheel marks the rear as unloaded.
                 if (!grounded || load <= .0001) unloaded = true;
             }
-            else if (grounded && load > .0001) frontWheels++;
+            else if (grounded && load > .0001) loadedFrontWheels++;
             if (grounded) surfaceNormal += state.hit.normal;
             // Wheels with keyboard brakes read the space key as 0 or 1; demand is the largest
             // value over all wheels.
@@ -174,7 +174,7 @@ public sealed class DRALANIA : PartModule
         double rearShare = totalLoad > .001 ? rearLoad / totalLoad : 0;
         // The reference rear share is learnt only with brakes released (<2%), all rear wheels
         // grounded and at least one loaded front wheel, so braking pitch does not distort it.
-        if (maxDemand < .02 && rearWheels > 0 && loadedWheels == rearWheels && frontWheels > 0 && totalLoad > .001)
+        if (maxDemand < .02 && rearWheels > 0 && groundedRearWheels == rearWheels && loadedFrontWheels > 0 && totalLoad > .001)
         { baselineRearShare = baselineReady ? baselineRearShare + (rearShare - baselineRearShare) * Math.Min(1f, Time.fixedDeltaTime * 2f) : rearShare; baselineReady = true; }
         float longitudinal = Vector3.Dot(vessel.srf_velocity, part.transform.forward);
         // The dot product is clamped to [-1, 1] so rounding cannot make Asin return NaN; when
@@ -183,7 +183,7 @@ public sealed class DRALANIA : PartModule
         double pitchRate = part.rb == null ? 0 : Vector3.Dot(part.rb.angularVelocity, part.transform.right);
         // With no rear wheels there is no rear load to watch, so front braking stays at full
         // allowance.
-        addonBrakeScale = rearWheels == 0 ? 1f : (float)addonPitch.Step(Time.fixedDeltaTime, AddonProfile.Normalize(addonProfile), maxDemand, longitudinal, terrainPitch, pitchRate, rearShare, baselineRearShare, unloaded, frontWheels > 0);
+        addonBrakeScale = rearWheels == 0 ? 1f : (float)addonPitch.Step(Time.fixedDeltaTime, AddonProfile.Normalize(addonProfile), maxDemand, longitudinal, terrainPitch, pitchRate, rearShare, baselineRearShare, unloaded, loadedFrontWheels > 0);
         // Profile 0 is "Unstable" and 1 is "Normal", in the order of the chooser options.
         addonPitchStatus = addonBrakeScale < .99 ? (addonProfile == 0 ? "Early nose-dive relief" : "Reactive: rear wheel unloaded") : (addonProfile == 0 ? "Watching pitch / rear load" : "Waiting for full rear-wheel unloading");
     }
