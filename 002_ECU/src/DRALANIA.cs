@@ -340,10 +340,10 @@ public sealed class DRALANIA : PartModule
         // The .2 m floors keep track and wheelbase positive on degenerate layouts.
         track = Mathf.Max(.2f, maxX - minX); wheelbase = Mathf.Max(.2f, maxZ - minZ); midZ = (maxZ + minZ) * .5f;
         // Sums each wheel's height minus its radius, which is roughly its ground-contact height.
-        float radius = 0f; foreach (EcuWheel w in Wheels) radius += Local(w.Part).y - w.Wheel.WheelRadius;
+        float contactHeights = 0f; foreach (EcuWheel w in Wheels) contactHeights += Local(w.Part).y - w.Wheel.WheelRadius;
         // CoM height above the mean contact point, at least .15 m; for example, CoM 1.0 and mean
         // contact −0.4 give 1.4.
-        cgHeight = Mathf.Max(.15f, part.transform.InverseTransformPoint(vessel.CoM).y - radius / Wheels.Count);
+        cgHeight = Mathf.Max(.15f, part.transform.InverseTransformPoint(vessel.CoM).y - contactHeights / Wheels.Count);
         Active = true;
         // Only the chosen pair steers; every other wheel is activated without steering.
         for (int i = 0; i < Wheels.Count; i++) Wheels[i].Activate(i == leftSteering || i == rightSteering);
