@@ -235,7 +235,7 @@ public sealed class DRALANIA : PartModule
         List<Part> wheels = new List<Part>();
         // The editor lists the parts of the ship being built; flight lists the vessel's parts, or
         // none when there is no vessel.
-        foreach (Part p in HighLogic.LoadedSceneIsEditor && EditorLogic.fetch != null && EditorLogic.fetch.ship != null ? (IEnumerable<Part>)EditorLogic.fetch.ship.parts : vessel == null ? new List<Part>() : (IEnumerable<Part>)vessel.parts)
+        foreach (Part p in HighLogic.LoadedSceneIsEditor && EditorLogic.fetch != null && EditorLogic.fetch.ship != null ? EditorLogic.fetch.ship.parts : vessel == null ? new List<Part>() : vessel.parts)
             if (p.FindModuleImplementing<ModuleWheelBase>() != null) wheels.Add(p);
         float viewH = Mathf.Max(90, setupRect.height - 268);
         wheelScroll = GUI.BeginScrollView(new Rect(12, 204, W - 24, viewH), wheelScroll, new Rect(0, 0, Mathf.Max(660, W - 48), Mathf.Max(viewH, wheels.Count * 42)));
