@@ -52,7 +52,7 @@ namespace ZalroNo.ECU {
    if(!grounded||speed<4||strength<=0||!adaptive&&!yawAid||double.IsNaN(speed+slip+yaw+angle)||double.IsInfinity(speed+slip+yaw+angle)){Reset(); driver=output=raw; return raw;}
    double frictionMargin=EcuCore.Clean(budget,.65,.05,2)/(mode>=2?.95:.48);
    // Race profile ignores slip within ±5°.
-   var observed=profile==1&&Math.Abs(slip)<=5?0:slip;
+   var observed=profile==1&&Math.Abs(slip)<=AddonProfile.NormalSlipDegrees?0:slip;
    var unlimited=KDACore.Evaluate(mode,strength,tol,speed,raw,angle,wheelbase,gravity,observed,yaw,roll,unloading,true,false,frictionMargin,50,0,double.NaN,0,0);
    // Steer angle that keeps lateral acceleration within budget*g, as a fraction of full lock. For
    // budget 1, g 9.81, wheelbase 2.5, speed 20: atan(24.5/400) is about 0.061 rad, and at 30° lock
@@ -63,7 +63,7 @@ namespace ZalroNo.ECU {
    driver+=(limited-driver)*(1-Math.Exp(-dt/KDACore.SteeringTau(driver,limited,0.16,mode)));
    double speedYaw=-(driver*Math.Tan(angle*Math.PI/180))*speed/Math.Max(0.2,wheelbase);
    observer.Step(dt,slip,yaw,speedYaw,tol);
-   var observedOutput=profile==1&&Math.Abs(slip)<=5?0:observer.Slip;
+   var observedOutput=profile==1&&Math.Abs(slip)<=AddonProfile.NormalSlipDegrees?0:observer.Slip;
    var driven=KDACore.Evaluate(mode,strength,tol,speed,driver,angle,wheelbase,gravity,observedOutput,observer.Yaw,roll,unloading,true,false,frictionMargin,50,observedOutput==0?0:observer.SlipRate,yaw,observer.YawRate,0);
    Correction=yawAid&&observer.Active?driven.Correction:0;
    YawError=yawAid?DriverAidsCore.ExcessYaw(observer.Yaw,speedYaw):0;
