@@ -25,7 +25,7 @@ namespace ZalroNo.ECU {
    bool pitch=noseDownDegrees>3||noseDownRate>0.08;
    bool trigger=profile==1?rearFullyUnloaded&&pitch:(frac<0.65&&(noseDownDegrees>1.5||noseDownRate>0.04)||noseDownDegrees>2&&noseDownRate>0.18||rearFullyUnloaded&&pitch);
    Triggered=trigger;
-   // Easing stays on for 0.12 s (race) or 0.20 s (normal) after the trigger clears.
+   // Easing stays on for 0.12 s (Normal) or 0.20 s (Unstable) after the trigger clears.
    if(trigger) hold=profile==1?0.12:0.20; else hold=Math.Max(0,hold-dt);
    double target=1;
    if(hold>0){
@@ -51,7 +51,7 @@ namespace ZalroNo.ECU {
    // Bypass resets state so the aid re-enters from the raw input.
    if(!grounded||speed<4||strength<=0||!adaptive&&!yawAid||double.IsNaN(speed+slip+yaw+angle)||double.IsInfinity(speed+slip+yaw+angle)){Reset(); driver=output=raw; return raw;}
    double frictionMargin=EcuCore.Clean(budget,.65,.05,2)/(mode>=2?.95:.48);
-   // Race profile ignores slip within ±5°.
+   // The Normal profile ignores slip within ±5°.
    var observed=profile==1&&Math.Abs(slip)<=AddonProfile.NormalSlipDegrees?0:slip;
    var unlimited=KDACore.Evaluate(mode,strength,tol,speed,raw,angle,wheelbase,gravity,observed,yaw,roll,unloading,true,false,frictionMargin,50,0,double.NaN,0,0);
    // Steer angle that keeps lateral acceleration within budget*g, as a fraction of full lock. For
