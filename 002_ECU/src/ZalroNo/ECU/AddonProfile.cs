@@ -68,9 +68,9 @@ namespace ZalroNo.ECU {
    Correction=yawAid&&observer.Active?driven.Correction:0;
    YawError=yawAid?DriverAidsCore.ExcessYaw(observer.Yaw,speedYaw):0;
    double recoveryLimit=yawAid&&observer.Active?Math.Max(Limit,driven.RecoveryLimit):Limit;
-   double legacy=Math.Max(-recoveryLimit,Math.Min(recoveryLimit,driver+Correction));
+   double clamped=Math.Max(-recoveryLimit,Math.Min(recoveryLimit,driver+Correction));
    if(profile==1&&yawAid) output=race.Step(dt,observer.Active,raw,Correction,driver,output,angle,recoveryLimit,slip,yaw,speedYaw);
-   else {race.Reset(); output=legacy;}
+   else {race.Reset(); output=clamped;}
    return Math.Max(-1,Math.Min(1,output));
   }
  }
