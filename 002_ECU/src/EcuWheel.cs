@@ -11,8 +11,8 @@ internal sealed class EcuWheel
     internal readonly ModuleWheels.ModuleWheelSteering Steering;
     internal readonly ModuleWheels.ModuleWheelMotor Motor;
     internal bool FrontSteer;
-    bool captured, nativeSteering, autoSteering, nativeKeyboard;
-    float angle, range, response, nativeMaxAngle, nativeServo;
+    bool captured, nativeSteering, nativeAutoSteering, nativeKeyboard;
+    float nativeAngle, nativeRange, nativeResponse, nativeMaxAngle, nativeServo;
     ConfigNode savedSteering;
     readonly AntiLockCore abs = new AntiLockCore();
     readonly AidBrakeCore brakes = new AidBrakeCore();
@@ -49,11 +49,11 @@ internal sealed class EcuWheel
                 savedSteering = new ConfigNode();
                 Steering.Save(savedSteering);
                 nativeSteering = Steering.steeringEnabled;
-                autoSteering = Steering.autoSteeringAdjust;
-                angle = Steering.angleTweakable;
-                range = Steering.steeringRange;
+                nativeAutoSteering = Steering.autoSteeringAdjust;
+                nativeAngle = Steering.angleTweakable;
+                nativeRange = Steering.steeringRange;
                 nativeMaxAngle = Wheel.maxSteerAngle;
-                response = Steering.responseTweakable;
+                nativeResponse = Steering.responseTweakable;
             }
             captured = true;
             EcuHooks.Register(this);
@@ -68,15 +68,15 @@ internal sealed class EcuWheel
         if (Steering != null)
         {
             Steering.steeringEnabled = steer;
-            Steering.autoSteeringAdjust = steer && !Owner.adaptiveSteering && autoSteering;
-            Steering.responseTweakable = steer && (Owner.adaptiveSteering || Owner.yawStability) ? 10f : response;
+            Steering.autoSteeringAdjust = steer && !Owner.adaptiveSteering && nativeAutoSteering;
+            Steering.responseTweakable = steer && (Owner.adaptiveSteering || Owner.yawStability) ? 10f : nativeResponse;
         }
     }
 
     internal float OriginalAngle {
         // At least 1 degree, so the angle is never zero when a steering module exists. Without one
         // it is 0.
-        get { return Steering == null ? 0f : Mathf.Max(1f, angle); }
+        get { return Steering == null ? 0f : Mathf.Max(1f, nativeAngle); }
     }
 
     internal float ControlAngle { get { return OriginalAngle; } }
@@ -98,9 +98,8 @@ internal sealed class EcuWheel
         // Orientation below 0.5 in size counts as a non-steering wheel. Example: 15 degrees,
         // orientation 1, maxSteerAngle 30 gives -0.5. Max(1, ...) keeps a zero max angle from
         // dividing by zero.
-        float pwm = inoperative || Mathf.Abs(orientation) < 0.5f
+        Wheel.steerInput = inoperative || Mathf.Abs(orientation) < 0.5f
             ? 0f : Mathf.Clamp(-angle * orientation / Mathf.Max(1f, Wheel.maxSteerAngle), -1f, 1f);
-        Wheel.steerInput = pwm;
         Wheel.steeringResponse = 40f;
         if (!FrontSteer || inoperative || Mathf.Abs(orientation) < 0.5f)
             Wheel.steerState = 0f;
@@ -127,8 +126,8 @@ internal sealed class EcuWheel
         if (state == null) return;
 
         bool grounded = Wheel.IsGrounded;
-        float velocity = state.localWheelVelocity.y;
-        float ground = Mathf.Abs(state.angularVelocity * Wheel.WheelRadius);
+        float roadSpeed = state.localWheelVelocity.y;
+        float treadSpeed = Mathf.Abs(state.angularVelocity * Wheel.WheelRadius);
         // Keyboard brakes read Space as all-or-nothing. Otherwise the analogue input is clamped to
         // 0..1.
         float requested = Wheel.keyboardBrakes
@@ -137,16 +136,16 @@ internal sealed class EcuWheel
                            !Base.InopSystems.HasType(
                                 ModuleWheels.WheelSubsystem.SystemTypes.WheelNoBrakes);
         float traction = brakeModule && Owner.brakeTraction && Motor != null && Motor.motorEnabled
-            ? (float)ZalroNo.ECU.AddonProfile.TractionBrake(
-                Owner.addonProfile, velocity, ground, grounded) : 0f;
+            ? (float)AddonProfile.TractionBrake(
+                Owner.addonProfile, roadSpeed, treadSpeed, grounded) : 0f;
         float yaw = brakeModule && Owner.yawStability && grounded
-            ? (float)ZalroNo.ECU.AddonProfile.YawBrake(
+            ? (float)AddonProfile.YawBrake(
                 Owner.addonProfile, Owner.YawError, Owner.Local(Part).x - Owner.SteeringCentreX, FrontSteer) : 0f;
         float total = (float)brakes.Step(Time.fixedDeltaTime, Owner.brakeTraction, Owner.yawStability, traction, yaw);
         // The stronger of player and aid braking is used, then scaled by the owner's allowance.
         float command = Mathf.Max(requested, total) * Owner.AddonBrakeAllowance(this);
 
-        float factor = (float)abs.Step(Time.fixedDeltaTime, Owner.absEnabled, grounded, velocity, ground, command);
+        float factor = (float)abs.Step(Time.fixedDeltaTime, Owner.absEnabled, grounded, roadSpeed, treadSpeed, command);
         // Stops the controller from reading the keys, so the computed brakeInput is what brakes.
         Wheel.keyboardBrakes = false;
         Wheel.brakeInput = command * factor;
@@ -190,10 +189,10 @@ internal sealed class EcuWheel
         if (Steering != null)
         {
             Steering.steeringEnabled = nativeSteering;
-            Steering.autoSteeringAdjust = autoSteering;
-            Steering.angleTweakable = angle;
-            Steering.steeringRange = range;
-            Steering.responseTweakable = response;
+            Steering.autoSteeringAdjust = nativeAutoSteering;
+            Steering.angleTweakable = nativeAngle;
+            Steering.steeringRange = nativeRange;
+            Steering.responseTweakable = nativeResponse;
             Steering.steeringInput = 0f;
             if (Wheel != null)
             {
