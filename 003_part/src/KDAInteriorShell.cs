@@ -328,22 +328,22 @@ public sealed class KDAInteriorShell : MonoBehaviour
 
     Mesh Copy(Mesh source, Matrix4x4 frame)
     {
-        Vector3[] up = source.vertices;
+        Vector3[] sourceVertices = source.vertices;
         Vector3[] sourceNormals = source.normals;
         Vector2[] uv = source.uv;
         // Every vertex is duplicated. The first half faces outward and the second half carries the
         // flipped normal.
-        Vector3[] vertices = new Vector3[up.Length * 2];
+        Vector3[] vertices = new Vector3[sourceVertices.Length * 2];
         Vector3[] normals = new Vector3[vertices.Length];
         Vector2[] uvs = new Vector2[vertices.Length];
         Matrix4x4 normalMatrix = frame.inverse.transpose;
-        for (int i = 0; i < up.Length; i++)
+        for (int i = 0; i < sourceVertices.Length; i++)
         {
-            vertices[i] = vertices[i + up.Length] = frame.MultiplyPoint3x4(up[i]);
-            Vector3 up3 = sourceNormals.Length == up.Length ? normalMatrix.MultiplyVector(sourceNormals[i]).normalized : Vector3.up;
-            normals[i] = up3;
-            normals[i + up.Length] = -up3;
-            if (uv.Length == up.Length) uvs[i] = uvs[i + up.Length] = uv[i];
+            vertices[i] = vertices[i + sourceVertices.Length] = frame.MultiplyPoint3x4(sourceVertices[i]);
+            Vector3 normal = sourceNormals.Length == sourceVertices.Length ? normalMatrix.MultiplyVector(sourceNormals[i]).normalized : Vector3.up;
+            normals[i] = normal;
+            normals[i + sourceVertices.Length] = -normal;
+            if (uv.Length == sourceVertices.Length) uvs[i] = uvs[i + sourceVertices.Length] = uv[i];
             // Bounds grow across every copied body mesh in the body frame. Floor relies on them,
             // and Clear resets hasBounds.
             if (!hasBounds) { bounds = new Bounds(vertices[i], Vector3.zero); hasBounds = true; }
@@ -365,9 +365,9 @@ public sealed class KDAInteriorShell : MonoBehaviour
             {
                 // The back copy indexes the second half of the vertex array with reversed winding,
                 // so each surface renders from both sides against its negated normal.
-                doubled[triangles.Length + i] = triangles[i] + up.Length;
-                doubled[triangles.Length + i + 1] = triangles[i + 2] + up.Length;
-                doubled[triangles.Length + i + 2] = triangles[i + 1] + up.Length;
+                doubled[triangles.Length + i] = triangles[i] + sourceVertices.Length;
+                doubled[triangles.Length + i + 1] = triangles[i + 2] + sourceVertices.Length;
+                doubled[triangles.Length + i + 2] = triangles[i + 1] + sourceVertices.Length;
             }
             mesh.SetTriangles(doubled, m);
             // Both faces are counted, so this is twice the source triangle count.
