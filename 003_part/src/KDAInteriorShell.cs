@@ -161,11 +161,11 @@ public sealed class KDAInteriorShell : MonoBehaviour
         }
         // Only submeshes that have a matching material are processed, since the two counts can
         // differ.
-        for (int material = 0; material < originals.Length && material < source.subMeshCount; material++)
+        for (int submesh = 0; submesh < originals.Length && submesh < source.subMeshCount; submesh++)
         {
-            if (!CabinWindow(originals[material])) continue;
-            Material shared = WindowMaterial(originals[material]);
-            int[] triangles = source.GetTriangles(material);
+            if (!CabinWindow(originals[submesh])) continue;
+            Material shared = WindowMaterial(originals[submesh]);
+            int[] triangles = source.GetTriangles(submesh);
             var groups = new List<int>[6];
             var sums = new Vector3[6];
             var normalSums = new Vector3[6];
