@@ -79,10 +79,10 @@ public sealed class KDAInteriorShell : MonoBehaviour
         Texture2D cached;
         if (windowMasks.TryGetValue(source, out cached)) return cached;
         // The longer side is capped at 512 and smaller textures keep their size. For example,
-        // 2048x1024 gives a divisor of 0.25, so 512x256.
-        float divisor = Mathf.Min(1f, 512f / Mathf.Max(source.width, source.height));
-        int width = Mathf.Max(1, Mathf.RoundToInt(source.width * divisor));
-        int height = Mathf.Max(1, Mathf.RoundToInt(source.height * divisor));
+        // 2048x1024 gives a scale of 0.25, so 512x256.
+        float scale = Mathf.Min(1f, 512f / Mathf.Max(source.width, source.height));
+        int width = Mathf.Max(1, Mathf.RoundToInt(source.width * scale));
+        int height = Mathf.Max(1, Mathf.RoundToInt(source.height * scale));
         RenderTexture previous = RenderTexture.active;
         RenderTexture rt = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32);
         Texture2D output = null;
