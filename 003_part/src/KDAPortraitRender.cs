@@ -5,7 +5,7 @@ using UnityEngine;
 public sealed class KDAPortraitRender : MonoBehaviour
 {
     public Kerbal Crew;
-    private Renderer[] meshes;
+    private Renderer[] renderers;
     private bool[] enabledBefore;
     private Light fill;
 
@@ -25,21 +25,21 @@ public sealed class KDAPortraitRender : MonoBehaviour
             fill.shadows = LightShadows.None;
         }
         fill.enabled = true;
-        if (meshes == null)
+        if (renderers == null)
         {
             // Cached once. Renderers added to the kerbal later are not affected.
-            meshes = Crew.GetComponentsInChildren<Renderer>(true);
-            enabledBefore = new bool[meshes.Length];
+            renderers = Crew.GetComponentsInChildren<Renderer>(true);
+            enabledBefore = new bool[renderers.Length];
         }
         // Remember each renderer's state and hide the helmet unless it is shown; a hidden renderer
         // stays hidden.
-        for (int i = 0; i < meshes.Length; ++i)
-            if (meshes[i] != null)
+        for (int i = 0; i < renderers.Length; ++i)
+            if (renderers[i] != null)
             {
                 // States are captured every frame just before changing them, so OnPostRender
                 // restores exactly what this pass altered.
-                enabledBefore[i] = meshes[i].enabled;
-                meshes[i].enabled = enabledBefore[i] && (!AlveVoVisual.IsHelmet(meshes[i].transform, Crew.transform) || Crew.showHelmet);
+                enabledBefore[i] = renderers[i].enabled;
+                renderers[i].enabled = enabledBefore[i] && (!AlveVoVisual.IsHelmet(renderers[i].transform, Crew.transform) || Crew.showHelmet);
             }
     }
 
@@ -47,8 +47,8 @@ public sealed class KDAPortraitRender : MonoBehaviour
     {
         // Turned off after rendering so the fill light only shows for this camera.
         if (fill != null) fill.enabled = false;
-        if (meshes == null) return;
-        for (int i = 0; i < meshes.Length; ++i) if (meshes[i] != null) meshes[i].enabled = enabledBefore[i];
+        if (renderers == null) return;
+        for (int i = 0; i < renderers.Length; ++i) if (renderers[i] != null) renderers[i].enabled = enabledBefore[i];
     }
 
     private void OnDestroy() { if (fill != null) Destroy(fill); }
