@@ -329,7 +329,7 @@ public sealed class KDAImportedCrew : PartModule
     {
         // A copy is iterated because RemoveCrewmember changes protoModuleCrew, and changing a list
         // while iterating it throws.
-        var crewed = new System.Collections.Generic.List<ProtoCrewMember>(part.protoModuleCrew);
+        var crewed = new List<ProtoCrewMember>(part.protoModuleCrew);
         foreach (ProtoCrewMember crew in crewed)
         {
             Part target = null;
